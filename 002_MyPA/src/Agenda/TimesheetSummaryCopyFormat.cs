@@ -1,0 +1,10 @@
+namespace MyPA.Agenda
+{
+    internal enum TimesheetSummaryCopyFormat
+    {
+        PlainText,
+        Markdown,
+        Csv,
+        Html,
+    }
+}

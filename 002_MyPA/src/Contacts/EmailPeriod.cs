@@ -1,0 +1,13 @@
+namespace MyPA.Contacts
+{
+    internal enum EmailPeriod
+    {
+        AnyTime,
+        Today,
+        PastWeek,
+        PastMonth,
+        PastThreeMonths,
+        PastYear,
+        Between,
+    }
+}

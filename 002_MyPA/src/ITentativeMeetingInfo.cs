@@ -1,0 +1,13 @@
+namespace MyPA
+{
+    public interface ITentativeMeetingInfo
+    {
+        string Subject { get; }
+
+        string Location { get; }
+
+        int ReminderMinutesBeforeStart { get; }
+
+        bool IsPrivate { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MyPA.Mail.View
+{
+    internal enum MailFolderButtonSize
+    {
+        Major,
+        Minor,
+        Pinned,
+        Opened,
+    }
+}

@@ -1,0 +1,10 @@
+namespace MyPA.Mail.View
+{
+    internal enum MailShowFilter
+    {
+        All,
+        Unread,
+        Attachments,
+        TasksAndLinks,
+    }
+}

@@ -1,0 +1,18 @@
+namespace MyPA.Tasks
+{
+    public enum TaskMenuAction
+    {
+        Open,
+        SetStatus,
+        TargetDate,
+        TimeNeeded,
+        ShowInBoard,
+        Reply,
+        ReplyAll,
+        Forward,
+        FindRelatedEmails,
+        StartTimer,
+        AssociatedContacts,
+        Edit,
+    }
+}

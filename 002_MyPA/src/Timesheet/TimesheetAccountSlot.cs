@@ -1,0 +1,9 @@
+namespace MyPA.Timesheet
+{
+    internal enum TimesheetAccountSlot
+    {
+        Primary,
+        Secondary,
+        Personal,
+    }
+}

@@ -1,0 +1,12 @@
+namespace MyPA.Timesheet
+{
+    internal enum TimesheetViewKind
+    {
+        Entries,
+        Timeline,
+        Tasks,
+        Meetings,
+        Categories,
+        CategoryItems,
+    }
+}

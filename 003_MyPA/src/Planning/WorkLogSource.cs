@@ -1,0 +1,12 @@
+namespace MyPA.Planning
+{
+    /// <summary>
+    /// Records where a logged span of work time came from: measured by a timer or stated by the
+    /// user.
+    /// </summary>
+    public enum WorkLogSource
+    {
+        Timer = 0,
+        Stated = 1,
+    }
+}

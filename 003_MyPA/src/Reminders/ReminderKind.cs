@@ -1,0 +1,13 @@
+namespace MyPA.Reminders
+{
+    /// <summary>
+    /// Category of a calendar reminder: appointment, online, travel or all-day.
+    /// </summary>
+    public enum ReminderKind
+    {
+        Appointment = 0,
+        Online = 1,
+        Travel = 2,
+        AllDay = 3,
+    }
+}

@@ -1,0 +1,13 @@
+namespace MyPA.Reminders
+{
+    /// <summary>
+    /// Reminder escalation steps, numbered in the order a reminder advances toward its start time.
+    /// </summary>
+    public enum ReminderStage
+    {
+        ComingUp = 0,
+        GetReady = 1,
+        TimeToGo = 2,
+        Late = 3,
+    }
+}
