@@ -27,6 +27,49 @@ namespace MyPA
         private UpdateReminderWindow _reminderWindow;
         private Updates.UpdateReminderSnooze _reminderSnooze = new Updates.UpdateReminderSnooze(null);
         private List<WatchedAppointment> _watchedAppointments = new List<WatchedAppointment>();
+        private Inspectors _inspectors;
+
+        /// <summary>Set when an appointment opens in an inspector, so its ribbon brings MyPA's tab forward.</summary>
+        internal static bool AppointmentInspectorLoaded;
+
+        /// <summary>The inspector opened last, for a ribbon whose context is not one.</summary>
+        internal static Inspector InspectorLoaded;
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            RegisterGlobalExceptionHandlers();
+            _inspectors = Application.Inspectors;
+            _inspectors.NewInspector += Inspectors_NewInspector;
+            Application.ItemSend += Application_ItemSend;
+            ReplanCoordinator.ReplanCompleted += ReplanCoordinator_ReplanCompleted;
+            CompleteStartup();
+        }
+
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+            ReplanCoordinator.ReplanCompleted -= ReplanCoordinator_ReplanCompleted;
+            Application.ItemSend -= Application_ItemSend;
+            if (_inspectors != null)
+                _inspectors.NewInspector -= Inspectors_NewInspector;
+            foreach (var watched in _watchedAppointments.ToArray())
+                ReleaseWatchedAppointment(watched);
+        }
+
+        private void Inspectors_NewInspector(Inspector inspector)
+        {
+            InspectorLoaded = inspector;
+            if (!(inspector?.CurrentItem is AppointmentItem item))
+                return;
+
+            var watched = new WatchedAppointment { Item = item, Inspector = inspector };
+            watched.OnOpen = (ref bool cancel) => AppointmentInspectorLoaded = true;
+            watched.OnUnload = () => AppointmentInspectorLoaded = false;
+            watched.OnClose = () => ReleaseWatchedAppointment(watched);
+            new ComAwareEventInfo(typeof(ItemEvents_10_Event), "Open").AddEventHandler(item, watched.OnOpen);
+            new ComAwareEventInfo(typeof(ItemEvents_10_Event), "Unload").AddEventHandler(item, watched.OnUnload);
+            new ComAwareEventInfo(typeof(InspectorEvents_10_Event), "Close").AddEventHandler(inspector, watched.OnClose);
+            _watchedAppointments.Add(watched);
+        }
 
         private void CompleteStartup()
         {
@@ -53,6 +96,9 @@ namespace MyPA
             // Subscribe after the first read so that later changes arrive through the handler; the
             // field already holds the starting snapshot.
             LicenseManager.LicenseStateChanged += LicenseManager_LicenseStateChanged;
+            // The core opens no windows: asking for the activation settings opens Settings on its
+            // Activation page.
+            LicenseManager.ActivationSettingsRequested += (s, e) => AccountConfigurationHelper.ShowSettingsDialog(null, "Activation");
             UpdateReplanAvailability(licenseState);
 
             // The planner is built only once. Archive training resumes only when this call created

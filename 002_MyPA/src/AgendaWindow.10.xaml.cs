@@ -1,9 +1,6 @@
 using MyPA.Agenda;
 using MyPA.Mail.Compose;
-using MyPA.Mail.Model;
-using MyPA.Mail.ViewModel;
 using MyPACore;
-using MyPACore.Planning;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -107,149 +107,11 @@ namespace MyPA
             return _initialLoad;
         }
 
-        private async Task RunInitialLoadOnceAsync()
-        {
-            Logger.LogSectionHeading("Loading calendar and Workday settings");
-            DateTime loadStarted = DateTime.Now;
-            // The Managed Workday settings load and the Outlook refresh are started together and
-            // awaited in turn, so the slower one sets the total wait; the first logged time covers
-            // only the settings.
-            Task managedLoad = HasBlockManagementControl
-                ? ManagedWorkdayService.EnsureLoadedAsync()
-                : Task.CompletedTask;
-            // LogSilentAsync wraps the refresh so the awaited task is the logged one; a refresh
-            // fault then does not reach the managed-settings timing below.
-            Task outlookLoad = Logger.LogSilentAsync(RefreshDataAsync());
-            await managedLoad;
-            double managedSeconds = (DateTime.Now - loadStarted).TotalSeconds;
-            Logger.LogInfo($"Managed Workday settings loaded in {managedSeconds:F1}s.");
-
-            await outlookLoad;
-            Logger.LogInfo($"Calendar and tasks loaded in {(DateTime.Now - loadStarted).TotalSeconds:F1}s.");
-
-            if (HasBlockManagementControl)
-            {
-                // Repairs still pending from the settings load must finish before daily overrides
-                // are read, or the overrides would be applied to blocks about to change.
-                await ManagedWorkdayService.WaitForPendingManagedBlockRepairAsync();
-
-                await ManagedWorkdayService.RefreshDailyOverridesAsync();
-                // A null signature means there is no effective working day to plan against, so the
-                // background control and the forced replan are both skipped.
-                if (ManagedWorkdayService.BuildEffectiveWorkingDaySignature() != null)
-                {
-                    await BuildBackgroundControlAsync().ConfigureAwait(true);
-
-                    // The window can close while BuildBackgroundControlAsync is awaited; a replan
-                    // requested after close would drive a window that no longer listens.
-                    if (!_isClosed)
-                    {
-                        // The settings-changed signal is raised before the replan request so the
-                        // coordinator treats this forced replan as a settings change rather than a
-                        // routine one.
-                        ReplanCoordinator.SignalManagedBlockSettingsChanged();
-                        MarkReplanStarting();
-                        await ReplanCoordinator.RequestReplanAndWaitAsync(ReplanReason.ManagedBlockSettingsChanged, force: true);
-                    }
-                }
-            }
-
-            // The waiting message is shown only while the first plan is still outstanding and the
-            // window is open; once the load is marked complete it would cover a finished plan.
-            if (_waitingForInitialPlan
-                && !_initialLoadCompleted
-                && !_isClosed)
-            {
-                ShowWaitingForPlanMessage();
-            }
-
-            long backgroundWaitStarted = PerformanceTrace.Mark("Waiting on the background job");
-            await RefreshManagedBlockEmailEnabledForUpcomingDaysAsync();
-            PerformanceTrace.Measure("Waiting on the background job", backgroundWaitStarted);
-
-            // The completed flag is set before the curtain comes down, so the change handlers that
-            // check it start applying changes from this point on.
-            _initialLoadCompleted = true;
-            EndBootScaffolding();
-            HideStartupCurtain();
-
-            long resumedAt = PerformanceTrace.Mark("Planner starts replanning on its own");
-            // A recalculation pending here means the working day changed while the planner was
-            // being prepared, which the plan built during startup does not reflect.
-            if (ManagedWorkdayService.HasRecalculationPending)
-            {
-                // The resumed path is taken only when the background job recorded the signature it
-                // started with and the service accepts it as applied; otherwise no complete plan
-                // is known to exist.
-                if (PlannerBackgroundJob.SignatureWasComputed
-                    && ManagedWorkdayService.NoteAppliedWorkingDaySignature(PlannerBackgroundJob.StartedSignature))
-                {
-                    Logger.LogSectionHeading("The working day changed while the planner was being prepared; recalculating");
-                    // These handlers finish or retry the resumed plan once the replan ends; they
-                    // are held through weak subscriptions so the coordinator does not keep the
-                    // window alive.
-                    EventHandler replanCompleted = (_, _) => FinishResumedPlanAndCaptureHandoff();
-                    EventHandler replanFailed = (_, _) => _ = Logger.LogSilentAsync(TryResumePlanAsync());
-
-                    WeakEvents.Subscribe(handler => ReplanCoordinator.ReplanCompleted += handler, handler => ReplanCoordinator.ReplanCompleted -= handler, replanCompleted);
-                    WeakEvents.Subscribe(handler => ReplanCoordinator.ReplanFailed += handler, handler => ReplanCoordinator.ReplanFailed -= handler, replanFailed);
-
-                    // The replan request is not awaited; the working-day changes are consumed
-                    // right after so the same changes are not seen as pending again.
-                    _ = ReplanCoordinator.RequestReplan(ReplanReason.ManagedBlockSettingsChanged, null, suppressSuspensionNotice: true);
-                    await ManagedWorkdayService.ConsumeRelevantWorkingDayChangesAsync(includePastDays: true);
-                    PerformanceTrace.Measure("Planner starts replanning on its own", resumedAt, $"{((DateTime.Now - loadStarted).TotalSeconds):F1}s after starting");
-                    return;
-                }
-
-                // This path has no recorded plan to resume from, so the pending flag is cleared
-                // and a plain replan is requested; the error is logged with no exception attached.
-                Logger.LogError(
-                    "The Managed Workday settings changed while the planner was being prepared, "
-                    + "but no complete plan was recorded. Recalculating now; please report this.",
-                    null);
-                ManagedWorkdayService.ClearRelevantChangePending();
-                _ = ReplanCoordinator.RequestReplan(ReplanReason.ManagedBlockSettingsChanged, null, suppressSuspensionNotice: true);
-                ManagedWorkdayService.ConsumeRelevantWorkingDayChanges(includePastDays: true);
-                PerformanceTrace.Measure("Planner starts replanning on its own", resumedAt, $"{((DateTime.Now - loadStarted).TotalSeconds):F1}s after starting");
-                return;
-            }
-
-            // ConsumeFingerprintReloaded reports whether a reload happened and clears the record,
-            // so skipped blocks from startup are revealed once only.
-            if (ManagedWorkdayService.ConsumeFingerprintReloaded())
-            {
-                long accountedAt = PerformanceTrace.Mark("Revealing skipped blocks recorded at startup");
-                await ManagedWorkdayService.ConsumeSkippedBlockChangesAsync();
-                PerformanceTrace.Measure("Revealing skipped blocks recorded at startup", accountedAt);
-            }
-            Logger.LogSectionHeading("Reevaluating the day");
-            long reevaluatedAt = PerformanceTrace.Mark("Reevaluating the day");
-            await RefreshManagedBlockEmailEnabledForUpcomingDaysAsync();
-            PerformanceTrace.Measure("Reevaluating the day", reevaluatedAt);
-
-            long settleWaitStarted = PerformanceTrace.Mark("Waiting for moderation-reason updates to finish");
-            // Moderation-reason updates still in flight are awaited so the working-day check below
-            // sees their results.
-            await Tasks.ModerationReasonAutomator.WaitUntilSettledAsync();
-            PerformanceTrace.Measure("Waiting for moderation-reason updates to finish", settleWaitStarted);
-
-            if (!_isClosed)
-            {
-                long ensuredAt = PerformanceTrace.Mark("Ensuring plans reflect the current working day");
-                // A true result means a replan was requested, and the resumed plan is then
-                // finished and its handoff captured as on the recalculation path.
-                bool requested = ReplanCoordinator.EnsureCurrentPlanReflectsWorkingDay();
-                PerformanceTrace.Measure("Ensuring plans reflect the current working day", ensuredAt, $"replanned={requested}");
-                if (requested)
-                {
-                    FinishResumedPlanAndCaptureHandoff();
-                }
-            }
-
-            PerformanceTrace.Measure("Bringing the Planner up", loadStarted);
-            PerformanceTrace.WriteReport("the Planner window opening");
-        }
+        /// <summary>
+        /// The opening load: hooks the planner events, waits for startup and any running replan,
+        /// then loads the day, the board and the tabs (see <see cref="InitialLoad"/>).
+        /// </summary>
+        private Task RunInitialLoadOnceAsync() => new InitialLoad { window = this }.RunAsync();
 
         /// <summary>
         /// Handlers are unhooked so static coordinators do not keep the closed window alive, and
@@ -294,26 +156,12 @@ namespace MyPA
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                JournalChange(e);
-
-                // Only a replan this window showed as in progress has its visibility reconciled
-                // and its busy state cleared.
+                // Only a replan this window showed as in progress has its busy state cleared.
                 if (_isReplanInProgress)
                 {
-                    RefreshCompletedReplanVisibility(_lastReplanVisibility, e.Visibility, e.ReplanId);
                     SetReplanInProgress(false);
                 }
                 ApplyPlanAvailability();
-
-                UpdateInventoryStrip();
-                ScrollDayIntoView();
-
-                // A day handoff is taken at most once, and only after the plan and view have been
-                // refreshed.
-                if (TryTakeDayHandoff(out DayHandoff handoff))
-                {
-                    HandOffDayWhenReady(handoff);
-                }
             }));
         }
 
@@ -337,8 +185,7 @@ namespace MyPA
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                RecordStartingReplan(e);
-                MarkReplanStarting(e.MatchesVisibleReplan, e.ScopeLabel, e.Visibility, e.ReplanId);
+                new ReplanStartingUpdate { e = e, window = this }.Apply();
             }));
         }
 
@@ -372,7 +219,7 @@ namespace MyPA
 
             // Changes the planner made itself are cheap: the panels are redrawn and only the named
             // cards are caught up, with no reload.
-            if (e.Origin == ChangeOrigin.Planner)
+            if (e.Origin == ChangeOrigin.Local)
             {
                 RequestPanelRedraw();
                 RequestBoardCatchUp(e.TaskIds);
@@ -429,7 +276,7 @@ namespace MyPA
                         return;
                     }
 
-                    if (ids.Count > 0) CatchUpBoardCards(ids, rebuild: true);
+                    if (ids.Count > 0) CatchUpBoardCards(ids, fromOutlook: true);
                 };
             }
 
@@ -453,7 +300,7 @@ namespace MyPA
                 if (!_initialLoadCompleted) return;
 
                 // Outside the Day Plan tab the panels are only marked stale and redrawn when it is shown.
-                if (_viewModel == null || _viewModel.Weighting != AgendaWeighting.DayLine)
+                if (_viewModel == null || _viewModel.Weighting != AgendaWeighting.Day)
                 {
                     _panelsStale = true;
                     return;
@@ -481,7 +328,7 @@ namespace MyPA
                 _boardCatchUpQueued = false;
                 List<string> ids = new List<string>(_boardCatchUpIds);
                 _boardCatchUpIds.Clear();
-                CatchUpBoardCards(ids, rebuild: false);
+                CatchUpBoardCards(ids, fromOutlook: false);
             }), DispatcherPriority.Background);
         }
 
@@ -492,7 +339,7 @@ namespace MyPA
         /// </summary>
         private void CatchUpDayPlanIfStale()
         {
-            if (_viewModel == null || _viewModel.Weighting != AgendaWeighting.DayLine) return;
+            if (_viewModel == null || _viewModel.Weighting != AgendaWeighting.Day) return;
 
             // A pending plan redraw is taken and cleared before it runs, so it runs once; it
             // covers stale panels too, so the stale flag is cleared as well.
@@ -540,7 +387,7 @@ namespace MyPA
                 // tab.
                 bool preferCurrent = _waitingForInitialPlan;
 
-                if (_viewModel.Weighting != AgendaWeighting.DayLine && !preferCurrent)
+                if (_viewModel.Weighting != AgendaWeighting.Day && !preferCurrent)
                 {
                     // The redraw runs as soon as the Day Plan tab is shown.
                     _pendingPlanRedraw = () => RefreshAgendaAfterMiniReplanAsync(currentDate, appointmentId, preferCurrent);
@@ -562,7 +409,7 @@ namespace MyPA
 
             // The chip is never hidden here directly: a recovery right after a warning leaves it
             // up for the rest of HealthChipDwell.
-            if (state == OutlookHealthState.Normal)
+            if (state == OutlookHealthState.Online)
             {
                 // A chip that has only just appeared stays up long enough to be read.
                 HideHealthChipAfterDwell();
@@ -575,7 +422,7 @@ namespace MyPA
 
             if (OutlookHealthChipText != null)
             {
-                bool hung = state == OutlookHealthState.Hung;
+                bool hung = state == OutlookHealthState.Offline;
                 // The fixed text is used only when WithoutMeasurement returns null, that is when
                 // the reason itself is null.
                 OutlookHealthChipText.Text = WithoutMeasurement(health.Reason)
@@ -659,7 +506,7 @@ namespace MyPA
             {
                 // Background replans set no status text, so routine work does not show in the
                 // chrome.
-                if (ReplanCoordinator.CurrentReplanVisibility != ReplanVisibility.Background)
+                if (ReplanCoordinator.CurrentReplanVisibility != ReplanVisibility.Quiet)
                 {
                     status = "Adjusting the plan…";
                 }
@@ -834,7 +681,7 @@ namespace MyPA
             item.OpenCompletion(
                 DateTime.Now, StartOfWorkingDay(), EndOfWorkingDay(),
                 minutesWorked: 0,
-                statusPreset: null);
+                presetStatus: null);
             // Replanning stays held until Saved or Cancelled ends it.
             BeginCompletionSuspension();
         }
@@ -897,7 +744,7 @@ namespace MyPA
             item.OpenCompletion(
                 DateTime.Now, StartOfWorkingDay(), EndOfWorkingDay(),
                 minutesWorked,
-                statusPreset: completedWork ? CardCompletionStatus.Done : CardCompletionStatus.InProgress);
+                presetStatus: completedWork ? CardCompletionStatus.Done : CardCompletionStatus.InProgress);
             BeginCompletionSuspension();
             Activate();
             return true;

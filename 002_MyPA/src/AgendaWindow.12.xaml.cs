@@ -17,7 +17,6 @@ using MyPA.Contacts;
 using MyPA.Licensing;
 using MyPA.Planning;
 using MyPA.Tasks;
-using MyPACore.Actions;
 using MyPACore.Properties;
 
 namespace MyPA;
@@ -249,7 +248,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 		return RefreshAgenda(currentDate, appointmentId, false, preferCurrent, AgendaRefreshScope.PlanOnly);
 	}
 
-	private async Task RefreshAgenda(DateTime? preferredDate, string? preferredAppointmentId, bool showProgress, bool preferCurrentTime = false, AgendaRefreshScope scope = AgendaRefreshScope.Everything)
+	private async Task RefreshAgenda(DateTime? preferredDate, string? preferredAppointmentId, bool showProgress = false, bool preferCurrentTime = false, AgendaRefreshScope scope = AgendaRefreshScope.Everything)
 	{
 		if (!DeferRefreshWhileBusy())
 		{
@@ -305,7 +304,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 
 	private void SyncDetailsItems(AgendaBlockViewModel? block)
 	{
-		IList<AgendaBlockItemViewModel> source = block?.Items ?? Array.Empty<AgendaBlockItemViewModel>();
+		IList<AgendaBlockItemViewModel> source = (IList<AgendaBlockItemViewModel>)block?.Items ?? Array.Empty<AgendaBlockItemViewModel>();
 		// Matching positions are updated in place so existing cards are not rebuilt. Extra old
 		// items are trimmed from the end, and new ones are appended.
 		int shared = Math.Min(_detailsItems.Count, source.Count);
@@ -448,7 +447,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 			{
 				if (!_isClosed)
 				{
-					_viewModel?.AdvancePastRolledDate();
+					new DayRollover { window = this, today = rolledTo }.Apply();
 					if (rolledTo == DateTime.Today)
 					{
 						ApplyPlanAvailability();
@@ -614,7 +613,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 			ReplanOverlayMessage!.Text = DefaultOverlayMessage;
 		}
 		UpdateWindowCursor();
-		UpdateReplanOverlay(_isReplanInProgress, animate: true);
+		UpdateReplanOverlay(_isReplanInProgress, dimBackground: true);
 		if (DateToggleContainer != null)
 		{
 			DateToggleContainer!.Visibility = Visibility.Visible;
@@ -723,7 +722,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 			StartupCurtainProgress?.Start();
 			_isReplanOverlayActive = true;
 			UpdateWindowCursor();
-			UpdateReplanOverlay(true, animate: true);
+			UpdateReplanOverlay(true, dimBackground: true);
 		}
 	}
 	
@@ -743,7 +742,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 		if (!_isReplanInProgress)
 		{
 			_isReplanOverlayActive = false;
-			UpdateReplanOverlay(false, animate: false);
+			UpdateReplanOverlay(false, dimBackground: false);
 		}
 		if (ReplanOverlayMessage != null)
 		{

@@ -11,15 +11,10 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Office.Interop.Outlook;
-using MyPA.Abilities;
 using MyPA.Agenda;
-using MyPA.Bootstrap;
 using MyPA.Contacts;
-using MyPA.Delegates;
 using MyPA.Mail;
 using MyPA.Planning;
-using MyPA.Proposals;
-using MyPA.Toolbox;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace MyPA;
@@ -69,6 +64,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
         }
 
         public TaskCardViewModel Card { get; }
+        public TaskCardViewModel Source => Card;
         public TaskPlacement PreviousPlacement { get; }
         public DateTime? OriginalStart { get; }
         public DateTime? OriginalDue { get; }
@@ -231,9 +227,9 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
         }
     }
 
-    private void BringAlertViewOnScreen()
+    private void ApplyAlertsOnlyFilter()
     {
-        _board.SelectAlertFilter(TaskBoardViewModel.AlertFilterMode.AlertsOnly);
+        _board.SelectAlertFilter(AlertFilterMode.AlertsOnly);
 
         var allAccounts = _board.Accounts.FirstOrDefault(a => a.IsAll);
         if (allAccounts != null)

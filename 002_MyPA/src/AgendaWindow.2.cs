@@ -722,6 +722,37 @@ namespace MyPA
 
         static AgendaWindow()
         {
+            ContextMenuHandlerGate = new object();
+            MenuOwners = new ConditionalWeakTable<ContextMenu, AgendaWindow>();
+            StatusTurn = TimeSpan.FromSeconds(4);
+            AppointmentSearchDelay = TimeSpan.FromMilliseconds(250);
+            IsInteractiveElementProperty = DependencyProperty.RegisterAttached(
+                "IsInteractiveElement", typeof(bool), typeof(AgendaWindow), new PropertyMetadata(false));
+            ScrollAnimationOffsetProperty = DependencyProperty.Register(
+                "ScrollAnimationOffset", typeof(double), typeof(AgendaWindow), new PropertyMetadata(0.0, OnScrollAnimationOffsetChanged));
+            // The same Outlook category colours as every other MyPA surface.
+            CategoryColorMap = Enum.GetValues(typeof(Microsoft.Office.Interop.Outlook.OlCategoryColor))
+                .Cast<Microsoft.Office.Interop.Outlook.OlCategoryColor>()
+                .ToDictionary(c => c, c => CategoryBrushHelper.ResolveBrush(c).Color);
+            var filterBorder = new SolidColorBrush(Color.FromRgb(0x00, 0x78, 0xD4));
+            filterBorder.Freeze();
+            FilterActiveBorderBrush = filterBorder;
+            var filterBackground = new SolidColorBrush(Color.FromRgb(0xE5, 0xF1, 0xFB));
+            filterBackground.Freeze();
+            FilterActiveBackgroundBrush = filterBackground;
+            BoardExportHeaders = new[] { "Status", "Title", "Start Date", "Due Date", "Time Needed (mins)", "Category", "Priority" };
+            AttachHoverDelay = TimeSpan.FromMilliseconds(600);
+            ColumnCollapseDuration = new Duration(TimeSpan.FromMilliseconds(200));
+            // Outlook makes the next occurrence of a recurring task a moment after the completion.
+            RecurringRegenerationRetryDelays = new[] { TimeSpan.Zero, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(3) };
+            InitialLoadReplanWait = TimeSpan.FromSeconds(30);
+            ReplanOverlayFadeInDuration = TimeSpan.FromMilliseconds(150);
+            ReplanOverlayFadeOutDuration = TimeSpan.FromMilliseconds(250);
+            ScrollToNowAnimationDuration = TimeSpan.FromMilliseconds(300);
+            IngestSettleDelay = TimeSpan.FromMilliseconds(500);
+            HealthChipDwell = TimeSpan.FromSeconds(5);
+            ContactsPrimeLimit = TimeSpan.FromSeconds(10);
+
             CategoryBrushCache = new Dictionary<Microsoft.Office.Interop.Outlook.OlCategoryColor, SolidColorBrush>();
             foreach (var pair in CategoryColorMap)
             {

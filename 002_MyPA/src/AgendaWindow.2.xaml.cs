@@ -1,11 +1,7 @@
 using MyPA.Agenda;
 using MyPA.Planning;
 using MyPA.Tasks;
-using MyPA.TimeBlockQueue;
-using MyPA.Ui;
 using Microsoft.Win32;
-using MyPACore.Extensions;
-using MyPACore.Reference;
 using MyPA.Timesheet;
 using System;
 using System.Collections.Generic;
@@ -122,7 +118,7 @@ namespace MyPA
                 Logger.LogVerbose(wholeWindow
                     ? "Day Plan: running the refresh that was held while a menu was open."
                     : "Day Plan: redrawing the cards that were held while a menu was open.");
-                if (wholeWindow) UiThread.Observe(RefreshAgenda(_viewModel?.SelectedDate, null, syncExternal: false, applyIncrementalInPlace: false, scope: AgendaRefreshScope.Everything), "running the refresh held while a menu was open");
+                if (wholeWindow) UiThread.Observe(RefreshAgenda(_viewModel?.SelectedDate, null, scope: AgendaRefreshScope.Everything), "running the refresh held while a menu was open");
                 else _viewModel?.RefreshTaskCards();
             }), DispatcherPriority.Background);
         }
@@ -170,7 +166,7 @@ namespace MyPA
             {
                 _timesheetLoaded = true;
                 model.DayApplied += Timesheet_DayApplied;
-                model.LoadDayAsync(popOutOpen: false);
+                model.LoadDayAsync(forceReload: false);
                 return;
             }
 
@@ -179,7 +175,7 @@ namespace MyPA
                 // Reloading after an account change already re-reads the day, so the stale mark is
                 // cleared as well.
                 _timesheetStale = false;
-                model.LoadDayAsync(popOutOpen: true);
+                model.LoadDayAsync(forceReload: true);
                 return;
             }
 
@@ -314,7 +310,7 @@ namespace MyPA
                     .Select(r => new DayTextEntry(
                         start: r.Start,
                         end: r.End,
-                        name: r.Kind == TimesheetDayRowKind.Unaccounted
+                        title: r.Kind == TimesheetDayRowKind.Gap
                             ? "Unaccounted"
                             : string.IsNullOrWhiteSpace(r.Segment?.Title) ? "(untitled)" : r.Segment.Title)).ToList();
 
@@ -359,9 +355,9 @@ namespace MyPA
             _workLogAnswered = result => RecordGapWork(row, result);
             _workLogPrompt.PrepareForSpan(
                 $"What were you doing between {row.Start:HH:mm} and {row.End:HH:mm}?",
-                row.Start, row.End, trackedTitle: null, categories: AvailableCategories());
+                row.Start, row.End, description: null, categories: AvailableCategories());
             WorkLogPromptHost.Content = _workLogPrompt;
-            OpenWorkLogPrompt(element ?? (UIElement)this);
+            OpenWorkLogPrompt(element ?? (FrameworkElement)this);
         }
 
         void TimesheetMergeGapUp_Click(object sender, RoutedEventArgs e)
@@ -453,10 +449,10 @@ namespace MyPA
             _workLogAnswered = result => ApplyEntryCorrection(entry, result);
             _workLogPrompt.PrepareForSpan(
                 "What were you doing, and when?", entry.Start, entry.End,
-                trackedTitle: entry.Title, categories: AvailableCategories(),
-                recordedCategory: entry.Category);
+                description: entry.Title, categories: AvailableCategories(),
+                category: entry.Category);
             WorkLogPromptHost.Content = _workLogPrompt;
-            OpenWorkLogPrompt(element ?? (UIElement)this);
+            OpenWorkLogPrompt(element ?? (FrameworkElement)this);
         }
 
         /// <summary>Applies an edit to an existing entry. An entry recast as time
@@ -540,9 +536,9 @@ namespace MyPA
             _workLogAnswered = result => RecordNewEntry(span.start, result);
             _workLogPrompt.PrepareForSpan(
                 "What do you want to record?", span.start, span.end,
-                trackedTitle: null, categories: AvailableCategories());
+                description: null, categories: AvailableCategories());
             WorkLogPromptHost.Content = _workLogPrompt;
-            OpenWorkLogPrompt(sender as FrameworkElement ?? (UIElement)this);
+            OpenWorkLogPrompt(sender as FrameworkElement ?? (FrameworkElement)this);
         }
 
         (DateTime start, DateTime end) SuggestSpanForNewEntry(TimesheetViewModel model)
@@ -550,7 +546,7 @@ namespace MyPA
             var shape = model.Shape;
             // The longest gap wins; among gaps of equal length, the earliest in row order is
             // chosen.
-            var gap = shape?.Rows?.Where(r => r.Kind == TimesheetDayRowKind.Unaccounted)
+            var gap = shape?.Rows?.Where(r => r.Kind == TimesheetDayRowKind.Gap)
                                   .OrderByDescending(r => r.Minutes)
                                   .FirstOrDefault();
             if (gap != null) return (gap.Start, gap.End);
@@ -569,7 +565,7 @@ namespace MyPA
                 MyPACore.Properties.Settings.Default, model.SelectedAccount?.EntryId), day);
             // With no working-day end configured, the day is taken to end at 17:00, so the
             // suggestion runs from 16:00 to 17:00.
-            var destination = working.end > TimeSpan.Zero ? day.Add(working.end) : day.AddHours(17);
+            var destination = working.End > TimeSpan.Zero ? day.Add(working.End) : day.AddHours(17);
             return (destination.AddHours(-1), destination);
         }
 

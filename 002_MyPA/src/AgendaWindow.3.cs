@@ -10,13 +10,8 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using MyPA.Agenda;
 using MyPA.Planning;
-using MyPA.Settings;
 using MyPA.Tasks;
-using MyPA.UI;
-using MyPA.Windows.UI;
 using System.Windows.Threading;
-using MyPA.ApplicationContracts;
-using MyPA.MyPACore.Logging;
 using Interop = Microsoft.Office.Interop.Outlook;
 
 namespace MyPA
@@ -578,7 +573,7 @@ namespace MyPA
                     return;
                 }
 
-                _viewModel.MarkTaskDone(item, skipReplan: true);
+                _viewModel.MarkTaskDone(item);
             }
         }
 
@@ -655,7 +650,7 @@ namespace MyPA
                     }
 
                     // After a successful defer, the row is treated as done for today.
-                    _viewModel.MarkTaskDone(item, skipReplan: false);
+                    _viewModel.MarkTaskDone(item);
                 }
             }
             catch (Exception ex)
@@ -712,7 +707,7 @@ namespace MyPA
                     if (minutes == 0)
                     {
                         TaskCommands.SetStatus(item.Task, Interop.OlTaskStatus.olTaskComplete);
-                        _viewModel.MarkTaskDone(item, skipReplan: false);
+                        _viewModel.MarkTaskDone(item);
                     }
                 }
             }

@@ -210,13 +210,13 @@ namespace MyPA {
 
             // Times the popup from its request until it is laid out, for the log line below.
             Stopwatch clock = Stopwatch.StartNew();
-            CompletionRequest request = TimedCompletion.Request(task, measured, cardStatus, suggestedSpent, DateTime.Now, this.StartOfWorkingDay(), this.EndOfWorkingDay());
+            CompletionRequest request = TimedCompletion.Request(task, measured, cardStatus, suggestedSpent, DateTime.Now, StartOfWorkingDay(), EndOfWorkingDay());
 
             // No card block to anchor it to.
             DurationPopup.For(this).ShowCompletion(
-                block: null,
+                anchor: null,
                 request: request,
-                answered: async result => {
+                apply: async result => {
                     TaskCommandResult commandResult = TimedCompletion.Apply(task, measured, TimedCompletion.Answer(result, measured));
                     // A null result means nothing was applied, so there is nothing to report or
                     // refresh.
@@ -475,7 +475,7 @@ namespace MyPA {
 
             PlannerActivityState state = new PlannerActivityState {
                 IsActive = this.IsActive && this.IsVisible && this.WindowState != WindowState.Minimized || writing != null,
-                TimerRunning = ReplanCoordinator.CurrentPause(DateTime.Now) == ReplanPause.Timer,
+                TimerRunning = ReplanCoordinator.CurrentPause(DateTime.Now) == ReplanPause.TaskTimer,
                 Area = mailScreen ? PlannerActivityArea.Email : PlannerActivityArea.Planning
             };
 
@@ -670,7 +670,7 @@ namespace MyPA {
         }
 
         private void BlockOffTimeButton_Click(object sender, RoutedEventArgs e) {
-            this.OpenButtonMenu(sender);
+            OpenButtonMenu(sender);
         }
 
         private void BlockOffTimeMenu_Opened(object sender, RoutedEventArgs e) {
@@ -717,7 +717,7 @@ namespace MyPA {
         }
 
         private void MeetingOptionButton_Click(object sender, RoutedEventArgs e) {
-            this.OpenButtonMenu(sender);
+            OpenButtonMenu(sender);
         }
 
         private void MeetingOptionMenu_Opened(object sender, RoutedEventArgs e) {

@@ -8,108 +8,10 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MyPA.Agenda;
-using MyPA.Diagram;
 using MyPA.Licensing;
 using MyPA.Planning;
 using MyPA.Tasks;
 using MyPA.Timesheet;
-using BalloonButton = MyPA.Tasks.BalloonButton;
-using BoardColumn = MyPA.Tasks.BoardColumn;
-using CalendarVisittypeKind = MyPA.CalendarVisittypeKind;
-using CapacityFigure = MyPA.Tasks.CapacityFigure;
-using CardStats = MyPA.Tasks.CardStats;
-using ClientKeyExtractor = MyPA.Tasks.ClientKeyExtractor;
-using ClientTimesheet = MyPA.ClientTimesheet;
-using ClientTimesheetStore = MyPA.ClientTimesheetStore;
-using ClaimFlow = MyPA.Tasks.ClaimFlow;
-using ContactEmailFlow = MyPA.Tasks.ContactEmailFlow;
-using ContactCoverRead = MyPA.Tasks.ContactCoverRead;
-using ContactFetchFlow = MyPA.Tasks.ContactFetchFlow;
-using ContactRoster = MyPA.Tasks.ContactRoster;
-using CommunicationMediumIndex = MyPA.Tasks.CommunicationMediumIndex;
-using CommunicationMediumInfo = MyPA.Tasks.CommunicationMediumInfo;
-using CommunicationMediumKind = MyPA.Tasks.CommunicationMediumKind;
-using CommunicationMediumPlanner = MyPA.Tasks.CommunicationMediumPlanner;
-using CommunicationMediumAttachments = MyPA.Tasks.CommunicationMediumAttachments;
-using CommunicationMediumAttachmentData = MyPA.Tasks.CommunicationMediumAttachmentData;
-using CommunicationMediumAttachmentSummary = MyPA.Tasks.CommunicationMediumAttachmentSummary;
-using CommunicationMediumAttachmentCodec = MyPA.Tasks.CommunicationMediumAttachmentCodec;
-using ContactCategoryPolicy = MyPA.Tasks.ContactCategoryPolicy;
-using ContactBookDocument = MyPA.Tasks.ContactBookDocument;
-using ContactBookDocumentCodec = MyPA.Tasks.ContactBookDocumentCodec;
-using ContactBookPathStore = MyPA.Tasks.ContactBookPathStore;
-using DeferralMessageBuilder = MyPA.Tasks.DeferralMessageBuilder;
-using DeferralMessageContext = MyPA.Tasks.DeferralMessageContext;
-using DeferralMessagePreferences = MyPA.Tasks.DeferralMessagePreferences;
-using DeferralTaskLine = MyPA.Tasks.DeferralTaskLine;
-using DeferChoice = MyPA.Tasks.DeferChoice;
-using DnaSectionKind = MyPA.Tasks.DnaSectionKind;
-using DnaSectionLimits = MyPA.Tasks.DnaSectionLimits;
-using DoDestination = MyPA.Tasks.DoDestination;
-using DoNoteBuilder = MyPA.Tasks.DoNoteBuilder;
-using DoNoteContext = MyPA.Tasks.DoNoteContext;
-using DoTaskLine = MyPA.Tasks.DoTaskLine;
-using DueGroupKind = MyPA.Tasks.DueGroupKind;
-using EmailComposer = MyPA.Tasks.EmailComposer;
-using EmailTransferOutcome = MyPA.Tasks.EmailTransferOutcome;
-using EmailTransferResult = MyPA.Tasks.EmailTransferResult;
-using ExportChoice = MyPA.Tasks.ExportChoice;
-using ExportDestination = MyPA.Tasks.ExportDestination;
-using ExportTelephoneChoice = MyPA.Tasks.ExportTelephoneChoice;
-using ExportBatchFlow = MyPA.Tasks.ExportBatchFlow;
-using ExportBatchMemory = MyPA.Tasks.ExportBatchMemory;
-using ExportContactFields = MyPA.Tasks.ExportContactFields;
-using ExportWriteItem = MyPA.Tasks.ExportWriteItem;
-using FastCreateChoice = MyPA.Tasks.FastCreateChoice;
-using FastCreateRequest = MyPA.Tasks.FastCreateRequest;
-using IndentResult = MyPA.Tasks.IndentResult;
-using IndentVerdict = MyPA.Tasks.IndentVerdict;
-using TaskAuthority = MyPA.Tasks.TaskAuthority;
-using TaskAuthorityChoice = MyPA.Tasks.TaskAuthorityChoice;
-using RelayAction = MyPA.Tasks.RelayAction;
-using RelayGroup = MyPA.Tasks.RelayGroup;
-using RelayGroupResult = MyPA.Tasks.RelayGroupResult;
-using RelayRequest = MyPA.Tasks.RelayRequest;
-using RelaySyncGroupScope = MyPA.Tasks.RelaySyncGroupScope;
-using RelayTaskContinuity = MyPA.Tasks.RelayTaskContinuity;
-using TaskHolderMatch = MyPA.Tasks.TaskHolderMatch;
-using TaskInspector = MyPA.Tasks.TaskInspector;
-using TaskOpenResolver = MyPA.Tasks.TaskOpenResolver;
-using TaskSubjectRules = MyPA.Tasks.TaskSubjectRules;
-using FetchedTaskHolder = MyPA.Tasks.FetchedTaskHolder;
-using FileScanState = MyPA.Tasks.FileScanState;
-using HolderFolderOwner = MyPA.Tasks.HolderFolderOwner;
-using HolderFolderRecord = MyPA.Tasks.HolderFolderRecord;
-using HolderFolderStore = MyPA.Tasks.HolderFolderStore;
-using VisittypeCoverResult = MyPA.Tasks.VisittypeCoverResult;
-using RelayGroupSignature = MyPA.Tasks.RelayGroupSignature;
-using PlanDayCarrier = MyPA.Tasks.PlanDayCarrier;
-using RelayTaskMessageBuilder = MyPA.Tasks.RelayTaskMessageBuilder;
-using RelayTaskMessageContext = MyPA.Tasks.RelayTaskMessageContext;
-using RelayTaskMessagePreferences = MyPA.Tasks.RelayTaskMessagePreferences;
-using RelayTaskTimeSource = MyPA.Tasks.RelayTaskTimeSource;
-using RedirectDestination = MyPA.Tasks.RedirectDestination;
-using TaskSetOperationPolicy = MyPA.Tasks.TaskSetOperationPolicy;
-using TaskSetRefreshSolution = MyPA.Tasks.TaskSetRefreshSolution;
-using TaskSetVerification = MyPA.Tasks.TaskSetVerification;
-using TaskOrderCascade = MyPA.Tasks.TaskOrderCascade;
-using TaskOrderCheck = MyPA.Tasks.TaskOrderCheck;
-using BoardClientVerification = MyPA.Tasks.BoardClientVerification;
-using BoardStepOffRequest = MyPA.Tasks.BoardStepOffRequest;
-using BoardStepOffItem = MyPA.Tasks.BoardStepOffItem;
-using BoardStepOffLine = MyPA.Tasks.BoardStepOffLine;
-using BoardStepOffNoteBuilder = MyPA.Tasks.BoardStepOffNoteBuilder;
-using BoardStepOffNoteRules = MyPA.Tasks.BoardStepOffNoteRules;
-using BoardStepOffResult = MyPA.Tasks.BoardStepOffResult;
-using BoardStepOffRules = MyPA.Tasks.BoardStepOffRules;
-using BoardStepOffSubject = MyPA.Tasks.BoardStepOffSubject;
-using HolderSelection = MyPA.Tasks.HolderSelection;
-using WorkLogPromptResult = MyPA.Tasks.WorkLogPromptResult;
-using WorkLogPrompt = MyPA.Tasks.WorkLogPrompt;
-using WorkLogRecorder = MyPA.Tasks.WorkLogRecorder;
-using WorkLogTransferEntry = MyPA.Tasks.WorkLogTransferEntry;
-using WorkLogTransferResult = MyPA.Tasks.WorkLogTransferResult;
-using WorkLogTransferStore = MyPA.Tasks.WorkLogTransferStore;
 using Brushes = System.Windows.Media.Brushes;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
@@ -133,9 +35,7 @@ using DragStartedEventArgs = System.Windows.Controls.Primitives.DragStartedEvent
 using DragDeltaEventArgs = System.Windows.Controls.Primitives.DragDeltaEventArgs;
 using DragCompletedEventArgs = System.Windows.Controls.Primitives.DragCompletedEventArgs;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using DropDownButton = MyPA.Tasks.DropDownButton;
 using WpfControl = System.Windows.Controls.Control;
-using MyPA.TimeAssessment;
 using Orientation = System.Windows.Controls.Orientation;
 using Point = System.Windows.Point;
 using RadioButton = System.Windows.Controls.RadioButton;
@@ -156,18 +56,6 @@ namespace MyPA
         {
             Title,
             Duration
-        }
-
-        /// <summary>
-        /// Each value names a scope (accounts, filters or timeframe) that can be widened to reveal
-        /// an item; None leaves the scope as it is.
-        /// </summary>
-        private enum RevealWidening
-        {
-            None,
-            Accounts,
-            Filters,
-            Timeframe
         }
         #endregion
     }

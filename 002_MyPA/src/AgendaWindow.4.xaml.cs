@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MyPA;
 using MyPA.Agenda;
-using MyPA.Projects;
 using MyPA.Tasks;
 
 namespace MyPA
@@ -793,7 +792,7 @@ namespace MyPA
             card.Source.DateCompleted = completedDate ?? DateTime.Now;
             card.SetCompletionState(true, card.Source.DateCompleted);
 
-            TaskPlacement updatedPlacement = _board.UpdateCardPlacement(card, card.Source.Id, closeInlineEditors: false, sortEstimateColumns: false);
+            TaskPlacement updatedPlacement = _board.UpdateCardPlacement(card, card.Source.Id, false, false);
             HandlePlacementChange(card, previousPlacement, updatedPlacement, true);
 
             // Under a specific alert filter the completed card fades out where it sits.

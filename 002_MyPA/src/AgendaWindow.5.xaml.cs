@@ -192,7 +192,7 @@ namespace MyPA
                 // Blank keys are dropped because they would produce an unnamed menu entry.
                 ordered = categoryBrushes.Keys
                     .Where(key => !string.IsNullOrWhiteSpace(key))
-                    .Select(key => (Name: key, Brush: Planner.GetCategoryBrush(key)))
+                    .Select(key => (Name: key, Brush: categoryBrushes[key]))
                     .ToList();
             }
 
@@ -423,7 +423,7 @@ namespace MyPA
             }
             else
             {
-                ShowThreadPopup(card.Thread, CardAnchor(element), focusFirstEntry: true);
+                ShowThreadPopup(card.Thread, CardAnchor(element));
             }
         }
 
@@ -661,7 +661,7 @@ namespace MyPA
             UIElement anchor = owner?.PlacementTarget;
 
             // Defer opening the thread popup until the menu has closed.
-            ContextMenuActions.RunAfterClose(sender, () => ShowThreadPopup(card.Thread, anchor, focusFirstEntry: false));
+            ContextMenuActions.RunAfterClose(sender, () => ShowThreadPopup(card.Thread, anchor));
         }
 
         private void HandleEmailMenuAction(object sender, RoutedEventArgs e, Func<object, object> action, string errorPrefix)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using MyPA.Board;
 using MyPA.Tasks;
 using OlTaskStatus = Microsoft.Office.Interop.Outlook.OlTaskStatus;
@@ -78,7 +79,7 @@ namespace MyPA
 
             // Change-prompt dialogs are suppressed here, so a bulk priority change over many cards
             // does not raise one prompt per task.
-            using (ReplanCoordinator.SuspendReplanning(suppressChangePromptDialogs: true))
+            using (ReplanCoordinator.SuspendReplanning())
             {
                 try
                 {
@@ -321,7 +322,7 @@ namespace MyPA
 
 			try
 			{
-				using (ReplanCoordinator.SuspendReplanning(suppressChangePromptDialogs: true))
+				using (ReplanCoordinator.SuspendReplanning())
 				{
 					foreach (var update in updates)
 					{
@@ -424,7 +425,7 @@ namespace MyPA
 			if (selection.Messages.Count > 0)
 			{
 				string archive = dialog.ArchiveMessages ? " and be archived." : ", and stay where they are.";
-				string action = dialog.MailAction == ClearOutMailAction.MarkCompleteAndArchive
+				string action = dialog.MailAction == ClearOutMailAction.MarkComplete
 					? string.Format("  {0:N0} flagged message(s) will be marked complete and archived.", selection.Messages.Count)
 					: string.Format("  {0:N0} flagged message(s) will have their flag cleared{1}", selection.Messages.Count, archive);
 				sb.Add(action);
@@ -478,7 +479,7 @@ namespace MyPA
 						var gone = new List<string>(200);
 						int end = Math.Min(work.Count, start + 200);
 
-						using (ReplanCoordinator.SuspendReplanning(suppressChangePromptDialogs: true))
+						using (ReplanCoordinator.SuspendReplanning())
 						{
 							for (int i = start; i < end; i++)
 							{
@@ -543,7 +544,7 @@ namespace MyPA
 
 			if (isMessage)
 			{
-				if (dialog.MailAction != ClearOutMailAction.MarkCompleteAndArchive)
+				if (dialog.MailAction != ClearOutMailAction.MarkComplete)
 				{
 					if (!TaskCommands.ClearFlag(task, dialog.ArchiveMessages))
 					{
@@ -629,7 +630,7 @@ namespace MyPA
 
 			try
 			{
-				using (ReplanCoordinator.SuspendReplanning(suppressChangePromptDialogs: true))
+				using (ReplanCoordinator.SuspendReplanning())
 				{
 					var nextWorkingDayCache = new Dictionary<int, DateTime>();
 
@@ -720,7 +721,7 @@ namespace MyPA
 
 			try
 			{
-				using (ReplanCoordinator.SuspendReplanning(suppressChangePromptDialogs: true))
+				using (ReplanCoordinator.SuspendReplanning())
 				{
 					var nextWeekStartCache = new Dictionary<int, DateTime>();
 

@@ -24,7 +24,6 @@ using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using MyPA;
 using MyPA.Agenda;
-using MyPA.Outlook;
 using MyPA.Tasks;
 
 namespace MyPA

@@ -536,7 +536,7 @@ namespace MyPA
 
         private void HandleDropForCard(TaskCardViewModel card,
                                        TaskBoardColumn targetColumn,
-                                       TaskDueGroup? targetGroup)
+                                       TaskDueGroup? targetGroup = null)
         {
             if (card == null)
             {

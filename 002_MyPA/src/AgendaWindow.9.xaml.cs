@@ -249,7 +249,7 @@ namespace MyPA
         }
 
         private IEnumerable<TaskCardViewModel> GetColumnCards(TaskBoardColumn column) {
-            return _board.GetCardsForColumn(column, includeAllGroups: true);
+            return _board.GetCardsForColumn(column, visibleOnly: false);
         }
 
         private IEnumerable<(string GroupLabel, IEnumerable<TaskCardViewModel> Cards)> GetColumnSections(TaskBoardColumn column)
@@ -972,18 +972,6 @@ namespace MyPA
             }
 
             return null;
-        }
-
-        private readonly record struct PlacementKey
-        {
-            public PlacementKey(TaskBoardColumn column, TaskDueGroup? group)
-            {
-                Column = column;
-                Group  = group;
-            }
-
-            public TaskBoardColumn Column { get; }
-            public TaskDueGroup?   Group  { get; }
         }
 
         /// <summary>

@@ -367,7 +367,7 @@ namespace MyPA
                     // A task with no card yet : promote it when Outlook reported it
                     // and it belongs on the board.
                     if (fromOutlook
-                        && Planner.BelongsOnTaskBoard(task, range.From, range.To, out var taskCompleted))
+                        && Planner.BelongsOnTaskBoard(task, range.Start, range.End, out var taskCompleted))
                     {
                         if (_cachedData == null)
                         {
@@ -456,7 +456,7 @@ namespace MyPA
         {
             await RefreshDataAsync(true, null, true);
             await RefreshAgenda(_viewModel?.SelectedDate, null, false, false, AgendaRefreshScope.Everything);
-            ReplanCoordinator.RequestReplan(CreateReplanRequest("Refresh from Outlook", surfaceOutlookFailures: true));
+            ReplanCoordinator.RequestReplan(CreateReplanRequest("Refresh from Outlook", isUserInitiated: true));
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace MyPA
             // cleared, since RefreshDataAsync runs its own refresh.
             if (syncCompleted)
             {
-                await RefreshDataAsync(forceRefresh: true, overlayMessage: "Updating external tasks...");
+                await RefreshDataAsync(showProgress: true, progressMessage: "Updating external tasks...", forceFullRebind: true);
             }
         }
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MyPA.Agenda;
 using MyPA.Contacts;
-using MyPA.Diagram;
 using MyPA.Licensing;
 using MyPA.Planning;
 using MyPA.Tasks;
@@ -41,12 +40,27 @@ namespace MyPA
     {
         #region Bulk actions
 
+        /// <summary>Moves every card to the column for the status, in one selection context.</summary>
+        private void UpdateTaskStatuses(IReadOnlyList<TaskCardViewModel> cards, Outlook.OlTaskStatus status)
+            => new ef { bpw = this, cards = cards, status = status }.ApplyDrops();
+
+        /// <summary>Records the answered work for the tasks, then moves every card on.</summary>
+        private void ApplyStatusChangeWithAnswer(IReadOnlyList<TaskCardViewModel> cards, IReadOnlyList<OutlookTask> tasks,
+            Outlook.OlTaskStatus status, WorkLogPromptResult answer)
+            => new ef { bpw = this, cards = cards, tasks = tasks, status = status }.RecordAndApply(answer);
+
         /// <summary>
         /// Drops every selected card into the column for one task status,
         /// inside a single selection context.
         /// </summary>
         private sealed partial class ef
         {
+            internal AgendaWindow bpw;
+            internal IReadOnlyList<TaskCardViewModel> cards;
+            internal Outlook.OlTaskStatus status;
+            internal string measuredTaskId;
+            internal IReadOnlyList<OutlookTask> tasks;
+
             /// <summary>
             /// Opens one selection context around the whole batch, so every card's drop runs inside
             /// the same context rather than one per card. The list is copied with ToList first, so
@@ -143,6 +157,22 @@ namespace MyPA
             {
                 return t != null && gone.Contains(t.Id, StringComparer.OrdinalIgnoreCase);
             }
+        }
+
+        /// <summary>The next working day of a task set, asked of the planner once a set per run.</summary>
+        private DateTime ResolveNextWorkingDay(int? taskSetId, Dictionary<int, DateTime> cache)
+        {
+            var cacheHolder = new WorkingDayCache { nextWorkingDayCache = cache };
+            return new NextWorkingDayDefer { window = this, today = DateTime.Today, planner = Planner.Singleton }
+                .NextWorkingDay(taskSetId, ref cacheHolder);
+        }
+
+        /// <summary>The start of a task set's next working week, asked of the planner once a set per run.</summary>
+        private DateTime ResolveNextWeekStart(int? taskSetId, Dictionary<int, DateTime> cache)
+        {
+            var cacheHolder = new WeekStartCache { nextWeekStartCache = cache };
+            return new NextWeekDefer { window = this, today = DateTime.Today, planner = Planner.Singleton }
+                .NextWeekStart(taskSetId, ref cacheHolder);
         }
 
         /// <summary>

@@ -7,73 +7,6 @@ using System.Windows.Media;
 using MyPA.Agenda;
 using MyPA.Planning;
 using MyPA.Tasks;
-using BalloonButton = MyPA.Tasks.BalloonButton;
-using CardStats = MyPA.Tasks.CardStats;
-using ClientKeyExtractor = MyPA.Tasks.ClientKeyExtractor;
-using ClientTimesheet = MyPA.ClientTimesheet;
-using ClientTimesheetStore = MyPA.ClientTimesheetStore;
-using DeferralMessageBuilder = MyPA.Tasks.DeferralMessageBuilder;
-using DeferralMessageContext = MyPA.Tasks.DeferralMessageContext;
-using DeferralMessagePreferences = MyPA.Tasks.DeferralMessagePreferences;
-using DeferralTaskLine = MyPA.Tasks.DeferralTaskLine;
-using DeferChoice = MyPA.Tasks.DeferChoice;
-using DnaSectionKind = MyPA.Tasks.DnaSectionKind;
-using DnaSectionLimits = MyPA.Tasks.DnaSectionLimits;
-using DoDestination = MyPA.Tasks.DoDestination;
-using DoNoteBuilder = MyPA.Tasks.DoNoteBuilder;
-using DoNoteContext = MyPA.Tasks.DoNoteContext;
-using DoTaskLine = MyPA.Tasks.DoTaskLine;
-using DueGroupKind = MyPA.Tasks.DueGroupKind;
-using EmailComposer = MyPA.Tasks.EmailComposer;
-using EmailTransferOutcome = MyPA.Tasks.EmailTransferOutcome;
-using EmailTransferResult = MyPA.Tasks.EmailTransferResult;
-using ExportChoice = MyPA.Tasks.ExportChoice;
-using ExportDestination = MyPA.Tasks.ExportDestination;
-using ExportTelephoneChoice = MyPA.Tasks.ExportTelephoneChoice;
-using TaskAuthority = MyPA.Tasks.TaskAuthority;
-using TaskAuthorityChoice = MyPA.Tasks.TaskAuthorityChoice;
-using RelayAction = MyPA.Tasks.RelayAction;
-using RelayGroup = MyPA.Tasks.RelayGroup;
-using RelayGroupResult = MyPA.Tasks.RelayGroupResult;
-using RelayRequest = MyPA.Tasks.RelayRequest;
-using RelaySyncGroupScope = MyPA.Tasks.RelaySyncGroupScope;
-using RelayTaskContinuity = MyPA.Tasks.RelayTaskContinuity;
-using TaskInspector = MyPA.Tasks.TaskInspector;
-using TaskOpenResolver = MyPA.Tasks.TaskOpenResolver;
-using TaskSubjectRules = MyPA.Tasks.TaskSubjectRules;
-using FetchedTaskHolder = MyPA.Tasks.FetchedTaskHolder;
-using FileScanState = MyPA.Tasks.FileScanState;
-using HolderFolderOwner = MyPA.Tasks.HolderFolderOwner;
-using HolderFolderRecord = MyPA.Tasks.HolderFolderRecord;
-using HolderFolderStore = MyPA.Tasks.HolderFolderStore;
-using RelayGroupSignature = MyPA.Tasks.RelayGroupSignature;
-using PlanDayCarrier = MyPA.Tasks.PlanDayCarrier;
-using RelayTaskMessageBuilder = MyPA.Tasks.RelayTaskMessageBuilder;
-using RelayTaskMessageContext = MyPA.Tasks.RelayTaskMessageContext;
-using RelayTaskMessagePreferences = MyPA.Tasks.RelayTaskMessagePreferences;
-using RelayTaskTimeSource = MyPA.Tasks.RelayTaskTimeSource;
-using RedirectDestination = MyPA.Tasks.RedirectDestination;
-using TaskSetOperationPolicy = MyPA.Tasks.TaskSetOperationPolicy;
-using TaskSetRefreshSolution = MyPA.Tasks.TaskSetRefreshSolution;
-using TaskSetVerification = MyPA.Tasks.TaskSetVerification;
-using TaskOrderCascade = MyPA.Tasks.TaskOrderCascade;
-using TaskOrderCheck = MyPA.Tasks.TaskOrderCheck;
-using BoardClientVerification = MyPA.Tasks.BoardClientVerification;
-using BoardStepOffRequest = MyPA.Tasks.BoardStepOffRequest;
-using BoardStepOffItem = MyPA.Tasks.BoardStepOffItem;
-using BoardStepOffLine = MyPA.Tasks.BoardStepOffLine;
-using BoardStepOffNoteBuilder = MyPA.Tasks.BoardStepOffNoteBuilder;
-using BoardStepOffNoteRules = MyPA.Tasks.BoardStepOffNoteRules;
-using BoardStepOffResult = MyPA.Tasks.BoardStepOffResult;
-using BoardStepOffRules = MyPA.Tasks.BoardStepOffRules;
-using BoardStepOffSubject = MyPA.Tasks.BoardStepOffSubject;
-using HolderSelection = MyPA.Tasks.HolderSelection;
-using WorkLogPromptResult = MyPA.Tasks.WorkLogPromptResult;
-using WorkLogPrompt = MyPA.Tasks.WorkLogPrompt;
-using WorkLogRecorder = MyPA.Tasks.WorkLogRecorder;
-using WorkLogTransferEntry = MyPA.Tasks.WorkLogTransferEntry;
-using WorkLogTransferResult = MyPA.Tasks.WorkLogTransferResult;
-using WorkLogTransferStore = MyPA.Tasks.WorkLogTransferStore;
 using Brushes = System.Windows.Media.Brushes;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
@@ -93,6 +26,10 @@ namespace MyPA
     public partial class AgendaWindow
     { 
         #region Category options
+
+        /// <summary>The categories of an account, named once each, with their brushes.</summary>
+        private IEnumerable<(string, Brush)> CategoriesForSelectedAccount(string effectiveAccount)
+            => new CategoryOptionBuilder { window = this, effectiveAccount = effectiveAccount }.AccountOptions();
 
         /// <summary>
         /// Builds category options (name and brush) for an account, each

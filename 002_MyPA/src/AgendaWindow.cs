@@ -12,15 +12,8 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Outlook;
 using MyPA.Agenda;
-using MyPA.Attachments;
-using MyPA.Favourites;
-using MyPA.Indicators;
-using MyPA.Jobs;
-using MyPA.NewEmail;
 using MyPA.Planning;
 using MyPA.Tasks;
-using MyPA.Tasks.Board;
-using MyPA.Tasks.Requests;
 using Action = System.Action;
 using Button = System.Windows.Controls.Button;
 using Exception = System.Exception;
@@ -512,7 +505,7 @@ namespace MyPA
                 if (PresentationSource.FromVisual(anchor) != null)
                     screenPoint = anchor.PointToScreen(new Point(0, 0));
             } catch (InvalidOperationException) { /* not connected to a presentation source */ }
-            var work = ScreenBounds.WorkAreaFor(this, screenPoint);
+            var work = screenPoint.HasValue ? ScreenBounds.WorkAreaFor(this, screenPoint.Value) : ScreenBounds.OutlookWorkArea(this);
             // Cap the form at the work area height less 30, but never below 240. For example, a
             // 1040-high work area gives 1010, and a 200-high work area still gives 240.
             ComposeFrame.MaxHeight = Math.Max(240, work.Height - 30);

@@ -1,23 +1,12 @@
 using MyPA.Agenda;
 using MyPA.Contacts;
 using MyPA.Mail;
-using MyPA.Mail.Collect;
-using MyPA.Mail.Collection;
 using MyPA.Mail.Compose;
-using MyPA.Mail.Contact;
-using MyPA.Mail.Contact.View;
-using MyPA.Mail.Dialogs;
-using MyPA.Mail.Favourites;
 using MyPA.Mail.Reader;
-using MyPA.Mail.Setup;
 using MyPA.Mail.View;
 using MyPA.Planning;
 using MyPA.Tasks;
-using MyPACore.Mail;
 using MyPACore.Properties;
-using MyPACore.Settings;
-using MyPACore.Voice;
-using MyPACore.Window;
 using System;
 using System.ComponentModel;
 using System.Collections.Generic;
@@ -36,6 +25,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Ctl = System.Windows.Controls;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using Action = System.Action;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
@@ -401,21 +391,21 @@ namespace MyPA
             // current sweep.
             if (string.IsNullOrEmpty(entryId)) return false;
             var inbox = Planner.Singleton?.GetInboxFolder(entryId);
-            if (!inbox.HasValue || string.IsNullOrEmpty(inbox.Value.folderId)) return false;
+            if (!inbox.HasValue || string.IsNullOrEmpty(inbox.Value.FolderEntryId)) return false;
             var triage = _viewModel.Triage;
             if (triage == null)
             {
                 // Going straight to sweep, before the sweep exists.
-                EnsureTriage(inbox.Value.folderId, inbox.Value.storeId);
+                EnsureTriage(inbox.Value.FolderEntryId, inbox.Value.StoreEntryId);
                 return true;
             }
             // Entry ids are compared ignoring case. When the sweep already asks about this inbox
             // it is left alone and false is returned, so the caller does not reload it.
-            if (string.Equals(triage.FolderEntryId, inbox.Value.folderId, StringComparison.OrdinalIgnoreCase)) return false;
+            if (string.Equals(triage.FolderEntryId, inbox.Value.FolderEntryId, StringComparison.OrdinalIgnoreCase)) return false;
             // Decisions the user has made in the sweep would be lost if its folder changed, so it
             // keeps its folder.
             if (triage.HasDecisions) return false;
-            triage.SetTargetFolder(inbox.Value.folderId, inbox.Value.storeId);
+            triage.SetTargetFolder(inbox.Value.FolderEntryId, inbox.Value.StoreEntryId);
             return true;
         }
 

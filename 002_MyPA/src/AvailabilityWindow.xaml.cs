@@ -371,9 +371,9 @@ namespace MyPA
                     Brush colour = Brushes.Transparent;
                     if (worked)
                     {
-                        var availability = rules.StatusOver(date.AddHours(h), date.AddHours(h + 1), ref why);
-                        colour = availability == Availability.Cannot ? CannotBack
-                               : availability == Availability.Can    ? CanBack
+                        var availability = rules.StatusOver(date.AddHours(h), date.AddHours(h + 1), out why);
+                        colour = availability == Availability.Busy ? CannotBack
+                               : availability == Availability.Free    ? CanBack
                                : UnknownBack;
                     }
                     var cell = new System.Windows.Shapes.Rectangle { Fill = colour, Margin = new Thickness(1, 0.5, 1, 0.5), RadiusX = 1, RadiusY = 1 };
@@ -434,7 +434,7 @@ namespace MyPA
 
             public AvailabilityRules ToRules() => new AvailabilityRules(
                 Rules.Select(r => r.Rule),
-                said: string.Join("; ", Rules.Select(r => r.Rule.Said).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()));
+                text: string.Join("; ", Rules.Select(r => r.Rule.Said).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct()));
 
             public void Touched()
             {

@@ -22,7 +22,7 @@ namespace MyPA
 			// Null or empty input shows nothing.
 			if (filed == null || filed.Count == 0) return;
 
-			var flagged = filed.Where(f => f.Kind == MailFilingKind.Flagged).ToList();
+			var flagged = filed.Where(f => f.Kind == MailFilingKind.Marked).ToList();
 			// At most one notice per call. Flagged mail wins, and completed mail is reported only
 			// when nothing was flagged.
 			if (flagged.Count > 0)
@@ -39,7 +39,7 @@ namespace MyPA
 				return;
 			}
 
-			var completed = filed.Where(f => f.Kind == MailFilingKind.Completed).ToList();
+			var completed = filed.Where(f => f.Kind == MailFilingKind.Read).ToList();
 			if (completed.Count > 0)
 			{
 				var folder = completed[0].FolderPath;
@@ -61,7 +61,7 @@ namespace MyPA
 			var what = string.IsNullOrWhiteSpace(taskTitle) ? "the task" : "“" + taskTitle.Trim() + "”";
 			// Only completed filings name a folder. With null filed, the headline gives no folder.
 			var movedTo = filed != null
-				? filed.FirstOrDefault(f => f.Kind == MailFilingKind.Completed)?.FolderPath
+				? filed.FirstOrDefault(f => f.Kind == MailFilingKind.Read)?.FolderPath
 				: null;
 			string headline;
 			// The count comes from emailCount, not from filed. Zero reads "0 emails linked".
@@ -82,7 +82,7 @@ namespace MyPA
 		{
 			var what = string.IsNullOrWhiteSpace(appointmentTitle) ? "the appointment" : "“" + appointmentTitle.Trim() + "”";
 			var movedTo = filed != null
-				? filed.FirstOrDefault(f => f.Kind == MailFilingKind.Completed)?.FolderPath
+				? filed.FirstOrDefault(f => f.Kind == MailFilingKind.Read)?.FolderPath
 				: null;
 			string headline;
 			if (emailCount == 1)

@@ -246,8 +246,8 @@ namespace MyPA
             }
 
             var dialog = new LinkToTaskWindow(rankedTasks, rankedAppointments,
-                "Which task or appointment is this email about?", allowCreate: false,
-                preferAppointment: context.AboutMeeting || context.LinkedAppointmentKeys.Count > 0) { Owner = this };
+                "Which task or appointment is this email about?", offerTime: false,
+                preferAppointments: context.AboutMeeting || context.LinkedAppointmentKeys.Count > 0) { Owner = this };
             // Anything but an explicit OK, including closing the window, returns null.
             return dialog.ShowDialog() == true ? dialog.Choice : null;
         }
@@ -305,11 +305,11 @@ namespace MyPA
                 if (string.IsNullOrEmpty(accountEntryId)) return;
 
                 var inbox = Planner.Singleton?.GetInboxFolder(accountEntryId);
-                if (inbox == null || string.IsNullOrEmpty(inbox.Value.EntryId)) return;
+                if (inbox == null || string.IsNullOrEmpty(inbox.Value.FolderEntryId)) return;
 
                 // An existing triage model is reused as it stands, even if it points at another
                 // folder, so counting never retargets a queue the user already has open.
-                var triage = _viewModel.Triage ?? EnsureTriage(inbox.Value.EntryId, inbox.Value.StoreId);
+                var triage = _viewModel.Triage ?? EnsureTriage(inbox.Value.FolderEntryId, inbox.Value.StoreEntryId);
                 await triage.RefreshAccountCountsAsync();
             }
             catch (Exception ex)
@@ -543,14 +543,14 @@ namespace MyPA
             var inbox = planner.GetInboxFolder(accountEntryId);
             // A store id is required here as well as an entry id, unlike in
             // InitializeTriageCounting.
-            if (inbox == null || string.IsNullOrEmpty(inbox.Value.EntryId) || string.IsNullOrEmpty(inbox.Value.StoreId))
+            if (inbox == null || string.IsNullOrEmpty(inbox.Value.FolderEntryId) || string.IsNullOrEmpty(inbox.Value.StoreEntryId))
             {
                 MessageBox.Show(this, "Unable to locate the Inbox for the selected account.",
                     "Smart Sweep", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            var triage = EnsureTriage(inbox.Value.EntryId, inbox.Value.StoreId);
+            var triage = EnsureTriage(inbox.Value.FolderEntryId, inbox.Value.StoreEntryId);
             ShowTriageForCurrentFolder(triage);
         }
 

@@ -602,7 +602,7 @@ namespace MyPA {
 			}
 
 			foreach (QuickTaskSpan span in _parsed.Spans) {
-				if (span.Field == QuickTaskField.None) {
+				if (span.Field == QuickTaskField.Unknown) {
 					continue;
 				}
 

@@ -877,7 +877,7 @@ namespace MyPA
             }
             foreach (var span in _parsed.Spans)
             {
-                if (span.Field == QuickTaskField.None) continue;
+                if (span.Field == QuickTaskField.Unknown) continue;
                 var capturedSpan = span;
                 var underlined = new PhraseMark
                 {
@@ -949,7 +949,7 @@ namespace MyPA
                 case QuickTaskField.Priority: return "an importance";
                 case QuickTaskField.Intensity: return "an intensity";
                 case QuickTaskField.Category: return "a category";
-                case QuickTaskField.Repeat: return "a repeat";
+                case QuickTaskField.Recurrence: return "a repeat";
                 default: return "part of the title";
             }
         }

@@ -638,9 +638,9 @@ namespace MyPA
                 if (_offline)
                     return;
 
-                // Only the Now stage and those from Late up play a sound; earlier stages stay
+                // Only the time-to-go stage and those from Late up play a sound; earlier stages stay
                 // quiet.
-                if (card.Stage == ReminderStage.Now)
+                if (card.Stage == ReminderStage.TimeToGo)
                     SystemSounds.Asterisk.Play();
                 else if (card.Stage >= ReminderStage.Late)
                     SystemSounds.Exclamation.Play();
@@ -669,8 +669,8 @@ namespace MyPA
 
             switch (card.Stage)
             {
-                case ReminderStage.Coming: return account + " You have time to carry on.";
-                case ReminderStage.Now: return account + " Time to wrap up.";
+                case ReminderStage.ComingUp: return account + " You have time to carry on.";
+                case ReminderStage.TimeToGo: return account + " Time to wrap up.";
                 default: return account + " The timer is still running.";
             }
         }
@@ -733,13 +733,13 @@ namespace MyPA
             var subject = card.Subject;
 
             // Work blocks are never quietened merely for coming; they fall to the last step below.
-            if (subject.Kind != ReminderKind.WorkBlock && card.Stage == ReminderStage.Coming)
+            if (subject.Kind != ReminderKind.WorkBlock && card.Stage == ReminderStage.ComingUp)
             {
                 Board.Quieten(subject.Key, now);
                 return;
             }
 
-            if (subject.Kind == ReminderKind.Meeting)
+            if (subject.Kind == ReminderKind.Appointment || subject.Kind == ReminderKind.Online)
             {
                 if (!string.IsNullOrEmpty(subject.JoinLink))
                     OpenLink(subject.JoinLink);

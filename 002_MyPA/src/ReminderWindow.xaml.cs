@@ -206,9 +206,9 @@ namespace MyPA
             }
             else
             {
-                // Only an upcoming reminder at the Now stage counts minutes past. Every other
+                // Only an appointment past its time counts minutes past. Every other
                 // stage counts down to what is left.
-                countText.Text = card.Stage == ReminderStage.Now && s.Kind == ReminderKind.Upcoming
+                countText.Text = card.Stage == ReminderStage.Late && s.Kind == ReminderKind.Appointment
                     ? ReminderClock.MinutesPast(card.Left)
                     : ReminderClock.Countdown(card.Left);
                 captionText.Text = ReminderText.Caption(s, card.Stage);
@@ -255,19 +255,19 @@ namespace MyPA
         /// </summary>
         private static string ActionHint(ReminderCard card)
         {
-            if (card.Subject.Kind == ReminderKind.AllDay || card.Stage == ReminderStage.Now)
+            if (card.Subject.Kind == ReminderKind.AllDay || card.Stage == ReminderStage.TimeToGo)
             {
                 return null;
             }
 
-            // A reminder still at the Day stage comes back at the getting-ready stage. Meetings at
+            // A reminder still coming up comes back at the getting-ready stage. Meetings at
             // later stages come back at their start, and other kinds get no hint.
-            if (card.Stage == ReminderStage.Day)
+            if (card.Stage == ReminderStage.ComingUp)
             {
                 return "It comes back when it is time to get ready.";
             }
 
-            return card.Subject.Kind == ReminderKind.Meeting
+            return card.Subject.Kind == ReminderKind.Appointment || card.Subject.Kind == ReminderKind.Online
                 ? "It comes back when it is time."
                 : null;
         }
@@ -399,9 +399,9 @@ namespace MyPA
             left.Text = allDay
                 ? ReminderText.DayWord(card.Subject, now)
                 : ReminderClock.Countdown(card.Left);
-            // Rows at the Day stage use the quiet grey for their countdown rather than the stage's
+            // Rows still coming up use the quiet grey for their countdown rather than the stage's
             // ink.
-            left.Foreground = card.Stage == ReminderStage.Day ? QuietInk : ink;
+            left.Foreground = card.Stage == ReminderStage.ComingUp ? QuietInk : ink;
             title.Text = card.Subject.Title;
             time.Text = allDay ? "all day" : card.Subject.Start.ToString("t", CultureInfo.CurrentCulture);
 
@@ -416,13 +416,12 @@ namespace MyPA
         {
             switch (stage)
             {
-                case ReminderStage.Ready:
+                case ReminderStage.GetReady:
                     bandBrush = ReadyBand;
                     ink = ReadyInk;
                     bar = ReadyBar;
                     break;
-                case ReminderStage.Minutes:
-                case ReminderStage.Now:
+                case ReminderStage.TimeToGo:
                     bandBrush = GoBand;
                     ink = GoInk;
                     bar = GoBar;

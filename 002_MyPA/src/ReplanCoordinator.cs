@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using MyPA.Planning;
@@ -44,7 +45,7 @@ namespace MyPA
                 {
                     string line = $"Outlook health: {before} -> {state}"
                         + (health.Reason == null ? "." : $" ({health.Reason})");
-                    if (state == OutlookHealthState.Healthy)
+                    if (state == OutlookHealthState.Online)
                     {
                         Logger.LogInfo(line);
                     }
@@ -61,7 +62,7 @@ namespace MyPA
 
         public static OutlookHealth Health { get; } = CreateHealth();
 
-        private static OutlookHealthState _lastAnnouncedHealth = OutlookHealthState.Healthy;
+        private static OutlookHealthState _lastAnnouncedHealth = OutlookHealthState.Online;
 
         /// <summary>Raised when <see cref="Health"/> changes.</summary>
         public static event EventHandler HealthChanged;
@@ -695,6 +696,73 @@ namespace MyPA
             }
         }
 
+        /// <summary>
+        /// Follows Outlook's send/receive groups, so a replan can wait while accounts are
+        /// syncing.
+        /// </summary>
+        private static void InitializeSyncTracking()
+        {
+            lock (_syncTrackingLock)
+            {
+                ShutdownSyncTracking();
+                Microsoft.Office.Interop.Outlook.SyncObjects syncObjects = null;
+                try
+                {
+                    syncObjects = _outlookApplication?.Session?.SyncObjects;
+                    if (syncObjects == null)
+                    {
+                        return;
+                    }
+
+                    // Outlook's collections count from 1.
+                    for (int i = 1; i <= syncObjects.Count; i++)
+                    {
+                        Microsoft.Office.Interop.Outlook.SyncObject syncObject = syncObjects[i];
+                        syncObject.SyncStart += SyncObject_SyncStart;
+                        syncObject.SyncEnd += SyncObject_SyncEnd;
+                        _syncObjects.Add(syncObject);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.LogError("Could not follow Outlook's send/receive groups.", e);
+                }
+                finally
+                {
+                    if (syncObjects != null && Marshal.IsComObject(syncObjects))
+                    {
+                        Marshal.ReleaseComObject(syncObjects);
+                    }
+                }
+            }
+        }
+
+        private static void ShutdownSyncTracking()
+        {
+            lock (_syncTrackingLock)
+            {
+                foreach (Microsoft.Office.Interop.Outlook.SyncObject syncObject in _syncObjects)
+                {
+                    try
+                    {
+                        syncObject.SyncStart -= SyncObject_SyncStart;
+                        syncObject.SyncEnd -= SyncObject_SyncEnd;
+                        if (Marshal.IsComObject(syncObject))
+                        {
+                            Marshal.ReleaseComObject(syncObject);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.LogVerbose("Could not let go of a send/receive group: " + e.Message);
+                    }
+                }
+
+                _syncObjects.Clear();
+                Interlocked.Exchange(ref _syncingAccountCount, 0);
+            }
+        }
+
         private static void SyncObject_SyncStart()
         {
             Interlocked.Increment(ref _syncingAccountCount);
@@ -963,7 +1031,7 @@ namespace MyPA
         /// Runs one replan: checks every reason to hold it back, runs the planner, and then shows
         /// the outcome in the corner window and refreshes the agenda.
         /// </summary>
-        private static async void RunReplan(ReplanRequest request = null)
+        internal static async void RunReplan(ReplanRequest request = null)
         {
             // A null request runs as a default one: quiet unless the type's defaults say
             // otherwise.
@@ -1872,7 +1940,7 @@ namespace MyPA
             try
             {
                 // A few per pass and not many, so the writes behind them are not held up.
-                planner.DrainWrites(maxItems: 20);
+                planner.DrainWrites(max: 20);
             }
             catch (Exception e)
             {
@@ -1981,7 +2049,7 @@ namespace MyPA
         private static void Store_Changed(object sender, Planning.StoreChangedEventArgs e)
         {
             // Only ranking-relevant changes replan. Other store changes are ignored here.
-            if (e == null || e.Impact != Planning.ChangeImpact.Ranking)
+            if (e == null || e.Impact != Planning.ChangeImpact.Invalidating)
             {
                 return;
             }
@@ -2203,7 +2271,7 @@ namespace MyPA
             // The clock shift is applied before any due time is compared on this beat.
             NoteClockShift(now, utcNow);
 
-            DateTime? woke = SystemResume.NoteHeartbeat(now);
+            TimeSpan? woke = SystemResume.NoteHeartbeat(now);
             // After a sleep, every job's due time is replaced by a staggered catch-up schedule.
             if (woke.HasValue)
             {
@@ -2787,7 +2855,7 @@ namespace MyPA
         /// <summary>
         /// Why the automatic work is not running, for the toolbar and the session log:
         /// <see cref="Tasks.ReplanPause.TaskTimer"/> while a timed task is running,
-        /// <see cref="Tasks.ReplanPause.OutsideWorkingDay"/> outside the task day when background
+        /// <see cref="Tasks.ReplanPause.OutOfHours"/> outside the task day when background
         /// replanning is on, otherwise <see cref="Tasks.ReplanPause.None"/>.
         /// </summary>
         public static Tasks.ReplanPause CurrentPause(DateTime now)
@@ -2803,7 +2871,7 @@ namespace MyPA
             Planner planner = Planner.Singleton;
             if (planner != null && BackgroundReplanningEnabled && !planner.IsWithinTaskDay(now))
             {
-                return Tasks.ReplanPause.OutsideWorkingDay;
+                return Tasks.ReplanPause.OutOfHours;
             }
 
             return Tasks.ReplanPause.None;

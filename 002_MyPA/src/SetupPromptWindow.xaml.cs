@@ -53,7 +53,7 @@ namespace MyPA
         {
             switch (_readiness.Blocker)
             {
-                case PlanningBlocker.Account:
+                case PlanningBlocker.NoAccounts:
                     // Hide before the dialog opens and show again afterwards
                     // unless the window was closed in the meantime.
                     Hide();
@@ -67,7 +67,8 @@ namespace MyPA
                     }
                     UpdateView();
                     break;
-                case PlanningBlocker.License:
+                case PlanningBlocker.NotActivated:
+                case PlanningBlocker.Expired:
                     string error = _startTrial();
                     if (!string.IsNullOrEmpty(error))
                     {
@@ -152,7 +153,7 @@ namespace MyPA
             headline.Text = _readiness.Headline;
             detail.Text = _readiness.Detail;
             primaryBtn.Content = _readiness.CallToAction;
-            enterLicenseBtn.Visibility = _readiness.Blocker == PlanningBlocker.License
+            enterLicenseBtn.Visibility = _readiness.Blocker == PlanningBlocker.NotActivated || _readiness.Blocker == PlanningBlocker.Expired
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 

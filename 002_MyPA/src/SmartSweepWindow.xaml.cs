@@ -17,7 +17,7 @@ using Exception = System.Exception;
 
 namespace MyPA
 {
-    public partial class SmartSweepWindow : Window, INotifyPropertyChanged
+    internal partial class SmartSweepWindow : Window, INotifyPropertyChanged
     {
         public sealed class SweepTargetOption
         {
@@ -32,77 +32,6 @@ namespace MyPA
             public string DisplayName { get; }
         }
 
-        public sealed class CategoryOption
-        {
-            public CategoryOption(string value, Color color)
-            {
-                Value = SweepSuggestion.NormalizeCategoryValue(value);
-                DisplayName = string.IsNullOrEmpty(Value) ? "(None)" : Value;
-                ColorBrush = CreateBrush(color);
-            }
-
-            public string Value { get; }
-
-            public string DisplayName { get; }
-
-            public Brush ColorBrush { get; }
-
-            public static CategoryOption CreateNone()
-            {
-                return new CategoryOption(null, Colors.Transparent);
-            }
-
-            private static Brush CreateBrush(Color color)
-            {
-                var brush = new SolidColorBrush(color);
-                // A frozen brush is immutable and can be used from any thread.
-                brush.Freeze();
-                return brush;
-            }
-        }
-
-        public sealed class PriorityOption
-        {
-            public PriorityOption(int value, string displayName)
-            {
-                Value = value;
-                DisplayName = displayName ?? throw new ArgumentNullException(nameof(displayName));
-            }
-
-            public int Value { get; }
-
-            public string DisplayName { get; }
-        }
-
-        public sealed class IntensityOption
-        {
-            public IntensityOption(int value, string displayName)
-            {
-                Value = value;
-                DisplayName = displayName ?? throw new ArgumentNullException(nameof(displayName));
-            }
-
-            public int Value { get; }
-
-            public string DisplayName { get; }
-        }
-
-        public sealed class ActionOption
-        {
-            public ActionOption(SweepAction action, string displayName, OlTaskStatus? taskStatus = null)
-            {
-                Action = action;
-                DisplayName = displayName ?? throw new ArgumentNullException(nameof(displayName));
-                TaskStatus = taskStatus;
-            }
-
-            public SweepAction Action { get; }
-
-            public string DisplayName { get; }
-
-            public OlTaskStatus? TaskStatus { get; }
-        }
-
         public static event EventHandler SweepsApplied;
         public event PropertyChangedEventHandler PropertyChanged;
         private static SmartSweepWindow _currentWindow;
@@ -111,7 +40,7 @@ namespace MyPA
         private readonly ObservableCollection<SweepSuggestionViewModel> _allSuggestions = new ObservableCollection<SweepSuggestionViewModel>();
         private readonly CollectionViewSource _viewSource;
         private readonly ListCollectionView _sortedView;
-        private readonly Dictionary<string, CategoryOption> _categoryLookup;
+        private readonly Dictionary<string, TriageViewModel.CategoryOption> _categoryLookup;
         private string _statusText;
         private readonly string _folderEntryId;
         private readonly string _storeId;
@@ -189,25 +118,25 @@ namespace MyPA
             // row's action does not move the row; it moves on Re-sort, Refresh or a reload.
             _sortedView.CustomSort = new SweepSuggestionComparer();
             // Case-insensitive, so "Work" and "work" resolve to the same option.
-            _categoryLookup = new Dictionary<string, CategoryOption>(StringComparer.OrdinalIgnoreCase);
+            _categoryLookup = new Dictionary<string, TriageViewModel.CategoryOption>(StringComparer.OrdinalIgnoreCase);
 
             // Must run after _categoryLookup is created and _planner is set, because it fills the
             // lookup and reads categories through the planner.
             CategoryOptions = CreateCategoryOptions();
             TargetOptions = CreateTargetOptions();
             DurationOptions = new List<int>(SweepDurationOptions.WorkToDoDurations);
-            PriorityOptions = new List<PriorityOption>
+            PriorityOptions = new List<TriageViewModel.PriorityOption>
             {
-                new PriorityOption(0, "Low"),
-                new PriorityOption(1, "Normal"),
-                new PriorityOption(2, "High")
+                new TriageViewModel.PriorityOption(0, "Low"),
+                new TriageViewModel.PriorityOption(1, "Normal"),
+                new TriageViewModel.PriorityOption(2, "High")
             };
 
-            IntensityOptions = new List<IntensityOption>
+            IntensityOptions = new List<TriageViewModel.IntensityOption>
             {
-                new IntensityOption(0, "Low"),
-                new IntensityOption(1, "Medium"),
-                new IntensityOption(2, "High")
+                new TriageViewModel.IntensityOption(0, "Low"),
+                new TriageViewModel.IntensityOption(1, "Medium"),
+                new TriageViewModel.IntensityOption(2, "High")
             };
 
             ActionOptions = CreateActionOptions();
@@ -359,17 +288,17 @@ namespace MyPA
             }
         }
 
-        public IList<ActionOption> ActionOptions { get; }
+        public IList<TriageViewModel.ActionOption> ActionOptions { get; }
 
         public IList<SweepTargetOption> TargetOptions { get; }
 
         public IList<int> DurationOptions { get; }
 
-        public IList<PriorityOption> PriorityOptions { get; }
+        public IList<TriageViewModel.PriorityOption> PriorityOptions { get; }
 
-        public IList<IntensityOption> IntensityOptions { get; }
+        public IList<TriageViewModel.IntensityOption> IntensityOptions { get; }
 
-        public ObservableCollection<CategoryOption> CategoryOptions { get; }
+        public ObservableCollection<TriageViewModel.CategoryOption> CategoryOptions { get; }
 
         public ICollectionView AllSuggestionsView => _viewSource.View;
 
@@ -460,11 +389,11 @@ namespace MyPA
             };
         }
 
-        private ObservableCollection<CategoryOption> CreateCategoryOptions()
+        private ObservableCollection<TriageViewModel.CategoryOption> CreateCategoryOptions()
         {
-            var options = new ObservableCollection<CategoryOption>();
+            var options = new ObservableCollection<TriageViewModel.CategoryOption>();
 
-            var noneOption = CategoryOption.CreateNone();
+            var noneOption = TriageViewModel.CategoryOption.CreateNone();
             options.Add(noneOption);
             // The empty key always maps to the "(None)" option, so lookups for an empty or null
             // category always succeed.
@@ -485,7 +414,7 @@ namespace MyPA
                             continue;
                         }
 
-                        var option = new CategoryOption(normalized, ResolveCategoryColor(category.Color));
+                        var option = new TriageViewModel.CategoryOption(normalized, ResolveCategoryColor(category.Color));
                         options.Add(option);
                         _categoryLookup[normalized] = option;
                     }
@@ -504,7 +433,7 @@ namespace MyPA
         /// option, in the fallback color. This changes the bound CategoryOptions, so it must run on
         /// the UI thread.
         /// </summary>
-        internal CategoryOption EnsureCategoryOption(string category)
+        internal TriageViewModel.CategoryOption EnsureCategoryOption(string category)
         {
             var normalized = SweepSuggestion.NormalizeCategoryValue(category);
             var lookupKey = GetCategoryLookupKey(normalized);
@@ -519,7 +448,7 @@ namespace MyPA
                 return _categoryLookup[string.Empty];
             }
 
-            var option = new CategoryOption(normalized, FallbackCategoryColor);
+            var option = new TriageViewModel.CategoryOption(normalized, FallbackCategoryColor);
             _categoryLookup[lookupKey] = option;
 
             // Index 0 is always "(None)". The scan stops at the first name that sorts after the
@@ -711,7 +640,7 @@ namespace MyPA
         /// The planner may raise this event off the UI thread, so it is re-posted to the dispatcher
         /// before any bound state is touched.
         /// </summary>
-        private void Planner_ArchiveTrainingStatusChanged(object sender, Planner.ArchiveTrainingStatusEventArgs e)
+        private void Planner_ArchiveTrainingStatusChanged(object sender, ArchiveTrainingStatusEventArgs e)
         {
             if (!Dispatcher.CheckAccess())
             {
@@ -861,7 +790,7 @@ namespace MyPA
         /// For Schedule, a missing status means Not started and undefined values also become Not
         /// started. If no option has that status, the first option for the action is used.
         /// </summary>
-        private ActionOption ResolveActionOption(SweepAction action, int? status)
+        private TriageViewModel.ActionOption ResolveActionOption(SweepAction action, int? status)
         {
             if (ActionOptions == null)
             {
@@ -907,18 +836,18 @@ namespace MyPA
         /// Order matters: the first Schedule entry is the fallback in ResolveActionOption. The
         /// three Schedule entries differ only by task status.
         /// </summary>
-        private IList<ActionOption> CreateActionOptions()
+        private IList<TriageViewModel.ActionOption> CreateActionOptions()
         {
-            return new List<ActionOption>
+            return new List<TriageViewModel.ActionOption>
             {
-                new ActionOption(SweepAction.Schedule, "Schedule", OlTaskStatus.olTaskNotStarted),
-                new ActionOption(SweepAction.Schedule, "In Progress", OlTaskStatus.olTaskInProgress),
-                new ActionOption(SweepAction.Schedule, "Waiting", OlTaskStatus.olTaskWaiting),
-                new ActionOption(SweepAction.Complete, "Complete"),
-                new ActionOption(SweepAction.Hold, "Hold"),
-                new ActionOption(SweepAction.Archive, "Archive"),
-                new ActionOption(SweepAction.Delete, "Delete"),
-                new ActionOption(SweepAction.Leave, "Leave")
+                new TriageViewModel.ActionOption(SweepAction.Schedule, "Schedule", OlTaskStatus.olTaskNotStarted),
+                new TriageViewModel.ActionOption(SweepAction.Schedule, "In Progress", OlTaskStatus.olTaskInProgress),
+                new TriageViewModel.ActionOption(SweepAction.Schedule, "Waiting", OlTaskStatus.olTaskWaiting),
+                new TriageViewModel.ActionOption(SweepAction.Complete, "Complete"),
+                new TriageViewModel.ActionOption(SweepAction.Hold, "Hold"),
+                new TriageViewModel.ActionOption(SweepAction.Archive, "Archive"),
+                new TriageViewModel.ActionOption(SweepAction.Delete, "Delete"),
+                new TriageViewModel.ActionOption(SweepAction.Leave, "Leave")
             };
         }
 

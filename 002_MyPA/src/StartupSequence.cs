@@ -238,7 +238,7 @@ namespace MyPA
 
                 await RunFirstReplanAsync(cancellationToken).ConfigureAwait(true);
 
-                record(new StoreLoadProgress(StoreLoadPhase.Complete, 0, 0, 0, 0));
+                record(new StoreLoadProgress(StoreLoadPhase.Finished, 0, 0, 0, 0));
                 // The first replan ends on success, on failure, on the timeout, or on
                 // cancellation, so the cancel state is read again after it.
                 WasCancelled = cancellationToken.IsCancellationRequested;

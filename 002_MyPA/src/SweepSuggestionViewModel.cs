@@ -252,9 +252,9 @@ namespace MyPA
 					: "To";
 
 				var chip = resolved != null
-					? ContactChipViewModel.ForPerson(resolved, role, showPresence: false)
+					? ContactChipViewModel.ForPerson(resolved, role, false)
 					: person.Key != null
-						? ContactChipViewModel.ForKey(person.Key, showPresence: false)
+						? ContactChipViewModel.ForKey(person.Key, false)
 						: ContactChipViewModel.ForName(person, role);
 
 				// Only the first From entry becomes the sender chip, and any later From entries
@@ -867,8 +867,8 @@ namespace MyPA
 						TriageGlyphs.ForAction(option.Action, option.TaskStatus),
 						"Segoe MDL2 Assets",
 						14,
-						idleBrush: Brushes.DimGray,
-						tooltip: option.Tooltip));
+						glyphBrush: Brushes.DimGray,
+						displayName: option.Tooltip));
 				}
 			}
 			SyncChoiceSelection();

@@ -315,8 +315,8 @@ namespace MyPA
                 var day = days[i];
                 var cell = new Border
                 {
-                    BorderBrush = day.Kind == TargetDayKind.WorkingHours ? SessionBrush : PickerCellGrid.Line,
-                    BorderThickness = day.Kind == TargetDayKind.WorkingHours
+                    BorderBrush = day.Kind == TargetDayKind.WorkSession ? SessionBrush : PickerCellGrid.Line,
+                    BorderThickness = day.Kind == TargetDayKind.WorkSession
                         ? new Thickness(i != 0 ? 1 : 0, 3, 0, 0)
                         : new Thickness(i != 0 ? 1 : 0, 1, 0, 0),
                     Cursor = Cursors.Hand,
@@ -342,7 +342,7 @@ namespace MyPA
                 case TargetBlockKind.Today: return 52;
                 case TargetBlockKind.Tomorrow: return 62;
                 case TargetBlockKind.ThisWeek: return Math.Max(64, 28 * block.Days.Count);
-                case TargetBlockKind.Weekday: return 70;
+                case TargetBlockKind.SessionDay: return 70;
                 case TargetBlockKind.NextWeek: return 104;
                 // Other blocks scale at 48 per five days with a floor of 44. A ten-day block is
                 // 96, and a two-day block is 44 instead of 19.2.
@@ -357,7 +357,7 @@ namespace MyPA
                 case TargetBlockKind.Today: return "Today";
                 case TargetBlockKind.Tomorrow: return "Tomorrow";
                 case TargetBlockKind.ThisWeek: return "This week";
-                case TargetBlockKind.Weekday: return block.First.ToString("dddd", Culture);
+                case TargetBlockKind.SessionDay: return block.First.ToString("dddd", Culture);
                 case TargetBlockKind.NextWeek: return "Next week";
                 default: return block.First.ToString("d MMM", Culture);
             }
@@ -365,7 +365,7 @@ namespace MyPA
 
         private string BlockSub(TargetBlock block)
         {
-            return block.Kind == TargetBlockKind.Weekday ? "work session" : block.Target.ToString("ddd d", Culture);
+            return block.Kind == TargetBlockKind.SessionDay ? "work session" : block.Target.ToString("ddd d", Culture);
         }
 
         private void AddToStrip(UIElement element, int row, int column, int span)
@@ -598,7 +598,7 @@ namespace MyPA
                 var day = cell.Day;
                 Brush fill = day.Kind == TargetDayKind.NotWorking ? NotWorkingBrush
                     : day.Kind == TargetDayKind.Travelling ? TravellingBrush
-                    : day.Kind == TargetDayKind.NotWorkingDay ? PickerCellGrid.Shade
+                    : day.Kind == TargetDayKind.NotWorking ? PickerCellGrid.Shade
                     : Brushes.White;
                 if (show != null && day.Date == show)
                     fill = _preview != null ? PreviewBrush : PickerCellGrid.Accent;
@@ -644,10 +644,10 @@ namespace MyPA
         {
             switch (day.Kind)
             {
-                case TargetDayKind.NotWorking: return "not working";
+                case TargetDayKind.Off: return "not working";
                 case TargetDayKind.Travelling: return "travelling";
-                case TargetDayKind.WorkingHours: return "work session";
-                case TargetDayKind.NotWorkingDay: return "not a working day";
+                case TargetDayKind.WorkSession: return "work session";
+                case TargetDayKind.NotWorking: return "not a working day";
                 default: return null;
             }
         }

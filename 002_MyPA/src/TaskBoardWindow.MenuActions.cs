@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MyPA.Tasks;
 using MessageBox = System.Windows.MessageBox;
 using WinForms = System.Windows.Forms;
 

@@ -248,7 +248,7 @@ namespace MyPA
     /// <summary>One row of the board's category dropdown: a category (Name/Brush) or the "All Categories" catch-all (IsAll, empty Name).</summary>
     internal sealed class CategoryOption
     {
-        public CategoryOption(string name, string displayName, Brush brush, bool isAll, bool isNoCategory = false)
+        public CategoryOption(string name, string displayName, Brush brush, bool isAll = false, bool isNoCategory = false)
         {
             Name = name;
             DisplayName = displayName;

@@ -522,10 +522,10 @@ namespace MyPA
             Planner planner = Planner.Singleton;
             // A timed mail that the store does not hold cannot be updated directly. The planner
             // settles it first and may return a backing task to work on instead.
-            if ((task.Type == OutlookTaskType.Email || task.Type == OutlookTaskType.EmailFlagged) &&
+            if (Planner.IsEmailTask(task) &&
                 planner != null && planner.Store?.GetTask(task.Id) == null)
             {
-                bool unfinished = answer.Status != CardCompletionStatus.Complete;
+                bool unfinished = answer.Status != CardCompletionStatus.Done;
                 OutlookTask backing = planner.SettleTimedMail(task.Id, unfinished);
                 if (backing != null)
                 {
@@ -572,7 +572,7 @@ namespace MyPA
                 Facts = DurationSource.For(task, now, true),
                 Status = status,
                 SpentMinutes = measured > 0 ? measured : Math.Max(0, suggestedSpent),
-                LeftMinutes = status == CardCompletionStatus.Complete
+                LeftMinutes = status == CardCompletionStatus.Done
                     ? 0
                     : estimated > 0 ? estimated : fallback,
                 FallbackLeftMinutes = fallback,
@@ -655,7 +655,7 @@ namespace MyPA
             panel.Show(TimedCompletion.Request(
                 task,
                 _measured,
-                completing ? CardCompletionStatus.Complete : CardCompletionStatus.Open,
+                completing ? CardCompletionStatus.Done : CardCompletionStatus.InProgress,
                 suggestedSpent,
                 DateTime.Now,
                 started.AddHours(Math.Max(0, Math.Min(24, settings.LocalBlockWorkStartHour))),

@@ -4,7 +4,7 @@ namespace MyPA
 {
     public sealed class WorkLogPromptResult
     {
-        public WorkLogPromptResult(int minutes, DateTime? start, DateTime? end, string description = null, WorkLogPromptKind kind = WorkLogPromptKind.Work, string category = null)
+        public WorkLogPromptResult(int minutes, DateTime? start = null, DateTime? end = null, string description = null, WorkLogPromptKind kind = WorkLogPromptKind.Work, string category = null)
         {
             // Negative input is clamped, e.g. -5 becomes 0, so IsNone covers it.
             Minutes = Math.Max(0, minutes);

@@ -1,5 +1,4 @@
 using System;
-using MyPACore.LLMServices;
 
 namespace MyPA
 {

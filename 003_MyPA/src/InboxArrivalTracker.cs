@@ -446,6 +446,40 @@ namespace MyPA
             }
         }
 
+        /// <summary>
+        /// Starts reporting mail that arrives in the folder, in place of any folder watched before.
+        /// The handler is bound to this folder and store, so OnItemAdd can reject a late report
+        /// from the previous one.
+        /// </summary>
+        public void Watch(string folderEntryId, string storeId)
+        {
+            Unwatch();
+            if (string.IsNullOrEmpty(folderEntryId)) return;
+
+            Outlook.NameSpace ns = null;
+            try
+            {
+                ns = _outlookApp.Session;
+                _folder = string.IsNullOrEmpty(storeId) ? ns.GetFolderFromID(folderEntryId) : ns.GetFolderFromID(folderEntryId, storeId);
+                _items = _folder?.Items;
+                if (_items == null) return;
+                FolderEntryId = folderEntryId;
+                StoreId = storeId;
+                string subscribedFolder = folderEntryId, subscribedStore = storeId;
+                _handler = item => OnItemAdd(item, subscribedFolder, subscribedStore);
+                _items.ItemAdd += _handler;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Triage: failed to watch the inbox for arriving mail.", ex);
+                Unwatch();
+            }
+            finally
+            {
+                if (ns != null && Marshal.IsComObject(ns)) Marshal.ReleaseComObject(ns);
+            }
+        }
+
         public void Unwatch()
         {
             try

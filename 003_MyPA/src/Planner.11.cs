@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using MyPACore.Properties;
 using System.Runtime.InteropServices;
-using UtilityLibrary;
 
 namespace MyPA
 {
@@ -35,7 +34,7 @@ namespace MyPA
                 // would point at the old location.
                 outlookTask.Id = updated.EntryID;
 
-                if (status == Outlook.OlTaskStatus.olTaskComplete)
+                if (status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete)
                 {
                     outlookTask.DateCompleted = DateTime.Now;
                 }
@@ -75,7 +74,7 @@ namespace MyPA
             });
         }
 
-        public void UpdateTaskStatus(Outlook.OlTaskStatus status = Outlook.OlTaskStatus.olTaskComplete,
+        public void UpdateTaskStatus(Outlook.OlTaskStatus status = Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete,
             bool fileIntoTaskFolder = true)
         {
             Logger.LogCommand("Update task status", $"status={status}");
@@ -88,11 +87,11 @@ namespace MyPA
                 inspector =>
                 {
                     // Close inspector if task is completed.
-                    if (status == Outlook.OlTaskStatus.olTaskComplete)
+                    if (status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete)
                     {
                         // olPromptForSave lets the user keep or drop unsaved edits in the open
                         // window instead of losing them silently.
-                        inspector.Close(Outlook.OlInspectorClose.olPromptForSave);
+                        inspector.Close(Microsoft.Office.Interop.Outlook.OlInspectorClose.olPromptForSave);
                     }
                 });
             Cursor.Current = Cursors.Default;
@@ -107,7 +106,7 @@ namespace MyPA
             try
             {
                 return taskItem.Complete ||
-                       taskItem.Status == Outlook.OlTaskStatus.olTaskComplete;
+                       taskItem.Status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete;
             }
             catch
             {
@@ -147,7 +146,7 @@ namespace MyPA
         {
             if (item is Outlook.TaskItem taskItem)
             {
-                if (status == Outlook.OlTaskStatus.olTaskComplete)
+                if (status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete)
                 {
                     // Marking an already-complete task again can raise a COM error, so completion
                     // is skipped when either the Complete flag or the status already says
@@ -179,18 +178,18 @@ namespace MyPA
             {
                 var isSentEmail = IsSentMailItem(mailItem);
 
-                if (status == Outlook.OlTaskStatus.olTaskComplete)
+                if (status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete)
                 {
                     // The custom status property is written before MarkAsTask and Save so that
                     // both changes are persisted in one Save, before the item moves.
                     SetMailItemTaskStatus((int)status, mailItem);
-                    mailItem.MarkAsTask(Outlook.OlMarkInterval.olMarkComplete);
+                    mailItem.MarkAsTask(Microsoft.Office.Interop.Outlook.OlMarkInterval.olMarkComplete);
                     mailItem.Save();
                     // Save happens before the move, because the archive copy must already carry
                     // the completed flag and status.
                     if (!isSentEmail)
                     {
-                        item = MoveItemToArchive(mailItem, markRead: true);
+                        item = MoveItemToArchive(mailItem);
                     }
                 }
                 else
@@ -210,7 +209,7 @@ namespace MyPA
             }
             else if (item is Outlook.MeetingItem meetingItem)
             {
-                if (status == Outlook.OlTaskStatus.olTaskComplete)
+                if (status == Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete)
                 {
                     item = CompleteMeetingItem(meetingItem);
                 }
@@ -220,7 +219,7 @@ namespace MyPA
                     {
                         // Meetings have no task fields, so the status lives only in the custom
                         // property; a failure here is logged and the meeting is still returned.
-                        Planning.PropertyReads.WriteInts(meetingItem, new[] { DASL_MyPA_Status }, (int)status);
+                        Planning.PropertyReads.WriteInts(meetingItem, new[] { DASL_MyPA_Status }, new object[] { (int)status });
                         meetingItem.Save();
                     }
                     catch (Exception exception)
@@ -351,13 +350,13 @@ namespace MyPA
         public static void SetMailItemTaskDuration(int taskDuration, Outlook.MailItem mailItem)
         {
             Planning.PropertyReads.WriteInts(mailItem,
-                new[] { DASL_MyPA_Duration }, taskDuration);
+                new[] { DASL_MyPA_Duration }, new object[] { taskDuration });
         }
 
         private static void SetMailItemTaskStatus(int taskStatus, Outlook.MailItem mailItem)
         {
             Planning.PropertyReads.WriteInts(mailItem,
-                new[] { DASL_MyPA_Status }, taskStatus);
+                new[] { DASL_MyPA_Status }, new object[] { taskStatus });
         }
 
         /// <summary>
@@ -369,7 +368,7 @@ namespace MyPA
         {
             if (status is null)
             {
-                return Outlook.OlTaskStatus.olTaskNotStarted;
+                return Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskNotStarted;
             }
 
             var statusValue = status.Value;
@@ -377,7 +376,7 @@ namespace MyPA
             // started rather than producing an out-of-range enum.
             if (!Enum.IsDefined(typeof(Outlook.OlTaskStatus), statusValue))
             {
-                return Outlook.OlTaskStatus.olTaskNotStarted;
+                return Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskNotStarted;
             }
 
             return (Outlook.OlTaskStatus)statusValue;
@@ -411,8 +410,8 @@ namespace MyPA
             if (item is Outlook.MailItem mi)
             {
                 var example = MyPA.MachineLearning.SweepLearningExample.Capture(mi);
-                example?.ApplyOutcome(MyPA.SweepAction.Flag, mi, winner: true);
-                RecordSweepExample(example, isPositive: true);
+                example?.ApplyOutcome(MyPA.SweepAction.Flag, mi, null, true);
+                RecordSweepExample(example, true);
             }
         }
 
@@ -434,15 +433,34 @@ namespace MyPA
             if (item is Outlook.MailItem mi)
             {
                 var example = MyPA.MachineLearning.SweepLearningExample.Capture(mi);
-                example?.ApplyOutcome(MyPA.SweepAction.Flag, mi, winner: true);
-                RecordSweepExample(example, isPositive: true);
+                example?.ApplyOutcome(MyPA.SweepAction.Flag, mi, null, true);
+                RecordSweepExample(example, true);
             }
         }
 
         private static void SetItemTaskIntensity(int level, dynamic item)
         {
             Planning.PropertyReads.WriteInts(item,
-                new[] { DASL_MyPA_Intensity }, level);
+                new[] { DASL_MyPA_Intensity }, new object[] { level });
+        }
+
+        /// <summary>
+        /// Removes every time block MyPA has added to the calendar. Tasks and meetings are not
+        /// touched; a new plan is built on the next replan.
+        /// </summary>
+        public void Clear()
+        {
+            Logger.LogCommand("Clear plan", null);
+            var blocks = new List<OutlookAppointment>();
+            foreach (var appointment in _store.Snapshot().Appointments)
+            {
+                if (appointment != null && appointment.Generated) blocks.Add(appointment);
+            }
+
+            foreach (var block in blocks)
+            {
+                DeleteAppointment(block);
+            }
         }
 
         /// <summary>
@@ -460,7 +478,7 @@ namespace MyPA
 
             // Any view that is not a calendar view makes this a no-op; only the wait cursor is set
             // and then reset.
-            if (view.ViewType == Outlook.OlViewType.olCalendarView)
+            if (view.ViewType == Microsoft.Office.Interop.Outlook.OlViewType.olCalendarView)
             {
                 var calendarView = (Outlook.CalendarView)view;
                 var startDate = calendarView.SelectedStartTime;
@@ -506,7 +524,7 @@ namespace MyPA
                 return;
             }
             List<OutlookAppointment> appointments = new List<OutlookAppointment>();
-            Outlook.ReadAppointments(calendarItems, date, date, appointments, severityFilter: 0);
+            Outlook.ReadAppointments(calendarItems, date, date, appointments);
             foreach (var appointment in appointments)
             {
                 // Generated, external and all-day entries are skipped, so only ordinary
@@ -517,7 +535,7 @@ namespace MyPA
                     {
                         // The meeting is declined and the response sent first, so the organiser is
                         // told before the local entry goes away.
-                        appointment.OutlookItem.Respond(Outlook.OlMeetingResponse.olMeetingDeclined, true);
+                        appointment.OutlookItem.Respond(Microsoft.Office.Interop.Outlook.OlMeetingResponse.olMeetingDeclined, true);
                     }
 
                     // For a recurring item, only the occurrence at this start is deleted; deleting

@@ -207,7 +207,7 @@ namespace MyPA
                 item.Subject = subject;
                 // The new block gets the auto category so that a later switch can recognise it as
                 // auto-made and trim it in turn.
-                item.Categories = EnsureAutoAppointmentCategory(category);
+                item.Categories = EnsureAutoAppointmentCategory(category, false);
                 // Booked as free with no reminder, so the block marks the time without blocking
                 // invites or raising alerts.
                 item.BusyStatus = OlBusyStatus.olFree;
@@ -354,6 +354,79 @@ namespace MyPA
                 {
                     Marshal.ReleaseComObject(sentItems);
                 }
+            }
+        }
+
+        // Watches the folder for items added to it and records each as an example of the
+        // action. True when the watcher took the folder over; a folder already watched for the
+        // action, or one that cannot be watched, is left to the caller to release.
+        private bool HookFolderForSweepTraining(global::Microsoft.Office.Interop.Outlook.MAPIFolder folder, SweepAction action)
+        {
+            string entryId = null;
+            try { entryId = folder?.EntryID; } catch { }
+            if (string.IsNullOrEmpty(entryId)) return false;
+            var hookKey = $"{entryId}:{(int)action}";
+            if (_sweepFolderHookKeys.Contains(hookKey)) return false;
+            var watcher = WatchFolderItemAdd(folder, item => HandleSweepFolderItemAdded(item, action));
+            if (watcher == null) return false;
+            _sweepFolderWatchers.Add(watcher);
+            _sweepFolderHookKeys.Add(hookKey);
+            return true;
+        }
+
+        // Watches the Sent Items of each configured account, so a follow-up registered on a
+        // draft is applied to its sent copy.
+        private void InitializeFollowUpWatchers()
+        {
+            if (_sentFolderWatchers.Count > 0)
+            {
+                return;
+            }
+
+            foreach (var accountEntryId in new[] { _settings.PrimaryAccountEntryId, _settings.PersonalAccountEntryId, _settings.SecondaryAccountEntryId }
+                .Where(id => !string.IsNullOrEmpty(id)).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                Store store = null;
+                global::Microsoft.Office.Interop.Outlook.MAPIFolder sentItems = null;
+                try
+                {
+                    store = LookupStoreForAccount(accountEntryId);
+                    sentItems = store?.GetDefaultFolder(global::Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderSentMail);
+                    var watcher = WatchFolderItemAdd(sentItems, item => HandleSentItemAdded(item, accountEntryId));
+                    if (watcher != null)
+                    {
+                        _sentFolderWatchers.Add(watcher);
+                        sentItems = null;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError($"Failed to watch the sent items of account {accountEntryId} for follow-ups.", ex);
+                }
+                finally
+                {
+                    if (sentItems != null) Marshal.ReleaseComObject(sentItems);
+                    if (store != null) Marshal.ReleaseComObject(store);
+                }
+            }
+        }
+
+        private static SweepFolderWatcher WatchFolderItemAdd(global::Microsoft.Office.Interop.Outlook.MAPIFolder folder, Action<object> onAdded)
+        {
+            if (folder == null) return null;
+            global::Microsoft.Office.Interop.Outlook.Items items = null;
+            try
+            {
+                items = folder.Items;
+                global::Microsoft.Office.Interop.Outlook.ItemsEvents_ItemAddEventHandler handler = item => onAdded(item);
+                items.ItemAdd += handler;
+                return new SweepFolderWatcher(folder, items, handler);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogVerbose("Could not watch a folder for new items: " + ex.Message);
+                if (items != null) Marshal.ReleaseComObject(items);
+                return null;
             }
         }
 

@@ -174,9 +174,9 @@ namespace MyPA
                             // The entry id is retired before the message is completed and moved,
                             // since the archive move can change its id.
                             if (retired != null) retired.Add(item.EntryId);
-                            SetMailItemTaskStatus((int)Outlook.OlTaskStatus.olTaskComplete, relatedMail);
+                            SetMailItemTaskStatus((int)OlTaskStatus.olTaskComplete, relatedMail);
                             // Mark the message's own flag complete as well.
-                            relatedMail.MarkAsTask(Outlook.OlMarkInterval.olMarkComplete);
+                            relatedMail.MarkAsTask(OlMarkInterval.olMarkComplete);
                             TrySaveMailItem(relatedMail);
                         }
                         else
@@ -208,7 +208,7 @@ namespace MyPA
 
                     // The result of the move replaces relatedMail so the finally block releases
                     // the item that ends up in the archive.
-                    relatedMail = MoveItemToArchive(relatedMail, true);
+                    relatedMail = MoveItemToArchive(relatedMail, true) as MailItem;
                 }
                 catch (Exception ex)
                 {
@@ -267,7 +267,7 @@ namespace MyPA
         {
             // A suggestion with no thread kind yields no key even if LinkTaskKey holds a value, so
             // no link is written.
-            return suggestion != null && suggestion.ThreadKind != MyPA.Planning.ThreadArtifactKind.None
+            return suggestion != null && suggestion.ThreadKind != SweepThreadKind.None
                 ? suggestion.LinkTaskKey
                 : null;
         }
@@ -277,7 +277,7 @@ namespace MyPA
         /// </summary>
         private static string ThreadLinkAppointmentKey(SweepSuggestion suggestion)
         {
-            return suggestion != null && suggestion.ThreadKind != MyPA.Planning.ThreadArtifactKind.None
+            return suggestion != null && suggestion.ThreadKind != SweepThreadKind.None
                 ? suggestion.LinkAppointmentKey
                 : null;
         }
@@ -299,8 +299,8 @@ namespace MyPA
             // A message with an open flag is filed as a task instead of archived.
             if (mail.IsMarkedAsTask && mail.TaskCompletedDate.Year >= 4000)
             {
-                capture?.ApplyOutcome(SweepAction.Archive, mail, suggestion, completeFlagged: true);
-                RecordSweepExample(capture, completed: false);
+                capture?.ApplyOutcome(SweepAction.Archive, mail, suggestion);
+                RecordSweepExample(capture);
                 UpdateMailCategory(mail, suggestion);
                 return FileAsTask(mail, created, retired);
             }
@@ -422,7 +422,7 @@ namespace MyPA
 
             TrySaveMailItem(mail);
             // The task lives on the anchor message, so this one is archived.
-            return MoveItemToArchive(mail, completeFlagged: true) ?? mail;
+            return MoveItemToArchive(mail) as MailItem ?? mail;
         }
 
         /// <summary>
@@ -467,7 +467,7 @@ namespace MyPA
             foreach (var thread in suggestion.ThreadFlags.Where(f => f != null && !f.InSweptFolder).ToList())
             {
                 Logger.LogInfo($"Smart Sweep: completing '{thread.Subject}', the task '{suggestion.Subject}' belongs to.");
-                SetThreadFlagStatus(thread, Outlook.OlTaskStatus.olTaskComplete, retired);
+                SetThreadFlagStatus(thread, OlTaskStatus.olTaskComplete, retired);
             }
         }
 
@@ -484,7 +484,7 @@ namespace MyPA
                 Logger.LogInfo($"Smart Sweep: '{thread.Subject}' was waiting on a reply; back to In progress.");
                 // No retired list is passed, because reopening a task does not retire its entry
                 // id.
-                SetThreadFlagStatus(thread, Outlook.OlTaskStatus.olTaskInProgress, null);
+                SetThreadFlagStatus(thread, OlTaskStatus.olTaskInProgress, null);
             }
         }
 
@@ -499,7 +499,7 @@ namespace MyPA
                 live.Status = (int)status;
                 // The completion date is set only for Complete and cleared for any other status,
                 // so a reopened task loses its old date.
-                live.DateCompleted = status == Outlook.OlTaskStatus.olTaskComplete ? (DateTime?)DateTime.Now : null;
+                live.DateCompleted = status == OlTaskStatus.olTaskComplete ? (DateTime?)DateTime.Now : null;
                 Drain.ApplyTaskEdit(live, new TaskWrite(live.Id, TaskWriteKind.Status) { IntValue = (int)status });
                 return;
             }
@@ -514,7 +514,7 @@ namespace MyPA
                 }
 
                 // Only a completed flag is retired; other status changes keep the entry id in use.
-                if (status == Outlook.OlTaskStatus.olTaskComplete && retired != null)
+                if (status == OlTaskStatus.olTaskComplete && retired != null)
                 {
                     retired.Add(flag.EntryId);
                 }
@@ -590,9 +590,8 @@ namespace MyPA
                     memberCapture?.ApplyOutcome(
                         SweepAction.Delete,
                         mail,
-                        suggestion,
-                        completeFlagged: true);
-                    RecordSweepExample(memberCapture, completed: false);
+                        suggestion);
+                    RecordSweepExample(memberCapture);
                     mail.Delete();
                 }
                 catch (Exception ex)
@@ -775,6 +774,65 @@ namespace MyPA
             return d;
         }
 
+        /// <summary>
+        /// The first day after the given one that has working hours in the task set's calendar:
+        /// set 1 (personal and secondary) uses the secondary hours, every other set the primary
+        /// ones. Without any working day configured, the next weekday.
+        /// </summary>
+        private DateTime FindNextWorkingDay(DateTime from, int taskSetId)
+        {
+            float[,] hours = taskSetId == 1 ? _settings.SecondaryWorkHoursArray : _settings.PrimaryWorkHoursArray;
+            for (int i = 1; i <= 7 && hours != null; i++)
+            {
+                DateTime d = from.Date.AddDays(i);
+                int row = (int)d.DayOfWeek;
+                if (row < hours.GetLength(0) && hours[row, 1] > hours[row, 0])
+                {
+                    return d;
+                }
+            }
+
+            return SweepScheduleHelper.NextWorkingDay(from.Date);
+        }
+
+        /// <summary>The first working day after today (or after the given day) in the task set's calendar; the work calendar without a set.</summary>
+        public DateTime GetNextWorkingDayForTaskSet(int? taskSetId, DateTime? after = null) => FindNextWorkingDay(after ?? DateTime.Today, taskSetId ?? 0);
+
+        /// <summary>The first working day of next week (from its Monday on) in the task set's calendar.</summary>
+        public DateTime GetNextWorkingWeekStartForTaskSet(int? taskSetId) =>
+            FindNextWorkingDay(MyPA.Tasks.TaskScheduleResolver.GetStartOfNextWeek(DateTime.Today).AddDays(-1), taskSetId ?? 0);
+
+        /// <summary>The earliest next working day among the calendars of the configured accounts.</summary>
+        public DateTime GetNextWorkingDayAcrossAccounts()
+        {
+            var sets = GetConfiguredAccounts().Select(a => a.TaskSetId).Distinct().ToList();
+            if (sets.Count == 0) sets.Add(0);
+            return sets.Min(set => FindNextWorkingDay(DateTime.Today, set));
+        }
+
+        /// <summary>
+        /// The last weekday with working hours in the task set's calendar; Friday when the
+        /// calendar has none.
+        /// </summary>
+        public DayOfWeek GetLastWorkingDayOfWeekForTaskSet(int taskSetId)
+        {
+            float[,] hours = taskSetId == 1 ? _settings.SecondaryWorkHoursArray : _settings.PrimaryWorkHoursArray;
+            // Saturday back to Monday: Sunday ends no working week.
+            for (int day = (int)DayOfWeek.Saturday; day >= (int)DayOfWeek.Monday && hours != null; day--)
+            {
+                if (day < hours.GetLength(0) && hours[day, 1] > hours[day, 0])
+                {
+                    return (DayOfWeek)day;
+                }
+            }
+
+            return DayOfWeek.Friday;
+        }
+
+        // The calendar used when none is named: the first configured account in use, the work
+        // account before the personal and secondary ones; null when none is set up.
+        private string GetFallbackCalendarAccountEntryId() => GetConfiguredAccounts().FirstOrDefault()?.EntryId;
+
         public IReadOnlyList<PlannerAccountInfo> GetConfiguredAccounts()
         {
             // The key is built from the settings on every call, so a change to any account toggle
@@ -795,26 +853,13 @@ namespace MyPA
             // to finish fills the cache.
             var results = new List<PlannerAccountInfo>();
 
-            AddAccountIfConfigured(
-                _settings.PrimaryAccountEntryId,
-                "Work",
-                PlannerAccountKind.Work,
-                _settings.UsePrimaryAccount,
-                results);
-
-            AddAccountIfConfigured(
-                _settings.PersonalAccountEntryId,
-                ExternalAccountPersonal,
-                PlannerAccountKind.External,
-                _settings.UsePersonalAccount,
-                results);
-
-            AddAccountIfConfigured(
-                _settings.SecondaryAccountEntryId,
-                ExternalAccountSecondary,
-                PlannerAccountKind.External,
-                _settings.UseSecondaryAccount,
-                results);
+            var state = new AccountListState { results = results };
+            AddAccount(_settings.PrimaryAccountEntryId, "Work",
+                GetTaskSetIdForAccount(_settings.PrimaryAccountEntryId), _settings.UsePrimaryAccount, ref state);
+            AddAccount(_settings.PersonalAccountEntryId, ExternalAccountPersonal,
+                GetTaskSetIdForAccount(_settings.PersonalAccountEntryId), _settings.UsePersonalAccount, ref state);
+            AddAccount(_settings.SecondaryAccountEntryId, ExternalAccountSecondary,
+                GetTaskSetIdForAccount(_settings.SecondaryAccountEntryId), _settings.UseSecondaryAccount, ref state);
 
             lock (_configuredAccountsCacheLock)
             {
@@ -968,7 +1013,7 @@ namespace MyPA
             }
 
             // Completed: will never become schedulable.
-            if (task.Status == (int)Outlook.OlTaskStatus.olTaskComplete)
+            if (task.Status == (int)OlTaskStatus.olTaskComplete)
             {
                 return false;
             }

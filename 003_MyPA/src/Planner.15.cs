@@ -278,14 +278,14 @@ namespace MyPA
                 case MyPA.Planning.TaskWriteKind.Duration: return UpdateTaskDuration(task, write.IntValue);
                 case MyPA.Planning.TaskWriteKind.Status: return UpdateTaskStatus(task, (OlTaskStatus)write.IntValue);
                 case MyPA.Planning.TaskWriteKind.Schedule: return UpdateTaskSchedule(task, write.Start, write.Due);
-                case MyPA.Planning.TaskWriteKind.DueDate: return UpdateTaskDueDate(task, write.Due);
+                case MyPA.Planning.TaskWriteKind.Due: return UpdateTaskDueDate(task, write.Due);
                 case MyPA.Planning.TaskWriteKind.Priority: return UpdateTaskPriority(task, write.IntValue);
                 case MyPA.Planning.TaskWriteKind.Intensity: return UpdateTaskIntensity(task, write.IntValue);
                 case MyPA.Planning.TaskWriteKind.Category: return UpdateTaskCategory(task, write.TextValue);
                 case MyPA.Planning.TaskWriteKind.Title: return UpdateTaskTitle(task, write.TextValue);
                 case MyPA.Planning.TaskWriteKind.Reminder: return UpdateTaskReminder(task, write.Reminder);
                 case MyPA.Planning.TaskWriteKind.Contacts: return UpdateTaskContacts(task, MyPA.Contacts.ContactList.Parse(write.TextValue));
-                case MyPA.Planning.TaskWriteKind.Review: return ConfirmReviewTask(task);
+                case MyPA.Planning.TaskWriteKind.ConfirmReview: return ConfirmReviewTask(task);
                 case MyPA.Planning.TaskWriteKind.Create:
                 {
                     string entryId = Outlook.CreateTask(task.AccountEntryId, task, write.TextValue);
@@ -307,7 +307,7 @@ namespace MyPA
                 case MyPA.Planning.TaskWriteKind.RecordedWork:
                 {
                     bool written = false;
-                    bool opened = TryWithTaskItem(task, item => written = MyPA.Planning.OutlookPlanningGateway.AppendRecordedWork(item, write.TextValue));
+                    bool opened = TryWithTaskItem(task, item => written = MyPA.Planning.OutlookPlanningGateway.WriteRecordedWork(item, write.IntValue, write.Start));
                     // The write succeeds only if the item opened and the work entry was appended;
                     // either failing leaves the write unconfirmed.
                     return opened && written;

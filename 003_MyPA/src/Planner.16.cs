@@ -1,4 +1,5 @@
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using Newtonsoft.Json;
 using MyPA.Planning;
 using System;
@@ -172,6 +173,11 @@ namespace MyPA
         /// Incomplete tasks, completed tasks modified since the start date, and completed meeting tasks
         /// modified up to 180 days before it.
         /// </summary>
+        // A task filed under the meeting category alone, as the third clause of TaskScopeFilter
+        // reads it.
+        private static bool IsMeetingTask(OutlookTask task) =>
+            task != null && string.Equals(task.Category?.Trim(), MeetingTaskCategory, StringComparison.OrdinalIgnoreCase);
+
         internal static string TaskScopeFilter(DateTime completedStart)
         {
             // Uses the date part only, so the time of day of completedStart never shifts the
@@ -613,7 +619,7 @@ namespace MyPA
                     var moved = mailItem.Move(targetFolder) as MailItem;
                     if (moved != null)
                     {
-                        MailFilingLog.Record(MailFilingKind.TaskFolder, targetFolder);
+                        MailFilingLog.Record(MailFilingKind.Marked, targetFolder);
 
                         // After a successful move the original reference is released and the moved
                         // item is returned; callers must use the returned item from then on.

@@ -90,7 +90,7 @@ namespace MyPA
                     {
                         // Only mail moves are counted in the filing log. Other item types are
                         // moved silently.
-                        MailFilingLog.Record(MailFilingKind.Archive, archive);
+                        MailFilingLog.Record(MailFilingKind.Read, archive);
                     }
 
                     if (releaseOriginal)
@@ -357,7 +357,7 @@ namespace MyPA
                 Drain.DeleteWorkLog(entry);
             }
 
-            RecountRecordedWork(entry, deleted: false);
+            RecountRecordedWork(entry, removed: false);
 
             WorkLogChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -382,7 +382,7 @@ namespace MyPA
 
             Drain.DeleteWorkLog(entry);
 
-            RecountRecordedWork(entry, deleted: true);
+            RecountRecordedWork(entry, removed: true);
             WorkLogChanged?.Invoke(this, EventArgs.Empty);
         }
 
@@ -970,27 +970,6 @@ namespace MyPA
             }
 
             return held;
-        }
-
-        /// <summary>
-        /// A meeting option awaiting confirmation, as the planning window lists it.
-        /// </summary>
-        public sealed class HeldMeeting
-        {
-            public HeldMeeting(string name, string location, int commuteMinutes, bool isPrivate)
-            {
-                Name = name;
-                // A null location is stored as the empty string, so the window never has to check
-                // for null.
-                Location = location ?? string.Empty;
-                CommuteMinutes = commuteMinutes;
-                IsPrivate = isPrivate;
-            }
-
-            public string Name { get; }
-            public string Location { get; }
-            public int CommuteMinutes { get; }
-            public bool IsPrivate { get; }
         }
     }
 }

@@ -2,7 +2,6 @@ using HtmlAgilityPack;
 using Microsoft.Office.Interop.Outlook;
 using MyPA.Planning;
 using MyPACore;
-using MyPACore.Ollama;
 using MyPACore.Properties;
 using Newtonsoft.Json;
 using System;
@@ -419,6 +418,59 @@ namespace MyPA
                     if (folder != null) try { Marshal.ReleaseComObject(folder); } catch { }
                 }
             }
+        }
+
+        // The calendars whose meetings the Day Plan shows: each configured account in use, with
+        // the task set its appointments carry.
+        IEnumerable<KeyValuePair<string, int>> MeetingTaskAccounts() =>
+            GetConfiguredAccounts().Select(a => new KeyValuePair<string, int>(a.EntryId, a.TaskSetId));
+
+        /// <summary>
+        /// Gives every meeting of the coming days a preparation task in the Meetings category,
+        /// due the day of the meeting, unless it has one. True when a task was added, so the
+        /// caller knows the plan needs redoing.
+        /// </summary>
+        public bool GenerateMeetingTasks()
+        {
+            if (IsOffline || Drain == null) return false;
+
+            DateTime now = DateTime.Now;
+            DateTime until = now.Date.AddDays(DefaultMeetingTaskLeadDays + 1);
+            bool changed = false;
+            foreach (var account in MeetingTaskAccounts())
+            {
+                // Titles already on prep tasks, so a meeting read again does not get a second one.
+                var existing = new HashSet<string>(
+                    _store.TasksForAccount(account.Key).Where(IsMeetingTask).Select(t => t.Title ?? string.Empty),
+                    StringComparer.OrdinalIgnoreCase);
+                foreach (OutlookAppointment meeting in _store.AppointmentsForAccount(account.Key))
+                {
+                    if (!meeting.IsMeeting || meeting.Generated || meeting.AllDayEvent || meeting.PrepTaskGenerated) continue;
+                    if (meeting.StartTime <= now || meeting.StartTime >= until) continue;
+
+                    string title = (meeting.Title ?? string.Empty).Trim() + " ("
+                        + meeting.StartTime.ToString(MeetingTaskDateFormat, System.Globalization.CultureInfo.CurrentCulture) + ")";
+                    if (!existing.Add(title)) continue;
+
+                    Drain.CreateTask(new OutlookTask
+                    {
+                        Title = title,
+                        Category = MeetingTaskCategory,
+                        StartDate = now.Date,
+                        DueDate = meeting.StartTime.Date,
+                        CreatedDate = now,
+                        Type = OutlookTaskType.Todo,
+                        AccountEntryId = account.Key,
+                        TaskSetId = account.Value
+                    });
+                    meeting.PrepTaskGenerated = true;
+                    _meetingTaskChanges++;
+                    changed = true;
+                }
+            }
+
+            if (changed) Logger.LogInfo($"Meeting tasks: {_meetingTaskChanges} written this session.");
+            return changed;
         }
 
         void IngestDayFromOutlook(MAPIFolder folder, string accountEntryId, int taskSetId, DateTime date,

@@ -104,7 +104,7 @@ namespace MyPA
 
             // Declared contacts and participant keys are merged into one normalised list for the
             // new task.
-            IReadOnlyList<string> who = Contacts.ContactList.Normalise(
+            IReadOnlyList<string> who = MyPA.Contacts.ContactList.Normalise(
                 (emailTask.DeclaredContacts ?? Array.Empty<string>())
                     .Concat((emailTask.Participants ?? Array.Empty<Contacts.ContactRef>())
                         .Where(p => p != null && !string.IsNullOrEmpty(p.Key))

@@ -59,7 +59,7 @@ namespace MyPA
         {
             // Try to use the default Tasks folder for the configured account.
             var store = LookupStoreForAccount(accountEntryId);
-            var defaultFolder = (Outlook.Folder)store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderTasks);
+            var defaultFolder = (Outlook.Folder)store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderTasks);
             Marshal.ReleaseComObject(store);
             return defaultFolder as Outlook.MAPIFolder;
         }
@@ -217,9 +217,19 @@ namespace MyPA
                 .FirstOrDefault();
         }
 
+        private bool IsLunchAppointment(OutlookAppointment appt)
+        {
+            return appt != null && MyPA.Planning.GeneratedBlockKinds.IsLunch(appt, _settings);
+        }
+
+        private bool IsCheckpointAppointment(OutlookAppointment appt)
+        {
+            return appt != null && MyPA.Planning.GeneratedBlockKinds.IsCheckpoint(appt, _settings);
+        }
+
         private bool IsCommuteAppointment(OutlookAppointment appt)
         {
-            return appt != null && MyPA.Planning.GeneratedBlockKinds.IsCommute(appt.Title, _settings);
+            return appt != null && MyPA.Planning.GeneratedBlockKinds.IsCommute(appt, _settings);
         }
 
         private CurrentAutoAppointmentContext BuildTrimmedAppointmentContext(OutlookAppointment appointment, OutlookAppointment snapshot, DateTime trimBoundary)
@@ -530,7 +540,7 @@ namespace MyPA
                     // Only weekdays after today, up to the end of next week, that have no work
                     // location set are listed as unplanned.
                     if (date.Date > now.Date && (int)date.Date.DayOfWeek >= 1 && (int)date.Date.DayOfWeek <= 5 &&
-                        date.Date <= GetEndOfNextWeek(now) && !date.Location.HasValue)
+                        date.Date <= SweepScheduleHelper.GetEndOfNextWeek(now) && !date.Location.HasValue)
                         CurrentUnplannedDayList.Add(date);
                 }
             }

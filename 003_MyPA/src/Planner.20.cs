@@ -384,6 +384,13 @@ namespace MyPA
             return folders;
         }
 
+        // Keeps a folder once by its entry id; one already kept, or without an id, is released.
+        private static void TakeMailFolder(Office.MAPIFolder folder, ref List<Office.MAPIFolder> folders, ref HashSet<string> openedByEntryId)
+        {
+            var set = new FolderSetState { ids = openedByEntryId, folders = folders };
+            AddFolder(folder, ref set);
+        }
+
         /// <summary>
         /// Summarises a conversation for the link-to-task prompt: its subjects, who is in it, the
         /// tasks and events it is already linked to, and whether it is about a meeting.
@@ -434,7 +441,7 @@ namespace MyPA
             // Only open items of type Task match; a completed task or an email task with the same
             // key is ignored.
             return _store.Snapshot().Tasks.FirstOrDefault(t => t != null
-                && t.Type == TaskType.Task
+                && t.Type == OutlookTaskType.Task
                 && t.Status != (int)Office.OlTaskStatus.olTaskComplete
                 && string.Equals(t.TaskKey, taskKey, StringComparison.OrdinalIgnoreCase));
         }
@@ -512,7 +519,7 @@ namespace MyPA
         /// </summary>
         internal OutlookDrain UseDrainForTests(Func<OutlookTask, TaskWrite, bool> writer)
         {
-            Drain = new OutlookDrain(_store, deferredLog: null, taskWriter: writer);
+            Drain = new OutlookDrain(_store, Outlook, writer);
             return Drain;
         }
 

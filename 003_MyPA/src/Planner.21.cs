@@ -35,7 +35,7 @@ namespace MyPA
             string archiveEntryId = null;
             // If the archive lookup fails, only the log records it. The folders are still read
             // with a null archive id rather than failing the whole tree.
-            try { archiveEntryId = MailFolders?.ArchiveFolderEntryId(storeId); }
+            try { archiveEntryId = MailFolders?.ArchiveFolderEntryId(storeId, false); }
             catch (Exception ex) { Logger.LogVerbose("Could not find the archive folder for Mail View: " + ex.Message); }
             return Outlook?.ReadMailFolders(storeId, archiveEntryId, cancellationToken)
                    ?? Array.Empty<MyPA.Mail.MailFolderInfo>();
@@ -254,7 +254,7 @@ namespace MyPA
             // The store's email tasks that are not complete.
             var notes = _store.Snapshot().Tasks
                 .Where(t => IsEmailTask(t)
-                            && t.Status != (int)OutlookTaskStatus.Completed
+                            && t.Status != (int)Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete
                             && (String.IsNullOrEmpty(t.AccountEntryId)
                                 || String.Equals(t.AccountEntryId, storeId, StringComparison.OrdinalIgnoreCase)))
                 .Select(t => t.Id)
@@ -516,7 +516,7 @@ namespace MyPA
                 Participants = suggestion.People?.ToList() ?? new List<ContactRef>(),
                 Category = suggestion.EffectiveCategory ?? string.Empty,
                 Priority = suggestion.SuggestedPriority ?? 1,
-                Status = (int)OutlookTaskStatus.NotStarted,
+                Status = (int)Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskNotStarted,
                 StartDate = DateTime.MinValue,
                 DueDate = DateTime.MinValue,
                 CreatedDate = now,

@@ -9,13 +9,9 @@ using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
 
-using Utilities;
-using MyPA.Plugins.Ribbon;
 using MyPA.Planning;
 using HtmlAgilityPack;
 using System.Windows.Forms;
-using MyPA.Plugins;
-using MyPA.CustomSchedule;
 
 namespace MyPA
 {

@@ -268,12 +268,12 @@ namespace MyPA
             {
                 // Cc, Bcc, files and send time are each tried on their own, so one failing part
                 // does not stop the others.
-                AddRecipients(mail.Recipients, extras.Cc, OlMailRecipientType.olCC);
+                AddRecipients(mail.Recipients, extras.Cc, (int)OlMailRecipientType.olCC);
             }
             catch (Exception ex) { Logger.LogError("Could not put the Cc line on a new email.", ex); }
             try
             {
-                AddRecipients(mail.Recipients, extras.Bcc, OlMailRecipientType.olBCC);
+                AddRecipients(mail.Recipients, extras.Bcc, (int)OlMailRecipientType.olBCC);
             }
             catch (Exception ex) { Logger.LogError("Could not put the Bcc line on a new email.", ex); }
             Attachments attachments = null;

@@ -1,4 +1,5 @@
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using MyPA.Mail;
 using MyPA.Mail.Reader;
 using MyPA.Planning;
@@ -249,7 +250,7 @@ namespace MyPA
             description.Add($"send at {DeferralOf(mail)?.ToString("g") ?? "now"}");
             description.Add($"account {SafeGet(() => mail.SendUsingAccount?.SmtpAddress) ?? "default"}");
             // Only whether the mentions header holds text is logged, not its value.
-            description.Add($"mentions header {(string.IsNullOrEmpty(SafeGet(() => mail.PropertyAccessor.GetProperty(HeaderMapping.MentionsHeader) as string)) ? "no" : "yes")}");
+            description.Add($"mentions header {(string.IsNullOrEmpty(SafeGet(() => mail.PropertyAccessor.GetProperty(OutlookProperties.XMentions) as string)) ? "no" : "yes")}");
             description.Add($"class {SafeGet(() => mail.MessageClass) ?? "?"}");
             description.Add($"filed in {DescribeFolder(mail)}");
             description.Add($"account's own store {SafeGet(() => DescribeAccountStore(mail)) ?? "?"}");
@@ -262,6 +263,24 @@ namespace MyPA
         /// <summary>
         /// Which folder and store a draft is in, by path, store display name and Exchange store type.
         /// </summary>
+        // The store of the account the mail is sent from, by name; null when it has no account.
+        private static string DescribeAccountStore(MailItem mail)
+        {
+            Account account = null;
+            Store store = null;
+            try
+            {
+                account = mail.SendUsingAccount;
+                store = account?.DeliveryStore;
+                return store == null ? null : $"'{store.DisplayName}'";
+            }
+            finally
+            {
+                if (store != null) Marshal.ReleaseComObject(store);
+                if (account != null) Marshal.ReleaseComObject(account);
+            }
+        }
+
         private static string DescribeFolder(MailItem mail)
         {
             MAPIFolder parent = null;

@@ -628,7 +628,7 @@ namespace MyPA
             {
                 text.Append(message.Preview).Append("\r\n\r\n");
             }
-            if (online && kind == MeetingMessageKind.Invite)
+            if (online && kind == MeetingMessageKind.Request)
             {
                 text.Append("________________________________________________________________________________\r\n");
                 text.Append("Microsoft Teams meeting\r\n");

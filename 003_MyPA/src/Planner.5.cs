@@ -813,6 +813,20 @@ namespace MyPA
                 .ToList();
         }
 
+        // A day the task may be placed on: inside its start-to-due window and with slots.
+        private static bool IsDayOpenFor(OutlookTask task, TaskDay day) =>
+            task != null && day != null && day.Slots.Count > 0 &&
+            day.Date >= task.StartDate.Date && day.Date <= task.DueDate.Date;
+
+        // How much of the day is still free, from 0 (full) to 1 (empty); days with the most room
+        // are tried first.
+        private static double DayFillForwardMetric(TaskDay day, PlacementContext ctx) =>
+            day.Slots.Count == 0 ? 0.0 : day.TotalMinutesAvailable / (double)(day.Slots.Count * 15);
+
+        // The candidate holds at least the task's minimum chunk.
+        private static bool HitsMinimum(OutlookTask task, TaskDay day, SlotBlockCandidate candidate) =>
+            candidate != null && candidate.CapacityMinutes >= MinChunkMinutes(task);
+
         /// <summary>
         /// Try to move a block to one of up to four other days, using at
         /// most three candidates per day. A move is committed only if the
@@ -840,8 +854,8 @@ namespace MyPA
                 var candidates = BuildSlotBlockCandidates(block.Task, new[] { target }, ctx)
                     .Where(c => HitsMinimum(block.Task, target, c))
                     .Where(c => FitsWithinReminder(block.Task, target, c.StartIdx, c.SlotCount))
-                    .Where(c => c.BlockStart < block.BlockEnd || c.BlockEnd > block.BlockStart)
-                    .OrderByDescending(c => c.BaseScore).Take(3).ToList();
+                    .Where(c => c.BlockStart < block.Start + TimeSpan.FromMinutes(block.Minutes) || c.BlockEnd > block.Start)
+                    .OrderByDescending(c => c.Score).Take(3).ToList();
 
                 foreach (var candidate in candidates)
                 {

@@ -495,8 +495,37 @@ namespace MyPA
             StringBuilder bodySb = null;
 
             bool currentAutoApptConsumed = false;
-            BlockIdentityAllocator blockIds = run.AllocatorFor(accountEntryId);
+            TaskBlockIdAllocator blockIds = run.AllocatorFor(accountEntryId);
             OutlookTask lastTask = null;
+
+            // The block in progress is handed to the DayPlanState steps and taken back after.
+            DayPlanState State() => new DayPlanState
+            {
+                run = run, accountEntryId = accountEntryId, plannableFrom = plannableFrom, blockIds = blockIds, appts = appts,
+                pendingBlock = pendingBlock, pendingInternal = pendingInternal, pendingBusy = pendingBusy,
+                pendingStart = pendingStart, pendingEnd = pendingEnd, pendingSubject = pendingSubject,
+                pendingCategories = pendingCategories, pendingSlotHead = pendingSlotHead, pendingSlots = pendingSlots,
+                bodySb = bodySb, extendDuration = extendDuration, pendingIsMultiGroup = pendingIsMultiGroup,
+                pendingHideDetails = pendingHideDetails, pendingHasHighPriority = pendingHasHighPriority,
+                pendingHasHighIntensity = pendingHasHighIntensity, pendingContainsCheckpoint = pendingContainsCheckpoint,
+                pendingMinutesByTask = pendingMinutesByTask, pendingTaskOrder = pendingTaskOrder,
+                pendingTaskCategories = pendingTaskCategories, lastTask = lastTask
+            };
+            void Take(DayPlanState a)
+            {
+                pendingBlock = a.pendingBlock; pendingInternal = a.pendingInternal; pendingBusy = a.pendingBusy;
+                pendingStart = a.pendingStart; pendingEnd = a.pendingEnd; pendingSubject = a.pendingSubject;
+                pendingCategories = a.pendingCategories; pendingSlotHead = a.pendingSlotHead; pendingSlots = a.pendingSlots;
+                bodySb = a.bodySb; extendDuration = a.extendDuration; pendingIsMultiGroup = a.pendingIsMultiGroup;
+                pendingHideDetails = a.pendingHideDetails; pendingHasHighPriority = a.pendingHasHighPriority;
+                pendingHasHighIntensity = a.pendingHasHighIntensity; pendingContainsCheckpoint = a.pendingContainsCheckpoint;
+                pendingMinutesByTask = a.pendingMinutesByTask; pendingTaskOrder = a.pendingTaskOrder;
+                pendingTaskCategories = a.pendingTaskCategories; lastTask = a.lastTask;
+            }
+            void FlushBlock() { var a = State(); FlushPendingBlock(ref a); Take(a); }
+            void AppendTaskToPendingBlockResult(TaskSlot slot) { var a = State(); AddSlotTasksToPending(slot, ref a); Take(a); }
+            void SeedBlockInFlight(DateTime start) { var a = State(); NoteTaskStart(start, ref a); }
+            void TrimBlockInFlight(OutlookAppointment appt, DateTime end) { var a = State(); TrimInternalAppointment(appt, end, ref a); Take(a); }
 
             foreach (TaskDay day in days)
             {

@@ -27,7 +27,7 @@ namespace MyPA
             // started.
             DateTime today = DateTime.Today;
 
-            DateTime nextWeek = GetEndOfNextWeek(today);
+            DateTime nextWeek = SweepScheduleHelper.GetEndOfNextWeek(today);
             // The working day searched from is five days before the end of next week. If that end
             // falls on a Sunday, this is the Tuesday before it.
             DateTime myday = nextWeek.AddDays(-5);

@@ -37,7 +37,7 @@ namespace MyPA
         {
             // The due date sits at the end of next week, and the start date is four days before
             // it. For a Friday due date, the start is the Monday of the same week.
-            DateTime dueDate = GetEndOfNextWeek( DateTime.Today );
+            DateTime dueDate = SweepScheduleHelper.GetEndOfNextWeek( DateTime.Today );
             DateTime startDate = dueDate.AddDays( -4 );
             OutlookInterop.TaskItem task = item as OutlookInterop.TaskItem;
             if( task != null )
@@ -88,6 +88,80 @@ namespace MyPA
             }
             // Items that are neither tasks nor mails come back unchanged, as does sent mail.
             return item;
+        }
+
+        /// <summary>
+        /// Flags an item for a date range: a task gets the dates and is reopened, a mail is
+        /// flagged with them. With a reminder, it goes off at that time on the due date; without
+        /// one, a mail's reminder is removed. Received mail moves to reference once flagged and
+        /// the moved item is returned; anything else comes back as it was passed.
+        /// </summary>
+        private dynamic FlagTasksForDate( DateTime startDate, DateTime dueDate, TimeSpan? reminder, dynamic item )
+        {
+            OutlookInterop.TaskItem task = item as OutlookInterop.TaskItem;
+            if( task != null )
+            {
+                task.StartDate = startDate;
+                task.DueDate = dueDate;
+                task.Complete = false;
+                if( reminder.HasValue )
+                {
+                    task.ReminderSet = true;
+                    task.ReminderTime = dueDate.Date + reminder.Value;
+                }
+                task.Save();
+                return item;
+            }
+            OutlookInterop.MailItem mail = item as OutlookInterop.MailItem;
+            if( mail == null )
+                return item;
+            if( !mail.IsMarkedAsTask )
+                mail.MarkAsTask( OutlookInterop.OlMarkInterval.olMarkNoDate );
+            else if( mail.TaskCompletedDate.Year < 2100 )
+            {
+                mail.ClearTaskFlag();
+                mail.MarkAsTask( OutlookInterop.OlMarkInterval.olMarkNoDate );
+            }
+            mail.TaskStartDate = startDate;
+            mail.TaskDueDate = dueDate;
+            mail.ReminderSet = reminder.HasValue;
+            if( reminder.HasValue )
+                mail.ReminderTime = dueDate.Date + reminder.Value;
+            EnsureComposeMailFlag( mail );
+            mail.Save();
+            MachineLearning.SweepLearningExample example = MachineLearning.SweepLearningExample.Capture( mail );
+            example?.ApplyOutcome( SweepAction.Flag, mail, null, true );
+            RecordSweepExample( example, true );
+            if( mail.ReceivedByName != null )
+                return MoveMailItemToReference( mail );
+            return item;
+        }
+
+        // Flags the item from today to the end of the week (Friday for the work week, else Sunday).
+        private void FlagTaskForEndOfWeek( bool workWeek, DateTime today, object item )
+        {
+            dynamic flagged = FlagTasksForDate( today, SweepScheduleHelper.GetEndOfWeek( today, workWeek ), null, item );
+            if( !ReferenceEquals( flagged, item ) )
+                SafeRelease( flagged );
+        }
+
+        // Flags the item for the coming weekend, Saturday to Sunday; on the weekend itself, from
+        // today to Sunday.
+        private void FlagTaskForWeekend( DateTime today, object item )
+        {
+            DateTime sunday = SweepScheduleHelper.GetEndOfWeek( today, false );
+            DateTime saturday = sunday.AddDays( -1 ) > today ? sunday.AddDays( -1 ) : today;
+            dynamic flagged = FlagTasksForDate( saturday, sunday, null, item );
+            if( !ReferenceEquals( flagged, item ) )
+                SafeRelease( flagged );
+        }
+
+        // A flagged mail carries its flag text, which Outlook shows as what to do with it; one
+        // flagged without any gets the usual "Follow up".
+        private static void EnsureComposeMailFlag( OutlookInterop.MailItem mail )
+        {
+            if( string.IsNullOrEmpty( mail.FlagRequest ) )
+                mail.FlagRequest = "Follow up";
         }
 
         public void FlagItemForDate(

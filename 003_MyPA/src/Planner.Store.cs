@@ -382,8 +382,8 @@ namespace MyPA
             }
 
             Outlook.ReadAppointments(calendar, now, horizonEnd, loaded, taskSetId,
-                accountEntryId, includeStatuses: false, reminderOutOfRangeAfter: now, resolveUncertainDates: true,
-                knownAppointments: known);
+                accountEntryId, keepOutlookItemRefs: false, agendaReferenceTime: now,
+                carryForward: known);
 
             ReportBlockCensus(accountEntryId, loaded, now, "calendar read");
 
@@ -595,6 +595,23 @@ namespace MyPA
             internal int LastRead;
             internal int Index;
             internal string EntryId;
+
+            // Reads the account's sent mail through the gateway; the size of the set it reads
+            // becomes the total the progress is shown against.
+            internal IReadOnlyList<SentMessage> Read(DateTime? after, DateTime? before, DateTime notBefore,
+                bool newestFirst, int limit, Action<int> onProgress, CancellationToken cancellationToken, out bool exhausted)
+            {
+                return Owner.Outlook.ReadSentMessages(EntryId, after, before, notBefore, newestFirst, limit,
+                    onProgress, cancellationToken, out exhausted, total => Total = total);
+            }
+
+            // Reports how many of the account's sent messages have been read so far.
+            internal void ReportProgress(int read)
+            {
+                LastRead = read;
+                Progress?.Report(new StoreLoadProgress(StoreLoadPhase.CatchingUpSentMail, read, Total, Index,
+                    Accounts?.Count ?? 0, Account?.DisplayName));
+            }
         }
 
         public string CreateOutlookContact(string accountEntryId, string displayName, IEnumerable<string> addresses,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using MyPA.Tasks;
 
 namespace MyPA
 {
@@ -589,6 +590,166 @@ namespace MyPA
                 if (SyncCompleted != null) SyncCompleted(this, EventArgs.Empty);
             }
         }
+        /// <summary>
+        /// The account's generated blocks still to come are handed to the run as what its calendar
+        /// holds, so the commit can keep, rewrite or delete each, and are taken out of the
+        /// appointments planned around, so the pass plans their time afresh. Blocks under way are
+        /// left for the trim.
+        /// </summary>
+        private void AbsorbGeneratedBlocks(MyPA.Planning.ReplanRun run, List<OutlookAppointment> appointments,
+            string accountEntryId, DateTime now)
+        {
+            if (run == null || appointments == null || string.IsNullOrEmpty(accountEntryId)) return;
+            int absorbed = 0;
+            foreach (OutlookAppointment appt in appointments.Where(a => a != null && a.Generated && a.StartTime > now
+                && !string.IsNullOrEmpty(a.Id)
+                && string.Equals(a.AccountEntryId, accountEntryId, StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                run.RegisterExisting(accountEntryId, new MyPA.Planning.ExistingBlock
+                {
+                    EntryId = appt.Id,
+                    BlockId = appt.BlockId,
+                    ContentHash = appt.BlockContentHash,
+                    Start = appt.StartTime
+                });
+                appointments.Remove(appt);
+                absorbed++;
+            }
+            Logger.LogInfo($"Absorbed {absorbed} generated block(s) of {accountEntryId} to plan afresh.");
+        }
+
+        /// <summary>
+        /// Works out what the run means to write into the account's calendar and queues it on the
+        /// drain against the calendar epoch the run planned from. An account the run did not read
+        /// is not written.
+        /// </summary>
+        private void QueueBlockCommit(MyPA.Planning.ReplanRun run, string accountEntryId, IList<OutlookAppointment> appointments)
+        {
+            if (run == null || string.IsNullOrEmpty(accountEntryId) || Drain == null) return;
+            run.TakeFor(accountEntryId, out List<MyPA.Planning.PlannedBlock> planned, out List<MyPA.Planning.ExistingBlock> existing);
+            List<MyPA.Planning.BlockTrim> trims = run.TakeTrimsFor(accountEntryId);
+            if (!run.TryGetCalendarEpoch(accountEntryId, out long epoch))
+            {
+                if ((planned?.Count ?? 0) > 0)
+                    Logger.LogWarning($"Not committing {planned.Count} block(s) for {accountEntryId}: its calendar was not read this run.", null);
+                return;
+            }
+            MyPA.Planning.BlockCommitPlan plan = MyPA.Planning.BlockCommitPlan.Build(planned, existing, trims);
+            if (plan.IsEmpty)
+            {
+                Logger.LogInfo($"The calendar of {accountEntryId} already holds the plan ({plan.Unchanged} block(s) unchanged).");
+                return;
+            }
+            Drain.QueueBlockCommit(accountEntryId, plan,
+                appointments?.Where(a => a != null && string.Equals(a.AccountEntryId, accountEntryId, StringComparison.OrdinalIgnoreCase)),
+                epoch);
+        }
+
+        /// <summary>
+        /// Mirrors the busy events of one task set's calendars into another account's calendar as
+        /// private busy blocks, so the time shows as taken there. The mirrors are planned blocks
+        /// like any other, named after the event they mirror, and join the plan.
+        /// </summary>
+        private void SyncExternalEvents(MyPA.Planning.ReplanRun run, DateTime now, List<OutlookAppointment> appointments,
+            int fromTaskSetId, int toTaskSetId, string targetAccountEntryId)
+        {
+            if (run == null || appointments == null || string.IsNullOrEmpty(targetAccountEntryId)) return;
+            TaskBlockIdAllocator blockIds = run.AllocatorFor(targetAccountEntryId);
+            int mirrored = 0;
+            foreach (OutlookAppointment source in appointments.Where(a => a != null && a.TaskSetId == fromTaskSetId
+                && !a.Generated && !a.AllDayEvent && !a.IsWorkLocation && !a.PlanAroundOnly
+                && a.BusyStatus != (int)Microsoft.Office.Interop.Outlook.OlBusyStatus.olFree && a.EndTime > now).ToList())
+            {
+                var record = new OutlookAppointment
+                {
+                    Title = _settings.BlockBusyApptTitle,
+                    StartTime = source.StartTime,
+                    EndTime = source.EndTime,
+                    DisplayStartTime = source.StartTime,
+                    DisplayEndTime = source.EndTime,
+                    Category = AutoAppointmentCategory,
+                    AccountEntryId = targetAccountEntryId,
+                    TaskSetId = toTaskSetId,
+                    Generated = true,
+                    IsPrivate = true
+                };
+                var block = new MyPA.Planning.PlannedBlock
+                {
+                    Subject = record.Title,
+                    Start = record.StartTime,
+                    End = record.EndTime,
+                    Categories = AutoAppointmentCategory,
+                    Body = string.Empty,
+                    BusyStatus = source.IsOutOfOffice
+                        ? (int)Microsoft.Office.Interop.Outlook.OlBusyStatus.olOutOfOffice
+                        : (int)Microsoft.Office.Interop.Outlook.OlBusyStatus.olBusy,
+                    Sensitivity = (int)Microsoft.Office.Interop.Outlook.OlSensitivity.olPrivate,
+                    BlockId = blockIds.Next(new[] { "busy:" + source.StoreKey }),
+                    Record = record
+                };
+                if (!run.Plan(targetAccountEntryId, block)) continue;
+                record.BlockId = block.BlockId;
+                record.BlockContentHash = block.ContentHash;
+                appointments.Add(record);
+                mirrored++;
+            }
+            Logger.LogInfo($"Mirrored {mirrored} busy event(s) into {targetAccountEntryId}.");
+        }
+
+        // True when an account in use has at least one day whose working hours end after they start.
+        private bool HasAnyWorkingHoursConfigured()
+        {
+            bool HasDay(float[,] hours)
+            {
+                if (hours == null || hours.GetLength(1) < 2) return false;
+                for (int d = 0; d < hours.GetLength(0); d++)
+                    if (hours[d, 1] > hours[d, 0]) return true;
+                return false;
+            }
+            return (_settings.UsePrimaryAccount && HasDay(_settings.PrimaryWorkHoursArray))
+                || ((_settings.UsePersonalAccount || _settings.UseSecondaryAccount) && HasDay(_settings.SecondaryWorkHoursArray));
+        }
+
+        /// <summary>How much of an external tracker a sync reads.</summary>
+        private enum ExternalSyncScope
+        {
+            Full,
+            Incremental
+        }
+
+        public bool IsExternalTaskSyncEnabled => ExternalTaskSync.IsEnabled(_settings);
+
+        // The account a tracker's tasks go to: the chosen one when it is a configured account in
+        // use, otherwise none.
+        private string ResolveExternalTaskAccount(string targetAccount)
+        {
+            if (string.IsNullOrEmpty(targetAccount)) return null;
+            return GetConfiguredAccounts().Any(a => string.Equals(a.EntryId, targetAccount, StringComparison.OrdinalIgnoreCase))
+                ? targetAccount : null;
+        }
+
+        private bool ShouldSyncHubSpot(string accountEntryId) => !IsOffline && !string.IsNullOrEmpty(accountEntryId);
+
+        private bool ShouldSyncJira(string accountEntryId) => !IsOffline && !string.IsNullOrEmpty(accountEntryId);
+
+        // The settings hold only the account each tracker's tasks go to, not a connection to the
+        // tracker, so there is nothing to read from: the sync is skipped with its reason.
+        private bool TrySyncHubspotTasks(Microsoft.Office.Interop.Outlook.Folder folder, out string skipMessage,
+            ExternalSyncScope scope, DateTime? modifiedSince, out bool changed)
+        {
+            changed = false;
+            skipMessage = "HubSpot tasks were not synchronised: no HubSpot connection is configured.";
+            return false;
+        }
+
+        private bool TrySyncJiraTasks(Microsoft.Office.Interop.Outlook.Folder folder, out string skipMessage,
+            ExternalSyncScope scope, DateTime? modifiedSince, out bool changed)
+        {
+            changed = false;
+            skipMessage = "Jira tasks were not synchronised: no Jira connection is configured.";
+            return false;
+        }
+
         public bool SyncExternalTasksIncremental(DateTime? modifiedSince)
         {
             if (!IsExternalTaskSyncEnabled)

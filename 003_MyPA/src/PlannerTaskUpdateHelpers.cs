@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 using MyPA;
 using MyPA.MachineLearning;
 using MyPA.Planning;

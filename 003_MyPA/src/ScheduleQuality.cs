@@ -271,7 +271,7 @@ namespace MyPA
                     quality.Churn += ChurnWeight;
 
                 // A 30-minute deep-work block adds half the weight: 1 − 30 / 60 = 0.5.
-                if (block.Task.Intensity == TaskIntensityLevel.DeepWork && block.Minutes < DeepWorkBlockMinutes)
+                if (block.Task.Intensity == (int)TaskIntensity.High && block.Minutes < DeepWorkBlockMinutes)
                     quality.ShortDeepWork += CrumbWeight * (1 - (double)block.Minutes / DeepWorkBlockMinutes);
             }
 

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.Office.Interop.Outlook;
 using MyPA.MachineLearning;
 using Newtonsoft.Json;
+using Exception = System.Exception;
 
 namespace MyPA
 {

@@ -9,11 +9,8 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
-using MyPA.LLM;
-using MyPA.Meetings;
 using MyPA.Mail;
 using MyPA.Mail.Reader;
-using MyPA.Outlook;
 using MyPA.Planning;
 using HtmlAgilityPack;
 using Microsoft.Office;
@@ -647,7 +644,7 @@ namespace MyPA
             var source = sourceEntryId != null ? OfflineMail?.Find(sourceEntryId) ?? OfflineInboxRow(sourceEntryId) : null;
             // Only a new email may be created without a source. Any other kind whose source is
             // unknown gives null.
-            if (kind != MailComposeKind.NewEmail && source == null)
+            if (kind != MailComposeKind.New && source == null)
             {
                 return null;
             }
@@ -817,8 +814,8 @@ namespace MyPA
                 HasQuote = MailComposeHtml.HasQuote(html),
                 IsMeetingResponse = _offlineResponses.Contains(entryId),
                 Subject = row.Subject ?? string.Empty,
-                To = Semicolons(row.To),
-                Cc = Semicolons(row.Cc),
+                To = SplitList(row.To),
+                Cc = SplitList(row.Cc),
                 Files = row.HasAttachments ? OfflineFiledContent(row).Attachments : Array.Empty<MessageAttachment>(),
                 SendAt = row.DeferredUntil,
                 Importance = _offlineImportance.TryGetValue(entryId, out var importance) ? importance : MailImportance.Normal

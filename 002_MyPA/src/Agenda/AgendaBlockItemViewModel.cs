@@ -89,7 +89,7 @@ internal sealed class AgendaBlockItemViewModel : INotifyPropertyChanged
 
         Title = task?.Title ?? string.Empty;
         // A checkpoint step or a completed task never gets due text, even when a due date is set.
-        var canBecomeDue = task is not null && task.Type != OutlookTaskType.CheckpointStep && task.Status != OutlookTaskStatus.Completed;
+        var canBecomeDue = task is not null && task.Type != OutlookTaskType.CheckpointStep && task.Status != (int)Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete;
         var dueDate = task is null ? (DateTime?)null : TargetDateText.FromTask(task.DueDate);
         var dueText = canBecomeDue ? TargetDateText.Due(dueDate, DateTime.Today) : string.Empty;
         var hasTimeStatus = task is not null && task.Type != OutlookTaskType.CheckpointStep;
@@ -145,10 +145,10 @@ internal sealed class AgendaBlockItemViewModel : INotifyPropertyChanged
 
     private static MyPA.Contacts.ContactChipViewModel Chip(CardPeople.CardPerson person) =>
         person.Person is not null
-            ? MyPA.Contacts.ContactChipViewModel.ForPerson(person.Person)
+            ? MyPA.Contacts.ContactChipViewModel.ForPerson(person.Person, null, false)
             : person.Key is not null
-                ? MyPA.Contacts.ContactChipViewModel.ForKey(person.Key)
-                : MyPA.Contacts.ContactChipViewModel.ForName(person.Reference);
+                ? MyPA.Contacts.ContactChipViewModel.ForKey(person.Key, false)
+                : MyPA.Contacts.ContactChipViewModel.ForName(person.Reference, null);
 
     public string MorePeopleText => People.More > 0 ? "+" + People.More : null;
 
@@ -297,7 +297,7 @@ internal sealed class AgendaBlockItemViewModel : INotifyPropertyChanged
     public bool IsCommute => _highlightAsCommute;
 
     public bool IsCompleted => _task is not null
-                               && _task.Status == OutlookTaskStatus.Completed;
+                               && _task.Status == (int)Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete;
 
     internal AgendaBlockViewModel Block => _block;
 
@@ -397,7 +397,7 @@ internal sealed class AgendaBlockItemViewModel : INotifyPropertyChanged
     public CompletionRequest BuildCompletionRequest(DateTime now) => new()
     {
         Title = Title,
-        Facts = DurationSource.For(_task, now, workedToday: true),
+        Facts = DurationSource.For(_task, now, sittingEnds: true),
         Status = _completionStatus,
         SpentMinutes = _completionMinutesSpent,
         LeftMinutes = _completionTimeLeftMinutes,
@@ -604,7 +604,7 @@ internal sealed class AgendaBlockItemViewModel : INotifyPropertyChanged
     public Visibility PartialIndicatorVisibility =>
         IsPartial && CardVisibility == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
 
-    private bool IsHighPriority => _task?.Priority >= OutlookTaskImportance.IMPORTANCE_HIGH;
+    private bool IsHighPriority => _task?.Priority >= (int)Microsoft.Office.Interop.Outlook.OlImportance.olImportanceHigh;
 
     public void RefreshState()
     {

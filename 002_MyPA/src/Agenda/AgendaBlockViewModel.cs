@@ -158,8 +158,8 @@ namespace MyPA.Agenda
 
             if (orderedTasks.Count > 0)
             {
-                bool hasWorkTasks = orderedTasks.Any(entry => entry.Task?.Type == OutlookTaskType.Recurring);
-                bool hasOtherTasks = orderedTasks.Any(entry => entry.Task != null && entry.Task.Type != OutlookTaskType.Recurring);
+                bool hasWorkTasks = orderedTasks.Any(entry => entry.Task?.Recurring == true);
+                bool hasOtherTasks = orderedTasks.Any(entry => entry.Task != null && !entry.Task.Recurring);
 
                 foreach (var entry in orderedTasks)
                 {
@@ -167,7 +167,7 @@ namespace MyPA.Agenda
                     int minutes = entry.Minutes;
                     // A recurring task is flagged as work only when the block mixes recurring and
                     // non-recurring tasks; a block of only one kind flags nothing.
-                    bool isWorkTask = hasWorkTasks && hasOtherTasks && task?.Type == OutlookTaskType.Recurring;
+                    bool isWorkTask = hasWorkTasks && hasOtherTasks && task?.Recurring == true;
                     Items.Add(new AgendaBlockItemViewModel(this, task, minutes, isWorkTask));
                 }
             }
@@ -391,7 +391,7 @@ namespace MyPA.Agenda
         public TimelineContentTier ContentTier => TimelineContentTiers.ForHeight(CanvasHeight);
 
         public Visibility TimeRangeVisibility =>
-            TimelineContentTiers.Includes(ContentTier, TimelineContentTier.Compact) ? Visibility.Visible : Visibility.Collapsed;
+            TimelineContentTiers.Includes(ContentTier, TimelineContentTier.TitleAndTime) ? Visibility.Visible : Visibility.Collapsed;
 
         public Visibility LocationVisibility =>
             !Appointment.Generated && !string.IsNullOrWhiteSpace(Location) && TimelineContentTiers.Includes(ContentTier, TimelineContentTier.Full)

@@ -571,8 +571,8 @@ namespace MyPA.Agenda
                     b.Start,
                     b.End,
                     b.Appointment?.Generated == true
-                        ? MyPA.Tasks.DayStripKind.GeneratedTasks
-                        : MyPA.Tasks.DayStripKind.Committed))
+                        ? MyPA.Tasks.DayStripKind.TaskBlock
+                        : MyPA.Tasks.DayStripKind.Meeting))
                 .ToList();
 
             DayStrip = MyPA.Tasks.DayStripBuilder.Build(window.start, window.end, intervals);

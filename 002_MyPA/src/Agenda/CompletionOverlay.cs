@@ -47,7 +47,7 @@ namespace MyPA.Agenda
 
             if (_panel == null)
             {
-                _panel = new CompletionPanel(appointment: true)
+                _panel = new CompletionPanel(compact: true)
                 {
                     // ListBox can give this element an infinite Width constraint.
                     Width = double.NaN,

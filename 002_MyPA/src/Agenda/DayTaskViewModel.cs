@@ -75,7 +75,7 @@ namespace MyPA.Agenda
                     return;
 
                 if (_isSelected)
-                    _owner.SetHighlightedTask(Task.Id, highlightLinkedAppointments: true);
+                    _owner.SetHighlightedTask(Task.Id, revealBlock: true);
                 else
                     _owner.ClearHighlightedTask(Task.Id);
             }
@@ -293,7 +293,7 @@ namespace MyPA.Agenda
                 if (due == null)
                     continue;
 
-                bool complete = task.Status == Outlook.OlTaskStatus.olTaskComplete;
+                bool complete = task.Status == (int)Outlook.OlTaskStatus.olTaskComplete;
                 bool dueInView = due.Value == viewDate;
                 bool overdueInView = isTodayView && due.Value < today && !complete;
                 if (!dueInView && !overdueInView)

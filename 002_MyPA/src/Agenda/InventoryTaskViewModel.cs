@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Media;
 using MyPA.Tasks;
 using Microsoft.Office.Interop.Outlook;
+using Exception = System.Exception;
 
 namespace MyPA.Agenda
 {

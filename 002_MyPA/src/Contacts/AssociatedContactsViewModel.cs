@@ -150,7 +150,7 @@ namespace MyPA.Contacts
                 case ContactRole.From: return "From";
                 case ContactRole.To: return "To";
                 case ContactRole.Cc: return "Cc";
-                case ContactRole.Host: return "Host";
+                case ContactRole.Organizer: return "Host";
                 // Roles not listed here give no label, so those chips land in the With group.
                 default: return null;
             }

@@ -9,7 +9,7 @@ namespace MyPA.Contacts
     /// </summary>
     internal sealed class ComposeFile
     {
-        public ComposeFile(string name, string path, long size, string fromEmail)
+        public ComposeFile(string name, string path, long size, string fromEmail = null)
         {
             Name = name;
             Path = path;

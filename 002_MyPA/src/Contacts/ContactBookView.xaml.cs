@@ -406,7 +406,7 @@ namespace MyPA.Contacts
                 Window.GetWindow(this), card.EntryId, mailbox: null,
                 owner: owner, fromAddress: null, subject: card.Title,
                 received: hit == null ? card.Task?.CreatedDate ?? DateTime.Now : hit.When,
-                threadKey: null);
+                preview: null);
         }
 
         private void ItemOpenInOutlook_Click(object sender, RoutedEventArgs e)

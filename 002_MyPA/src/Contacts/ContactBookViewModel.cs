@@ -72,8 +72,8 @@ namespace MyPA.Contacts
             _dispatcher = dispatcher ?? Dispatcher.CurrentDispatcher;
             _headers = new Dictionary<ContactSection, ContactSectionHeaderViewModel>
             {
-                [ContactSection.People] = new ContactSectionHeaderViewModel(ContactSection.People),
-                [ContactSection.Shared] = new ContactSectionHeaderViewModel(ContactSection.Shared),
+                [ContactSection.Active] = new ContactSectionHeaderViewModel(ContactSection.Active),
+                [ContactSection.Everyone] = new ContactSectionHeaderViewModel(ContactSection.Everyone),
             };
             // Rows are identified by ContactRow.Key. 512 is passed to VirtualizingItemSource as a
             // constructor value.
@@ -223,7 +223,7 @@ namespace MyPA.Contacts
         public string SelectionText => _selection.Count == 1 ? "1 selected" : string.Format("{0:N0} selected", _selection.Count);
         public bool CanMerge => _selection.Count > 1;
         public bool CanSplit => _selection.Count == 1 && _selection[0].MergeGroupId != null;
-        public bool CanSaveToContacts => _selection.Count > 0 && _selection.All(p => p.Source == ContactSource.MailHistory);
+        public bool CanSaveToContacts => _selection.Count > 0 && _selection.All(p => p.Source == ContactSource.FoundInMail);
         public bool CanUnhide => _selection.Count > 0 && _selection.All(p => p.IsHidden);
         public bool CanOpenInOutlook => _selection.Count == 1 && _selection[0].OutlookEntryId != null
             && !_selection[0].OutlookEntryId.StartsWith("provisional:", StringComparison.Ordinal);
@@ -500,7 +500,7 @@ namespace MyPA.Contacts
                 // TryGetBuilt therefore have to go through RowKeyOf, not the person key.
                 _rowKeyOf[row.Person.Key] = row.Key;
                 _ordered.Add(row.Person);
-                if (row.Section == ContactSection.Shared)
+                if (row.Section == ContactSection.Everyone)
                 {
                     _alphabetical.Add(row.Person);
                 }
@@ -508,7 +508,7 @@ namespace MyPA.Contacts
                 {
                     _rowKeyOf[row.Second.Key] = row.Key;
                     _ordered.Add(row.Second);
-                    if (row.Section == ContactSection.Shared)
+                    if (row.Section == ContactSection.Everyone)
                     {
                         _alphabetical.Add(row.Second);
                     }
@@ -533,7 +533,7 @@ namespace MyPA.Contacts
             // shown, so "shown of total" compares like with like. For example, with 120 people of
             // whom 1 is self and 4 are hidden, and hidden people not shown, the total is 115.
             int total = _book.People.Count(p => !p.IsSelf && (_showHidden || !p.IsHidden));
-            int saved = _ordered.Count(p => p.Source == ContactSource.Outlook);
+            int saved = _ordered.Count(p => p.Source == ContactSource.OutlookContacts);
             // Everything in view that is not an Outlook contact is counted as found in sent mail.
             // With 40 shown and 25 saved, that gives 15.
             int mail = shown - saved;
@@ -548,8 +548,8 @@ namespace MyPA.Contacts
             // With both source boxes cleared, the filter falls back to All rather than showing
             // nobody.
             ContactSourceFilter sources = _showInContacts && _showFoundInMail ? ContactSourceFilter.All
-                : _showInContacts ? ContactSourceFilter.OutlookOnly
-                : _showFoundInMail ? ContactSourceFilter.MailOnly
+                : _showInContacts ? ContactSourceFilter.InContacts
+                : _showFoundInMail ? ContactSourceFilter.FoundInMail
                 : ContactSourceFilter.All;
             return new ContactFilter(
                 accountEntryId: _account == null || _account.IsAll ? null : _account.Value,
@@ -559,8 +559,8 @@ namespace MyPA.Contacts
                 organisation: _organisation == null || _organisation.IsAll || _organisation.IsNone ? null : _organisation.Value,
                 organisationIsNone: _organisation?.IsNone ?? false,
                 searchText: _searchText,
-                sources: sources,
-                includeHidden: _showHidden);
+                source: sources,
+                showHidden: _showHidden);
         }
 
         private void OrderChanged()
@@ -760,10 +760,10 @@ namespace MyPA.Contacts
             {
                 return;
             }
-            List<Contact> outlook = selection.Where(p => p.Source == ContactSource.Outlook).ToList();
+            List<Contact> outlook = selection.Where(p => p.Source == ContactSource.OutlookContacts).ToList();
             // Mail-history people who are already hidden have nothing left to do, and a selection
             // made only of them shows no prompt.
-            List<Contact> mail = selection.Where(p => p.Source == ContactSource.MailHistory && !p.IsHidden).ToList();
+            List<Contact> mail = selection.Where(p => p.Source == ContactSource.FoundInMail && !p.IsHidden).ToList();
             List<string> parts = new List<string>();
             if (outlook.Count > 0)
             {
@@ -838,7 +838,7 @@ namespace MyPA.Contacts
             {
                 return;
             }
-            List<Contact> saved = picked.Where(p => p.Source == ContactSource.Outlook).ToList();
+            List<Contact> saved = picked.Where(p => p.Source == ContactSource.OutlookContacts).ToList();
             // A saved contact's name wins. Otherwise the most recently seen person's name is used,
             // and people never seen sort last.
             string name = saved.FirstOrDefault()?.DisplayName
@@ -892,12 +892,12 @@ namespace MyPA.Contacts
                 return;
             }
             // Mined contacts carry their category in the decisions; saved ones are written to Outlook below.
-            List<string> mined = picked.Where(p => p.Source == ContactSource.MailHistory).SelectMany(p => p.Addresses).ToList();
+            List<string> mined = picked.Where(p => p.Source == ContactSource.FoundInMail).SelectMany(p => p.Addresses).ToList();
             if (mined.Count > 0)
             {
                 ContactSync.ChangeDecisions(d => d.SetCategory(mined, category));
             }
-            foreach (Contact person in picked.Where(p => p.Source == ContactSource.Outlook && p.OutlookEntryId != null))
+            foreach (Contact person in picked.Where(p => p.Source == ContactSource.OutlookContacts && p.OutlookEntryId != null))
             {
                 // An empty string, not null, is written to Outlook when the category is cleared.
                 await ContactSync.SetContactCategoryAsync(person.OutlookEntryId, person.OutlookAccountEntryId, category ?? string.Empty).ConfigureAwait(true);
@@ -906,7 +906,7 @@ namespace MyPA.Contacts
 
         public async void SaveToContacts()
         {
-            List<Contact> mined = _selection.Where(p => p.Source == ContactSource.MailHistory).ToList();
+            List<Contact> mined = _selection.Where(p => p.Source == ContactSource.FoundInMail).ToList();
             if (mined.Count == 0 || Host == null)
             {
                 return;

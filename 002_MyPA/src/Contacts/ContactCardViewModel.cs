@@ -108,7 +108,7 @@ namespace MyPA.Contacts
         {
             get
             {
-                return _person.Source == ContactSource.OutlookAddressBook
+                return _person.Source == ContactSource.OutlookContacts
                     ? "In your Outlook contacts."
                     : "Found in your mail - not saved as a contact.";
             }
@@ -119,7 +119,7 @@ namespace MyPA.Contacts
         /// <summary>True for someone saved in Outlook.</summary>
         public bool IsInContacts
         {
-            get { return _person.Source == ContactSource.OutlookAddressBook; }
+            get { return _person.Source == ContactSource.OutlookContacts; }
         }
 
         /// <summary>

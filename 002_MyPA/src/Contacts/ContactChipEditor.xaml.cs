@@ -36,6 +36,47 @@ namespace MyPA.Contacts
 			DependencyProperty.Register(nameof(Inline), typeof(bool), typeof(ContactChipEditor),
 				new PropertyMetadata(false, (d, e) => ((ContactChipEditor)d).ApplyInline()));
 
+		public static readonly DependencyProperty HasTabProperty =
+			DependencyProperty.Register(nameof(HasTab), typeof(bool), typeof(ContactChipEditor), new PropertyMetadata(false));
+
+		public static readonly DependencyProperty FirstTabProperty =
+			DependencyProperty.Register(nameof(FirstTab), typeof(UIElement), typeof(ContactChipEditor), new PropertyMetadata(null));
+
+		public static readonly DependencyProperty NextTabProperty =
+			DependencyProperty.Register(nameof(NextTab), typeof(UIElement), typeof(ContactChipEditor), new PropertyMetadata(null));
+
+		/// <summary>Whether Tab in the box leaves for <see cref="NextTab"/>, and Shift+Tab for <see cref="FirstTab"/>.</summary>
+		public bool HasTab
+		{
+			get => (bool)GetValue(HasTabProperty);
+			set => SetValue(HasTabProperty, value);
+		}
+
+		/// <summary>Where Shift+Tab goes.</summary>
+		public UIElement FirstTab
+		{
+			get => (UIElement)GetValue(FirstTabProperty);
+			set => SetValue(FirstTabProperty, value);
+		}
+
+		/// <summary>Where Tab goes.</summary>
+		public UIElement NextTab
+		{
+			get => (UIElement)GetValue(NextTabProperty);
+			set => SetValue(NextTabProperty, value);
+		}
+
+		public static readonly DependencyProperty ChipTooltipProperty =
+			DependencyProperty.Register(nameof(ChipTooltip), typeof(string), typeof(ContactChipEditor),
+				new PropertyMetadata(null));
+
+		/// <summary>What a person's chip says a click on their name does; nothing when unset.</summary>
+		public string ChipTooltip
+		{
+			get => (string)GetValue(ChipTooltipProperty);
+			set => SetValue(ChipTooltipProperty, value);
+		}
+
 		/// <summary>What is shown while nobody has been added.</summary>
 		public string NobodyText
 		{
@@ -134,6 +175,14 @@ namespace MyPA.Contacts
 
 				case Key.Return:
 					model.Commit(); e.Handled = true; break;
+
+				// A person half typed is taken before the focus leaves the box.
+				case Key.Tab when HasTab:
+					if (!string.IsNullOrEmpty(QueryBox.Text)) model.Commit();
+					UIElement to = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? FirstTab : NextTab;
+					if (to is ContactChipEditor editor) { editor.FocusQuery(); e.Handled = true; }
+					else if (to != null) e.Handled = to.Focus();
+					break;
 
 				// Backspace removes a chip only when nothing is typed; otherwise it deletes a
 				// character as usual.

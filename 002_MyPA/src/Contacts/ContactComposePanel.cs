@@ -487,13 +487,13 @@ namespace MyPA.Contacts
         /// <summary>
         /// person must not be null.
         /// </summary>
-        public static ContactChipViewModel ForPerson(Contact person, string roleLabel, bool canRemove) =>
+        public static ContactChipViewModel ForPerson(Contact person, string roleLabel = null, bool canRemove = false) =>
             new ContactChipViewModel(person.Key, person.DisplayName, person.PrimaryAddress, roleLabel, canRemove);
 
         /// <summary>
         /// The key doubles as the address, and with no name it is also what is shown.
         /// </summary>
-        public static ContactChipViewModel ForKey(string key, bool canRemove) =>
+        public static ContactChipViewModel ForKey(string key, bool canRemove = false) =>
             new ContactChipViewModel(key, null, key, null, canRemove);
 
         // The person who sent the message being replied to, and who is fixed. The key is
@@ -505,7 +505,7 @@ namespace MyPA.Contacts
         /// There is no key or address, so colour and initials come from the name alone, and the
         /// chip cannot be removed.
         /// </summary>
-        public static ContactChipViewModel ForName(ContactRef reference, string roleLabel) =>
+        public static ContactChipViewModel ForName(ContactRef reference, string roleLabel = null) =>
             new ContactChipViewModel(null, reference.DisplayName, null, roleLabel, false);
 
         private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null) =>

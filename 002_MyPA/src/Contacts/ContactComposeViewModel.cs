@@ -73,11 +73,11 @@ namespace MyPA.Contacts
             {
                 new FollowUpOption(FollowUpWhen.Today, "Today"),
                 new FollowUpOption(FollowUpWhen.Tomorrow, "Tomorrow"),
-                new FollowUpOption(FollowUpWhen.InAWeek, "This week"),
-                new FollowUpOption(FollowUpWhen.InTwoWeeks, "Next week"),
-                new FollowUpOption(FollowUpWhen.InAMonth, "This month"),
-                new FollowUpOption(FollowUpWhen.InTwoMonths, "Next month"),
-                new FollowUpOption(FollowUpWhen.OnADate, "On a date…"),
+                new FollowUpOption(FollowUpWhen.ThisWeek, "This week"),
+                new FollowUpOption(FollowUpWhen.NextWeek, "Next week"),
+                new FollowUpOption(FollowUpWhen.ThisMonth, "This month"),
+                new FollowUpOption(FollowUpWhen.NextMonth, "Next month"),
+                new FollowUpOption(FollowUpWhen.OnDate, "On a date…"),
             };
             // Tomorrow is the starting follow-up, matching the fallback used in Intent.
             _followUp = FollowUpOptions[1];
@@ -538,7 +538,7 @@ namespace MyPA.Contacts
         {
             get
             {
-                return _afterSend == AfterSend.FollowUp && _followUp?.When == FollowUpWhen.OnADate
+                return _afterSend == AfterSend.FollowUp && _followUp?.When == FollowUpWhen.OnDate
                     ? Visibility.Visible
                     : Visibility.Collapsed;
             }

@@ -26,7 +26,7 @@ namespace MyPA.Contacts
             Section = section;
             // Only the Names section is titled "Active now"; every other section is titled
             // "Everyone else".
-            Title = section == ContactSection.Names ? "Active now" : "Everyone else";
+            Title = section == ContactSection.Active ? "Active now" : "Everyone else";
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -153,7 +153,7 @@ namespace MyPA.Contacts
         public OutlookAppointment Appointment { get; private set; }
 
         /// <summary>True for a mail hit, or for a task flagged on a received or sent email.</summary>
-        public bool IsEmail => Mail != null || (Task != null && (Task.Type == OutlookTaskType.MailItem || Task.Type == OutlookTaskType.SentMailItem));
+        public bool IsEmail => Mail != null || (Task != null && (Task.Type == OutlookTaskType.ReceivedEmail || Task.Type == OutlookTaskType.SentEmail));
 
         /// <summary>Only an email card offers <b>Open email</b>.</summary>
         public Visibility EmailOpenVisibility => IsEmail ? Visibility.Visible : Visibility.Collapsed;
@@ -195,8 +195,8 @@ namespace MyPA.Contacts
             // Recurrence takes priority over the mail type, so a recurring flagged email shows the
             // recurring glyph.
             if (task.Recurring) { glyph = RecurringGlyph; glyphTooltip = "Recurring task"; }
-            else if (task.Type == OutlookTaskType.MailItem) { glyph = MailTaskGlyph; glyphTooltip = "Flagged email"; }
-            else if (task.Type == OutlookTaskType.SentMailItem) { glyph = SentGlyph; glyphTooltip = "Flagged sent email"; }
+            else if (task.Type == OutlookTaskType.ReceivedEmail) { glyph = MailTaskGlyph; glyphTooltip = "Flagged email"; }
+            else if (task.Type == OutlookTaskType.SentEmail) { glyph = SentGlyph; glyphTooltip = "Flagged sent email"; }
             else { glyph = TaskGlyph; glyphTooltip = "Task"; }
 
             string detail;
@@ -458,7 +458,7 @@ namespace MyPA.Contacts
 
         public string SourceText =>
             Person == null ? null
-            : Person.Source == ContactSource.Outlook ? "In your Outlook contacts"
+            : Person.Source == ContactSource.OutlookContacts ? "In your Outlook contacts"
             : Person.IsHidden ? "Hidden - found in your mail" : "Found in your mail - not saved";
         public string Category => Person?.Category;
         /// <summary>

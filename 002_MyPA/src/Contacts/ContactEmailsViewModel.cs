@@ -86,8 +86,8 @@ sealed class ContactEmailsViewModel : INotifyPropertyChanged
 		Directions =
 		[
 			new("Sent and received", MailDirection.Both),
-			new("From them", MailDirection.From),
-			new("To them", MailDirection.To),
+			new("From them", MailDirection.Received),
+			new("To them", MailDirection.Sent),
 		];
 		_period = Periods[0];
 		_direction = Directions[0];

@@ -9,7 +9,7 @@ namespace MyPA.Contacts
     /// </summary>
     internal sealed class SendOption
     {
-        public SendOption(string label, DateTime? at, bool isCustom = false)
+        public SendOption(string label, DateTime? at = null, bool isCustom = false)
         {
             Label = label;
             // A null time is allowed, for an option that has no fixed send time.

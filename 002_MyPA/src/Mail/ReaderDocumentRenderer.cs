@@ -354,11 +354,11 @@ namespace MyPA.Mail
             {
                 ReaderBlock block = source[i];
 
-                if (block.Kind == ReaderBlockKind.TableCell)
+                if (block.Kind == ReaderBlockKind.TableRow)
                 {
                     // A table is the run of consecutive cell paragraphs.
                     int end = i;
-                    while (end < to && source[end].Kind == ReaderBlockKind.TableCell) end++;
+                    while (end < to && source[end].Kind == ReaderBlockKind.TableRow) end++;
                     built.Add(TableOf(source, i, end, plain, muted, facts: false));
                     // The index moves to the last cell of the table, so the loop's increment
                     // resumes at the first block after it.
@@ -382,7 +382,7 @@ namespace MyPA.Mail
 
         private static Block BlockOf(ReaderBlock block, bool plain, bool muted)
         {
-            if (block.Kind == ReaderBlockKind.Separator)
+            if (block.Kind == ReaderBlockKind.Rule)
                 return RuleBlock(new Thickness(0, 4, 0, ParagraphGap));
 
             if (block.Kind == ReaderBlockKind.QuotedHeader)
@@ -410,7 +410,7 @@ namespace MyPA.Mail
                 // before the text.
                 paragraph.Inlines.Add(new Run((block.Marker ?? "•") + "\u2002"));
             }
-            else if (block.Kind == ReaderBlockKind.Code)
+            else if (block.Kind == ReaderBlockKind.Preformatted)
             {
                 paragraph.FontFamily = Mono;
                 paragraph.FontSize = 13.5;
@@ -647,12 +647,12 @@ namespace MyPA.Mail
             {
                 switch (Reply) {
                     case MyPA.Mail.Reader.MeetingReply.Accept:
-                        return MailComposeKind.Accept;
+                        return MailComposeKind.AcceptMeeting;
                     case MyPA.Mail.Reader.MeetingReply.Tentative:
-                        return MailComposeKind.Tentative;
+                        return MailComposeKind.TentativeMeeting;
                     default:
                         // Any reply other than Accept or Tentative composes a decline.
-                        return MailComposeKind.Decline;
+                        return MailComposeKind.DeclineMeeting;
                 }
             }
         }

@@ -224,7 +224,7 @@ namespace MyPA.Mail
                 MeetingResponseRequested(this, new MeetingResponseRequest(
                     reply, _model.EntryId, _model.StoreId));
             else
-                _model.AnswerMeeting(reply, MeetingReplyMode.EditBeforeSending);
+                _model.AnswerMeeting(reply, MeetingReplyMode.Edit);
         }
 
         /// <summary>"Open in outlook"</summary>
@@ -621,12 +621,12 @@ namespace MyPA.Mail
         private void MeetingDayPlan_Click(object sender, RoutedEventArgs e) => _model.ShowMeetingInDayPlan();
 
         private void MeetingRemove_Click(object sender, RoutedEventArgs e) =>
-            _model.AnswerMeeting(MeetingReply.Remove, MeetingReplyMode.SendNow);
+            _model.AnswerMeeting(MeetingReply.RemoveFromCalendar, MeetingReplyMode.Send);
 
         private void MeetingPropose_Click(object sender, RoutedEventArgs e) => _model.ProposeNewTime();
 
         private void MeetingAcceptProposal_Click(object sender, RoutedEventArgs e) =>
-            _model.AnswerMeeting(MeetingReply.AcceptProposal, MeetingReplyMode.SendNow);
+            _model.AnswerMeeting(MeetingReply.AcceptProposal, MeetingReplyMode.Send);
 
         private void MeetingMenu_Click(object sender, RoutedEventArgs e)
         {
@@ -640,7 +640,7 @@ namespace MyPA.Mail
             var menu = new ContextMenu { PlacementTarget = button, Placement = PlacementMode.Bottom };
             menu.Items.Add(MeetingMenuItem("Edit the response before sending…", () => EditResponse(reply)));
             menu.Items.Add(MeetingMenuItem("Send the response now", () =>
-                _model.AnswerMeeting(reply, MeetingReplyMode.SendNow)));
+                _model.AnswerMeeting(reply, MeetingReplyMode.Send)));
             menu.Items.Add(MeetingMenuItem("Do not send a response", () =>
                 _model.AnswerMeeting(reply, MeetingReplyMode.DoNotSend)));
             menu.IsOpen = true;

@@ -230,11 +230,10 @@ namespace MyPA.Tasks
         {
             switch (status)
             {
-                case CardCompletionStatus.Closed:
+                case CardCompletionStatus.Done:
                     return OlTaskStatus.olTaskComplete;
-                case CardCompletionStatus.Cancelled:
-                    // Cancelled cards are stored as waiting, not deferred, and any status not
-                    // listed maps to in progress.
+                case CardCompletionStatus.Waiting:
+                    // Any status not listed maps to in progress.
                     return OlTaskStatus.olTaskWaiting;
                 default:
                     return OlTaskStatus.olTaskInProgress;
@@ -387,7 +386,7 @@ namespace MyPA.Tasks
             Planner p = Planner.Singleton;
             if (p == null || task == null || string.IsNullOrEmpty(task.Id)) return false;
             // A flagged item is not deleted. Only its flag is cleared, and it is not archived.
-            if (task.Type == OutlookTaskType.Flagged)
+            if (Planner.IsEmailTask(task))
                 return ClearFlag(task, archive: false);
             p.Drain.DeleteTask(task.Id);
             return true;
@@ -397,7 +396,7 @@ namespace MyPA.Tasks
         {
             Planner p = Planner.Singleton;
             if (p == null || task == null || string.IsNullOrEmpty(task.Id)) return false;
-            p.Drain.ClearTaskFlag(task.Id, archive, archiveCategory: null, createdFrom: null);
+            p.Drain.ClearTaskFlag(task.Id, archive);
             return true;
         }
 
@@ -420,7 +419,7 @@ namespace MyPA.Tasks
                 DueDate = task.DueDate,
                 ReminderTime = task.ReminderTime,
                 CreatedDate = DateTime.Now,
-                Type = OutlookTaskType.OneOff,
+                Type = OutlookTaskType.Todo,
                 AccountEntryId = task.AccountEntryId,
                 TaskSetId = task.TaskSetId
             }, null);

@@ -38,7 +38,7 @@ namespace MyPA.Timesheet
                 _includePrimaryAccount = options?.IncludePrimaryAccount ?? true;
                 _includeSecondaryAccount = options?.IncludeSecondaryAccount ?? true;
                 _includePersonalAccount = options?.IncludePersonalAccount ?? true;
-                _policy = options?.MultiCategoryPolicy ?? TimesheetMultiCategoryPolicy.IncludeAll;
+                _policy = options?.MultiCategoryPolicy ?? TimesheetMultiCategoryPolicy.SplitEven;
                 _bufferBefore = options?.BufferBeforeMinutes ?? 0;
                 _bufferAfter = options?.BufferAfterMinutes ?? 0;
             }
@@ -505,16 +505,16 @@ namespace MyPA.Timesheet
             var segment = row.Segment;
             var indicator = ResolveCategoryIndicator(segment.PrimaryCategory);
 
-            var isMeasured = segment.Flags.HasFlag(TimesheetSegmentFlags.Measured);
+            var isMeasured = segment.Flags.HasFlag(TimesheetSegmentFlags.ActualLog);
             // Only a segment with a work-log entry has a task record to edit.
-            var isWorkLog = segment.Flags.HasFlag(TimesheetSegmentFlags.HasWorkLogEntry);
+            var isWorkLog = segment.Flags.HasFlag(TimesheetSegmentFlags.ActualLog);
             var isAllDay = segment.Flags.HasFlag(TimesheetSegmentFlags.AllDay);
             var row2 = new TimesheetEntryRowViewModel
             {
                 Key = "seg|" + (string.IsNullOrEmpty(segment.Id) ? row.Start.Ticks + "|" + segment.Title : segment.Id),
                 IsGap = false,
                 SegmentType = segment.Type,
-                IsDerived = segment.Flags.HasFlag(TimesheetSegmentFlags.Derived),
+                IsDerived = segment.Flags.HasFlag(TimesheetSegmentFlags.ExtraTime),
                 SourceTitle = string.IsNullOrWhiteSpace(segment.Title) ? "(untitled)" : segment.Title.Trim(),
                 SourceCategory = string.IsNullOrWhiteSpace(segment.PrimaryCategory) ? null : segment.PrimaryCategory,
                 Start = row.Start,
@@ -534,7 +534,7 @@ namespace MyPA.Timesheet
                 Accent = AccentFor(segment.Type),
                 IsMeasured = isMeasured,
                 MeasuredVisibility = isMeasured ? Visibility.Visible : Visibility.Collapsed,
-                OverlapVisibility = segment.Flags.HasFlag(TimesheetSegmentFlags.Overlapping) ? Visibility.Visible : Visibility.Collapsed
+                OverlapVisibility = segment.Flags.HasFlag(TimesheetSegmentFlags.Overlap) ? Visibility.Visible : Visibility.Collapsed
             };
             row2.RefreshSignature();
             return row2;
@@ -610,8 +610,8 @@ namespace MyPA.Timesheet
                 });
             }
 
-            Add("Tasks", summary.TaskMinutes, TimesheetSegmentType.Task);
-            Add("Email", summary.EmailMinutes, TimesheetSegmentType.Email);
+            Add("Tasks", summary.TaskMinutes, TimesheetSegmentType.TaskWork);
+            Add("Email", summary.EmailMinutes, TimesheetSegmentType.EmailProcessing);
             Add("Planning", summary.PlanningMinutes, TimesheetSegmentType.Planning);
             Add("Meetings", summary.MeetingMinutes, TimesheetSegmentType.Meeting);
             Add("Lunch", summary.LunchMinutes, TimesheetSegmentType.Lunch);
@@ -684,9 +684,9 @@ namespace MyPA.Timesheet
         {
             switch (type)
             {
-                case TimesheetSegmentType.Task:
+                case TimesheetSegmentType.TaskWork:
                     return TaskFill;
-                case TimesheetSegmentType.Email:
+                case TimesheetSegmentType.EmailProcessing:
                     return EmailFill;
                 case TimesheetSegmentType.Planning:
                     return PlanningFill;
@@ -756,7 +756,7 @@ namespace MyPA.Timesheet
             _service = new TimesheetService(null);
             _selectedDate = DateTime.Today;
             _selectedView = TimesheetViewKind.Entries;
-            _selectedExportFormat = TimesheetExportFormat.Text;
+            _selectedExportFormat = TimesheetExportFormat.ChronologicalText;
             BuildAccountOptions();
             TimelineEntries = new ObservableCollection<TimesheetTimelineEntryViewModel>();
             TaskRows = new ObservableCollection<TimesheetTaskRowViewModel>();
@@ -1129,7 +1129,7 @@ namespace MyPA.Timesheet
                     Category = FormatCategory(segment.PrimaryCategory),
                     CategoryBrush = categoryIndicator.Background,
                     CategoryBorderBrush = categoryIndicator.Border,
-                    HasOverlap = segment.Flags.HasFlag(TimesheetSegmentFlags.Overlapping)
+                    HasOverlap = segment.Flags.HasFlag(TimesheetSegmentFlags.Overlap)
                 });
             }
         }
@@ -1324,7 +1324,7 @@ namespace MyPA.Timesheet
         {
             // Synthetic segments are labelled as extra meeting time before the type is checked,
             // whatever their type is.
-            if (segment != null && segment.Flags.HasFlag(TimesheetSegmentFlags.Synthetic))
+            if (segment != null && segment.Flags.HasFlag(TimesheetSegmentFlags.ExtraTime))
             {
                 return "Meeting · extra time";
             }
@@ -1336,7 +1336,7 @@ namespace MyPA.Timesheet
 
             return segment?.Type switch
             {
-                TimesheetSegmentType.Task => "Task",
+                TimesheetSegmentType.TaskWork => "Task",
                 TimesheetSegmentType.Meeting => "Meeting",
                 TimesheetSegmentType.Checkpoint => "Checkpoint",
                 TimesheetSegmentType.Lunch => "Lunch",
@@ -1381,17 +1381,17 @@ namespace MyPA.Timesheet
 
         /// <summary>
         /// Each view maps to a fixed export format. Views that are not listed, such as timeline and
-        /// meetings, copy as JSON.
+        /// meetings, copy as chronological text.
         /// </summary>
         private TimesheetExportFormat ResolveExportFormatForView()
         {
             return SelectedView switch
             {
-                TimesheetViewKind.Entries => TimesheetExportFormat.Csv,
-                TimesheetViewKind.Categories => TimesheetExportFormat.Tsv,
-                TimesheetViewKind.CategoryItems => TimesheetExportFormat.HtmlTable,
-                TimesheetViewKind.Tasks => TimesheetExportFormat.Text,
-                _ => TimesheetExportFormat.Json
+                TimesheetViewKind.Entries => TimesheetExportFormat.DayWithGapsText,
+                TimesheetViewKind.Categories => TimesheetExportFormat.CategoryTotalsTsv,
+                TimesheetViewKind.CategoryItems => TimesheetExportFormat.CategoryItemsTsv,
+                TimesheetViewKind.Tasks => TimesheetExportFormat.TaskTotalsTsv,
+                _ => TimesheetExportFormat.ChronologicalText
             };
         }
 

@@ -474,6 +474,45 @@ _snapshot = Build();
 			return latest;
 		}
 
+		/// <summary>
+		/// One person from one group of keys: the address-book entries name and file them, the
+		/// sightings and mined records date and count them, the decisions hide, merge and file them.
+		/// </summary>
+		private Contact BuildPerson(IReadOnlyList<string>members, Dictionary<string, List<AddressBookEntry>> entriesByKey, Dictionary<string, string> organisationByDomain) {
+			var key = members.OrderBy(k => k, StringComparer.Ordinal).First();
+			var entries = members.SelectMany(k => entriesByKey.TryGetValue(k, out var list) ? list : Enumerable.Empty<AddressBookEntry>())
+				.GroupBy(e => e.EntryId, StringComparer.Ordinal).Select(g => g.First())
+				.OrderBy(e => e.EntryId, StringComparer.Ordinal).ToList();
+			var entry = entries.FirstOrDefault();
+			var merge = _decisions.Merges.FirstOrDefault(g => g.Keys.Any(members.Contains));
+			
+			DateTime? lastSeen = null;
+			var messageCount = 0;
+			var accounts = new HashSet<string>(entries.Select(e => e.AccountEntryId).Where(a => !string.IsNullOrEmpty(a)), StringComparer.OrdinalIgnoreCase);
+			foreach ( var member in members) {
+				lastSeen = Later(lastSeen, LastSeenOf(member));
+				if ( _sightings.TryGetValue(member, out var sighting))
+					accounts.UnionWith(sighting.Accounts);
+				
+				if ( _mined.TryGetValue(member, out var record)) {
+					messageCount += record.MessageCount;
+					accounts.UnionWith(record.Accounts);
+				}
+			}
+			
+			var displayName = merge?.DisplayName ?? entries.Select(e => e.DisplayName).FirstOrDefault(n => n != null)
+				?? ObservedName(members) ?? key;
+			var organisation = entries.Select(e => e.CompanyName).FirstOrDefault(c => c != null)
+				?? OrganisationFromDomains(members, organisationByDomain)
+				?? OwnOrganisation(members, accounts, organisationByDomain);
+			var category = members.Select(k => _decisions.Categories.TryGetValue(k, out var filed) ? filed : null).FirstOrDefault(c => c != null)
+				?? entries.Select(e => e.Categories).FirstOrDefault(c => c != null);
+			var phones = entries.SelectMany(e => e.Phones).GroupBy(p => p.Digits, StringComparer.Ordinal).Select(g => g.First()).ToList();
+			return new Contact(key, displayName, members, entry != null ? ContactSource.OutlookContacts : ContactSource.FoundInMail,
+				entry?.EntryId, lastSeen, messageCount, members.Any(_decisions.HiddenKeys.Contains), merge?.Id, accounts.ToList(),
+				organisation, category, members.Any(_ownKeys.Contains), entry?.AccountEntryId, phones);
+		}
+		
 		private string ObservedName(IEnumerable<string>members) {
 			string best = null;
 			var bestAt = DateTime.MinValue;

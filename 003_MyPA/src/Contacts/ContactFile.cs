@@ -173,7 +173,7 @@ namespace MyPA.Contacts
 					// Null merge entries and merges without an id are skipped; the hidden list and
 					// categories are passed as read, possibly null.
 					return new ContactDecisions(
-						hidden: dto.Hidden,
+						hiddenKeys: dto.Hidden,
 						merges: (dto.Merges ?? new List<MergeDto>())
 							.Where(m => m != null && !string.IsNullOrEmpty(m.Id))
 							.Select(m => new ContactMergeGroup(m.Id, m.Keys, m.Name)),

@@ -233,10 +233,11 @@ namespace MyPA.MachineLearning
             }
         }
 
-        // Explicit decisions count double; archive-mined labels count once.
+        // Explicit decisions count double; archive-mined labels (the archive seed's derived
+        // Flag and Archive labels among them) count once.
         private static int SourceWeight(SweepLabelSource source)
         {
-            return source == SweepLabelSource.ArchiveMined ? 1 : 2;
+            return source == SweepLabelSource.ArchiveMined || source == SweepLabelSource.DerivedArchiveHeuristic || source == SweepLabelSource.DerivedFlag ? 1 : 2;
         }
 
         /// <summary>

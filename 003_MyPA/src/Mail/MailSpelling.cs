@@ -113,8 +113,7 @@ namespace MyPA.Mail
 
             CorrectiveAction CorrectiveAction { get; }
 
-            [MarshalAs(UnmanagedType.LPWStr)]
-            string Replacement { get; }
+            string Replacement { [return: MarshalAs(UnmanagedType.LPWStr)] get; }
         }
 
         /// <summary>

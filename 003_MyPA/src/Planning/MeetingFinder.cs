@@ -387,7 +387,7 @@ namespace MyPA.Planning
                     while (true) { days.Add(walk); if (walk == toDay) break; walk = (DayOfWeek)(((int)walk + 1) % 7); }
                     words = words.Remove(spell.Index, spell.Length);
                 }
-                foreach (Match word in Regex.Matches(words, @"\b[a-z]{3,9}\b"))
+                foreach (Match word in Regex.Matches(words, @"\b[a-z]{3,10}\b"))
                     if (TryDay(word.Value, out var one) && !days.Contains(one)) days.Add(one);
 
                 // This also catches a part-of-day word that contradicts the time given, such as

@@ -4,11 +4,11 @@ namespace MyPA.Planning
     /// and described.</summary>
     public sealed class OnlineMeetingProvider
     {
-        internal OnlineMeetingProvider(string key, string name, string locationText,
+        internal OnlineMeetingProvider(string key, string name, string placeholder,
             string[] words, string[] addinMarks, string[] clientPaths)
         {
             // The arrays are kept as passed; the lists exposed are those same arrays.
-            Key = key; Name = name; LocationText = locationText; Words = words;
+            Key = key; Name = name; LocationText = placeholder; Words = words;
             AddinMarks = addinMarks; ClientPaths = clientPaths;
         }
 

@@ -36,9 +36,9 @@ namespace MyPA.Planning
             if (query.HasPerson)
             {
                 // A role other than From or To matches the person on either side.
-                var side = query.PersonRole == Mail.MailPersonRole.From ? PersonMatch.From
-                         : query.PersonRole == Mail.MailPersonRole.To ? PersonMatch.To
-                         : PersonMatch.FromOrTo;
+                var side = query.PersonRole == Mail.MailPersonRole.From ? PersonMatch.Sender
+                         : query.PersonRole == Mail.MailPersonRole.To ? PersonMatch.Recipients
+                         : PersonMatch.Either;
                 clauses.Add("(" + BuildPersonTerms(query.PersonAddresses, query.PersonName, side) + ")");
             }
 

@@ -16,7 +16,7 @@ namespace MyPA.Planning
         static readonly ConcurrentDictionary<string, bool> _reportedFromReplan = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
         static readonly ConcurrentDictionary<string, bool> _reportedReadOnly = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
-        static readonly (string Name, string Property)[] PhoneColumns =
+        static readonly (string Label, string Column)[] PhoneColumns =
         {
             ("Mobile", "http://schemas.microsoft.com/mapi/proptag/0x3A1C001F"),
             ("Work", "http://schemas.microsoft.com/mapi/proptag/0x3A08001F"),

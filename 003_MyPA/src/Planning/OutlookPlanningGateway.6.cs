@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using MyPA.Contacts;
-using MyPA.Contracts;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace MyPA.Planning

@@ -343,6 +343,126 @@ namespace MyPA.Planning
                     catch { /* an account may not have every standard folder */ }
                     finally { if (folder != null) Marshal.ReleaseComObject(folder); }
                 }
+                // One folder's pass: the person's mail in it, newest first, up to max hits.
+                void Pass(Func<MAPIFolder> open, FolderMail holds, string label)
+                {
+                    MAPIFolder folder = null;
+                    try { folder = open(); }
+                    catch (System.Exception ex) { Logger.LogVerbose("Could not open " + (label ?? "a folder") + " to search: " + ex.Message); return; }
+                    try
+                    {
+                        Table table = null;
+                        try
+                        {
+                            if (folder == null) return;
+                            string folderId = null;
+                            try { folderId = folder.EntryID; } catch { }
+                            // A folder reached twice through different targets is searched once; a
+                            // folder whose EntryID cannot be read is always searched.
+                            if (folderId != null && (excluded.Contains(folderId) || !seenFolders.Add(folderId))) return;
+                            folders++;
+                            string description = label;
+                            if (description == null) try { description = folder.Name; } catch { }
+                            searched?.Add(description);
+                            // Sent folders look for the person as a recipient and received folders for
+                            // either role; only a mixed folder follows the direction the caller asked
+                            // for.
+                            var match = holds == FolderMail.Sent ? PersonMatch.Recipients
+                                : holds == FolderMail.Received ? PersonMatch.Either
+                                : options.Direction == MailDirection.Received ? PersonMatch.Sender
+                                : options.Direction == MailDirection.Sent ? PersonMatch.Recipients
+                                : PersonMatch.Either;
+                            var sentFolder = holds == FolderMail.Sent;
+                            var timeProperty = sentFolder ? "http://schemas.microsoft.com/mapi/proptag/0x00390040" : "http://schemas.microsoft.com/mapi/proptag/0x0E060040";
+                            var timeColumn = sentFolder ? "SentOn" : "ReceivedTime";
+                            var datesTrusted = true;
+                            // Built with dates first; if the folder rejects that filter it is rebuilt
+                            // without dates and the date range is then enforced row by row below.
+                            var filter = BuildMailFilter(keys, displayName, match, timeProperty, options, true);
+                            try
+                            {
+                                table = folder.GetTable(filter);
+                            }
+                            catch (System.Exception ex)
+                            {
+                                Logger.LogInfo(FolderName(folder) + " refused the mail filter (" + ex.Message + "); trying it without dates. Filter: " + filter);
+                                datesTrusted = false;
+                                try { table = folder.GetTable(BuildMailFilter(keys, displayName, match, timeProperty, options, false)); }
+                                catch (System.Exception exception) { Logger.LogError("Could not search " + FolderName(folder) + " for this person at all: " + exception.Message, exception); return; }
+                            }
+                            if (table == null) return;
+                            // Only the listed columns are fetched. The optional ones are added one by
+                            // one so a store that lacks one still yields the rest.
+                            table.Columns.RemoveAll();
+                            table.Columns.Add("EntryID");
+                            table.Columns.Add("Subject");
+                            try { table.Columns.Add(timeColumn); } catch { }
+                            try { table.Columns.Add("http://schemas.microsoft.com/mapi/proptag/0x0C1A001F"); } catch { }
+                            try { table.Columns.Add("http://schemas.microsoft.com/mapi/proptag/0x0E04001F"); } catch { }
+                            if (holds == FolderMail.Both) { try { table.Columns.Add("http://schemas.microsoft.com/mapi/proptag/0x0C1F001F"); } catch { } try { table.Columns.Add("http://schemas.microsoft.com/mapi/proptag/0x5D01001F"); } catch { } }
+                            try { table.Columns.Add("http://schemas.microsoft.com/mapi/proptag/0x0E1B000B"); } catch { }
+                            try { table.Columns.Add("UnRead"); } catch { }
+                            // Newest first, so the Since check below can stop at the first row older
+                            // than the range.
+                            table.Sort("[" + timeColumn + "]", true);
+                            var found = 0;
+                            var scanned = 0;
+                            while (!table.EndOfTable && found < max && !cancellationToken.IsCancellationRequested)
+                            {
+                                Row row = null;
+                                try
+                                {
+                                    row = table.GetNextRow();
+                                    if (row == null) break;
+                                    // Without a date filter the folder may return far more rows than
+                                    // match, so the scan is bounded by MaxScannedWithoutDates.
+                                    if (!datesTrusted)
+                                    {
+                                        scanned++;
+                                        if (scanned > MaxScannedWithoutDates) break;
+                                    }
+                                    var entryId = GetRowString(row, "EntryID");
+                                    // A message already taken from another folder is skipped and does
+                                    // not count toward the cap.
+                                    if (string.IsNullOrEmpty(entryId) || seenMessages.Contains(entryId)) continue;
+                                    // A row with no readable time counts as DateTime.MinValue, so with
+                                    // Since set it falls before the range and ends the scan.
+                                    var when = GetRowDateTime(row, timeColumn) ?? DateTime.MinValue;
+                                    if (!options.InRange(when))
+                                    {
+                                        // Rows are sorted newest first, so once one is older than
+                                        // Since none after it can be in range; rows after Until are
+                                        // only skipped.
+                                        if (options.Since != null && when < options.Since.Value) break;
+                                        continue;
+                                    }
+                                    var sentByMe = sentFolder;
+                                    // In a mixed folder a message counts as sent by me unless one of
+                                    // the two sender columns matches one of the person's keys.
+                                    if (holds == FolderMail.Both) sentByMe = !new[] { GetRowString(row, "http://schemas.microsoft.com/mapi/proptag/0x0C1F001F"), GetRowString(row, "http://schemas.microsoft.com/mapi/proptag/0x5D01001F") }.Any(s => !string.IsNullOrEmpty(s) && keys.Contains(s, StringComparer.OrdinalIgnoreCase));
+                                    seenMessages.Add(entryId);
+                                    hits.Add(new MailHit(entryId, GetRowString(row, "Subject") ?? "(No subject)", when, GetRowString(row, sentByMe ? "http://schemas.microsoft.com/mapi/proptag/0x0E04001F" : "http://schemas.microsoft.com/mapi/proptag/0x0C1A001F"), sentByMe, accountEntryId)
+                                    {
+                                        HasAttachments = GetRowBool(row, "http://schemas.microsoft.com/mapi/proptag/0x0E1B000B"),
+                                        IsUnread = !sentByMe && GetRowBool(row, "UnRead"),
+                                        FolderName = description,
+                                        FromFiledFolder = holds == FolderMail.Both
+                                    });
+                                    found++;
+                                }
+                                finally
+                                {
+                                    // Each row is released as soon as it is read, even on continue or
+                                    // break, so COM rows do not pile up over a long scan.
+                                    if (row != null) Marshal.ReleaseComObject(row);
+                                }
+                            }
+                        }
+                        catch (System.Exception ex) { Logger.LogError("Could not search " + FolderName(folder) + " for this person: " + ex.Message, ex); }
+                        finally { if (table != null) Marshal.ReleaseComObject(table); }
+                    }
+                    finally { if (folder != null) Marshal.ReleaseComObject(folder); }
+                }
                 if (options.Direction != MailDirection.Sent)
                     Pass(() => store.GetDefaultFolder(OlDefaultFolders.olFolderInbox), FolderMail.Received, "Inbox");
                 // The cancellation check sits between the passes so a cancel during the Inbox pass
@@ -631,6 +751,60 @@ namespace MyPA.Planning
                 store = LookupStoreForAccount(accountEntryId);
                 if (store == null) return Array.Empty<MyPA.Contacts.ContactObservation>();
 
+                // One folder: each sender of the mail received in it since the date, newest
+                // sighting kept, up to NameScanLimit rows.
+                void Walk(Func<MAPIFolder> open)
+                {
+                    MAPIFolder folder = null;
+                    Table table = null;
+                    try
+                    {
+                        folder = open();
+                        if (folder == null) return;
+                        string folderId = null;
+                        try { folderId = folder.EntryID; } catch { }
+                        if (folderId != null && !seenFolders.Add(folderId)) return;
+                        table = folder.GetTable("[ReceivedTime] >= '" + JetDate(since.AddMinutes(-1)) + "'");
+                        if (table == null) return;
+                        table.Columns.RemoveAll();
+                        table.Columns.Add("ReceivedTime");
+                        table.Columns.Add(OutlookProperties.SenderName);
+                        try { table.Columns.Add(OutlookProperties.SenderSmtpAddress); } catch { }
+                        try { table.Columns.Add(OutlookProperties.SenderEmailAddress); } catch { }
+                        var rows = 0;
+                        while (!table.EndOfTable && rows < NameScanLimit && !cancellationToken.IsCancellationRequested)
+                        {
+                            Row row = null;
+                            try
+                            {
+                                row = table.GetNextRow();
+                                if (row == null) break;
+                                rows++;
+                                var address = GetRowString(row, OutlookProperties.SenderSmtpAddress);
+                                if (string.IsNullOrEmpty(address)) address = GetRowString(row, OutlookProperties.SenderEmailAddress);
+                                var seen = new MyPA.Contacts.ContactObservation(address,
+                                    GetRowString(row, OutlookProperties.SenderName), accountEntryId,
+                                    GetRowDateTime(row, "ReceivedTime"));
+                                // An address that does not normalise gives no key and is left out.
+                                if (seen.Key == null) continue;
+                                if (!found.TryGetValue(seen.Key, out var known)
+                                    || (seen.SeenAt ?? DateTime.MinValue) > (known.SeenAt ?? DateTime.MinValue))
+                                    found[seen.Key] = seen;
+                            }
+                            finally { if (row != null) Marshal.ReleaseComObject(row); }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogVerbose("Could not read the senders in a folder: " + ex.Message);
+                    }
+                    finally
+                    {
+                        if (table != null) Marshal.ReleaseComObject(table);
+                        if (folder != null) Marshal.ReleaseComObject(folder);
+                    }
+                }
+
                 Walk(() => store.GetDefaultFolder(OlDefaultFolders.olFolderInbox));
                 foreach (var id in folderIds ?? Enumerable.Empty<string>())
                 {
@@ -657,7 +831,7 @@ namespace MyPA.Planning
         internal static string BuildMailFilter(IReadOnlyList<string> addresses, string displayName, bool isSent,
                                                MailSearchOptions options = null, bool includeDates = true)
         {
-            var match = isSent ? PersonMatch.Recipient : PersonMatch.Sender;
+            var match = isSent ? PersonMatch.Recipients : PersonMatch.Sender;
             if (options == null)
                 return "@SQL=" + BuildPersonTerms(addresses, displayName, match);
             // Sent mail is windowed on the submit time and received mail on the delivery time,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using MyPA.Calendar;
 using MyPA.Mail;
 
 namespace MyPA.Planning

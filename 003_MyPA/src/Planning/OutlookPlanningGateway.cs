@@ -3,9 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Outlook;
-using MyPACore.Infrastructure;
-using MyPACore.Knowledge;
-using MyPACore.Net;
+using Exception = System.Exception;
 using MyPACore.Properties;
 
 namespace MyPA.Planning
@@ -285,6 +283,91 @@ namespace MyPA.Planning
         public FolderSubscription WatchCalendarFolders(IEnumerable<string> accountEntryIds, Action<string, object> onChanged)
         {
             return Watch(accountEntryIds, OpenConfiguredCalendar, onChanged, "calendar");
+        }
+
+        /// <summary>
+        /// Reports each message that lands in an account's Sent Items, with the people it went to.
+        /// </summary>
+        public FolderSubscription WatchSentItems(IEnumerable<string> accountEntryIds, Action<string, MyPA.Contacts.SentMessage> onSent)
+        {
+            return Watch(accountEntryIds, OpenSentFolder, (account, item) =>
+            {
+                if (!(item is MailItem mail) || onSent == null) return;
+                try
+                {
+                    onSent(account, new MyPA.Contacts.SentMessage(ReadMailPeople(mail, true, null), mail.SentOn));
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogVerbose("Could not read a message just sent: " + ex.Message);
+                }
+            }, "sent mail", addsOnly: true);
+        }
+
+        private MAPIFolder OpenSentFolder(string accountEntryId)
+        {
+            Store store = null;
+            try
+            {
+                store = LookupStoreForAccount(accountEntryId);
+                // The store is released in finally, but the returned folder belongs to the caller.
+                return store?.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
+            }
+            catch (Exception exception)
+            {
+                Logger.LogVerbose("Could not open the Sent Items folder for " + accountEntryId + ": " + exception.Message);
+                return null;
+            }
+            finally { if (store != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(store); }
+        }
+
+        /// <summary>
+        /// Watches one folder per account, opened by <paramref name="open"/>, and reports each
+        /// item added or changed in it, and each removal with a null item. The subscription owns
+        /// the folders and lets them go when disposed.
+        /// </summary>
+        private FolderSubscription Watch(IEnumerable<string> accountEntryIds, Func<string, MAPIFolder> open,
+                                         Action<string, object> onChanged, string what, bool addsOnly = false)
+        {
+            var subscription = new FolderSubscription();
+            if (_outlook == null || onChanged == null) return subscription;
+            var watched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var accountEntryId in accountEntryIds ?? Enumerable.Empty<string>())
+            {
+                if (string.IsNullOrEmpty(accountEntryId) || !watched.Add(accountEntryId)) continue;
+                MAPIFolder folder = null;
+                Items items = null;
+                try
+                {
+                    folder = open(accountEntryId);
+                    if (folder == null) continue;
+                    items = folder.Items;
+                    // The account is copied so each handler reports its own.
+                    var account = accountEntryId;
+                    ItemsEvents_ItemAddEventHandler onAdd = item => onChanged(account, item);
+                    // Where only new items matter, changes and removals are heard and let pass.
+                    ItemsEvents_ItemChangeEventHandler onChange = item => { if (!addsOnly) onChanged(account, item); };
+                    ItemsEvents_ItemRemoveEventHandler onRemove = () => { if (!addsOnly) onChanged(account, null); };
+                    items.ItemAdd += onAdd;
+                    items.ItemChange += onChange;
+                    items.ItemRemove += onRemove;
+                    subscription.Add(folder, items, onAdd, onChange, onRemove);
+                    folder = null;
+                    items = null;
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogVerbose($"Could not watch the {what} folder of {accountEntryId}: " + ex.Message);
+                }
+                finally
+                {
+                    // Only a folder that could not be watched is released here.
+                    if (items != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(items);
+                    if (folder != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                }
+            }
+            Logger.LogVerbose($"Watching {subscription.Count} {what} folder(s).");
+            return subscription;
         }
         private MAPIFolder OpenDefaultTaskFolder(string accountEntryId)
         {

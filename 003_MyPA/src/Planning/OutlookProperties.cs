@@ -1,7 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using MyPA.Models;
-using MyPA.Services;
 using Newtonsoft.Json;
 using Outlook = Microsoft.Office.Interop.Outlook;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using MyPA.Models;
 using Newtonsoft.Json;
 using WinTask = System.Threading.Tasks.Task;
 

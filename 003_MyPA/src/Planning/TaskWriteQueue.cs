@@ -10,6 +10,9 @@ namespace MyPA.Planning
     /// </summary>
     public sealed class TaskWrite
     {
+        /// <summary>An edit not yet stamped; <see cref="OutlookDrain.ApplyTaskEdit"/> stamps it.</summary>
+        public TaskWrite(string entryId, TaskWriteKind kind) : this(entryId, kind, 0L) { }
+
         public TaskWrite(string entryId, TaskWriteKind kind, long revision)
         {
             EntryId = entryId;

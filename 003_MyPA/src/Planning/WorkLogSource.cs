@@ -8,5 +8,12 @@ namespace MyPA.Planning
     {
         Timer = 0,
         Stated = 1,
+        Manual,
+        Measured,
+        Estimated,
+        TaskMeasured,
+        TaskEstimated,
+        TaskCompleted,
+        TimerStopped,
     }
 }

@@ -9,5 +9,9 @@ namespace MyPA.Reminders
         Online = 1,
         Travel = 2,
         AllDay = 3,
+        /// <summary>A block of work MyPA put in the calendar.</summary>
+        WorkBlock = 4,
+        /// <summary>Time the user kept for themselves.</summary>
+        MyTime = 5,
     }
 }

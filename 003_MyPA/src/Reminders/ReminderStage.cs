@@ -9,5 +9,7 @@ namespace MyPA.Reminders
         GetReady = 1,
         TimeToGo = 2,
         Late = 3,
+        /// <summary>Put away by the user; shown no more.</summary>
+        Dismissed = 4,
     }
 }

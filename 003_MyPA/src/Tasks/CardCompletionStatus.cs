@@ -8,5 +8,8 @@ namespace MyPA.Tasks
         Done = 0,
         InProgress = 1,
         Waiting = 2,
+
+        Complete = Done,
+        Deferred = Waiting,
     }
 }

@@ -54,7 +54,7 @@ namespace MyPA.Tasks
                 if (block.End <= now) continue;
                 // Shares count at their size, so a block split between tasks books only this
                 // task's part.
-                var minutes = Plan.MinutesFor(block, taskId);
+                double minutes = Plan.MinutesFor(block, taskId);
                 if (minutes <= 0) continue;
                 // A share already under way is skipped when asked, or else counts only
                 // for what is left of it.
@@ -128,7 +128,7 @@ namespace MyPA.Tasks
                     // time blocks nothing.
                     if (appt.Generated || appt.IsWorkLocation || appt.WorkingElsewhere) continue;
                     // All-day events take no minutes, and they are not subtracted as busy time.
-                    if (appt.AllDayEvent || appt.BusyStatus == BusyStatus.Free) continue;
+                    if (appt.AllDayEvent || appt.BusyStatus == (int)Microsoft.Office.Interop.Outlook.OlBusyStatus.olFree) continue;
                     busy.Add((appt.AgendaStart, appt.AgendaEnd));
                 }
                 foreach (var block in drawn) busy.Add((block.Start, block.End));

@@ -32,7 +32,7 @@ namespace MyPA.Tasks
         /// A paused plan is never stale.
         /// </remarks>
         public static bool IsStale(DateTime timestamp, DateTime now, ReplanPause pause) =>
-            pause == ReplanPause.NotPaused && now - timestamp > StaleAfter;
+            pause == ReplanPause.None && now - timestamp > StaleAfter;
 
         public static string For(DateTime timestamp, DateTime now)
         {

@@ -185,7 +185,7 @@ namespace MyPA.Tasks
                 if (stretch2.Count > 0)
                 {
                     blocks.Add(new TargetBlock(
-                        first ? TargetBlockKind.NextWeek : TargetBlockKind.AfterThat, stretch2));
+                        first ? TargetBlockKind.NextWeek : TargetBlockKind.Week, stretch2));
                     first = false;
                 }
             }

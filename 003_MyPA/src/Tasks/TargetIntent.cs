@@ -21,7 +21,7 @@ namespace MyPA.Tasks
         /// <summary>
         /// Only working days and work sessions can be targeted; other kinds are shown but skipped.
         /// </summary>
-        public bool CanTarget => Kind == TargetDayKind.WorkingDay || Kind == TargetDayKind.WorkSession;
+        public bool CanTarget => Kind == TargetDayKind.Working || Kind == TargetDayKind.WorkSession;
     }
 
     public sealed class TargetBlock

@@ -398,7 +398,7 @@ public partial class MailComposer
             //Attach_Click, not Browse: the same menu as the Attach button, and it clears the wait cursor however it ends.
             case MailSendFix.Attach: _model.Dismiss(issue); Attach_Click(AttachButton, e); break;
             case MailSendFix.Subject: _model.Dismiss(issue); SubjectBox.Focus(); break;
-            case MailSendFix.Body: _model.Dismiss(issue); _browser.FocusEditor(); break;
+            case MailSendFix.Text: _model.Dismiss(issue); _browser.FocusEditor(); break;
             default: _model.ApplyFix(issue); break;
         }
     }

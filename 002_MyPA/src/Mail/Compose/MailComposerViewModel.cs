@@ -721,19 +721,19 @@ namespace MyPA.Mail.Compose
             if (issue == null) return;
             switch (issue.Fix)
             {
-                case MailSendFix.IncludePeople:
+                case MailSendFix.AddMentioned:
                     foreach (var p in issue.People)
                         // The same path a @mention in the body takes.
                         Mentioned(null, "mailto:" + p.Address);
                     break;
-                case MailSendFix.CopyPeople:
+                case MailSendFix.AddDropped:
                     foreach (var p in issue.People)
                         if (!_cc.Contains(p.Address, StringComparer.OrdinalIgnoreCase)) _cc.Add(p.Address);
                     ShowCopies = true;
                     RefreshPeople();
                     Touched();
                     break;
-                case MailSendFix.RemovePeople:
+                case MailSendFix.SenderOnly:
                     // Down to the first person on the To line; Cc is cleared.
                     var keep = _to.FirstOrDefault();
                     _to.Clear();
@@ -742,7 +742,7 @@ namespace MyPA.Mail.Compose
                     RefreshPeople();
                     Touched();
                     break;
-                case MailSendFix.SendTomorrow:
+                case MailSendFix.SendNextMorning:
                     SendAt = MailSendChecks.NextWorkingMorning(DateTime.Now);
                     break;
             }

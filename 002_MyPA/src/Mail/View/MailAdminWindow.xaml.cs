@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using MyPA.Settings;
 
 namespace MyPA.Mail.View
 {
@@ -21,7 +20,7 @@ namespace MyPA.Mail.View
         public MailFolderInfo Folder { get; }
         public bool IsPinned { get; }
         public Visibility PinVisibility
-            => (!ForMove && Folder.Kind == MailFolderKind.Friendly) ? Visibility.Visible : Visibility.Hidden;
+            => (!ForMove && Folder.Kind == MailFolderKind.Other) ? Visibility.Visible : Visibility.Hidden;
         public string Note => Folder.Kind == MailFolderKind.SweepTarget
             ? "Smart Sweep" : Folder.Total.ToString("N0", System.Globalization.CultureInfo.CurrentCulture);
         public Brush NoteBrush => Folder.Kind == MailFolderKind.SweepTarget ? SweepBrush : CountBrush;

@@ -294,13 +294,13 @@ namespace MyPA.Mail.View {
         private static ContactChipViewModel SenderChip(MailRow message, ContactBookSnapshot book) {
             // Your own mail shows "You" as the sender and gets no chip.
             if (message.IsOwn) return null; // own mail gets no sender chip
-            ContactRef reference = ContactRef.Create(message.SenderAddress, message.SenderName);
+            ContactRef reference = ContactRef.Create(message.SenderAddress, message.SenderName, ContactRole.From);
             Contact person = reference == null ? null : book?.Resolve(reference);
             if (person != null) return ContactChipViewModel.ForPerson(person, null, false);
             // A sender whose reference has no key is shown by name alone; one with a key that is
             // not in the contact book becomes a sender chip built from that key and the display
             // name.
-            if (reference?.Key == null) return ContactChipViewModel.ForName(new ContactRef(null, message.SenderName), null);
+            if (reference?.Key == null) return ContactChipViewModel.ForName(new ContactRef(null, message.SenderName, ContactRole.From), null);
             return ContactChipViewModel.ForSender(reference.Key, message.SenderName);
         }
 

@@ -46,6 +46,13 @@ namespace MyPA.Mail.View {
         private ListBoxItem _pressed;
         private bool _showPending;
 
+        /// <summary>Places the suggestions only above the box, its left edges lined up, never flipped below.</summary>
+        public static readonly System.Windows.Controls.Primitives.CustomPopupPlacementCallback AboveOnly =
+            (popupSize, targetSize, offset) => new[] {
+                new System.Windows.Controls.Primitives.CustomPopupPlacement(new Point(0, -popupSize.Height),
+                    System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal)
+            };
+
         public MailSearchBox() {
             InitializeComponent();
             if (DataContext is MailViewViewModel seeded) Hook(seeded);

@@ -384,7 +384,7 @@ internal sealed class MailRowViewModel : System.ComponentModel.INotifyPropertyCh
     {
         if (string.IsNullOrWhiteSpace(address)) return false;
         // Resolved through the contact book, which knows the user's own addresses.
-        return ContactRef.Create(address) is { } r && _owner?.Book?.Resolve(r) is { IsSelf: true };
+        return ContactRef.Create(address, null, ContactRole.From) is { } r && _owner?.Book?.Resolve(r) is { IsSelf: true };
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ internal sealed class MailRowViewModel : System.ComponentModel.INotifyPropertyCh
     private static ContactChipViewModel? ChipFor(string name, string? address, ContactBookSnapshot? book)
     {
         if (string.IsNullOrWhiteSpace(name) && string.IsNullOrWhiteSpace(address)) return null;
-        var r = ContactRef.Create(address, name);
+        var r = ContactRef.Create(address, name, ContactRole.From);
         var c = r is not null && book is not null ? book.Resolve(r) : null;
         if (c is not null) return ContactChipViewModel.ForPerson(c);
         // A ref that has a key gives a sender chip. Otherwise a name chip is made, from a bare ref

@@ -52,7 +52,7 @@ namespace MyPA.Mail.View
                         { if (model.IsDraftsFolder) LinkDraft(); else Link(); } else return false;
                     break;
                 case Key.M:
-                    if (model.WorkActionsVisibility == Visibility.Visible || model.OpenKind == MailFolderKind.DeletedItems)
+                    if (model.WorkActionsVisibility == Visibility.Visible || model.OpenKind == MailFolderKind.Deleted)
                         OpenMovePicker(RowList); else return false;
                     break;
                 case Key.Delete:
@@ -145,7 +145,7 @@ namespace MyPA.Mail.View
             _taskStart = start; _taskDue = due; _taskByTime = null;
             _taskMinutes = 30;
             ShowTaskChips();
-            TaskNote.Text = model.OpenKind == MailFolderKind.SentItems
+            TaskNote.Text = model.OpenKind == MailFolderKind.Sent
                 ? "A follow-up: the email stays in Sent, and goes on the board as a chase."
                 : "The email goes to your email tasks folder, where the board keeps its email tasks.";
 
@@ -355,7 +355,7 @@ namespace MyPA.Mail.View
             {
                 context.Subjects.Add(message.Subject ?? string.Empty);
                 if (message.IsMeeting) context.AboutMeeting = true;          // an invitation: meetings win a literal tie
-                var person = Contacts.ContactRef.Create(message.SenderAddress, message.SenderName);
+                var person = Contacts.ContactRef.Create(message.SenderAddress, message.SenderName, Contacts.ContactRole.From);
                 if (!string.IsNullOrEmpty(person?.Key)) context.PeopleKeys.Add(person.Key);
                 if (!string.IsNullOrEmpty(message.LinkedTaskKey)) context.LinkedTaskKeys.Add(message.LinkedTaskKey);
                 if (!string.IsNullOrEmpty(message.LinkedAppointmentKey)) context.LinkedAppointmentKeys.Add(message.LinkedAppointmentKey);
@@ -379,7 +379,7 @@ namespace MyPA.Mail.View
             }
             // A meeting's mail asks about the meeting: the tab that is open first.
             var picker = new LinkToTaskWindow(tasks, meetings, "Which task or appointment is this email about?",
-                allowDelete: false, preferAppointments: context.AboutMeeting || context.LinkedAppointmentKeys.Count > 0)
+                offerTime: false, preferAppointments: context.AboutMeeting || context.LinkedAppointmentKeys.Count > 0)
                 { Owner = window };
             if (picker.ShowDialog() != true) return null;
             return picker.Choice;
@@ -604,7 +604,7 @@ namespace MyPA.Mail.View
             if (model.PersonFilterActive)
             {
                 foreach (var (label, role) in new[] {
-                    ("Everything with them", MailPersonRole.Any),
+                    ("Everything with them", MailPersonRole.With),
                     ("From them", MailPersonRole.From),
                     ("To them", MailPersonRole.To) })
                     Add(menu, label, () => model.SetFilter(q => { q.PersonRole = role; }));
@@ -623,7 +623,7 @@ namespace MyPA.Mail.View
                 foreach (var person in recent)
                 {
                     var chosen = person;
-                    Add(menu, chosen.DisplayName, () => model.SearchPerson(chosen, MailPersonRole.Any));
+                    Add(menu, chosen.DisplayName, () => model.SearchPerson(chosen, MailPersonRole.With));
                 }
                 menu.Items.Add(new Separator());
                 Add(menu, "Someone else: type their name in the search box", () => SearchRequested?.Invoke(this, EventArgs.Empty));
@@ -1175,7 +1175,7 @@ namespace MyPA.Mail.View
         private void OpenMovePicker(UIElement anchor)
         {
             _pickForMove = true;
-            FolderPopupTitle.Text = Model?.OpenKind == MailFolderKind.DeletedItems ? "Move back to" : "Move to";
+            FolderPopupTitle.Text = Model?.OpenKind == MailFolderKind.Deleted ? "Move back to" : "Move to";
             AllFoldersPopup.PlacementTarget = anchor ?? RowList;
             AllFoldersPopup.HorizontalOffset = 0;
             ShowFolderPopup();

@@ -264,7 +264,7 @@ namespace MyPA.Mail.View
         public bool CanPinSelected => !_searchShowing && _selectedFolder != null && !IsSpecial(_selectedFolder);
         public bool IsSelectedPinned => IsPinned(_selectedFolder);
 
-        private static bool IsSpecial(MailFolderInfo folder) => folder.Kind != MailFolderKind.Ordinary;
+        private static bool IsSpecial(MailFolderInfo folder) => folder.Kind != MailFolderKind.Other;
 
         /// <summary>
         /// Counts what's in each folder shown on the bar — the special ones, the
@@ -302,13 +302,13 @@ namespace MyPA.Mail.View
             PinnedFolders.Clear();
 
             // The main folders across the top, the rest beneath (SPEC §29.3.3).
-            foreach (var kind in new[] { MailFolderKind.Inbox, MailFolderKind.Drafts, MailFolderKind.SentItems, MailFolderKind.Archive })
+            foreach (var kind in new[] { MailFolderKind.Inbox, MailFolderKind.Drafts, MailFolderKind.Sent, MailFolderKind.Archive })
             {
                 var folder = _folders.FirstOrDefault(f => f.Kind == kind);
                 if (folder != null) MajorFolders.Add(new MailFolderButton(folder, MailFolderButtonSize.Major, IsOpen(folder),
                     kind == MailFolderKind.Inbox ? _sweepCount : -1));
             }
-            foreach (var kind in new[] { MailFolderKind.Outbox, MailFolderKind.DeletedItems, MailFolderKind.Junk })
+            foreach (var kind in new[] { MailFolderKind.Outbox, MailFolderKind.Deleted, MailFolderKind.Junk })
             {
                 var folder = _folders.FirstOrDefault(f => f.Kind == kind);
                 if (folder != null) MinorFolders.Add(new MailFolderButton(folder, MailFolderButtonSize.Minor, IsOpen(folder), -1));
@@ -380,7 +380,7 @@ namespace MyPA.Mail.View
                     return _sweepCount > 0
                         ? $"Smart Sweep has a proposal for {SweepCountText} of these. Sweep, above, puts them in its bands."
                         : null;
-                case MailFolderKind.DeletedItems: return "Deleting from here is permanent.";
+                case MailFolderKind.Deleted: return "Deleting from here is permanent.";
                 case MailFolderKind.Junk: return "Outlook's junk filter put these here. Links and pictures stay off until you mark one Not Junk.";
                 case MailFolderKind.Outbox:
                     // The Outbox counts only the messages loaded so far, not the folder's total.
@@ -626,12 +626,12 @@ namespace MyPA.Mail.View
             var others = found.Where(m => !mine.Contains(m.EntryId)
                                           && !string.Equals(m.FolderEntryId, folder?.EntryId, StringComparison.OrdinalIgnoreCase)
                                           // Deleted Items and Junk stay out of the relatives.
-                                          && FolderOf(m)?.Kind is not (MailFolderKind.DeletedItems or MailFolderKind.Junk)).ToList();
+                                          && FolderOf(m)?.Kind is not (MailFolderKind.Deleted or MailFolderKind.Junk)).ToList();
             foreach (var m in others)
             {
                 // The reader's own copies (SPEC §29.3.9).
                 var kind = FolderOf(m)?.Kind;
-                if (kind == MailFolderKind.SentItems || kind == MailFolderKind.Drafts || kind == MailFolderKind.Outbox) m.IsOwn = true;
+                if (kind == MailFolderKind.Sent || kind == MailFolderKind.Drafts || kind == MailFolderKind.Outbox) m.IsOwn = true;
             }
             row.SetRelated(others);
 
@@ -1702,7 +1702,7 @@ namespace MyPA.Mail.View
         }
 
         /// <summary>Chosen from the suggestions, or asked for by the person's own action (SPEC §29.3.15).</summary>
-        public void SearchPerson(Contact person, MailPersonRole role = MailPersonRole.Either)
+        public void SearchPerson(Contact person, MailPersonRole role = MailPersonRole.With)
         {
             if (person == null) return;
             _query.PersonName = person.DisplayName;
@@ -1732,9 +1732,9 @@ namespace MyPA.Mail.View
                 return _query.When switch
                 {
                     MailWhen.Today => "Today",
-                    MailWhen.Week => "This week",
-                    MailWhen.Month => "This month",
-                    MailWhen.Year => "This year",
+                    MailWhen.ThisWeek => "This week",
+                    MailWhen.ThisMonth => "This month",
+                    MailWhen.ThisYear => "This year",
                     _ => "When"
                 };
             }
@@ -1817,7 +1817,7 @@ namespace MyPA.Mail.View
                 groups.Add(new MailSuggestion("Filters", "\uE723", "Has attachment", "has:attachment", () => SetFilter(q => q.HasAttachment = true)));
                 groups.Add(new MailSuggestion("Filters", "\uE715", "Unread", "is:unread", () => SetFilter(q => q.Unread = true)));
                 groups.Add(new MailSuggestion("Filters", "\uE7C1", "On the board", "is:task", () => SetFilter(q => q.OnBoard = true)));
-                groups.Add(new MailSuggestion("Filters", "\uE787", "This week", "when:week", () => SetFilter(q => q.When = MailWhen.Week)));
+                groups.Add(new MailSuggestion("Filters", "\uE787", "This week", "when:week", () => SetFilter(q => q.When = MailWhen.ThisWeek)));
             }
 
             // One heading per family, over its whole run of prompts (SPEC §29.4.4.7).
@@ -1944,13 +1944,13 @@ namespace MyPA.Mail.View
             {
                 // In a search, the selected result's own folder decides which actions apply.
                 var folder = _searchShowing ? FolderOf(_selectedRow?.Message) : _selectedFolder;
-                return folder?.Kind ?? MailFolderKind.Ordinary;
+                return folder?.Kind ?? MailFolderKind.Other;
             }
         }
 
         /// <summary>Deleted Items, Junk and Outbox, where mail isn't worked on.</summary>
         public bool IsLimitedFolder =>
-            OpenKind == MailFolderKind.DeletedItems || OpenKind == MailFolderKind.Junk || OpenKind == MailFolderKind.Outbox;
+            OpenKind == MailFolderKind.Deleted || OpenKind == MailFolderKind.Junk || OpenKind == MailFolderKind.Outbox;
 
         public bool IsDraftsFolder => OpenKind == MailFolderKind.Drafts;
 
@@ -1964,11 +1964,11 @@ namespace MyPA.Mail.View
             !IsDraftsFolder || (ReadingRow != null && !IsDraft(ReadingRow)) ? Visibility.Collapsed : Visibility.Visible;
 
         public Visibility JunkActionsVisibility => OpenKind == MailFolderKind.Junk ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility DeletedActionsVisibility => OpenKind == MailFolderKind.DeletedItems ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility DeletedActionsVisibility => OpenKind == MailFolderKind.Deleted ? Visibility.Visible : Visibility.Collapsed;
         public Visibility OutboxActionsVisibility => OpenKind == MailFolderKind.Outbox ? Visibility.Visible : Visibility.Collapsed;
 
         public string DeleteLabel => IsDraftsFolder ? "Discard"
-            : OpenKind == MailFolderKind.DeletedItems ? "Delete permanently" : "Delete";
+            : OpenKind == MailFolderKind.Deleted ? "Delete permanently" : "Delete";
 
         public bool CanReply => !IsLimitedFolder && !IsDraftsFolder;
 
@@ -2011,10 +2011,10 @@ namespace MyPA.Mail.View
             var settings = ReadSettings;
 
             // Marked read when the reader moves on from it (SPEC §29.3.12.4.1).
-            if (settings.Mode == MailMarkRead.ReadingPane && previous != null && !ReferenceEquals(previous, current) && previous.IsUnread)
+            if (settings.Mode == MailMarkRead.OnSelectionChange && previous != null && !ReferenceEquals(previous, current) && previous.IsUnread)
                 SetReadAsync(previous, read: true);
 
-            if (settings.Mode != MailMarkRead.ViewTime || current == null || !current.IsUnread) return;
+            if (settings.Mode != MailMarkRead.WhenViewed || current == null || !current.IsUnread) return;
             // A delay of zero marks the message read at once, without a timer.
             if (settings.Seconds == 0) { SetReadAsync(current, read: true); return; }
 
@@ -2179,7 +2179,7 @@ namespace MyPA.Mail.View
             var messages = rows.SelectMany(r => r.Messages).Distinct().ToList();
 
             // From Deleted Items the delete is permanent, once confirmed (SPEC §29.3.12.8.6).
-            if (OpenKind == MailFolderKind.DeletedItems)
+            if (OpenKind == MailFolderKind.Deleted)
             {
                 // Permanent deletion needs a confirmation. No confirmation, or no confirm
                 // callback, means nothing is deleted.
@@ -2300,7 +2300,7 @@ namespace MyPA.Mail.View
             // rows are redrawn.
             message.EntryId = outcome.EntryId;
             RefreshRowsOf(message);
-            Say(OpenKind == MailFolderKind.SentItems ? "Added to the Task Board as a follow-up" : "Added to the Task Board");
+            Say(OpenKind == MailFolderKind.Sent ? "Added to the Task Board as a follow-up" : "Added to the Task Board");
         }
 
         /// <summary>Links every selected message to the task, or the event (SPEC §29.3.12.7, SPEC §29.3.12.8.3).</summary>

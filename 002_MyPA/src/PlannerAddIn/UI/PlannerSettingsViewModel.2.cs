@@ -91,7 +91,7 @@ namespace PlannerAddIn.UI
 				{
 					if (e.PropertyName == nameof(work.StartText) || e.PropertyName == nameof(work.EndText))
 					{
-						personal.Revalidate(checkOverlap: true);
+						personal.Revalidate(commit: true);
 					}
 				};
 
@@ -99,13 +99,13 @@ namespace PlannerAddIn.UI
 				{
 					if (e.PropertyName == nameof(personal.StartText) || e.PropertyName == nameof(personal.EndText))
 					{
-						work.Revalidate(checkOverlap: true);
+						work.Revalidate(commit: true);
 					}
 				};
 
 				// Validate both independently once, without the overlap check.
-				work.Revalidate(checkOverlap: false);
-				personal.Revalidate(checkOverlap: false);
+				work.Revalidate(commit: false);
+				personal.Revalidate(commit: false);
 			}
 
 			this.CopySecondaryToPrimaryCommand = new RelayCommand(_ => this.Copy(this.SecondaryRules, this.PrimaryRules));

@@ -128,7 +128,7 @@ namespace MyPA.Windows.Styles {
         }
 
         /// <summary>
-        /// Whether the card behind the menu is an email task (task types Todo and Delayed).
+        /// Whether the card behind the menu is an email task.
         /// </summary>
         private static bool IsEmailTask(object card) {
             OutlookTask task = null;
@@ -142,7 +142,7 @@ namespace MyPA.Windows.Styles {
                 // A TaskCardViewModel answers for itself and skips the task-type check below.
                 return todayCard.IsEmailTask;
             }
-            return task != null && (task.Type == OutlookTaskType.Todo || task.Type == OutlookTaskType.Delayed);
+            return task != null && Planner.IsEmailTask(task);
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using MyPA.Planning;
-using MyPA.Work;
 
 namespace MyPA.Mail.Reader
 {
