@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -10,7 +11,8 @@ namespace MyPA
 {
     /// <summary>
     /// The closed face of a picker: an icon, the chosen value and a quiet extra, in a box that
-    /// opens the picker's popup under itself when clicked or typed into. The derived field builds
+    /// opens the picker's popup under itself when clicked or typed into. The popup is a plain
+    /// one of its own, so a field can sit inside another popup. The derived field builds
     /// the popup once (BuildPopup), refills it on every opening (OnOpening) and handles its keys
     /// (OnPopupKey); Escape always closes it.
     /// </summary>
@@ -19,7 +21,9 @@ namespace MyPA
         private readonly TextBlock _value;
         private readonly TextBlock _extra;
         private FrameworkElement _popupContent;
-        private AnchoredPopup _popup;
+        private Popup _popup;
+        /// <summary>When the popup last closed, so the press that closed it does not open it again.</summary>
+        private int _closedAt = Environment.TickCount - 1000;
 
         protected PickerField()
         {
@@ -81,7 +85,7 @@ namespace MyPA
         /// <summary>Delete or Backspace on the closed field; true when the field cleared itself.</summary>
         protected virtual bool OnClearKey() => false;
 
-        public bool IsDropDownOpen => _popup != null && _popup.IsOpen && _popup.Content == _popupContent;
+        public bool IsDropDownOpen => _popup != null && _popup.IsOpen;
 
         /// <summary>Freezes a brush or pen for use from any thread, and hands it back.</summary>
         public static T Freeze<T>(T value) where T : Freezable
@@ -109,24 +113,34 @@ namespace MyPA
                 return;
             }
 
-            Window window = Window.GetWindow(this);
-            if (window == null)
-            {
-                return;
-            }
-
-            if (_popupContent == null)
+            if (_popup == null)
             {
                 _popupContent = BuildPopup();
                 _popupContent.PreviewKeyDown += Popup_PreviewKeyDown;
+                _popup = new Popup
+                {
+                    Child = new Border
+                    {
+                        Background = Brushes.White,
+                        BorderBrush = Freeze(new SolidColorBrush(Color.FromRgb(0xD9, 0xDC, 0xE1))),
+                        BorderThickness = new Thickness(1),
+                        Child = _popupContent
+                    },
+                    PlacementTarget = this,
+                    Placement = PlacementMode.Bottom,
+                    VerticalOffset = 4,
+                    StaysOpen = false,
+                    PopupAnimation = PopupAnimation.None
+                };
+                _popup.Closed += (s, e) => _closedAt = Environment.TickCount;
             }
 
-            _popup = AnchoredPopup.For(window, _popupContent);
-            OnOpening(typed);
-            if (_popup == null || !_popup.Show(this, _popupContent))
+            if (_popup.IsOpen)
             {
                 return;
             }
+            OnOpening(typed);
+            _popup.IsOpen = true;
 
             // After the popup's own focus pass, so typing lands in the entry box with the caret at
             // the end of whatever was carried in.
@@ -145,7 +159,7 @@ namespace MyPA
         {
             if (IsDropDownOpen)
             {
-                _popup.Close();
+                _popup.IsOpen = false;
             }
             if (focusField)
             {
@@ -168,7 +182,10 @@ namespace MyPA
         {
             base.OnMouseLeftButtonUp(e);
             Focus();
-            Open(null);
+            if (Environment.TickCount - _closedAt > 300)
+            {
+                Open(null);
+            }
             e.Handled = true;
         }
 

@@ -8,7 +8,6 @@ namespace MyPA
         StartDate,
         StartTime,
         DueDate,
-        DueTime,
         Duration,
         Priority,
         Intensity,
@@ -18,8 +17,9 @@ namespace MyPA
         Location,
         Private,
         Reminder,
-        ReminderTime,
         TimeZone,
-        Online
+        Online,
+        DueTime,
+        ReminderTime
     }
 }

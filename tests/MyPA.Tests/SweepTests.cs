@@ -45,6 +45,8 @@ namespace MyPA.Tests
             try
             {
                 var store = StoreIn(folder);
+                // Swept for expired examples just now, so no retention sweep runs beside the pass.
+                store.SaveMetadata(new SweepModelMetadata { LastRetentionSweepUtc = DateTime.UtcNow });
                 foreach (var example in LabelledExamples())
                 {
                     store.AppendExample(example);

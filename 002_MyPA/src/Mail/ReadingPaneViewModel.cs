@@ -234,7 +234,8 @@ namespace MyPA.Mail
                 OriginalRequested(this, EventArgs.Empty);
                 return;
             }
-            RunOutlook(planner => planner.OpenMessage(EntryId, StoreId), "Opening a message from the reading pane");
+            string entryId = EntryId, storeId = StoreId;
+            RunOutlook(planner => planner.OpenMessage(entryId, storeId), "Opening a message from the reading pane");
         }
 
         public void RequestContact() => ContactRequested?.Invoke(this, _senderAddress);
@@ -247,16 +248,19 @@ namespace MyPA.Mail
             }
         }
 
-        public void ReplyNow(MessageReplyKind kind) =>
-            RunOutlook(planner => planner.OpenReply(EntryId, StoreId, kind), "Replying from the reading pane");
+        public void ReplyNow(MessageReplyKind kind)
+        {
+            string entryId = EntryId, storeId = StoreId;
+            RunOutlook(planner => planner.OpenReply(entryId, storeId, kind), "Replying from the reading pane");
+        }
 
         /// <summary>Answers the meeting; one answered and sent is handled, so the host can let it go.</summary>
         public void AnswerMeeting(MeetingReply reply, MeetingReplyMode mode)
         {
-            string entryId = EntryId;
+            string entryId = EntryId, storeId = StoreId;
             RunOutlook(planner =>
             {
-                bool done = planner.RespondToMeeting(entryId, StoreId, reply, mode);
+                bool done = planner.RespondToMeeting(entryId, storeId, reply, mode);
                 if (done && mode != MeetingReplyMode.Edit)
                 {
                     _dispatcher.BeginInvoke(new Action(() => MessageHandled?.Invoke(this, entryId)));
@@ -265,8 +269,11 @@ namespace MyPA.Mail
             }, "Answering a meeting from the reading pane");
         }
 
-        public void ProposeNewTime() =>
-            RunOutlook(planner => planner.ProposeNewTime(EntryId, StoreId), "Proposing a new meeting time");
+        public void ProposeNewTime()
+        {
+            string entryId = EntryId, storeId = StoreId;
+            RunOutlook(planner => planner.ProposeNewTime(entryId, storeId), "Proposing a new meeting time");
+        }
 
         public void ShowMeetingInDayPlan()
         {
