@@ -34,6 +34,26 @@ namespace MyPA
         internal Microsoft.Office.Tools.Ribbon.RibbonSeparator separator2;
         internal Microsoft.Office.Tools.Ribbon.RibbonSeparator separator4;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup sendGroup;
+        internal Microsoft.Office.Tools.Ribbon.RibbonToggleButton linkTaskToggle;
+        internal Microsoft.Office.Tools.Ribbon.RibbonToggleButton followUpToggle;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu targetMenu;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagTodayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagByNextDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWorkWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextWorkWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagByEndOfNextWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekendBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisMonthBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextMonthBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagForDateBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu attachMenu;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu sendLaterMenu;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton fromPc;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton button;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton heading;
 
         private void InitializeComponent()
         {
@@ -469,6 +489,7 @@ namespace MyPA
         private const string TargetMenuIdleLabel = "Target Date (Follow up)";
         private const string DefaultTargetDescription = "tomorrow";
 
+        private Action<MyPA.Planner, Outlook.MailItem> _chosenFlag;
         private string _chosenWhen;
         private string _chosenCategories;
 
@@ -878,7 +899,7 @@ namespace MyPA
                 var context = planner.DescribeForLinking(new[] { mail });
                 candidates = MyPA.Tasks.TaskLinkRanking.Rank(
                     planner.Store?.Snapshot()?.Tasks ?? Array.Empty<OutlookTask>(),
-                    context, storeId: StoreIdOf(mail), now: DateTime.Now);
+                    context, accountEntryId: StoreIdOf(mail), excludeIds: null, now: DateTime.Now);
             }
             finally {
                 Cursor.Current = Cursors.Default;
@@ -893,7 +914,7 @@ namespace MyPA
 
             var window = new LinkToTaskWindow(candidates, null,
                 "Which task is this email about?",
-                detailAvailable: false, allowCreate: false);
+                offerTime: false, preferAppointments: false);
             // ShowDialog returns a nullable bool here, so a closed window (null) counts as a
             // cancel, just like false.
             return window.ShowDialog() == true ? window.SelectedCandidate : null;

@@ -80,5 +80,6 @@ namespace MyPA
 
         internal Microsoft.Office.Tools.Ribbon.RibbonTab myPATab;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup group1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton openAgendaBtn;
     }
 }

@@ -406,7 +406,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForEndOfWeek(omitUrgency: true);
+                    MyPA.Planner.Singleton.FlagItemForEndOfWeek(item, workWeek: true);
                 });
         }
 
@@ -505,7 +505,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForToday();
+                    MyPA.Planner.Singleton.FlagItemForToday(item);
                 });
         }
 
@@ -515,7 +515,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForTomorrow(preserveStartDate: true);
+                    MyPA.Planner.Singleton.FlagItemForTomorrow(item, changeStartDate: true);
                 });
         }
 
@@ -527,7 +527,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForEndOfWeek(omitUrgency: true);
+                    MyPA.Planner.Singleton.FlagItemForEndOfWeek(item, workWeek: true);
                 });
         }
 
@@ -537,7 +537,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForNextWeek(preserveStartDate: true, omitUrgency: true);
+                    MyPA.Planner.Singleton.FlagTasksForNextWeek(changeStartDate: true, workWeek: true);
                 });
         }
 
@@ -552,7 +552,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForTomorrow(preserveStartDate: false);
+                    MyPA.Planner.Singleton.FlagItemForTomorrow(item, changeStartDate: false);
                 });
         }
 
@@ -562,7 +562,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForNextWeek(preserveStartDate: false, omitUrgency: true);
+                    MyPA.Planner.Singleton.FlagTasksForNextWeek(changeStartDate: false, workWeek: true);
                 });
         }
 
@@ -576,7 +576,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForDate(startDate, endDate);
+                    MyPA.Planner.Singleton.FlagItemForDate(item, startDate, endDate);
                 });
         }
 
@@ -586,7 +586,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForEndOfWeek(omitUrgency: false);
+                    MyPA.Planner.Singleton.FlagItemForEndOfWeek(item, workWeek: false);
                 });
         }
 
@@ -596,7 +596,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForWeekend();
+                    MyPA.Planner.Singleton.FlagItemForWeekend(item);
                 });
         }
 
@@ -606,7 +606,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForNextWeek(preserveStartDate: true, omitUrgency: false);
+                    MyPA.Planner.Singleton.FlagTasksForNextWeek(changeStartDate: true, workWeek: false);
                 });
         }
 
@@ -616,7 +616,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForThisMonth();
+                    MyPA.Planner.Singleton.FlagItemForThisMonth(item);
                 });
         }
 
@@ -626,7 +626,7 @@ namespace MyPA
                 item =>
                 {
                     GetTaskDates(item, out _, out _, out _);
-                    MyPA.Planner.Singleton.FlagTasksForNextMonth();
+                    MyPA.Planner.Singleton.FlagItemForNextMonth(item);
                 });
         }
 
@@ -647,7 +647,7 @@ namespace MyPA
                     // Nothing is written unless the user confirms the dialog.
                     if (TargetDateWindow.Ask(GetEntryId(item), subject, currentStart, currentDue, currentReminder, out DateTime startDate, out DateTime endDate, out TimeSpan? reminderTime))
                     {
-                        MyPA.Planner.Singleton.FlagTasksForDate(startDate, endDate, reminderTime);
+                        MyPA.Planner.Singleton.FlagItemForDate(item, startDate, endDate, reminderTime);
                     }
                 });
         }
@@ -2026,6 +2026,70 @@ namespace MyPA
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup group3;
         internal Microsoft.Office.Tools.Ribbon.RibbonSeparator separator3;
         internal Microsoft.Office.Tools.Ribbon.RibbonSeparator separator4;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton plannerBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonSplitButton quickAddTaskBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton newTaskItemBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton quickAddAppointmentBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton newEmailBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton newContactBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu workToDoBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday1MinBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday2MinBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday5MinBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday10MinBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday15MinsBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday20MinBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday30MinsBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday45MinsBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday1HourBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagToday2HourBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagTodayCustomWorkBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu menu9;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton makeLowPriorityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton makeNormalPriorityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton makeHighPriorityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu menu7;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton lowIntensityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton mediumIntensityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton highIntensityBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu menu1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagTodayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagByNextDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWorkWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextWorkWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagByEndOfNextWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekendBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisMonthBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextMonthBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagForDateBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonSplitButton completeBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton markNotStartedBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton markInProgressBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton markWaitingBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton addToTaskBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu menu3;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton deferNextDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton deferNextWeekBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu setLocBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnSetLocHome;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnSetLocOffice;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnSetLocTravelling;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnSetLocNotWorking;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton button3;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton pickMeetingOptionBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton clearAllMeetingOptions;
+        internal Microsoft.Office.Tools.Ribbon.RibbonMenu menu4;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton blockOffTimeWorkElsewhereBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton blockOffTimeCommuteBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton blockOffTimeLunchBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton startTimerBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton blockOffTimeOOOBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton clearDayBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton settingsBtn;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton helpBtn;
 
         #endregion
 

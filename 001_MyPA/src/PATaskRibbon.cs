@@ -17,6 +17,46 @@ namespace MyPA
         internal RibbonSeparator separator3;
         internal RibbonSeparator separator2;
         internal RibbonSeparator separator4;
+        internal RibbonSplitButton completeBtn;
+        internal RibbonButton notStartedBtn;
+        internal RibbonButton inProgressBtn;
+        internal RibbonButton waitingBtn;
+        internal RibbonMenu workToDoBtn;
+        internal RibbonToggleButton flagToday1MinBtn;
+        internal RibbonToggleButton flagToday2MinBtn;
+        internal RibbonToggleButton flagToday5MinBtn;
+        internal RibbonToggleButton flagToday10MinBtn;
+        internal RibbonToggleButton flagToday15MinsBtn;
+        internal RibbonToggleButton flagToday20MinBtn;
+        internal RibbonToggleButton flagToday30MinsBtn;
+        internal RibbonToggleButton flagToday45MinsBtn;
+        internal RibbonToggleButton flagToday1HourBtn;
+        internal RibbonToggleButton flagToday2HourBtn;
+        internal RibbonToggleButton flagTodayCustomWorkBtn;
+        internal RibbonMenu menu9;
+        internal RibbonButton makeLowPriorityBtn;
+        internal RibbonButton makeNormalPriorityBtn;
+        internal RibbonButton makeHighPriorityBtn;
+        internal RibbonMenu menu7;
+        internal RibbonButton lowIntensityBtn;
+        internal RibbonButton mediumIntensityBtn;
+        internal RibbonButton highIntensityBtn;
+        internal RibbonMenu menu1;
+        internal RibbonButton flagTodayBtn;
+        internal RibbonButton flagNextDayBtn;
+        internal RibbonButton flagByNextDayBtn;
+        internal RibbonButton flagThisWorkWeekBtn;
+        internal RibbonButton flagNextWorkWeekBtn;
+        internal RibbonButton flagByEndOfNextWeekBtn;
+        internal RibbonButton flagThisWeekBtn;
+        internal RibbonButton flagThisWeekendBtn;
+        internal RibbonButton flagNextWeekBtn;
+        internal RibbonButton flagThisMonthBtn;
+        internal RibbonButton flagNextMonthBtn;
+        internal RibbonButton flagForDateBtn;
+        internal RibbonButton deferTomorrowBtn;
+        internal RibbonButton deferNextWeekBtn;
+        internal RibbonButton startTimerBtn;
 
         public PATaskRibbon()
             : base(Globals.Factory.GetRibbonFactory())
@@ -168,7 +208,7 @@ namespace MyPA
             // The filing log is captured around the action only, and is passed to FilingNotices
             // after the replan has been requested.
             using (Planning.MailFilingLog.Capture(out filingLog))
-            using (ReplanCoordinator.SuspendReplanning(useColors: true))
+            using (ReplanCoordinator.SuspendReplanning(assumeReplanOnSuspensionEnd: true))
             {
                 // An exception from the action leaves both using blocks by disposal, and none of
                 // the refresh or replan steps below run.
@@ -205,7 +245,7 @@ namespace MyPA
             MyPA.PATaskRibbon.GetEntryId(item);
             System.Collections.Generic.IReadOnlyList<Planning.MailFiling> filingLog;
             using (Planning.MailFilingLog.Capture(out filingLog))
-            using (ReplanCoordinator.SuspendReplanning(useColors: true))
+            using (ReplanCoordinator.SuspendReplanning(assumeReplanOnSuspensionEnd: true))
             {
                 action(item);
             }
@@ -335,7 +375,7 @@ namespace MyPA
                 // currently has in hand.
                 Planner.Singleton.UpdateTaskStatus(
                     Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskWaiting,
-                    showTrackerWhenAvailable: false);
+                    fileIntoTaskFolder: false);
             }
         }
 
@@ -492,7 +532,7 @@ namespace MyPA
 
                 // The planner can hand back a different object from the one passed in, which is
                 // why its EntryID is tried first for the task board notice.
-                object completedTask = Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete, showTrackerWhenAvailable: true);
+                object completedTask = Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete, fileIntoTaskFolder: true);
                 // The open item's EntryID is the fallback when the returned object is null or has
                 // none.
                 TaskBoardWindowController.NotifyTaskCompleted(GetEntryId(completedTask) ?? MyPA.PATaskRibbon.GetEntryId(item), System.DateTime.Now);
@@ -637,7 +677,7 @@ namespace MyPA
                 // duration.
                 if (newMinutes.Value == 0)
                 {
-                    object completedTask = Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete, showTrackerWhenAvailable: true);
+                    object completedTask = Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete, fileIntoTaskFolder: true);
                     // The EntryID read before the prompt is the fallback when the completed object
                     // gives none.
                     TaskBoardWindowController.NotifyTaskCompleted(GetEntryId(completedTask) ?? entryId, System.DateTime.Now);
@@ -669,7 +709,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for today", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForToday();
+                Planner.Singleton.FlagItemForToday(item);
                 // The waiting status is set after the dates, so an unsent email flagged here ends
                 // up both scheduled and waiting.
                 EnsureWaitingStatusForNewMail(item);
@@ -681,7 +721,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for tomorrow", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForTomorrow(flagInFuture: true);
+                Planner.Singleton.FlagItemForTomorrow(item, changeStartDate: true);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -691,7 +731,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("setting the due date to tomorrow", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForTomorrow(flagInFuture: false);
+                Planner.Singleton.FlagItemForTomorrow(item, changeStartDate: false);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -701,7 +741,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for this work week", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForEndOfWeek(flagInFuture: true);
+                Planner.Singleton.FlagItemForEndOfWeek(item, workWeek: true);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -711,7 +751,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for next work week", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForNextWeek(startInFuture: true, flagInFuture: true);
+                Planner.Singleton.FlagTasksForNextWeek(changeStartDate: true, workWeek: true);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -721,7 +761,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for this week", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForEndOfWeek(flagInFuture: false);
+                Planner.Singleton.FlagItemForEndOfWeek(item, workWeek: false);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -731,7 +771,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for this weekend", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForWeekend();
+                Planner.Singleton.FlagItemForWeekend(item);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -741,7 +781,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for next week", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForNextWeek(startInFuture: true, flagInFuture: false);
+                Planner.Singleton.FlagTasksForNextWeek(changeStartDate: true, workWeek: false);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -751,7 +791,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("setting the due date to the end of next work week", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForNextWeek(startInFuture: false, flagInFuture: true);
+                Planner.Singleton.FlagTasksForNextWeek(changeStartDate: false, workWeek: true);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -761,7 +801,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for this month", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForThisMonth();
+                Planner.Singleton.FlagItemForThisMonth(item);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -771,7 +811,7 @@ namespace MyPA
             this.ExecuteForInspectorItem("flagging the task for next month", item =>
             {
                 GetInspectorTaskDates(item, out System.DateTime? startDate, out System.DateTime? dueDate, out System.TimeSpan? reminder);
-                Planner.Singleton.FlagTasksForNextMonth();
+                Planner.Singleton.FlagItemForNextMonth(item);
                 EnsureWaitingStatusForNewMail(item);
             });
         }
@@ -791,7 +831,7 @@ namespace MyPA
                 // cancelled no dates and no status are changed.
                 if (TargetDateWindow.Ask(GetEntryId(item), subject, currentStartDate, currentDueDate, currentReminder, out System.DateTime newStartDate, out System.DateTime newDueDate, out System.TimeSpan? newReminder))
                 {
-                    Planner.Singleton.FlagTasksForDate(newStartDate, newDueDate, newReminder);
+                    Planner.Singleton.FlagItemForDate(item, newStartDate, newDueDate, newReminder);
                     // Like the preset flags, an unsent email is put in waiting status only once
                     // new dates have been set.
                     EnsureWaitingStatusForNewMail(item);

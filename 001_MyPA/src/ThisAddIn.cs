@@ -35,6 +35,12 @@ namespace MyPA
         /// <summary>The inspector opened last, for a ribbon whose context is not one.</summary>
         internal static Inspector InspectorLoaded;
 
+        /// <summary>The appointment selected in the open Day Plan, or null.</summary>
+        internal static string CurrentAgendaAppointmentId => AgendaWindowController.CurrentWindow?.CurrentAppointmentId;
+
+        /// <summary>The day the open Day Plan shows, or null when none is open.</summary>
+        internal static DateTime? CurrentAgendaDate => AgendaWindowController.CurrentWindow?.CurrentDate;
+
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
             RegisterGlobalExceptionHandlers();

@@ -155,6 +155,12 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 		}
 	}
 
+	/// <summary>The day the Day Plan shows, for the appointment ribbon.</summary>
+	public DateTime CurrentDate => _viewModel.SelectedDate;
+
+	/// <summary>The appointment selected in the Day Plan, if any.</summary>
+	public string? CurrentAppointmentId => _viewModel.SelectedBlock?.Appointment?.Id;
+
 	public void NavigateTo(DateTime? date, string? appointmentId)
 	{
 		// A date whose time of day is midnight counts as a date only. With no appointment, this

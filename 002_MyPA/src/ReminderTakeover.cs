@@ -102,6 +102,36 @@ namespace MyPA
             StartOwnThread("in test mode, with no Outlook");
         }
 
+        /// <summary>
+        /// Takes over Outlook's reminders. Called on Outlook's thread, where Outlook raises its
+        /// reminder events and where the taken reminders are dismissed; the board and window run
+        /// on the reminders' own thread.
+        /// </summary>
+        public static void Start(Microsoft.Office.Interop.Outlook.Application application)
+        {
+            if (application == null)
+                return;
+            // Only the first call goes on; any later one returns at once.
+            if (Interlocked.Exchange(ref _started, 1) == 1)
+                return;
+
+            _outlook = Dispatcher.CurrentDispatcher;
+            try
+            {
+                _reminders = application.Reminders;
+                _reminders.ReminderFire += OnReminderFire;
+                _reminders.BeforeReminderShow += OnBeforeReminderShow;
+            }
+            catch (Exception exception)
+            {
+                // Without the events the board still reads the calendar; Outlook's own window
+                // is simply never held back.
+                Logger.LogError("Could not follow Outlook's reminders.", exception);
+            }
+
+            StartOwnThread("taking over Outlook's reminders");
+        }
+
         private static void StartOwnThread(string how)
         {
             // Everything the window and the board do runs on this dispatcher, never on Outlook's

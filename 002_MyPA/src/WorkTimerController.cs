@@ -9,7 +9,7 @@ namespace MyPA
     /// <summary>
     /// One shared, app-wide timer worker.
     /// </summary>
-    internal static class WorkTimerController
+    public static class WorkTimerController
     {
         /// <summary>
         /// Non-null exactly while a timing is running; every other field below is only meaningful

@@ -2,7 +2,7 @@ using System;
 
 namespace MyPA
 {
-    internal sealed class WorkTimerStateChangedEventArgs : EventArgs
+    public sealed class WorkTimerStateChangedEventArgs : EventArgs
     {
         public WorkTimerStateChangedEventArgs(bool isRunning, string outlookItemId, bool completed)
         {

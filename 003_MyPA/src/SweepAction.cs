@@ -1,7 +1,9 @@
 namespace MyPA
 {
     /// <summary>
-    /// What the sweep suggests, and the user chooses, for one message.
+    /// What the sweep suggests, and the user chooses, for one message. The windows name some
+    /// actions their own way (a flagged mail "becomes a task", "Keep" leaves it in the inbox);
+    /// those names stand for the same actions the planner carries out.
     /// </summary>
     public enum SweepAction
     {
@@ -11,27 +13,27 @@ namespace MyPA
         Delete,
         Archive,
         Flag,
+        Task = Flag,
+        CreateTask = Flag,
+        Schedule = Flag,
         Hold,
         Leave,
+        Keep = Leave,
+        LeaveInInbox = Leave,
         Complete,
+        MarkDone = Complete,
         LinkToTask,
+        Link = LinkToTask,
+        LinkToTaskOrMeeting = LinkToTask,
         CompleteTask,
+        CompleteThreadTask = CompleteTask,
         BackToMe,
-        Task,
-        Link,
-        Keep,
+        HandTaskBack = BackToMe,
+        Reopen = BackToMe,
         MarkComplete,
-        MarkDone,
         NeedsReply,
-        Reopen,
-        Schedule,
         Calendar,
         Block,
-        CreateTask,
-        LinkToTaskOrMeeting,
-        CompleteThreadTask,
-        HandTaskBack,
-        LeaveInInbox,
         CreateStickyNote,
         Continue
     }

@@ -8,6 +8,7 @@ namespace Microsoft.Office.Interop.Outlook
     public interface _Application
     {
         NameSpace Session { get; }
+        Reminders Reminders { get; }
         string Version { get; }
         Inspectors Inspectors { get; }
         TimeZones TimeZones { get; }
@@ -169,7 +170,7 @@ namespace Microsoft.Office.Interop.Outlook
         string PrimarySmtpAddress { get; }
     }
 
-    public interface Reminders
+    public interface Reminders : ReminderCollectionEvents_Event
     {
         int Count { get; }
         Reminder this[object Index] { get; }

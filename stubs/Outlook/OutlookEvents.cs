@@ -24,6 +24,15 @@ namespace Microsoft.Office.Interop.Outlook
 
     public delegate void ApplicationEvents_11_ItemSendEventHandler(object Item, ref bool Cancel);
 
+    public delegate void ReminderCollectionEvents_ReminderFireEventHandler(Reminder ReminderObject);
+    public delegate void ReminderCollectionEvents_BeforeReminderShowEventHandler(ref bool Cancel);
+
+    public interface ReminderCollectionEvents_Event
+    {
+        event ReminderCollectionEvents_ReminderFireEventHandler ReminderFire;
+        event ReminderCollectionEvents_BeforeReminderShowEventHandler BeforeReminderShow;
+    }
+
     public interface ApplicationEvents_11_Event
     {
         event ApplicationEvents_11_ItemSendEventHandler ItemSend;

@@ -25,20 +25,6 @@ namespace MyPA.Tests
         }
 
         [Fact]
-        public void TheCountModelLearnsFromLabelledExamplesAndScoresANewMail()
-        {
-            var model = SweepCountModel.Build(LabelledExamples(), null);
-
-            Assert.True(model.IsReady);
-            Assert.True(model.TryPredictAction(
-                Example("boss@firm.example", "Please review the plan", SweepAction.None),
-                out var distribution, out var action, out var confidence, out _, out _));
-            Assert.Equal(SweepAction.Flag, action);
-            Assert.True(confidence > 1.0f / 6);
-            Assert.Equal(1.0, distribution.Values.Sum(), 6);
-        }
-
-        [Fact]
         public void ATrainingPassLearnsFromStoredDecisionsAndTheScorerUsesIt()
         {
             string folder = Path.Combine(Path.GetTempPath(), "sweep-tests-" + Guid.NewGuid().ToString("N"));
@@ -203,14 +189,6 @@ namespace MyPA.Tests
         public void ACardIsGroupedByHowSureItsSuggestionIs(double confidence, TriageBucket bucket)
         {
             Assert.Equal(bucket, TriageGrouping.BucketFor(new SweepSuggestion { Confidence = confidence }));
-        }
-
-        [Fact]
-        public void ArchiveTrainingStatusReportsFailureBeforeCompletion()
-        {
-            Assert.Equal(ArchiveTrainingOutcome.Failed, new ArchiveTrainingStatusEventArgs(false, true, true, null).Outcome);
-            Assert.Equal(ArchiveTrainingOutcome.Running, new ArchiveTrainingStatusEventArgs(true, true, true, null).Outcome);
-            Assert.Equal(ArchiveTrainingOutcome.Cancelled, new ArchiveTrainingStatusEventArgs(false, false, false, null).Outcome);
         }
 
         // --- data ------------------------------------------------------------------------

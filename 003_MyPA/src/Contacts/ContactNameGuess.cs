@@ -27,7 +27,7 @@ namespace MyPA.Contacts
         /// Domains that are mail hosts rather than employers. "gmail.com" is not a company
         /// anyone works at.
         /// </summary>
-        private static readonly HashSet<string> MailHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> MailHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "gmail", "googlemail", "hotmail", "outlook", "live", "msn", "yahoo", "ymail", "aol",
             "icloud", "me", "mac", "protonmail", "proton", "pm", "gmx", "mail", "email",

@@ -1,5 +1,4 @@
-using System;
-using System.Collections.Generic;
+using MyPA.Contacts;
 
 namespace MyPA.MachineLearning
 {
@@ -9,15 +8,10 @@ namespace MyPA.MachineLearning
     /// </summary>
     public static class SweepGenericDomains
     {
-        private static readonly HashSet<string> Hosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "gmail", "googlemail", "hotmail", "outlook", "live", "msn", "yahoo", "ymail", "aol",
-            "icloud", "me", "mac", "protonmail", "proton", "pm", "gmx", "mail", "email",
-            "fastmail", "zoho", "yandex", "btinternet", "sky", "virginmedia", "talktalk",
-            "comcast", "verizon"
-        };
-
-        /// <summary>True for a mail host's domain, judged by its first label ("yahoo.co.uk" is generic).</summary>
+        /// <summary>
+        /// True for a mail host's domain, judged by its first label as the contact book judges it
+        /// ("yahoo.co.uk" is generic).
+        /// </summary>
         public static bool IsGeneric(string domain)
         {
             if (string.IsNullOrWhiteSpace(domain))
@@ -27,7 +21,7 @@ namespace MyPA.MachineLearning
 
             string trimmed = domain.Trim().TrimStart('@');
             int dot = trimmed.IndexOf('.');
-            return Hosts.Contains(dot > 0 ? trimmed.Substring(0, dot) : trimmed);
+            return ContactNameGuess.MailHosts.Contains(dot > 0 ? trimmed.Substring(0, dot) : trimmed);
         }
     }
 }
