@@ -48,12 +48,20 @@ namespace MyPA
             _inspectors.NewInspector += Inspectors_NewInspector;
             Application.ItemSend += Application_ItemSend;
             ReplanCoordinator.ReplanCompleted += ReplanCoordinator_ReplanCompleted;
+            // What the windows and the planner ask of the add-in: the account setup prompt, the
+            // Explorer's mailbox, the open Day Plan and its alerts, and the ribbon of a new mail.
+            ReplanCoordinator.DefaultEnsurePrimaryAccountConfigured = PARibbon.EnsurePrimaryAccountConfigured;
+            TaskBoardWindowController.AccountEntryIdProvider = PARibbon.GetActiveExplorerAccountEntryId;
+            ReplanCoordinator.TaskBoardWindowProvider = () => AgendaWindowController.CurrentWindow;
+            ReplanCoordinator.DefaultShowAlerts = () => TaskBoardWindowController.ShowTaskBoardAlertsOnly(PARibbon.GetActiveExplorerAccountEntryId());
+            Planner.NewMailIntentApplier = (mail, intent) => PAComposeRibbon.ApplyIntent(mail as MailItem, intent);
             CompleteStartup();
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
             ReplanCoordinator.ReplanCompleted -= ReplanCoordinator_ReplanCompleted;
+            ReplanCoordinator.ShutdownOutlookIntegration();
             Application.ItemSend -= Application_ItemSend;
             if (_inspectors != null)
                 _inspectors.NewInspector -= Inspectors_NewInspector;
