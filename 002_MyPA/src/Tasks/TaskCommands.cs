@@ -214,9 +214,9 @@ namespace MyPA.Tasks
                         case ContinuationPreference.NextWorkingWeek:
                             DeferToNextWorkingWeek(selected);
                             break;
-                        case ContinuationPreference.NextWorkingDayEvening:
-                        case ContinuationPreference.ThisEvening:
-                        case ContinuationPreference.NextEvening:
+                        case ContinuationPreference.LaterThisWeek:
+                        case ContinuationPreference.LaterThisMonth:
+                        case ContinuationPreference.NextMonth:
                             DeferForPickUp(selected, continuation.Value);
                             break;
                     }
