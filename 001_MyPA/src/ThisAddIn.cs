@@ -103,6 +103,7 @@ namespace MyPA
         private void CompleteStartupCore()
         {
             PreloadWpfInfrastructure();
+            HomeTime.EnsureHomeZone();
 
             LicenseManager.Initialize();
             var licenseState = LicenseManager.GetState();

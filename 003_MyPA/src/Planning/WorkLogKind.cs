@@ -9,8 +9,9 @@ namespace MyPA.Planning
         Task = 0,
         Work,
         Ticketing,
-        Email,
         Triage,
+        // The activity clock's mail time: the timesheet and the journal read it as triage.
+        Email = Triage,
         Planning,
         Meeting,
         ExtraTime,
