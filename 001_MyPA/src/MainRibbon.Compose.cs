@@ -51,9 +51,6 @@ namespace MyPA
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagForDateBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonMenu attachMenu;
         internal Microsoft.Office.Tools.Ribbon.RibbonMenu sendLaterMenu;
-        internal Microsoft.Office.Tools.Ribbon.RibbonButton fromPc;
-        internal Microsoft.Office.Tools.Ribbon.RibbonButton button;
-        internal Microsoft.Office.Tools.Ribbon.RibbonButton heading;
 
         private void InitializeComponent()
         {

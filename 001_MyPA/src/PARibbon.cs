@@ -1331,7 +1331,6 @@ namespace MyPA
             this.flagThisWeekBtn = this.Factory.CreateRibbonButton();
             this.flagThisWeekendBtn = this.Factory.CreateRibbonButton();
             this.flagNextWeekBtn = this.Factory.CreateRibbonButton();
-            this.flagInAFortnightBtn = this.Factory.CreateRibbonButton();
             this.separator2 = this.Factory.CreateRibbonSeparator();
             this.flagThisMonthBtn = this.Factory.CreateRibbonButton();
             this.flagNextMonthBtn = this.Factory.CreateRibbonButton();
@@ -1669,7 +1668,6 @@ namespace MyPA
             this.menu1.Items.Add(this.flagThisWeekBtn);
             this.menu1.Items.Add(this.flagThisWeekendBtn);
             this.menu1.Items.Add(this.flagNextWeekBtn);
-            this.menu1.Items.Add(this.flagInAFortnightBtn);
             this.menu1.Items.Add(this.separator2);
             this.menu1.Items.Add(this.flagThisMonthBtn);
             this.menu1.Items.Add(this.flagNextMonthBtn);
@@ -1746,13 +1744,6 @@ namespace MyPA
             this.flagNextWeekBtn.Name = "flagNextWeekBtn";
             this.flagNextWeekBtn.ShowImage = true;
             this.flagNextWeekBtn.Click += new RibbonControlEventHandler(this.flagNextWeekBtn_Click_1);
-            // 
-            // flagInAFortnightBtn
-            // 
-            this.flagInAFortnightBtn.Label = "In a Fortnight";
-            this.flagInAFortnightBtn.Name = "flagInAFortnightBtn";
-            this.flagInAFortnightBtn.ShowImage = true;
-            this.flagInAFortnightBtn.Click += new RibbonControlEventHandler(this.flagInAFortnightBtn_Click);
             // 
             // separator2
             // 
@@ -2071,7 +2062,6 @@ namespace MyPA
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisWeekendBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextWeekBtn;
-        internal Microsoft.Office.Tools.Ribbon.RibbonButton flagInAFortnightBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagThisMonthBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagNextMonthBtn;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton flagForDateBtn;

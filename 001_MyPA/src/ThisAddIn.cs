@@ -44,6 +44,8 @@ namespace MyPA
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
             RegisterGlobalExceptionHandlers();
+            // The windows reach Outlook, and its thread, through this context.
+            OutlookApplicationContext.Configure(Application);
             _inspectors = Application.Inspectors;
             _inspectors.NewInspector += Inspectors_NewInspector;
             Application.ItemSend += Application_ItemSend;
@@ -60,6 +62,7 @@ namespace MyPA
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
+            StartupSequence.Cancel();
             ReplanCoordinator.ReplanCompleted -= ReplanCoordinator_ReplanCompleted;
             ReplanCoordinator.ShutdownOutlookIntegration();
             Application.ItemSend -= Application_ItemSend;
