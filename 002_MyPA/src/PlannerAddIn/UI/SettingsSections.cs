@@ -297,10 +297,7 @@ namespace PlannerAddIn.UI
 
 	public sealed class AdvancedSectionVM : FieldsSectionVM
 	{
-		public AdvancedSectionVM(ApplicationSettingsBase s) : base(s)
-		{
-			Number("LoggingLevel", "Logging level");
-		}
+		public AdvancedSectionVM(ApplicationSettingsBase s) : base(s) { }
 
 		public string LogFilePath => Logger.LogFilePath;
 	}
