@@ -90,6 +90,8 @@ namespace MyPA
 			_viewModel = new MyPA.Agenda.AgendaViewModel();
 			_viewModel.CreateContactBook(Dispatcher);
 			_viewModel.CreateMailView(Dispatcher);
+			_viewModel.MailView.SweepViewRequested += MailView_SweepViewRequested;
+			_viewModel.MailView.FolderOpened += MailView_FolderOpened;
 			HookContactBook();
 			// The last tab is restored only when no explicit date or appointment was asked for.
 			// Triage and Mail are applied after load rather than here, while any other non-default

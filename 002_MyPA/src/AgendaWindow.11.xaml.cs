@@ -137,6 +137,8 @@ namespace MyPA
                 _viewModel.PropertyChanged -= ViewModel_PropertyChanged;
                 _viewModel.BlockRevealRequested -= ViewModel_BlockRevealRequested;
                 _viewModel.BusyChanged -= ViewModel_BusyChanged;
+                _viewModel.MailView.SweepViewRequested -= MailView_SweepViewRequested;
+                _viewModel.MailView.FolderOpened -= MailView_FolderOpened;
             }
             WorkTimerController.TimerStateChanged -= WorkTimerController_TimerStateChanged;
             EndCompletionSuspension();

@@ -1024,6 +1024,7 @@ namespace MyPA.Mail.View
                 // A new model may have a different reading row, so the pane is redrawn at once.
                 ShowReadingRow();
             };
+            SearchRequested += (s, e) => SearchBox.FocusBox();
             Reader.ContactRequested += (s, key) => ContactRequested?.Invoke(this, key);
             Reader.MailRequested += (s, mail) => MailRequested?.Invoke(this, mail);
             Reader.DayPlanRequested += (s, when) => DayPlanRequested?.Invoke(this, when);
