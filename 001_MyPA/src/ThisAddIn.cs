@@ -107,6 +107,7 @@ namespace MyPA
         {
             PreloadWpfInfrastructure();
             HomeTime.EnsureHomeZone();
+            DiagnosticLog.LogSessionStart(Application, MyPACore.Properties.Settings.Default);
 
             LicenseManager.Initialize();
             var licenseState = LicenseManager.GetState();
