@@ -1747,6 +1747,11 @@ namespace MyPA.Mail.View
         public string FolderFilterText => string.IsNullOrWhiteSpace(_query.Folder) ? "Folder" : $"In {_query.Folder}";
         public bool FolderFilterActive => !string.IsNullOrWhiteSpace(_query.Folder);
 
+        /// <summary>"Not found? All mail": a search held to a folder can take the folder off and search all your mail — every folder but junk and deleted.</summary>
+        public bool CanSearchArchiveNow => FolderFilterActive;
+        public System.Windows.Input.ICommand SearchArchiveNowCommand => _searchArchiveNow ??= new PlannerAddIn.UI.RelayCommand(_ => SetFilter(q => q.Folder = null));
+        private System.Windows.Input.ICommand _searchArchiveNow;
+
         public string CategoryFilterText => string.IsNullOrWhiteSpace(_query.Category) ? "Category" : _query.Category;
         public bool CategoryFilterActive => !string.IsNullOrWhiteSpace(_query.Category);
 
@@ -1770,6 +1775,7 @@ namespace MyPA.Mail.View
                                       nameof(FolderFilterText), nameof(FolderFilterActive),
                                       nameof(CategoryFilterText), nameof(CategoryFilterActive) })
                 OnPropertyChanged(p);
+            OnPropertyChanged(nameof(CanSearchArchiveNow));
         }
 
         // --- suggestions (SPEC §29.3.13.8) ---
