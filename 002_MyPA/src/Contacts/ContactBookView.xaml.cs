@@ -55,7 +55,12 @@ namespace MyPA.Contacts
                 ContactList.ScrollIntoView(rows[index]);
         }
 
-        private void Back_Click(object sender, RoutedEventArgs e) => Model?.GoBack();
+        private void Back_Click(object sender, RoutedEventArgs e)
+        {
+            // An open contact goes back to the list, which shows while nobody is open.
+            Model?.SetSelection(null);
+            Model?.GoBack();
+        }
 
         private void CopyField_Click(object sender, RoutedEventArgs e)
         {

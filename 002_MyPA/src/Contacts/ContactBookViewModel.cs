@@ -180,6 +180,8 @@ namespace MyPA.Contacts
 
         public bool IsRecent { get => _order == ContactOrder.Recent; set { if (value && _order != ContactOrder.Recent) { _order = ContactOrder.Recent; OrderChanged(); } } }
         public bool IsAlphabetical { get => _order == ContactOrder.Alphabetical; set { if (value && _order != ContactOrder.Alphabetical) { _order = ContactOrder.Alphabetical; OrderChanged(); } } }
+        /// <summary>The order button's caption: the order in use, named as its menu names it.</summary>
+        public string ListMenuLabel => IsAlphabetical ? "Alphabetical" : "Recent";
 
         public string Summary { get => _summary; private set { _summary = value; OnPropertyChanged(); } }
 
@@ -567,6 +569,7 @@ namespace MyPA.Contacts
         {
             OnPropertyChanged(nameof(IsRecent));
             OnPropertyChanged(nameof(IsAlphabetical));
+            OnPropertyChanged(nameof(ListMenuLabel));
             ApplyFilter();
         }
 

@@ -156,6 +156,17 @@ namespace MyPA.Contacts
             get { return string.IsNullOrEmpty(_person.Category) ? "No category" : _person.Category; }
         }
 
+        /// <summary>The whole tag list, for the badge on the card.</summary>
+        public string Category
+        {
+            get { return _person.Category; }
+        }
+
+        public bool HasCategory
+        {
+            get { return !string.IsNullOrEmpty(_person.Category); }
+        }
+
         /// <summary>
         /// The first of the person's categories - the one worth a swatch.
         /// </summary>
@@ -282,6 +293,12 @@ namespace MyPA.Contacts
 
                 return "last in touch " + when.Value.ToString(format, CultureInfo.CurrentCulture);
             }
+        }
+
+        /// <summary>The last time in touch, activity before the contact's own LastSeen.</summary>
+        public DateTime? LastActivity
+        {
+            get { return _activity.LastActivity ?? _person.LastSeen; }
         }
 
         /// <summary>

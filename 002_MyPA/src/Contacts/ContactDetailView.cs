@@ -473,6 +473,8 @@ namespace MyPA.Contacts
         public string AppointmentsHeader => $"Appointments ({Appointments.Count})";
         public Visibility NoTasksVisibility => Tasks.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         public Visibility NoAppointmentsVisibility => Appointments.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        /// <summary>The tasks, then the appointments, as one list of lines.</summary>
+        public IReadOnlyList<ContactItemCard> Items => Tasks.Concat(Appointments).ToList();
 
         /// <summary>Marks which row the window has selected, by setting each card's own
         /// <see cref="ContactItemCard.IsSelected"/> - so the highlight moves without rebinding a

@@ -313,6 +313,9 @@ sealed class ContactEmailsViewModel : INotifyPropertyChanged
 
 	public IReadOnlyList<EmailFilterChoice<MailDirection>> Directions { get; }
 
+	/// <summary>Both choice groups in one list, for a menu; Choose tells them apart.</summary>
+	public IReadOnlyList<object> Choices => [.. Periods, .. Directions];
+
 	public EmailFilterChoice<MailDirection> SelectedDirection
 	{
 		get => _direction;
@@ -374,8 +377,12 @@ sealed class ContactEmailsViewModel : INotifyPropertyChanged
 			OnPropertyChanged(nameof(IsSearching));
 			OnPropertyChanged(nameof(SearchingVisibility));
 			OnPropertyChanged(nameof(MoreVisibility));
+			OnPropertyChanged(nameof(IsEmpty));
 		}
 	}
+
+	/// <summary>A finished search found nothing - not one still waiting to start or running.</summary>
+	public bool IsEmpty => HasPerson && !_isSearching && !_timer.IsEnabled && Cards.Count == 0;
 
 	public Visibility SearchingVisibility => _isSearching ? Visibility.Visible : Visibility.Collapsed;
 
