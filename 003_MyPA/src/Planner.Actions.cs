@@ -39,13 +39,30 @@ namespace MyPA
             // it. For a Friday due date, the start is the Monday of the same week.
             DateTime dueDate = SweepScheduleHelper.GetEndOfNextWeek( DateTime.Today );
             DateTime startDate = dueDate.AddDays( -4 );
+            return FlagTasksForDate( changeStartDate ? startDate : (DateTime?)null, dueDate, null, item );
+        }
+
+        /// <summary>
+        /// Flags an item for a date range: a task gets the dates and is reopened, a mail is
+        /// flagged with them. A null start leaves the start as it was. With a reminder, it goes
+        /// off at that time on the due date; without one, a mail's reminder is removed. Received
+        /// mail moves to reference once flagged and the moved item is returned; anything else
+        /// comes back as it was passed.
+        /// </summary>
+        private dynamic FlagTasksForDate( DateTime? startDate, DateTime dueDate, TimeSpan? reminder, dynamic item )
+        {
             OutlookInterop.TaskItem task = item as OutlookInterop.TaskItem;
             if( task != null )
             {
-                if( changeStartDate )
-                    task.StartDate = startDate;
+                if( startDate.HasValue )
+                    task.StartDate = startDate.Value;
                 task.DueDate = dueDate;
                 task.Complete = false;
+                if( reminder.HasValue )
+                {
+                    task.ReminderSet = true;
+                    task.ReminderTime = dueDate.Date + reminder.Value;
+                }
                 task.Save();
             }
             else
@@ -66,11 +83,13 @@ namespace MyPA
                     }
                     // The start date is set before the due date, matching the order used for task
                     // items.
-                    if( changeStartDate )
-                        mail.TaskStartDate = startDate;
+                    if( startDate.HasValue )
+                        mail.TaskStartDate = startDate.Value;
                     mail.TaskDueDate = dueDate;
-                    // Remove the reminder.
-                    mail.ReminderSet = false;
+                    // Remove the reminder, or set it on the due date.
+                    mail.ReminderSet = reminder.HasValue;
+                    if( reminder.HasValue )
+                        mail.ReminderTime = dueDate.Date + reminder.Value;
                     // This runs before Save so the compose flag is stored in the same write as the
                     // dates.
                     EnsureComposeMailFlag( mail );
@@ -87,53 +106,6 @@ namespace MyPA
                 }
             }
             // Items that are neither tasks nor mails come back unchanged, as does sent mail.
-            return item;
-        }
-
-        /// <summary>
-        /// Flags an item for a date range: a task gets the dates and is reopened, a mail is
-        /// flagged with them. With a reminder, it goes off at that time on the due date; without
-        /// one, a mail's reminder is removed. Received mail moves to reference once flagged and
-        /// the moved item is returned; anything else comes back as it was passed.
-        /// </summary>
-        private dynamic FlagTasksForDate( DateTime startDate, DateTime dueDate, TimeSpan? reminder, dynamic item )
-        {
-            OutlookInterop.TaskItem task = item as OutlookInterop.TaskItem;
-            if( task != null )
-            {
-                task.StartDate = startDate;
-                task.DueDate = dueDate;
-                task.Complete = false;
-                if( reminder.HasValue )
-                {
-                    task.ReminderSet = true;
-                    task.ReminderTime = dueDate.Date + reminder.Value;
-                }
-                task.Save();
-                return item;
-            }
-            OutlookInterop.MailItem mail = item as OutlookInterop.MailItem;
-            if( mail == null )
-                return item;
-            if( !mail.IsMarkedAsTask )
-                mail.MarkAsTask( OutlookInterop.OlMarkInterval.olMarkNoDate );
-            else if( mail.TaskCompletedDate.Year < 2100 )
-            {
-                mail.ClearTaskFlag();
-                mail.MarkAsTask( OutlookInterop.OlMarkInterval.olMarkNoDate );
-            }
-            mail.TaskStartDate = startDate;
-            mail.TaskDueDate = dueDate;
-            mail.ReminderSet = reminder.HasValue;
-            if( reminder.HasValue )
-                mail.ReminderTime = dueDate.Date + reminder.Value;
-            EnsureComposeMailFlag( mail );
-            mail.Save();
-            MachineLearning.SweepLearningExample example = MachineLearning.SweepLearningExample.Capture( mail );
-            example?.ApplyOutcome( SweepAction.Flag, mail, null, true );
-            RecordSweepExample( example, true );
-            if( mail.ReceivedByName != null )
-                return MoveMailItemToReference( mail );
             return item;
         }
 
