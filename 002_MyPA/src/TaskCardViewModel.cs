@@ -127,6 +127,11 @@ namespace MyPA
 
         public OutlookTask Source { get; }
 
+        /// <summary>
+        /// The task id as a property, so the new-mail badge can bind to it; OutlookTask.Id is a field.
+        /// </summary>
+        public string Id => Source.Id;
+
         public bool IsEmailTask =>
             Source?.Type == OutlookTaskType.IncomingEmail
             || Source?.Type == OutlookTaskType.OutgoingEmail;
