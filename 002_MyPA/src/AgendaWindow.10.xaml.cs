@@ -316,6 +316,9 @@ namespace MyPA
 			Close();
 		}
 
+		// Handle the Triage loading Cancel click.
+		private void TriageCancelLoad_Click(object sender, RoutedEventArgs e) => _triageViewModel?.CancelPendingLoad();
+
 		// Wires up the reading pane's events.
 		private void HookReadingPane()
 		{
