@@ -296,5 +296,23 @@ namespace MyPA.Tests
             Assert.False(echoes.IsOurs("E2"));
             Assert.False(echoes.IsOurs(null));
         }
+
+        [Fact]
+        public void CalendarsToPlanAroundAreReadBackAsWritten()
+        {
+            // As the settings page writes the checked calendars, one of them marked busy.
+            var setting = new StringCollection
+            {
+                new PlanAroundCalendar("store-a", "cal-a", "Team").ToSetting(),
+                new PlanAroundCalendar("store-b", "cal-b", "Family", showAsBusy: true).ToSetting(),
+            };
+            Assert.Equal(new[] { "store-a|cal-a||Team", "store-b|cal-b|busy|Family" }, setting.Cast<string>());
+
+            var read = NewPlanner(s => s.PlanAroundCalendars = setting).PlanAroundCalendars();
+
+            Assert.Equal(new[] { "Team", "Family" }, read.Select(c => c.Name));
+            Assert.Equal(new[] { false, true }, read.Select(c => c.ShowAsBusy));
+            Assert.Equal("store-b", read[1].StoreId);
+        }
     }
 }

@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Configuration;
 using System.Linq;
+using MyPA;
 
 namespace PlannerAddIn.UI
 {
@@ -29,6 +32,25 @@ namespace PlannerAddIn.UI
 			{
 				LoadCalendars(slot);
 			}
+			// Every calendar, checked and busy as PlanAroundCalendars says; a change writes the
+			// checked ones back on the spot.
+			PlanAroundCalendar[] stored = (Settings["PlanAroundCalendars"] as StringCollection)?.Cast<string>()
+				.Select(PlanAroundCalendar.FromSetting).Where(c => c != null).ToArray() ?? new PlanAroundCalendar[0];
+			foreach (CalendarItem calendar in _outlook?.GetAllCalendars() ?? new CalendarItem[0])
+			{
+				PlanAroundCalendar chosen = stored.FirstOrDefault(c => string.Equals(c.FolderId, calendar.EntryId, StringComparison.OrdinalIgnoreCase));
+				string account = Accounts.FirstOrDefault(a => string.Equals(a.EntryId, calendar.StoreId, StringComparison.OrdinalIgnoreCase))?.Name;
+				var option = new PlanAroundOption(calendar.StoreId, calendar.EntryId, calendar.Name,
+					account == null ? calendar.Name : calendar.Name + " (" + account + ")", chosen != null, chosen?.ShowAsBusy ?? false);
+				option.PropertyChanged += (o, e) =>
+				{
+					var setting = new StringCollection();
+					foreach (PlanAroundOption item in PlanAroundOptions.Where(i => i.IsChecked))
+						setting.Add(new PlanAroundCalendar(item.StoreId, item.FolderId, item.Name, item.ShowAsBusy).ToSetting());
+					Settings["PlanAroundCalendars"] = setting;
+				};
+				PlanAroundOptions.Add(option);
+			}
 			Validate();
 		}
 
@@ -52,6 +74,9 @@ namespace PlannerAddIn.UI
 		public CalendarItem PrimaryCalendar { get => Calendar("Primary"); set => SetCalendar("Primary", value); }
 		public CalendarItem SecondaryCalendar { get => Calendar("Secondary"); set => SetCalendar("Secondary", value); }
 		public CalendarItem PersonalCalendar { get => Calendar("Personal"); set => SetCalendar("Personal", value); }
+
+		/// <summary>Every calendar Outlook has open, to plan around or not.</summary>
+		public ObservableCollection<PlanAroundOption> PlanAroundOptions { get; } = new ObservableCollection<PlanAroundOption>();
 
 		public bool HasErrors => _errors.Count > 0;
 
