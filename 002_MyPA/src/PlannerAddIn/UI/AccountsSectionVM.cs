@@ -23,6 +23,7 @@ namespace PlannerAddIn.UI
 		private readonly IOutlookFacade _outlook;
 		private readonly Dictionary<string, string> _errors = new Dictionary<string, string>(StringComparer.Ordinal);
 		private readonly Dictionary<string, CalendarItem[]> _calendars = new Dictionary<string, CalendarItem[]>(StringComparer.Ordinal);
+		private readonly CalendarItem[] _allCalendars;
 
 		public AccountsSectionVM(ApplicationSettingsBase s, IOutlookFacade outlook) : base(s)
 		{
@@ -32,25 +33,8 @@ namespace PlannerAddIn.UI
 			{
 				LoadCalendars(slot);
 			}
-			// Every calendar, checked and busy as PlanAroundCalendars says; a change writes the
-			// checked ones back on the spot.
-			PlanAroundCalendar[] stored = (Settings["PlanAroundCalendars"] as StringCollection)?.Cast<string>()
-				.Select(PlanAroundCalendar.FromSetting).Where(c => c != null).ToArray() ?? new PlanAroundCalendar[0];
-			foreach (CalendarItem calendar in _outlook?.GetAllCalendars() ?? new CalendarItem[0])
-			{
-				PlanAroundCalendar chosen = stored.FirstOrDefault(c => string.Equals(c.FolderId, calendar.EntryId, StringComparison.OrdinalIgnoreCase));
-				string account = Accounts.FirstOrDefault(a => string.Equals(a.EntryId, calendar.StoreId, StringComparison.OrdinalIgnoreCase))?.Name;
-				var option = new PlanAroundOption(calendar.StoreId, calendar.EntryId, calendar.Name,
-					account == null ? calendar.Name : calendar.Name + " (" + account + ")", chosen != null, chosen?.ShowAsBusy ?? false);
-				option.PropertyChanged += (o, e) =>
-				{
-					var setting = new StringCollection();
-					foreach (PlanAroundOption item in PlanAroundOptions.Where(i => i.IsChecked))
-						setting.Add(new PlanAroundCalendar(item.StoreId, item.FolderId, item.Name, item.ShowAsBusy).ToSetting());
-					Settings["PlanAroundCalendars"] = setting;
-				};
-				PlanAroundOptions.Add(option);
-			}
+			_allCalendars = _outlook?.GetAllCalendars() ?? new CalendarItem[0];
+			LoadPlanAroundOptions();
 			Validate();
 		}
 
@@ -83,7 +67,7 @@ namespace PlannerAddIn.UI
 		public IEnumerable GetErrors(string propertyName) =>
 			propertyName != null && _errors.TryGetValue(propertyName, out string error) ? new[] { error } : new string[0];
 
-		/// <summary>After a cancel put the snapshot back: every slot is read again.</summary>
+		/// <summary>After a cancel put the snapshot back: every slot and the plan-around list are read again.</summary>
 		public override void Refresh()
 		{
 			foreach (string slot in Slots)
@@ -94,7 +78,36 @@ namespace PlannerAddIn.UI
 				OnChanged(slot + "Calendars");
 				OnChanged(slot + "Calendar");
 			}
+			LoadPlanAroundOptions();
 			Validate();
+		}
+
+		/// <summary>
+		/// Lists every calendar, checked and busy as PlanAroundCalendars says; a change writes the
+		/// checked ones back on the spot.
+		/// </summary>
+		private void LoadPlanAroundOptions()
+		{
+			PlanAroundCalendar[] stored = (Settings["PlanAroundCalendars"] as StringCollection)?.Cast<string>()
+				.Select(PlanAroundCalendar.FromSetting).Where(c => c != null).ToArray() ?? new PlanAroundCalendar[0];
+			PlanAroundOptions.Clear();
+			foreach (CalendarItem calendar in _allCalendars)
+			{
+				PlanAroundCalendar chosen = stored.FirstOrDefault(c => string.Equals(c.FolderId, calendar.EntryId, StringComparison.OrdinalIgnoreCase));
+				string account = Accounts.FirstOrDefault(a => string.Equals(a.EntryId, calendar.StoreId, StringComparison.OrdinalIgnoreCase))?.Name;
+				var option = new PlanAroundOption(calendar.StoreId, calendar.EntryId, calendar.Name,
+					account == null ? calendar.Name : calendar.Name + " (" + account + ")", chosen != null, chosen?.ShowAsBusy ?? false);
+				option.PropertyChanged += (o, e) => WritePlanAroundCalendars();
+				PlanAroundOptions.Add(option);
+			}
+		}
+
+		private void WritePlanAroundCalendars()
+		{
+			var setting = new StringCollection();
+			foreach (PlanAroundOption item in PlanAroundOptions.Where(i => i.IsChecked))
+				setting.Add(new PlanAroundCalendar(item.StoreId, item.FolderId, item.Name, item.ShowAsBusy).ToSetting());
+			Settings["PlanAroundCalendars"] = setting;
 		}
 
 		private string Text(string key) => Settings[key] as string;
