@@ -573,6 +573,12 @@ namespace MyPA
                     return;
                 }
 
+                // With no scheduled minutes MarkTaskDone writes no status, so it is written here.
+                if (item.ScheduledMinutes <= 0 && Planner.Singleton != null)
+                {
+                    TaskCommands.SetStatus(item.Task, Interop.OlTaskStatus.olTaskComplete);
+                }
+
                 _viewModel.MarkTaskDone(item);
             }
         }
