@@ -57,7 +57,9 @@ namespace MyPA
                 _initialLoadPending = true;
                 return;
             }
-            await RunInitialLoadAsync();
+            // The task is not awaited here; faults are logged by the continuation attached in
+            // RunInitialLoadAsync.
+            _ = RunInitialLoadAsync();
         }
 
         public void EnsureInitialLoad()
@@ -700,7 +702,7 @@ namespace MyPA
             EnsureInitialLoad();
             // _initialLoadSignal is also released with false when the window closes, so this await
             // never outlasts the window.
-            await _initialLoadSignal.Task;
+            if (!await _initialLoadSignal.Task) return false;
             _viewModel.IsDayHeavy = true;
 
             AgendaDayViewModel day = _viewModel.CurrentDay;
@@ -741,6 +743,7 @@ namespace MyPA
                 return false;
             }
 
+            if (_isClosed) return false;
             _viewModel.SelectBlock(block);
             CloseOpenCompletionPanels();
             item.OpenCompletion(
