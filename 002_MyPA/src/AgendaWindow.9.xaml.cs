@@ -225,9 +225,9 @@ namespace MyPA
             int headerLength   = string.Format("Version:0.9\r\nStartHTML:{0:0000000000}\r\nEndHTML:{1:0000000000}\r\nStartFragment:{2:0000000000}\r\nEndFragment:{3:0000000000}\r\n", 0, 0, 0, 0).Length;
             // With the 105-character header, StartFragment = 105 + 12 + 20 = 137. For the fragment
             // "<b>x</b>" (8 characters), EndFragment is 145 and EndHTML is 105 + 48 = 153.
-            int startFragment  = headerLength + StartHtmlMarker.Length + StartFragment.Length;
-            int endFragment    = startFragment + fragment.Length;
-            int endHtml        = headerLength + htmlContent.Length;
+            int startFragment  = headerLength + System.Text.Encoding.UTF8.GetByteCount(StartHtmlMarker + StartFragment);
+            int endFragment    = startFragment + System.Text.Encoding.UTF8.GetByteCount(fragment);
+            int endHtml        = headerLength + System.Text.Encoding.UTF8.GetByteCount(htmlContent);
 
             return string.Format(
                 "Version:0.9\r\nStartHTML:{0:0000000000}\r\nEndHTML:{1:0000000000}\r\nStartFragment:{2:0000000000}\r\nEndFragment:{3:0000000000}\r\n",
@@ -376,7 +376,7 @@ namespace MyPA
                 return string.Empty;
             // Pipes are escaped so they do not split table cells. Newlines become <br/> so a row
             // stays on one line.
-            return value.Replace("|", "\\|").Replace("\n", "<br/>");
+            return value.Replace("|", "\\|").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<br/>");
         }
 
         /// <summary>
