@@ -246,7 +246,7 @@ namespace MyPA
         {
             AgendaWindow? created = null;
             var windowReady = new System.Threading.ManualResetEvent(false);
-            dispatcher.InvokeAsync(() =>
+            var operation = dispatcher.InvokeAsync(() =>
             {
                 try
                 {
@@ -260,9 +260,12 @@ namespace MyPA
                     windowReady.Set();
                 }
             });
+            operation.Aborted += (s, e) => windowReady.Set();
+            if (operation.Status == DispatcherOperationStatus.Aborted) windowReady.Set();
             // Blocks the calling thread until the window thread has run the constructor; the
-            // finally sets the event even if construction throws, so the caller is never left
-            // waiting. After a throw, created stays null.
+            // finally sets the event even if construction throws, and an aborted operation sets
+            // it too, so the caller is never left waiting. After a throw or an abort, created
+            // stays null.
             windowReady.WaitOne();
             _window = created!;
             return created!;
