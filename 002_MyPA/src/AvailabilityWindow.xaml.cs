@@ -79,7 +79,8 @@ namespace MyPA
                 ? string.Empty : "· " + _current.Address;
             rulesList.ItemsSource = _current?.Rules;
             phraseBox.Text = string.Empty;
-            RefreshRules();
+            noRulesText.Visibility = _current?.Rules.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
+            DrawWeek();
         }
 
         void RefreshRules()
@@ -87,7 +88,7 @@ namespace MyPA
             // With no person this is null, and null > 0 is false, so "No rules yet." shows.
             var any = _current?.Rules.Count > 0;
             noRulesText.Visibility = any ? Visibility.Collapsed : Visibility.Visible;
-            // This runs on every selection as well, so opening a person marks them asked. With no
+            // This runs after each change to the rules, so changing them marks the person asked. With no
             // rules they then read "no rules - offered as unknown".
             _current?.Touched();
             DrawWeek();
