@@ -129,10 +129,10 @@ namespace MyPA.Contacts
             {
                 try
                 {
-                    _file = ContactFile.ForSweepModel();
+                    ContactFile file = ContactFile.ForSweepModel();
                     // Marks and records come from the file before Outlook is read, which is what
                     // puts people on screen straight away.
-                    ContactFileRecords read = _file.LoadRecords();
+                    ContactFileRecords read = file.LoadRecords();
 
                     lock (Gate)
                     {
@@ -145,7 +145,8 @@ namespace MyPA.Contacts
 
                     // Decisions load after the mined records; a set-aside flag is raised only
                     // once, on this load.
-                    planner.Contacts.SetDecisions(_file.LoadDecisions(out bool wasSetAside));
+                    planner.Contacts.SetDecisions(file.LoadDecisions(out bool wasSetAside));
+                    _file = file;
                     if (wasSetAside)
                     {
                         DecisionsWereSetAside = true;
