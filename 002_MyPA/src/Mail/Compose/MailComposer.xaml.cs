@@ -524,7 +524,7 @@ public partial class MailComposer
         {
             var menu = new ContextMenu { PlacementTarget = BarAnchor(LinkButton), Placement = PlacementMode.Bottom };
             // Clears the link, then runs this again to choose a new one.
-            Add(menu, "Link to something else…", () => { _model.Intent = NewMailIntent.None; Link_Click(sender, e); });
+            Add(menu, "Link to something else…", () => { _model.Intent = NewMailIntent.None; _model.IntentText = null; Link_Click(sender, e); });
             Add(menu, "Don't link", () => { _model.Intent = NewMailIntent.None; _model.IntentText = null; });
             menu.IsOpen = true;
             return;
