@@ -650,7 +650,7 @@ namespace MyPA.Mail.Compose
             if (ok)
             {
                 // The chosen files are on the draft now, so they are not added again.
-                foreach (var file in Files.Where(f => f.Path != null).ToList())
+                foreach (var file in Files.Where(f => f.Path != null && changes.AddFiles.Contains(f.Path)).ToList())
                 {
                     var i = Files.IndexOf(file);
                     // A null path marks a file as already on the draft; RemoveFile relies on that
@@ -659,7 +659,7 @@ namespace MyPA.Mail.Compose
                 }
                 // The removals have reached the draft, so sending them again would ask Outlook to
                 // remove names that are gone.
-                _removedFiles.Clear();
+                foreach (var name in changes.RemoveFiles) _removedFiles.Remove(name);
                 Status = "Saved in Drafts · " + DateTime.Now.ToString("HH:mm", CultureInfo.CurrentCulture);
 
                 Saved?.Invoke(this, SavedRow(changes));
@@ -670,12 +670,12 @@ namespace MyPA.Mail.Compose
                 // including those taken from this attempt.
                 _dirty = true;
                 Status = "Could not save to Drafts. It will try again.";
-                _saveTimer.Start();
+                if (!_closed) _saveTimer.Start();
             }
 
             // An edit made during the save left the draft dirty, so the timer is started again
             // here. Without this, the edit would wait for the next keystroke before it saved.
-            if (_dirty && !_saving) _saveTimer.Start();
+            if (_dirty && !_saving && !_closed) _saveTimer.Start();
             return ok;
         }
 
@@ -920,6 +920,7 @@ namespace MyPA.Mail.Compose
             // Set only after the save, because Touched ignores changes once closed and this save
             // must still run.
             _closed = true;
+            _saveTimer.Stop();
             DraftsChanged?.Invoke(this, EventArgs.Empty);
         }
 
