@@ -868,8 +868,7 @@ namespace MyPA.Mail.View
             // thread can't alter the set mid-read. A refresh over the remembered page passes an
             // empty set, because that page is about to be thrown away and every row it held must
             // be read again.
-            var page = await Read(ct => _sources.Page?.Invoke(folder, before, shown, cancel), "Reading a page of mail")
-                       ?? MailPage.Empty;
+            var page = await Read(ct => _sources.Page?.Invoke(folder, before, shown, cancel), "Reading a page of mail");
             // A read for a folder that has since been left (or reopened) stops here. It must not
             // touch _nextBefore, _hasMore, _loaded or the rows, which already belong to the newer
             // read.
@@ -877,6 +876,15 @@ namespace MyPA.Mail.View
 
             _reading = false;
             if (before == null) IsLoading = false;
+            if (page == null)
+            {
+                // A read that failed or ran out of time leaves what's loaded, and where to read on
+                // from, as they were.
+                if (!_searchShowing) Status = "Mail couldn't be read just now. Try Refresh.";
+                OnPropertyChanged(nameof(EmptyListVisibility));
+                OnPropertyChanged(nameof(ListLoadingVisibility));
+                return;
+            }
             _nextBefore = page.NextBefore;
             _hasMore = page.HasMore;
             if (before == null)
