@@ -2889,6 +2889,7 @@ namespace MyPA {
 			}
 
 			int? minutes = ReadReminderMinutes();
+			int last = _lastReminderMinutes;
 			bool previous = _isSyncing;
 			_isSyncing = true;
 			try {
@@ -2897,7 +2898,7 @@ namespace MyPA {
 				_isSyncing = previous;
 			}
 
-			if (minutes.HasValue && minutes.Value != _lastReminderMinutes) {
+			if (minutes.HasValue && minutes.Value != last) {
 				Pin(FormField.Reminder);
 			}
 
