@@ -2847,6 +2847,7 @@ namespace MyPA
         private static DateTime _lastQuietReplanCompletion = DateTime.MinValue;
         private static DateTime _nextBackgroundReplan = DateTime.MinValue;
         private static DateTime _nextScheduledAnnouncedReplan = DateTime.MinValue;
+        private static DateTime _dailyRefreshRequestedDate = DateTime.MinValue;
         private static DateTime _lastAnnouncedReplanCompletion = DateTime.MinValue;
         private static DateTime? _alertsWindowShownUtc;
 
@@ -3258,8 +3259,14 @@ namespace MyPA
                 }
             }
 
-            // An earlier due time always wins. MinValue and MaxValue mean no schedule is held, and
-            // are replaced.
+            // Today's refresh has already been requested.
+            if (_nextScheduledAnnouncedReplan == DateTime.MaxValue && _dailyRefreshRequestedDate == now.Date)
+            {
+                return;
+            }
+
+            // An earlier due time always wins. MinValue, and MaxValue left from an earlier day,
+            // mean no schedule is held, and are replaced.
             if (_nextScheduledAnnouncedReplan == DateTime.MinValue
                 || _nextScheduledAnnouncedReplan == DateTime.MaxValue
                 || due < _nextScheduledAnnouncedReplan)
@@ -3287,6 +3294,7 @@ namespace MyPA
                 // MaxValue marks today's refresh as requested until an announced run completes or
                 // the date changes.
                 _nextScheduledAnnouncedReplan = DateTime.MaxValue;
+                _dailyRefreshRequestedDate = now.Date;
             }
         }
 
@@ -3440,7 +3448,8 @@ namespace MyPA
                     ? ReplanVisibility.Announced
                     : ReplanVisibility.Quiet,
                 Reason = !string.IsNullOrEmpty(incoming.Reason) ? incoming.Reason : existing.Reason,
-                SuppressProgressWindow = existing.SuppressProgressWindow || incoming.SuppressProgressWindow
+                SuppressProgressWindow = existing.SuppressProgressWindow || incoming.SuppressProgressWindow,
+                IsUserInitiated = existing.IsUserInitiated || incoming.IsUserInitiated
             };
         }
 
@@ -3459,7 +3468,8 @@ namespace MyPA
                 ShowAlerts = source.ShowAlerts,
                 Visibility = source.Visibility,
                 Reason = source.Reason,
-                SuppressProgressWindow = source.SuppressProgressWindow
+                SuppressProgressWindow = source.SuppressProgressWindow,
+                IsUserInitiated = source.IsUserInitiated
             };
         }
 
