@@ -517,6 +517,7 @@ namespace MyPA
             var localCancellation = _loadCancellation;
 
             _isLoading = true;
+            var hadPendingChanges = _hasPendingChanges;
             _hasPendingChanges = false;
             // Apply is disabled so it cannot run against a half-filled list.
             ApplyButton.IsEnabled = false;
@@ -573,10 +574,12 @@ namespace MyPA
             }
             catch (OperationCanceledException)
             {
+                _hasPendingChanges |= hadPendingChanges;
                 StatusText = "Suggestion loading cancelled.";
             }
             catch (Exception ex)
             {
+                _hasPendingChanges |= hadPendingChanges;
                 Logger.LogError("Failed to load suggestions", ex);
                 StatusText = "Failed to load suggestions.";
                 MessageBox.Show(this, "Unable to load suggestions: " + ex.Message, "Smart Sweep", MessageBoxButton.OK, MessageBoxImage.Error);
