@@ -31,6 +31,11 @@ namespace MyPA
         /// gate.
         /// </summary>
         private static long _generation;
+        /// <summary>
+        /// 1 once this wake's Resumed is raised, by Windows or the heartbeat, so the other does not
+        /// raise it again; a suspend or a heartbeat with no gap sets it back to 0.
+        /// </summary>
+        private static int _wakeRaised;
 
         /// <summary>Raised when the machine's time zone changes.</summary>
         public static event EventHandler TimeZoneChanged;
@@ -149,11 +154,12 @@ namespace MyPA
             var missed = detector?.Tick(now);
             if (missed == null)
             {
+                Interlocked.Exchange(ref _wakeRaised, 0);
                 return null;
             }
 
             Logger.LogInfo("The machine was away for about " + FormatGap(missed.Value) + "; catching up.");
-            RaiseResumed();
+            if (Interlocked.Exchange(ref _wakeRaised, 1) == 0) RaiseResumed();
             return missed;
         }
 
@@ -230,6 +236,7 @@ namespace MyPA
             if (e?.Mode == PowerModes.Suspend)
             {
                 Logger.LogInfo("Windows reported the machine going to sleep.");
+                Interlocked.Exchange(ref _wakeRaised, 0);
                 try
                 {
                     Suspending?.Invoke(null, EventArgs.Empty);
@@ -251,7 +258,7 @@ namespace MyPA
             // The zone is checked before Resumed is raised, so resume handlers already see the new
             // local zone.
             FollowTimeZone("the machine resumed");
-            RaiseResumed();
+            if (Interlocked.Exchange(ref _wakeRaised, 1) == 0) RaiseResumed();
         }
 
         private static void RaiseResumed()
