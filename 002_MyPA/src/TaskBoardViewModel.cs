@@ -1073,10 +1073,9 @@ internal sealed class TaskBoardViewModel : INotifyPropertyChanged
             return null;
         }
 
-        if (!_cardsById.TryGetValue(entryId, out var card))
-        {
-            return null;
-        }
+        var card = FindCardById(entryId)
+                   ?? GetAllCards().FirstOrDefault(c =>
+                       string.Equals(c?.Source?.Id, entryId, StringComparison.OrdinalIgnoreCase));
 
         RemoveTasks(new[] { entryId });
         return card;
