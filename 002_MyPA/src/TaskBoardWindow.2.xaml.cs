@@ -877,9 +877,12 @@ namespace MyPA
             if (!hasExplicitYear)
             {
                 var referenceYear = fallback?.Year ?? DateTime.Today.Year;
-                // Rebuilding the date with a fallback year throws for 29 Feb when that year is not
-                // a leap year.
-                parsed = new DateTime(referenceYear, parsed.Month, parsed.Day);
+                // A 29 Feb that does not exist in the fallback year keeps the year it was parsed
+                // with.
+                if (parsed.Day <= DateTime.DaysInMonth(referenceYear, parsed.Month))
+                {
+                    parsed = new DateTime(referenceYear, parsed.Month, parsed.Day);
+                }
             }
 
             // The time of day is dropped, so "2 Oct 14:00" is stored as the date alone.
@@ -941,8 +944,8 @@ namespace MyPA
             const string StartFragment = "<!--StartFragment-->";
             const string EndFragment = "<!--EndFragment-->";
 
-            // The offsets below count characters of this string, so for them to match what a
-            // clipboard reader counts, the fragment and all markers have to stay single-byte text.
+            // The offsets below count UTF-8 bytes of this string, which is what a clipboard
+            // reader counts.
             var html = HtmlPrefix + StartFragment + fragment + EndFragment + HtmlSuffix;
 
             // The CF_HTML header is formatted with zero offsets first only to measure its length;
@@ -957,10 +960,10 @@ namespace MyPA
             // The fragment starts after the opening html/body tags and the StartFragment marker,
             // so the offset is the header length plus 12 plus 20.
             var startFragment = startHtml + HtmlPrefix.Length + StartFragment.Length;
-            var endFragment = startFragment + fragment.Length;
+            var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
             // EndHTML counts from the start of the whole payload, so the header length is added to
             // the body length, just as it is for the other three offsets.
-            var endHtml = headerLength + html.Length;
+            var endHtml = headerLength + Encoding.UTF8.GetByteCount(html);
 
             var header = string.Format(
                 headerTemplate,
