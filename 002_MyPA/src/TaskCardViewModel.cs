@@ -930,6 +930,7 @@ namespace MyPA
                 {
                     _isVisible = value;
                     OnPropertyChanged(nameof(IsVisible));
+                    OnPropertyChanged(nameof(CardVisibility));
                 }
             }
         }
