@@ -27,7 +27,8 @@ namespace MyPA
             nameof(Date), typeof(DateTime?), typeof(TimeField), new PropertyMetadata(null));
 
         public static readonly DependencyProperty StartTimeProperty = DependencyProperty.Register(
-            nameof(StartTime), typeof(TimeSpan?), typeof(TimeField), new PropertyMetadata(null));
+            nameof(StartTime), typeof(TimeSpan?), typeof(TimeField),
+            new PropertyMetadata(null, (d, e) => ((TimeField)d).ShowTime()));
 
         public static readonly DependencyProperty HoursOnlyProperty = DependencyProperty.Register(
             nameof(HoursOnly), typeof(bool), typeof(TimeField), new PropertyMetadata(false));
