@@ -154,7 +154,7 @@ namespace MyPA
                 _hint.Visibility = _search.Text.Length > 0 ? Visibility.Collapsed : Visibility.Visible;
                 Fill(_search.Text);
             };
-            _search.KeyDown += Search_KeyDown;
+            _search.PreviewKeyDown += Search_KeyDown;
             // A mouse-up with no item under it leaves SelectedItem as it was and commits that row.
             _list.MouseLeftButtonUp += (s, e) => Choose(_list.SelectedItem as TimeZoneRow);
             _list.KeyDown += (s, e) =>
