@@ -29,6 +29,8 @@ namespace MyPA.Timesheet
             private readonly TimesheetMultiCategoryPolicy _policy;
             private readonly int _bufferBefore;
             private readonly int _bufferAfter;
+            private readonly TimeSpan _workdayStart;
+            private readonly TimeSpan _workdayEnd;
 
             public CacheKey(DateTime date, TimesheetFilterOptions options)
             {
@@ -41,6 +43,8 @@ namespace MyPA.Timesheet
                 _policy = options?.MultiCategoryPolicy ?? TimesheetMultiCategoryPolicy.SplitEven;
                 _bufferBefore = options?.BufferBeforeMinutes ?? 0;
                 _bufferAfter = options?.BufferAfterMinutes ?? 0;
+                _workdayStart = options?.WorkdayStart ?? new TimeSpan(9, 0, 0);
+                _workdayEnd = options?.WorkdayEnd ?? new TimeSpan(17, 30, 0);
             }
 
             public DateTime Date => _date;
@@ -54,7 +58,9 @@ namespace MyPA.Timesheet
                     && _includePersonalAccount == other._includePersonalAccount
                     && _policy == other._policy
                     && _bufferBefore == other._bufferBefore
-                    && _bufferAfter == other._bufferAfter;
+                    && _bufferAfter == other._bufferAfter
+                    && _workdayStart == other._workdayStart
+                    && _workdayEnd == other._workdayEnd;
             }
 
             public override bool Equals(object obj) => obj is CacheKey other && Equals(other);
@@ -74,6 +80,8 @@ namespace MyPA.Timesheet
                     hash = (hash * 397) ^ (int)_policy;
                     hash = (hash * 397) ^ _bufferBefore;
                     hash = (hash * 397) ^ _bufferAfter;
+                    hash = (hash * 397) ^ _workdayStart.GetHashCode();
+                    hash = (hash * 397) ^ _workdayEnd.GetHashCode();
                     return hash;
                 }
             }
@@ -928,7 +936,7 @@ namespace MyPA.Timesheet
         public void SelectYesterday() => SelectedDate = DateTime.Today.AddDays(-1);
 
         /// <summary>
-        /// async void, so callers do not wait for it and exceptions are not caught here. The render
+        /// async void, so callers do not wait for it; a failed build is logged here. The render
         /// gate claim comes first, so a later load makes this one stale, and a stale result is
         /// cached but not shown. A cache hit is applied directly unless forceReload is set.
         /// IsLoading is cleared even for a stale or failed load, which can hide the indicator while
@@ -962,6 +970,10 @@ namespace MyPA.Timesheet
                 }
 
                 ApplyResult(result);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Time Log: could not load the day.", ex);
             }
             finally
             {
