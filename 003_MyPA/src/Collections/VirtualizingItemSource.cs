@@ -418,7 +418,7 @@ namespace MyPA.Collections
             while (_built.Count > _cacheLimit && node != null)
             {
                 LinkedListNode<string> next = node.Next;
-                if (!_pinned.Contains(node.Value)) Forget(node.Value);
+                if (!_pinned.Contains(node.Value) && node != _recent.Last) Forget(node.Value);
                 node = next;
             }
         }
