@@ -95,7 +95,7 @@ namespace MyPA.MachineLearning
             }
 
             // Optimistic retry loop: each branch either commits with a single atomic TryAdd,
-            // TryRemove or TryUpdate, or goes round again after another thread changed the entry
+            // value-matched remove or TryUpdate, or goes round again after another thread changed the entry
             // since it was read.
             while (true)
             {
@@ -122,7 +122,7 @@ namespace MyPA.MachineLearning
                 // counts are always positive. A count of 3 with delta -5 removes the entry.
                 if (updated <= 0)
                 {
-                    if (dictionary.TryRemove(hash, out current))
+                    if (((ICollection<KeyValuePair<ulong, int>>)dictionary).Remove(new KeyValuePair<ulong, int>(hash, current)))
                     {
                         return current != 0;
                     }
