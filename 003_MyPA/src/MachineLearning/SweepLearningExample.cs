@@ -656,8 +656,13 @@ namespace MyPA.MachineLearning
             {
                 try
                 {
-                    // The completed date is checked first, with the same no-date rule and noon
-                    // shift. Only when it is unset is the reminder time read.
+                    // The due date is checked first, then the completed date, with the same
+                    // no-date rule and noon shift. Only when both are unset is the reminder time
+                    // read.
+                    if (mail.TaskDueDate.Year < 2100)
+                    {
+                        return EnsureKind(mail.TaskDueDate.AddHours(12));
+                    }
                     if (mail.TaskCompletedDate.Year < 2100)
                     {
                         return EnsureKind(mail.TaskCompletedDate.AddHours(12));
