@@ -893,6 +893,15 @@ namespace MyPA.MachineLearning
             if (examples == null || delta == 0)
                 return;
 
+            if (_frequencyData == null)
+            {
+                // Counts rebuilt from the stored examples already leave out the ones just pruned.
+                bool rebuilt = delta < 0 && LoadFrequencyDataFromFile() == null;
+                LoadFrequencyData();
+                if (rebuilt)
+                    return;
+            }
+
             bool mutated = false;
             lock (_frequencyLock)
             {
@@ -1201,9 +1210,9 @@ namespace MyPA.MachineLearning
             private byte[] LoadOrCreateKey()
             {
                 // If the key file exists but can't be unwrapped, for example under a different
-                // Windows user, a new key is generated and written over it. Chunks encrypted under
-                // the old key then stop decrypting.
-                if (File.Exists(_keyPath))
+                // Windows user, a new key is generated for this process only and the file is kept.
+                bool keyFileExisted = File.Exists(_keyPath);
+                if (keyFileExisted)
                 {
                     try
                     {
@@ -1223,6 +1232,9 @@ namespace MyPA.MachineLearning
                     aes.GenerateKey();
                     keyBytes = aes.Key;
                 }
+
+                if (keyFileExisted)
+                    return keyBytes;
 
                 // If the wrapped key can't be written, the new key still serves this process. Data
                 // written now becomes unreadable after a restart, because the next run generates
