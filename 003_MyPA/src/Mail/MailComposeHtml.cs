@@ -82,8 +82,8 @@ namespace MyPA.Mail
             // or form text leaks out as loose words.
             if (DroppedWithContent.Contains(name)) return;
             if (Renamed.TryGetValue(name, out var renamed))
-                // A block holding other blocks would nest paragraphs; it becomes inline instead.
-                name = renamed == "p" && node.Descendants().Any(d => BlockNames.Contains(d.Name)) ? "span" : renamed;
+                // A block holding other blocks would nest paragraphs; it is unwrapped instead.
+                name = renamed == "p" && node.Descendants().Any(d => BlockNames.Contains(d.Name)) ? node.Name : renamed;
 
             if (name == "span" || name == "font")
             {
