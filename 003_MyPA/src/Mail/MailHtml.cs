@@ -2,6 +2,7 @@ namespace MyPA.Mail
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Net;
@@ -49,6 +50,15 @@ namespace MyPA.Mail
         // made.
         private static readonly Regex Scripts = new Regex(@"<script\b[^>]*>.*?</script\s*>", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex Refresh = new Regex(@"<meta\b[^>]*http-equiv\s*=\s*[""']?refresh[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        // Tags keep no event handlers, and a tag that points at a script URL
+        // goes whole, as does any script tag left unpaired.
+        private static readonly Regex Tag = new Regex(@"<[a-z/](?>""[^""]*""|'[^']*'|[^>])*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex ScriptTag = new Regex(@"^</?script\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex Handler = new Regex(@"(?<=[\s/""'])on[a-z]+\s*=\s*(?:""[^""]*""|'[^']*'|[^\s>]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex NumericRef = new Regex(@"&#(x[0-9a-f]+|[0-9]+);?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex UrlGap = new Regex(@"\s|&tab;|&newline;|\x00", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex ScriptUrl = new Regex(@"(?:java|vb)script(?::|&colon;)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex Cid = new Regex(@"cid:([^""'\s>)]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // What a remote resource means in rendered mail: an image, a tracking
@@ -71,8 +81,16 @@ namespace MyPA.Mail
 
         public static string PrepareHtml(string html, IReadOnlyDictionary<string, string> inlineImages)
         {
-            string safe = Scripts.Replace(html ?? string.Empty, string.Empty);
-            safe = Refresh.Replace(safe, string.Empty);
+            string safe = html ?? string.Empty;
+            string before;
+            do
+            {
+                before = safe;
+                safe = Scripts.Replace(safe, string.Empty);
+                safe = Tag.Replace(safe, SafeTag);
+                safe = Refresh.Replace(safe, string.Empty);
+            }
+            while (safe != before);
 
             if (inlineImages != null && inlineImages.Count > 0)
             {
@@ -129,6 +147,23 @@ namespace MyPA.Mail
                 case ".webp": return "image/webp";
                 default: return "image/jpeg";
             }
+        }
+
+        private static string SafeTag(Match m)
+        {
+            if (ScriptTag.IsMatch(m.Value)) return string.Empty;
+            string text = NumericRef.Replace(m.Value, e =>
+            {
+                string n = e.Groups[1].Value;
+                int code;
+                bool ok = n[0] == 'x' || n[0] == 'X'
+                    ? int.TryParse(n.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code)
+                    : int.TryParse(n, NumberStyles.None, CultureInfo.InvariantCulture, out code);
+                return ok && code > 0 && code < 128 ? ((char)code).ToString() : e.Value;
+            });
+            text = UrlGap.Replace(WebUtility.HtmlDecode(text), string.Empty);
+            if (ScriptUrl.IsMatch(text)) return string.Empty;
+            return Handler.Replace(m.Value, string.Empty);
         }
 
         private static string Page(string body)
