@@ -1513,6 +1513,7 @@ namespace MyPA.Mail.Reader
                 int iteration = 0;
                 int previous = 0;       // the length of the line before
                 bool continued = false; // a line of this paragraph came before
+                bool quoteIsBody = false; // a quote with nothing above it reads as the body
                 var pieces = new List<KeyValuePair<string, string>>();
                 // CRLF and lone CR are turned into LF before splitting, so each line ending counts
                 // once.
@@ -1551,10 +1552,11 @@ namespace MyPA.Mail.Reader
                     {
                         // The first quoted line starts earlier messages. Quoted lines that come
                         // later do not join again, even after unquoted lines in between.
-                        if (!_inEarlier)
+                        if (!_inEarlier && !quoteIsBody)
                         {
                             Join();
                             continued = false;
+                            quoteIsBody = !_inEarlier;
                         }
                         // Unquoted lines after a quote stay in earlier messages with depth 0,
                         // since the join is never undone.
