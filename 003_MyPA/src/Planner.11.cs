@@ -483,10 +483,10 @@ namespace MyPA
                 var calendarView = (Outlook.CalendarView)view;
                 var startDate = calendarView.SelectedStartTime;
                 var endDate = calendarView.SelectedEndTime;
-                // The loop is inclusive of the end value, stepping a day at a time from the
-                // selected start time. Example: selecting 9:00 Monday to 9:00 Wednesday clears
-                // Monday, Tuesday and Wednesday.
-                for (var date = startDate; date <= endDate; date = date.AddDays(1))
+                // The loop covers every day that begins before the selection end, stepping a day
+                // at a time from the selected start time. Example: selecting 9:00 Monday to 9:00
+                // Wednesday clears Monday, Tuesday and Wednesday.
+                for (var date = startDate; date.Date < endDate; date = date.AddDays(1))
                 {
                     ClearDay(date);
                 }
