@@ -172,7 +172,7 @@ namespace MyPA
                                     // Setting Start in Outlook shifts End to keep the duration, so
                                     // End is put back afterwards to leave the original end in
                                     // place.
-                                    appointment.OutlookItem.Start = start;
+                                    appointment.OutlookItem.Start = start + taskDuration;
                                     appointment.OutlookItem.End = oldEndTime;
                                     appointment.OutlookItem.Save();
                                 }
