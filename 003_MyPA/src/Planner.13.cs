@@ -105,8 +105,8 @@ namespace MyPA
                 if (suggestion != null)
                 {
                     // Custom and Leave targets do not resolve to fixed dates, so they fall through
-                    // to the suggested or received-time dates. ApplySweepFlag excludes only Custom
-                    // here.
+                    // to the suggested or received-time dates. ApplySweepFlag excludes the same two
+                    // targets here.
                     if (suggestion.SuggestedTarget.HasValue && suggestion.SuggestedTarget != SweepScheduleTarget.Custom && suggestion.SuggestedTarget != SweepScheduleTarget.Leave)
                     {
                         (planStart, planDue) = SweepScheduleHelper.ResolveDates(suggestion.ReceivedTime, suggestion.SuggestedTarget.Value);
@@ -293,7 +293,7 @@ namespace MyPA
             }
 
             DateTime planStart, planDue;
-            if (suggestion.SuggestedTarget.HasValue && suggestion.SuggestedTarget != SweepScheduleTarget.Custom)
+            if (suggestion.SuggestedTarget.HasValue && suggestion.SuggestedTarget != SweepScheduleTarget.Custom && suggestion.SuggestedTarget != SweepScheduleTarget.Leave)
             {
                 (planStart, planDue) = SweepScheduleHelper.ResolveDates(suggestion.ReceivedTime, suggestion.SuggestedTarget.Value);
             }
@@ -466,7 +466,7 @@ namespace MyPA
 
             UpdateMailCategory(mail, suggestion);
 
-            capture?.ApplyOutcome(SweepAction.Flag, mail, suggestion);
+            capture?.ApplyOutcome(SweepAction.Complete, mail, suggestion);
             RecordSweepExample(capture);
 
             try
