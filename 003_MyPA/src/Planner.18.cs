@@ -280,10 +280,10 @@ namespace MyPA
                     DateTime dtViewStart = inlineCalView.SelectedStartTime;
                     DateTime dtViewEnd = inlineCalView.SelectedEndTime;
                     var dt = dtViewStart;
-                    // Steps one day at a time from the selection start, so the end bound is
-                    // inclusive. A selection from Monday 00:00 to Tuesday 00:00 therefore also
-                    // sets Tuesday.
-                    while (dt <= dtViewEnd)
+                    // Steps one day at a time from the selection start, over every day that begins
+                    // before the selection end. A selection from Monday 00:00 to Tuesday 00:00
+                    // therefore sets only Monday.
+                    while (dt.Date < dtViewEnd)
                     {
                         SetWorkLocation(dt, location);
                         dt = dt.AddDays(1);
