@@ -611,7 +611,7 @@ namespace MyPA
             if (appt.AllDayEvent || (appt.IsWorkLocation && appt.WorkLocation == WorkLocation.NotWorking) || appt.WorkLocation == WorkLocation.Travelling)
             {
                 // Out of office entirely
-                var notWorkingDays = list.Where(l => l.Date.Date >= appt.StartTime.Date && l.Date.Date <= appt.EndTime.Date).ToList();
+                var notWorkingDays = list.Where(l => l.Date.Date >= appt.StartTime.Date && (l.Date.Date < appt.EndTime || l.Date.Date == appt.StartTime.Date)).ToList();
                 foreach (var noWork in notWorkingDays)
                 {
                     noWork.Slots.Clear();
