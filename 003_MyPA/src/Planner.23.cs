@@ -87,7 +87,28 @@ namespace MyPA
                 // The item is used late-bound so any item kind with Delete can be removed, not
                 // just mail.
                 dynamic dyn = item;
-                dyn.Delete();
+                MAPIFolder parent = null;
+                Store store = null;
+                MAPIFolder deletedFolder = null;
+                object moved = null;
+                try
+                {
+                    // Deleting from the store's own Deleted Items is what removes an item for good,
+                    // so the item is moved there first unless it is already there.
+                    parent = (MAPIFolder)dyn.Parent;
+                    store = parent.Store;
+                    deletedFolder = store.GetDefaultFolder(OlDefaultFolders.olFolderDeletedItems);
+                    moved = parent.EntryID == deletedFolder.EntryID ? item : (object)dyn.Move(deletedFolder);
+                    ((dynamic)moved).Delete();
+                }
+                finally
+                {
+                    if (moved != null && !ReferenceEquals(moved, item) && Marshal.IsComObject(moved))
+                        Marshal.ReleaseComObject(moved);
+                    if (deletedFolder != null) Marshal.ReleaseComObject(deletedFolder);
+                    if (store != null) Marshal.ReleaseComObject(store);
+                    if (parent != null) Marshal.ReleaseComObject(parent);
+                }
                 return true;
             }
             catch (Exception ex)
