@@ -537,7 +537,8 @@ namespace MyPA
                 bool found = false;
                 foreach (var cat in EnumerateCategories(task != null ? task.Category : null))
                 {
-                    if (pool.Add(cat)) found = true;
+                    pool.Add(cat);
+                    found = true;
                 }
                 if (!found) anyWithoutCategory = true;
             }
