@@ -488,6 +488,7 @@ namespace MyPA
 
                 if (!string.IsNullOrEmpty(task.Category))
                 {
+                    if (slot.Categories == null) slot.Categories = new List<string>();
                     if (slot.Categories?.Contains(task.Category) != true)
                         slot.Categories.Add(task.Category);
                 }
