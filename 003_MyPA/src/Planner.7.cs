@@ -381,30 +381,36 @@ namespace MyPA
 
             try
             {
-                // Each task is embedded and then deleted from its folder; if the delete fails, the
-                // embedded copy stays and so does the original.
+                // Each task is embedded, and after the save its original is deleted from its folder;
+                // if the delete fails, the embedded copy stays and so does the original.
+                var attached = new List<OutlookTask>();
                 foreach (var ot in plannerTasks)
                 {
-                    TryWithTaskItem(ot, item =>
+                    if (TryWithTaskItem(ot, item =>
                     {
                         if (targetTask != null) targetTask.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, ((dynamic)item).Subject);
                         else targetMail.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, ((dynamic)item).Subject);
-                        try { ((dynamic)item).Delete(); } catch { }
-                    });
+                    })) attached.Add(ot);
                 }
                 // One save after the loop stores all the embedded copies together.
                 targetTask?.Save();          // persists the attachment(s)
                 targetMail?.Save();
+                // Only the tasks whose embedding went through are deleted.
+                foreach (var ot in attached)
+                    TryWithTaskItem(ot, item => { try { ((dynamic)item).Delete(); } catch { } });
                 if (targetTask != null) { var insp = targetTask.GetInspector; try { insp.Display(false); } finally { if (insp != null && Marshal.IsComObject(insp)) Marshal.ReleaseComObject(insp); } }
                 if (targetMail != null) { var insp = targetMail.GetInspector; try { insp.Display(false); } finally { if (insp != null && Marshal.IsComObject(insp)) Marshal.ReleaseComObject(insp); } }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.LogError("Error while attaching tasks to an existing target.", ex);
+                return false;
+            }
             finally
             {
                 if (target != null && Marshal.IsComObject(target)) Marshal.ReleaseComObject(target);
             }
-            // Once the target resolves to a task or email this returns true, even when embedding,
-            // saving or displaying throws partway through.
+            // This returns true only when embedding, saving and displaying all succeed.
             return true;
         }
     }
