@@ -418,11 +418,11 @@ namespace MyPA
                 DateTime now = DateTime.Now;
                 // The agenda is captured before anything is reloaded so the blocks currently shown
                 // can be compared with the trimmed ones later.
-                Dictionary<string, OutlookAppointment> agendaSnapshot = CaptureAgendaAppointments(now);
+                Dictionary<string, OutlookAppointment> agendaSnapshot = ClearSyncingOnThrow(() => CaptureAgendaAppointments(now));
                 // Placement starts from the quarter hour nearest to now, not from now itself.
                 DateTime replanStart = RoundToNearestQuarterHour(now);
 
-                using (Outlook.UseCalendars())
+                using (ClearSyncingOnThrow(() => Outlook.UseCalendars()))
                 try
                 {
                     bool personalSelected = _settings.UsePersonalAccount && !string.IsNullOrEmpty(_settings.PersonalAccountEntryId);
@@ -748,6 +748,12 @@ namespace MyPA
             changed = false;
             skipMessage = "Jira tasks were not synchronised: no Jira connection is configured.";
             return false;
+        }
+
+        private T ClearSyncingOnThrow<T>(Func<T> acquire)
+        {
+            try { return acquire(); }
+            catch { _isSyncing = false; throw; }
         }
 
         public bool SyncExternalTasksIncremental(DateTime? modifiedSince)
