@@ -348,12 +348,13 @@ namespace MyPA.Planning
                     // An end at or before the start is taken as afternoon: "11-2" gives
                     // 11:00–14:00.
                     if (b <= a) b = b.Add(TimeSpan.FromHours(12));
-                    // A start before 7 with no am/pm moves both ends to the afternoon: "2.30-5"
-                    // gives 14:30–17:00. The check for "m" is how am/pm is detected.
+                    // A start before 7 with no am/pm moves it, and an end with no am/pm, to the
+                    // afternoon: "2.30-5" and "2.30-5pm" give 14:30–17:00. The check for "m" is
+                    // how am/pm is detected.
                     if (a < TimeSpan.FromHours(7) && !range.Groups["a"].Value.ToLowerInvariant().Contains("m"))
                     {
                         a = a.Add(TimeSpan.FromHours(12));
-                        b = b.Add(TimeSpan.FromHours(12));
+                        if (!range.Groups["b"].Value.ToLowerInvariant().Contains("m")) b = b.Add(TimeSpan.FromHours(12));
                     }
                     start = a;
                     end   = b;
