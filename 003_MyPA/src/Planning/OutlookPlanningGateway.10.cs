@@ -639,9 +639,14 @@ namespace MyPA.Planning
             foreach (var exclusion in new[] { "room list", "raumlist", "liste de salle", "listas de sala", "elenchi di sale" })
                 if (lower.Contains(exclusion)) return false;
 
-            // A word for room.
-            foreach (var term in new[] { "room", "raum", "räume", "salle", "sala", "sale", "ruimte", "rum", "lokale" })
-                if (lower.Contains(term)) return true;
+            // A word for room, matched as a whole word of the name, or as the end of a joined word
+            // in the languages that join them ("Besprechungsräume").
+            var words = new string(lower.Select(c => char.IsLetterOrDigit(c) ? c : ' ').ToArray())
+                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (var term in new[] { "room", "rooms", "raum", "räume", "ruimte", "ruimten", "ruimtes", "lokale", "lokaler" })
+                if (words.Any(word => word.EndsWith(term, StringComparison.Ordinal))) return true;
+            foreach (var term in new[] { "salle", "salles", "sala", "salas", "sale", "rum" })
+                if (words.Contains(term)) return true;
 
             return false;
         }
