@@ -460,8 +460,8 @@ namespace MyPA.Planning
                 return TrimResult.Unchanged;
             try
             {
-                // Only an end exactly equal to trimEnd is left alone.
-                if (item.End == trimEnd)
+                // An end at or before trimEnd is left alone.
+                if (item.End <= trimEnd)
                     return TrimResult.Unchanged;
                 item.End = trimEnd;
                 // A block is removed only when its length is exactly zero after the trim.
