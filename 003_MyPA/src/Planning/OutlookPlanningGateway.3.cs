@@ -575,7 +575,7 @@ namespace MyPA.Planning
                 Id = EntryIdFrom(row),
                 Title = NormalizeTitle(row["Subject"] as string, "(No subject)"),
                 Category = row["Categories"] as string ?? string.Empty,
-                SenderName = row["http://schemas.microsoft.com/mapi/proptag/0x0040001E"] as string,
+                SenderName = GetRowString(row, "http://schemas.microsoft.com/mapi/proptag/0x0C1A001F"),
                 EstimatedMinutes = GetRowInt(row, "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Duration/0x00000003"),
                 Priority = GetRowInt(row, "Importance"),
                 Intensity = GetRowNullableInt(row, "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Intensity/0x00000003"),
@@ -689,15 +689,14 @@ namespace MyPA.Planning
                     return true;
                 }
 
-                // This column name has no type suffix, unlike the one added to the table. A failed
-                // read lands in the catch, and the row is then treated as not mail.
-                object duration = row["http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Duration"];
+                // These column names carry the same type suffix as the ones added to the table.
+                object duration = row["http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Duration/0x00000003"];
                 if (duration != null && !(duration is DBNull))
                 {
                     return true;
                 }
 
-                object status = row["http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Status"];
+                object status = row["http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/MyPA-Status/0x00000003"];
                 if (status != null && !(status is DBNull))
                 {
                     return true;
