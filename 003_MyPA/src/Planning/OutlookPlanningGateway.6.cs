@@ -350,7 +350,7 @@ namespace MyPA.Planning
                                         a.OfficeMeeting = false;
                                     }
                                     else if ((location == "" && remoteMeetingBodyKeywords.All(keyword => LoadBody().Contains(keyword) == false)) ||
-                                        (remoteMeetingLocationKeywords.All(keyword => location.Contains(keyword) == false)))
+                                        (location != "" && remoteMeetingLocationKeywords.All(keyword => location.Contains(keyword) == false)))
                                     {
                                         a.InPersonMeeting = true;
 
