@@ -626,6 +626,19 @@ namespace MyPA
                 return true;
             }
 
+            // A bare number is an hour of the day, not a count of days.
+            int bareHour;
+            if (int.TryParse(token, NumberStyles.None, CultureInfo.InvariantCulture, out bareHour))
+            {
+                if (bareHour > 23)
+                {
+                    return false;
+                }
+
+                time = TimeSpan.FromHours(bareHour);
+                return true;
+            }
+
             TimeSpan spanParsed;
             // The TimeSpan fallback can return values of a day or more, which would push the start
             // past the date.
