@@ -175,7 +175,7 @@ namespace MyPA
             // unmarked end up in the title.
             Apply(info, winners, tokens, consumed, today);
 
-            // A quoted title replaces the leftover words completely. The quoted text was cut out
+            // A quoted title replaces the leftover words completely. The quoted text was blanked
             // before tokenizing, so none of its words could be read as dates or markers.
             if (quotedTitle != null)
             {
@@ -256,8 +256,8 @@ namespace MyPA
         }
 
         /// <summary>
-        /// Splits on whitespace after removing the first quoted region. Offsets are positions in
-        /// the string with that region removed.
+        /// Splits on whitespace after blanking the first quoted region with spaces. Offsets are
+        /// positions in the original input.
         /// </summary>
         private static List<Token> Tokenize(string input, out string quotedTitle, out int quoteStart, out int quoteLength)
         {
@@ -271,7 +271,7 @@ namespace MyPA
                 quotedTitle = quoted.Text;
                 quoteStart = quoted.Start;
                 quoteLength = quoted.Length;
-                input = input.Remove(quoted.Start, quoted.Length);
+                input = input.Remove(quoted.Start, quoted.Length).Insert(quoted.Start, new string(' ', quoted.Length));
             }
 
             List<Token> tokens = new List<Token>();
@@ -346,6 +346,8 @@ namespace MyPA
 
         private static void MatchMarkers(List<Token> tokens, List<Candidate> candidates)
         {
+            // Quoted categories are offered first so they win ties with the plain "#" reading.
+            MatchQuotedCategories(tokens, candidates);
             for (int i = 0; i < tokens.Count; i++)
             {
                 string token = tokens[i].Text;
@@ -386,7 +388,6 @@ namespace MyPA
                     }
                 }
             }
-            MatchQuotedCategories(tokens, candidates);
             MatchWordedLevels(tokens, candidates);
         }
 
