@@ -3601,21 +3601,21 @@ namespace MyPA
             if (suggestion.IsFlagged)
             {
                 var taskStart = SafeGet(() => mail.TaskStartDate, DateTime.MinValue);
-                if (taskStart == DateTime.MinValue)
+                if (taskStart == DateTime.MinValue || taskStart.Year >= 4000)
                 {
                     taskStart = SafeGet(() => mail.FlagDueBy, DateTime.MinValue);
                 }
-                if (taskStart != DateTime.MinValue)
+                if (taskStart != DateTime.MinValue && taskStart.Year < 4000)
                 {
                     suggestion.SuggestedStartDate = taskStart;
                 }
 
                 var taskDue = SafeGet(() => mail.TaskDueDate, DateTime.MinValue);
-                if (taskDue == DateTime.MinValue)
+                if (taskDue == DateTime.MinValue || taskDue.Year >= 4000)
                 {
                     taskDue = SafeGet(() => mail.FlagDueBy, DateTime.MinValue);
                 }
-                if (taskDue != DateTime.MinValue)
+                if (taskDue != DateTime.MinValue && taskDue.Year < 4000)
                 {
                     suggestion.SuggestedDueDate = taskDue;
                 }
