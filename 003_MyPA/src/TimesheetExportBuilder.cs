@@ -192,8 +192,8 @@ namespace MyPA
             }
 
             // Entries starting at the same time are ordered by title. The meeting header sorts
-            // before its indented children because of their leading spaces.
-            foreach (var entry in entries.OrderBy(e => e.Start).ThenBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase))
+            // before its indented children because indented lines are placed after the others.
+            foreach (var entry in entries.OrderBy(e => e.Start).ThenBy(e => e.Title.StartsWith(" ", StringComparison.Ordinal)).ThenBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase))
             {
                 var category = string.IsNullOrWhiteSpace(entry.Category) ? UncategorizedLabel : entry.Category;
                 builder.AppendLine(entry.IsAllDay
