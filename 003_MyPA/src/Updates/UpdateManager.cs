@@ -705,6 +705,12 @@ namespace MyPA.Updates
                 return;
             }
 
+            if (!Application.MessageLoop)
+            {
+                Task.Run(callback);
+                return;
+            }
+
             var timer = new System.Windows.Forms.Timer
             {
                 Interval = 1
