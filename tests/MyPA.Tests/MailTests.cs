@@ -80,6 +80,25 @@ namespace MyPA.Tests
             Assert.Contains(doc.Body.SelectMany(b => b.Runs), r => r.Link == "https://example.com/x");
         }
 
+        [Fact]
+        public void EventAttributesAreTakenOffAMailsTags()
+        {
+            string page = MailHtml.PrepareHtml("<p onclick=\"showMenu()\">Hello <b>Ann</b></p>", null);
+
+            Assert.DoesNotContain("onclick", page);
+            Assert.Contains("Hello <b>Ann</b></p>", page);
+        }
+
+        [Fact]
+        public void AQuotedPlainTextMailWithNothingAboveReadsWholeAsTheBody()
+        {
+            var doc = EmailReader.FromPlainText("> Can we meet on Friday?\n> I have the figures ready.");
+
+            Assert.Empty(doc.Earlier);
+            Assert.Contains("Friday", string.Concat(doc.Body.Select(b => b.PlainText)));
+            Assert.Contains("figures", string.Concat(doc.Body.Select(b => b.PlainText)));
+        }
+
         [Theory]
         [InlineData(null)]
         [InlineData("   ")]

@@ -79,6 +79,34 @@ namespace MyPA.Tests
             }
         }
 
+        [Fact]
+        public void SenderCountsAreRebuiltFromStoredExamplesWhenTheCountFileIsMissing()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "sweep-tests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var first = StoreIn(folder);
+                first.SaveMetadata(new SweepModelMetadata { LastRetentionSweepUtc = DateTime.UtcNow });
+                foreach (var example in LabelledExamples().Take(6))
+                {
+                    first.AppendExample(example);
+                }
+                first.LoadExamples();
+                // Examples stored by a version that kept no count file.
+                File.Delete(first.FrequencyDataPath);
+
+                var second = StoreIn(folder);
+                second.AppendExample(Example("boss@firm.example", "One more plan", SweepAction.Flag));
+
+                Assert.Equal(4, second.LoadFrequencyData().GetAddressFrequency("boss@firm.example"));
+                second.LoadExamples();
+            }
+            finally
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
+        }
+
         // --- rules and error paths they rest on ----------------------------------------
 
         [Fact]
