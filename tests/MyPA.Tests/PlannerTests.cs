@@ -101,6 +101,23 @@ namespace MyPA.Tests
         }
 
         [Fact]
+        public void AnAllDayEventClearsItsOwnDayButNotTheNext()
+        {
+            // Outlook ends an all-day event at the next midnight.
+            var allDay = new OutlookAppointment
+            {
+                Title = "Conference", StartTime = Monday.Date, EndTime = Monday.Date.AddDays(1),
+                AllDayEvent = true, TaskSetId = 2, AccountEntryId = Account,
+            };
+
+            var days = NewPlanner(s => s.LunchEnabled = false).PlanWeekForTests(Monday, 8f, Account, 2,
+                new List<OutlookAppointment> { allDay }, new List<OutlookTask>(), Monday.Date.AddDays(1));
+
+            Assert.Empty(days.Single(d => d.Date == Monday.Date).Slots);
+            Assert.Equal(32, days.Single(d => d.Date == Monday.Date.AddDays(1)).Slots.Count);
+        }
+
+        [Fact]
         public void AnInPersonMeetingAwayGetsTravelEitherSide()
         {
             var away = Meeting(11, 0, 60, "Client visit");
