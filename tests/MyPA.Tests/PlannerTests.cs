@@ -156,6 +156,23 @@ namespace MyPA.Tests
         }
 
         [Fact]
+        public void ABlockOfTasksSharingOneCategoryIsNamedByThatCategoryAlone()
+        {
+            OutlookTask Task(string id) => new OutlookTask
+            {
+                Id = id, Title = "Admin " + id, Category = "Admin", EstimatedMinutes = 15, MinutesNotScheduled = 15, Priority = 1,
+                StartDate = Monday.Date, DueDate = Monday.Date, TaskSetId = 2, AccountEntryId = Account,
+            };
+            var tasks = new List<OutlookTask> { Task("T1"), Task("T2"), Task("T3") };
+
+            var blocks = NewPlanner(s => s.LunchEnabled = false).PlanBlocksForTests(Monday, 8f, Account, 2,
+                new List<OutlookAppointment>(), tasks, Monday.Date, out IList<TaskDay> _);
+
+            // Every task carries the category, so no "other" is added for them.
+            Assert.Equal("3 Admin tasks", blocks.Single().Subject);
+        }
+
+        [Fact]
         public void TouchingBlocksOfATaskMergeIntoOne()
         {
             var at = new DateTime(2027, 1, 4, 9, 0, 0);
