@@ -177,6 +177,24 @@ namespace MyPA.Tests
             Assert.True(slots.All(s => s.Start.Date == thursday && s.IsClean));
         }
 
+        [Fact]
+        public void AnAfternoonRangeWithPmOnlyAtTheEndEndsThatAfternoon()
+        {
+            var rule = Assert.Single(AvailabilityPhraseParser.Parse("2-5pm", Wed).Rules);
+            Assert.Equal((TimeSpan.FromHours(14), TimeSpan.FromHours(17)), (rule.StartTime, rule.EndTime));
+        }
+
+        [Theory]
+        [InlineData("Sales", false)]
+        [InlineData("Product Forum", false)]
+        [InlineData("All Rooms", true)]
+        [InlineData("Besprechungsräume", true)]
+        [InlineData("Alle lokaler", true)]
+        public void OnlyAWordForRoomMakesAListOfRooms(string name, bool rooms)
+        {
+            Assert.Equal(rooms, OutlookPlanningGateway.IsRoomsListName(name));
+        }
+
         // ---- The work log the activity clock keeps ----
 
         [Fact]

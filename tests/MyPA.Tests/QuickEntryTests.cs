@@ -60,6 +60,12 @@ namespace MyPA.Tests
         }
 
         [Fact]
+        public void QuotedCategoryIsStoredWithoutItsQuotes()
+        {
+            Assert.Equal(new[] { "Ops" }, QuickTaskParser.Parse("Plan the week #'Ops'", Monday).Categories);
+        }
+
+        [Fact]
         public void QuickAppointmentLineGivesSubjectTimeAndPlace()
         {
             var info = QuickAppointmentParser.Parse("Budget review tomorrow 2pm-3:30pm at Room 4", Monday.AddHours(9));
@@ -69,6 +75,14 @@ namespace MyPA.Tests
             Assert.Equal(Monday.AddDays(1).AddHours(15.5), info.End);
             Assert.Equal("Room 4", info.Location);
             Assert.False(info.AllDayEvent);
+        }
+
+        [Fact]
+        public void RangeWithABareEndHourEndsTheSameDay()
+        {
+            var info = QuickAppointmentParser.Parse("Budget review tomorrow 9:30-11", Monday.AddHours(8));
+            Assert.Equal(Monday.AddDays(1).AddHours(9.5), info.Start);
+            Assert.Equal(Monday.AddDays(1).AddHours(11), info.End);
         }
 
         [Fact]

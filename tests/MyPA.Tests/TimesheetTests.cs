@@ -81,6 +81,22 @@ namespace MyPA.Tests
         }
 
         [Fact]
+        public void MeetingHeaderComesBeforeItsFirstSegment()
+        {
+            var segment = new TimesheetSegment { Start = Day10.AddHours(10), End = Day10.AddHours(10.5), DurationMinutes = 30, Type = TimesheetSegmentType.Meeting, Title = "Agenda" };
+            var day = new TimesheetDayResult
+            {
+                Date = Day10,
+                MeetingSummaries = new[] { new TimesheetMeetingSummary { Title = "Weekly", Start = Day10.AddHours(10), TotalMinutes = 30, Segments = new[] { segment } } },
+            };
+
+            var lines = TimesheetExportBuilder.BuildExport(day, TimesheetExportFormat.ChronologicalText).Split('\n');
+
+            Assert.Contains("Meeting: Weekly", lines[0]);
+            Assert.Contains("  - Meeting: Agenda", lines[1]);
+        }
+
+        [Fact]
         public void NothingToExportGivesNothing()
         {
             Assert.Equal(string.Empty, TimesheetExportBuilder.BuildExport(null, TimesheetExportFormat.TaskTotalsTsv));
