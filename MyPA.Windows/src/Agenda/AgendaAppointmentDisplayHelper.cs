@@ -40,15 +40,14 @@ namespace MyPA.Agenda
                 ? (markers & TaskSlotMarker.Checkpoint) != 0
                 : LooksLikeCheckpoint(appointment);
 
-            bool hideCard = isCommute;
-            bool hideBlock = hideCard || isLunch || isCheckpoint || isNightOut || isDinner;
-            bool highlight = isCommute;
+            bool highlight = isCommute || isLunch || isCheckpoint || isNightOut || isDinner;
+            bool highlightAsCommute = isCommute;
             // Only generated appointments whose title contains the configured out-of-office or
             // busy-block title count as mirrors.
             bool crossAccountMirror = IsCrossAccountMirror(appointment);
 
-            bool wantsSpot = isLunch || isCommute;
-            return new AgendaAppointmentDisplayInfo(wantsSpot, hideBlock, highlight, crossAccountMirror,
+            bool hideCard = isLunch || isCommute;
+            return new AgendaAppointmentDisplayInfo(hideCard, highlight, highlightAsCommute, crossAccountMirror,
                                                     IsWorkSession(appointment), IsMeetingHold(appointment));
         }
 
