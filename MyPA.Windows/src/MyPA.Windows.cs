@@ -40,7 +40,7 @@ namespace MyPA
             TaskDueGroup? group = null;
             if (column == TaskBoardColumn.Scheduled || column == TaskBoardColumn.InProgress)
             {
-                // Both columns band their cards (Phase 3.3.4), so a move that stays
+                // Both columns band their cards, so a move that stays
                 // inside the same column can still be a real change — it might have
                 // been dropped into a different band. The selected card is the one
                 // that was just dropped, so its current band is exactly the band the
@@ -52,7 +52,7 @@ namespace MyPA
             return true;
         }
 
-        // Phase 3.2.23: focus-mode card-body editor for the per-task
+        // Focus-mode card-body editor for the per-task
         // Time Needed. Only one card body editor is open at a time;
         // when the user toggles a new one we collapse the previous.
         private void EnsureActiveDurationEditor(TaskCardViewModel card)
@@ -62,7 +62,7 @@ namespace MyPA
             if (ReferenceEquals(_activeDurationEditor, card)) return;
             if (_activeDurationEditor != null)
                 _activeDurationEditor.IsDurationEditing = false;
-            // 8.4 — the previous card's shared editor must leave its old
+            // The previous card's shared editor must leave its old
             // popup before it can open on the new chip.
             DetachSharedDurationEditor();
             // The new card becomes the active editor only after the previous one has been closed
@@ -126,7 +126,7 @@ namespace MyPA
             if (layer == null)
                 return;
 
-            // Phase 4: when the user drags one of a multi-selection set,
+            // When the user drags one of a multi-selection set,
             // we render a group preview that reads "{first title} (+N
             // more)" so the move reads as a group operation rather than
             // a single-card drag with a vague count.
@@ -273,7 +273,7 @@ namespace MyPA
                 triage.WaitingChanged += Triage_WaitingChanged;
                 triage.MeetingDisrupted += Triage_MeetingDisrupted;
                 // The preview follows the main window's Document / Below / Hide
-                // setting rather than a separate one (Phase 3.3.34).
+                // setting rather than a separate one.
                 triage.PropertyChanged += Triage_PropertyChangedForReading;
                 triage.TaskLinkPicker = PickTaskForSweep;
                 // Archiving reports what it did, and the stated time goes into the
@@ -292,7 +292,7 @@ namespace MyPA
             return triage;
         }
 
-        // MyPA's own inbox is the one it counts for triage (Phase 3.3.31). A
+        // MyPA's own inbox is the one it counts for triage. A
         // separate inbox in another account is reached by opening that account's
         // folder in the library; the Sweep badge then follows.
         private async void InitializeTriageCounting()
@@ -387,7 +387,7 @@ namespace MyPA
             {
                 ShowTriageForCurrentFolder(triage);
                 // The user is now looking at the tab themselves, so the "a new
-                // message arrived" flash has done its job (Phase 3.3.27).
+                // message arrived" flash has done its job.
                 _viewModel?.SetTriageBadgeFlashing(false);
             }
             else
@@ -406,7 +406,7 @@ namespace MyPA
 
         /// <summary>
         /// A meeting has moved into or out of Teams mid-thread. Tell the user rather
-        /// than quietly rewriting the card (bindings.agent.md, 111).
+        /// than quietly rewriting the card.
         /// </summary>
         private void Triage_MeetingDisrupted(object sender, TriageDisruption disruption)
         {
@@ -417,7 +417,7 @@ namespace MyPA
             if (IsOnScreen())
             {
                 // Already looking at MyPA; nothing to alert, but a brief mark says
-                // there is something worth a look (Phase 3.3.27).
+                // there is something worth a look.
                 _viewModel?.SetTriageBadgeFlashing(true);
                 return;
             }
@@ -434,8 +434,7 @@ namespace MyPA
         }
 
         /// <summary>
-        /// Brings MyPA up so the "your meeting moved" alert can be acted on
-        /// (Phase 3.3.24).
+        /// Brings MyPA up so the "your meeting moved" alert can be acted on.
         /// </summary>
         public void ShowTriageForDisruption()
         {
@@ -454,7 +453,7 @@ namespace MyPA
 
         /// <summary>
         /// Switches to the Sweep tab and lands on the first changed-meeting card, so
-        /// there is no hunting after the alert (Phase 3.3.24).
+        /// there is no hunting after the alert.
         /// </summary>
         private void GoToDisruption()
         {
@@ -476,14 +475,14 @@ namespace MyPA
             // Everything seen by the tab is quietly settled, so it does not
             // still count when the user comes back later. Whether a file
             // whose own home says Inbox counts at all is handled by the
-            // folder classifier (SEC-067 / Phase 3.3.2), not here.
+            // folder classifier, not here.
             _triageViewModel?.MarkAllSeen();
             _triageViewModel?.ClearApplyOutcome();
         }
 
         /// <summary>
         /// The account whose inbox the queue reads. Smart Sweep is MyPA's own
-        /// inbox (Phase 3.3.31), so the tab follows MyPA's account — the tab's
+        /// inbox, so the tab follows MyPA's account — the tab's
         /// Mail/Sweep switch, or the board's account filter. The whole-mailbox
         /// "All accounts" choice, or "Other", has no inbox, so fall back to one
         /// the user has been through rather than to no inbox at all.
@@ -561,7 +560,7 @@ namespace MyPA
             _viewModel.Weighting = AgendaWeighting.Triage;
 
             // Re-entering the tab keeps whatever is already on screen rather than
-            // throwing it away (Phase 3.3.14) - the very thing that made a stray
+            // throwing it away - the very thing that made a stray
             // click look like lost work. The folder watch stays attached throughout,
             // so mail that arrives while the tab is hidden is already in the queue
             // when the user gets back; ReconcileAsync runs on every show below to
@@ -582,10 +581,10 @@ namespace MyPA
                 // The first row is made active only after loading, so there is a row to land on.
                 triage.ActivateFirstRow();
                 FocusTriageContent();
-                // The tab now opens on its first band (Phase 3.3.29), so every
+                // The tab now opens on its first band, so every
                 // row is on screen and the saved-search counts finish too. A
                 // folder holding thousands of rows no longer makes this the
-                // slow part of opening the tab (Phase 3.3.33).
+                // slow part of opening the tab.
                 await triage.RefreshAccountCountsAsync();
             }
             catch (Exception ex)
@@ -619,7 +618,7 @@ namespace MyPA
                     // between being queued and running.
                     if (!ReplanCoordinator.MayPlan) return;
 
-                    // Counting is blind to the folder watch (bindings.md), so
+                    // Counting is blind to the folder watch, so
                     // the minute ticks that drive below-fold counting would
                     // leave the Sweep tab badge frozen at its last load until
                     // a tab switch. Recount the queue every pass; the engine
@@ -642,8 +641,8 @@ namespace MyPA
         /// <summary>
         /// Checks the inbox when the user arrives at the Sweep tab, because their
         /// own Outlook keeps working while MyPA is in the background and a message
-        /// that came in since the last pass belongs on screen before they act
-        /// (Phase 3.3.14). Local and non-reading, so it cannot disturb the ordering.
+        /// that came in since the last pass belongs on screen before they act.
+        /// Local and non-reading, so it cannot disturb the ordering.
         /// </summary>
         private void ReconcileTriageOnArrival()
         {
@@ -681,7 +680,7 @@ namespace MyPA
 
         /// <summary>
         /// Archive every message older than a chosen date, far faster than working
-        /// through them a row at a time (Phase 3.3.34). Asks first: there is no undo.
+        /// through them a row at a time. Asks first: there is no undo.
         /// </summary>
         private async Task ArchiveOlderAsync(TriageViewModel triage)
         {
@@ -751,7 +750,7 @@ namespace MyPA
             {
                 case Key.Up:
                     // e.Handled must reflect the actual outcome. MoveActive refuses
-                    // at the first row (SEC-067), and swallowing that keystroke here
+                    // at the first row, and swallowing that keystroke here
                     // would make Up do nothing at all while Down kept working.
                     e.Handled = triage.MoveActive(-1);
                     // The draft is put away only when the selection actually moved.
@@ -759,7 +758,7 @@ namespace MyPA
                     return;
                 case Key.Space:
                     // Space pages the reading pane, only from the list itself, so it
-                    // still works while the pane has the keyboard focus (Phase 3.3.38).
+                    // still works while the pane has the keyboard focus.
                     if (ReferenceEquals(Keyboard.FocusedElement, TriageContentRoot))
                         e.Handled = TriageReadingPane.ScrollPage((Keyboard.Modifiers & ModifierKeys.Shift) == 0);
                     return;
@@ -831,7 +830,7 @@ namespace MyPA
             {
                 // Expanding a band lays out, then paints, every row it holds; a long
                 // band takes real time to do that, so the reader is told the click
-                // has registered rather than left to wait (Phase 3.3.65).
+                // has registered rather than left to wait.
                 var watch = Stopwatch.StartNew();
                 if (!group.IsExpanded)
                 {
@@ -852,7 +851,7 @@ namespace MyPA
         }
 
         /// <summary>
-        /// Accountability for "Time Band Toggle" (Phase 3.3.71): how many
+        /// Accountability for "Time Band Toggle": how many
         /// containers were drawn against how many lines the list holds, so a list
         /// that builds its whole panel regardless shows up in the log.
         /// </summary>

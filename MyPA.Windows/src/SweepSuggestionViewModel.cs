@@ -185,7 +185,7 @@ namespace MyPA
 			}
 		}
 
-		// March 2026 (Phase 3.2) — The people of this mail as chips. Built on
+		// The people of this mail as chips. Built on
 		// first ask, because not every surface needs them and the Planner
 		// singleton may not exist at construction time.
 		public ContactChipViewModel SenderChip
@@ -521,10 +521,10 @@ namespace MyPA
 					return;
 				}
 
-				// SD-12: choosing "Link to task or meeting…" names the target
+				// Choosing "Link to task or meeting…" names the target
 				// first — without one the row keeps its previous action rather
 				// than becoming a promise to link to nothing. The picker AGREES
-				// a promotion first (Decision 18.2); declining there is
+				// a promotion first; declining there is
 				// declining the create.
 				if (value.Action == SweepAction.LinkToTask && !ChooseLinkTarget())
 				{
@@ -546,7 +546,7 @@ namespace MyPA
 		/// Runs the <see cref="TaskLinkPicker">picker</see> and, if the user
 		/// identifies a task or meeting, writes the chosen LISTED identity onto
 		/// <see cref="SweepSuggestion.LinkTaskKey"/> — or, for a meeting,
-		/// <see cref="SweepSuggestion.LinkAppointmentKey"/> (SD-25) — carrying
+		/// <see cref="SweepSuggestion.LinkAppointmentKey"/> — carrying
 		/// the promotion flag so the drawer and the workers saying "will become
 		/// a task" have one answer. Returns false when the user declined.
 		/// </summary>
@@ -558,7 +558,7 @@ namespace MyPA
 
 			if (choice.IsAppointment)
 			{
-				// SD-25: a meeting is linked BY IDENTITY — the planner never
+				// A meeting is linked BY IDENTITY — the planner never
 				// owns an appointment, so there is no id to persist. The key
 				// stands alone on append, like a promotion before it.
 				OutlookAppointment appointment = choice.Appointment.Appointment;
@@ -622,7 +622,7 @@ namespace MyPA
 
 		public Brush CategoryBrush => SelectedCategoryOption?.ColorBrush ?? Brushes.Transparent;
 
-		// SD-9: a thread's flags and original handling are preserved
+		// A thread's flags and original handling are preserved
 		// silently, so none of the decision chips may appear on a row that
 		// carries those promises. The title and body still show — they are
 		// what the promise is kept against.
@@ -649,7 +649,7 @@ namespace MyPA
 
 		public bool ShowsThreadChoices => !IsMovable;
 
-		// March 2026 — Granular quick filing (Decision 14).
+		// Granular quick filing.
 		public bool IsMoved => IsMovable && SelectedAction != Suggestion.SuggestedAction;
 
 		public string MovedText => IsMoved
@@ -669,7 +669,7 @@ namespace MyPA
 			}
 		}
 
-		// March 2026 (Phase 2.4 follow-up) — A measured time in the tray, so
+		// A measured time in the tray, so
 		// Sweep's spent box has something to offer instead of nothing. Kept a
 		// separate property rather than folded into SpentMinutesResolved, so a
 		// number the props page did not ask for can never look like one it did.
@@ -705,8 +705,8 @@ namespace MyPA
 				? Visibility.Visible
 				: Visibility.Collapsed;
 
-		// March 2026 (Phase 2.4 follow-up) — Time spent, shown where completing
-		// a task asks for it and nowhere else (Decision 15). IsComplete is false
+		// Time spent, shown where completing
+		// a task asks for it and nowhere else. IsComplete is false
 		// for an active task, so that row never sees the box.
 		public bool IsComplete =>
 			SelectedAction == SweepAction.Complete
@@ -723,7 +723,7 @@ namespace MyPA
 		// is its second caller. It is also where the measured default lives:
 		// only when nobody has typed is the box offering what Timer measured,
 		// and what comes back from it parses to that same measurement without
-		// becoming an override (Decision 15 — a measurement writes nothing down).
+		// becoming an override (a measurement writes nothing down).
 		public string SpentEntry
 		{
 			get => _spentOverride != null || MeasuredMinutes <= 0
@@ -763,7 +763,7 @@ namespace MyPA
 				? DurationEntry.Describe(SpentMinutesResolved)
 				: "None";
 
-		// SD-11: the decision chips ask the same question DurationText and
+		// The decision chips ask the same question DurationText and
 		// START/DUE ask, so writing back is one call on one object rather than
 		// five properties the caller must remember to raise together.
 		public void SetSpent(int minutes)
@@ -785,11 +785,11 @@ namespace MyPA
 		private static string SpentText(int minutes) =>
 			minutes > 0 ? Tasks.DurationText.Describe(minutes) : "None";
 
-		// March 2026 (SD-12). Main injects the picker so this type never
+		// Main injects the picker so this type never
 		// reaches the forms; a row without one can still accept and reject.
 		internal Func<SweepSuggestion, LinkChoice> TaskLinkPicker { get; set; }
 
-		// March 2026 (Increment 6) — The clock. LinkWorkflow holds it while
+		// The clock. LinkWorkflow holds it while
 		// the progressive disclosure is open and stops it when the row moves
 		// on; a row nobody ever opens costs nothing and leaves nothing behind.
 		internal void BeginTiming(DateTime now)
@@ -819,7 +819,7 @@ namespace MyPA
 			OnPropertyChanged(nameof(SpentWasMeasured));
 		}
 
-		// March 2026 (Decision 16 + 19): the row tints toward its action. These
+		// The row tints toward its action. These
 		// track SelectedAction, so a moved row changes colour as well as icon.
 		public Brush ActionBrush => TriageActionPalette.BrushFor(SelectedAction);
 
@@ -827,7 +827,7 @@ namespace MyPA
 
 		public Brush RowSelectedBrush => TriageActionPalette.RowSelectedBrushFor(SelectedAction);
 
-		// Decision 21: what is decided, in one line — the answer to "what
+		// What is decided, in one line — the answer to "what
 		// will happen?" without expanding the advanced disclosure.
 		public string DecisionSummary
 		{
@@ -859,7 +859,7 @@ namespace MyPA
 			{
 				foreach (TriageViewModel.ActionOption option in actionOptions)
 				{
-					// Hard rule (Decision 19) — duplicated here for defence in depth.
+					// Hard rule — duplicated here for defence in depth.
 					if (!Suggestion.AllowedActions.Contains(option.Action)) continue;
 
 					ActionChoices.Add(new TriageRowChoice(
@@ -959,7 +959,7 @@ namespace MyPA
 				Suggestion.FinalAction = value == Suggestion.SuggestedAction
 					? SweepAction.Unspecified
 					: value;
-				// SD-12: artefacts of an earlier choice must not survive the
+				// Artefacts of an earlier choice must not survive the
 				// change — a category intended for the flag would otherwise be
 				// applied to the message being archived or deleted.
 				if (_selectedAction == SweepAction.Delete)
@@ -1385,7 +1385,7 @@ namespace MyPA
 		public string TargetChipText =>
 			TargetDateText.Chip(StartDate, DueDate, DateTime.Today) + TargetTimeText;
 
-		// Hands the drawer's model to the shared BUILD-11 window. Pure: no
+		// Hands the drawer's model to the shared window. Pure: no
 		// COM, so the test build asserts it.
 		internal TargetDateRequest BuildTargetDateRequest(TargetDateTimeline timeline) =>
 			new TargetDateRequest
@@ -1400,7 +1400,7 @@ namespace MyPA
 
 		// What the user agreed becomes editable fields, so the next worker
 		// sees the same plan and nothing is applied to Outlook unasked.
-		// SUMMER-AUDIT (SD-11): "Plan my day" echoes its planned due time
+		// "Plan my day" echoes its planned due time
 		// ("By 3PM"). ByDate never carries one (it has no chip), so a printed
 		// due time could only ever be lost — carry it as the reminder like
 		// every other target does.
@@ -1460,7 +1460,7 @@ namespace MyPA
 			: _intensityLevel <= 0 ? "Low"
 			: "Medium";
 
-		// March 2026 (Decision 21) — The flag's own appearance moves to the
+		// The flag's own appearance moves to the
 		// receipt column, so the visible field reads as a label rather than a
 		// second copy of the same mark.
 		internal static (string Glyph, Brush Brush) ImportanceMark(int level) =>
@@ -1486,7 +1486,7 @@ namespace MyPA
 			OpenMessage(Suggestion.EntryId, Suggestion.StoreId, isRowMessage: true);
 		}
 
-		// March 2026 (2.3) — Any message in the thread, not only the one the
+		// Any message in the thread, not only the one the
 		// row carries. Outlook gives every message of a thread its own id, so
 		// a row that can only open its own would leave "older message" a lie.
 		// Independent of the main inbox for the same reason OpenMail is.
@@ -1524,7 +1524,7 @@ namespace MyPA
 				}
 
 				// Opening the flagged mail of a task row makes that flag part of
-				// the decision (SD-8). Only the row's own item counts: opening a
+				// the decision. Only the row's own item counts: opening a
 				// related waiting mail to check it is not a statement about this
 				// mail's flag.
 				if (item is MailItem && isRowMessage

@@ -1,7 +1,7 @@
 namespace MyPA.Tasks
 {
     /// <summary>The content tier a drawn timeline block is showing, decided SOLELY by how
-    /// tall its drawn extent is (#30 step 6) - see <see cref="TimelineContentTiers.ForHeight"/>.
+    /// tall its drawn extent is - see <see cref="TimelineContentTiers.ForHeight"/>.
     /// Cumulative: each tier shows everything the tier below it shows plus one more.
     /// Enumeration order is weakest to richest, so tiers compare directly.</summary>
     public enum TimelineContentTier

@@ -67,7 +67,7 @@ namespace MyPA.Tasks
     }
 
     /// <summary>Packs a list of <see cref="TimelineInterval"/>s into parallel lanes for the
-    /// day timeline's column-of-panes layout (#30 step 10).
+    /// day timeline's column-of-panes layout.
     /// <para>
     /// A cluster is a maximal run of intervals that transitively overlap - sort by start, sweep,
     /// and a new cluster opens whenever an interval starts at or after the running max end of
