@@ -388,8 +388,8 @@ namespace MyPA
                 {
                     if (TryWithTaskItem(ot, item =>
                     {
-                        if (targetTask != null) targetTask.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, ((dynamic)item).Subject);
-                        else targetMail.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, ((dynamic)item).Subject);
+                        if (targetTask != null) targetTask.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, item.Subject);
+                        else targetMail.Attachments.Add(item, OlAttachmentType.olEmbeddeditem, Type.Missing, item.Subject);
                     })) attached.Add(ot);
                 }
                 // One save after the loop stores all the embedded copies together.
@@ -397,7 +397,7 @@ namespace MyPA
                 targetMail?.Save();
                 // Only the tasks whose embedding went through are deleted.
                 foreach (var ot in attached)
-                    TryWithTaskItem(ot, item => { try { ((dynamic)item).Delete(); } catch { } });
+                    TryWithTaskItem(ot, item => { try { item.Delete(); } catch { } });
                 if (targetTask != null) { var insp = targetTask.GetInspector; try { insp.Display(false); } finally { if (insp != null && Marshal.IsComObject(insp)) Marshal.ReleaseComObject(insp); } }
                 if (targetMail != null) { var insp = targetMail.GetInspector; try { insp.Display(false); } finally { if (insp != null && Marshal.IsComObject(insp)) Marshal.ReleaseComObject(insp); } }
             }

@@ -61,7 +61,7 @@ namespace MyPA
             var store = LookupStoreForAccount(accountEntryId);
             var defaultFolder = (Outlook.Folder)store.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderTasks);
             Marshal.ReleaseComObject(store);
-            return defaultFolder as Outlook.MAPIFolder;
+            return defaultFolder;
         }
 
         // Formats a local date/time in the current culture's short form (whole minutes) for

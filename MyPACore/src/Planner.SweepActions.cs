@@ -20,9 +20,9 @@ namespace MyPA
             try
             {
                 if (!string.IsNullOrEmpty(storeId))
-                    folder = _outlookApp?.Session?.GetFolderFromID(folderEntryId, storeId) as MAPIFolder;
+                    folder = _outlookApp?.Session?.GetFolderFromID(folderEntryId, storeId);
                 else
-                    folder = _outlookApp?.Session?.GetFolderFromID(folderEntryId) as MAPIFolder;
+                    folder = _outlookApp?.Session?.GetFolderFromID(folderEntryId);
             }
             catch (Exception ex)
             {

@@ -242,7 +242,7 @@ namespace MyPA
             EnsureMailItemIsRead(mail);
             // If the move does not give back a mail item, the original object is used for the task
             // record.
-            var moved = (MoveMailItemToReference(mail) as Outlook.MailItem) ?? mail;
+            var moved = MoveMailItemToReference(mail) ?? mail;
             var record = RecordSweptTask(moved);
             if (record != null)
             {

@@ -488,7 +488,7 @@ namespace MyPA
                     return;
                 }
 
-                ((dynamic)item).Save();
+                item.Save();
                 written = true;
             }) && written;
 

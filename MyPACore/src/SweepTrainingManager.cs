@@ -1343,7 +1343,7 @@ namespace MyPA
                         MAPIFolder childFolder = null;
                         try
                         {
-                            childFolder = childFolders[i] as MAPIFolder;
+                            childFolder = childFolders[i];
                             if (childFolder != null)
                             {
                                 // A failed subfolder adds -1 to the parent's sum instead of
@@ -1629,7 +1629,7 @@ namespace MyPA
                         MAPIFolder childFolder = null;
                         try
                         {
-                            childFolder = childFolders[i] as MAPIFolder;
+                            childFolder = childFolders[i];
                             if (childFolder != null)
                             {
                                 ProcessArchiveFolder(childFolder, storeId, cutoff, state, metadata, ref processed, ref total, progress, cancellationToken);

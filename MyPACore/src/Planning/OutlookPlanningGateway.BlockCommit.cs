@@ -401,12 +401,12 @@ namespace MyPA.Planning
                 {
                     if (columns != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(columns);
                 }
-                while (!((Outlook._Table)table).EndOfTable)
+                while (!table.EndOfTable)
                 {
                     Outlook.Row row = null;
                     try
                     {
-                        row = ((Outlook._Table)table).GetNextRow();
+                        row = table.GetNextRow();
                         // A null row ends the loop even before EndOfTable reports the end.
                         if (row == null) break;
                         var value = row[DaslTaskId] as byte[];
