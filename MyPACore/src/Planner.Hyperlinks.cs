@@ -598,8 +598,7 @@ namespace MyPA
 
         public static int? GetMailItemTaskIntensity(Outlook._MailItem item)
         {
-            var v = PropertyReads.ReadInts(item, DASL_MyPA_Intensity)[0];
-            return v;
+            return PropertyReads.ReadInts(item, DASL_MyPA_Intensity)[0];
         }
 
         /// <summary>
@@ -607,8 +606,7 @@ namespace MyPA
         /// </summary>
         public static int? GetItemTaskIntensity(object item)
         {
-            var v = PropertyReads.ReadInts(item, DASL_MyPA_Intensity)[0];
-            return v;
+            return PropertyReads.ReadInts(item, DASL_MyPA_Intensity)[0];
         }
 
         public TimeSpan GetTaskDuration()

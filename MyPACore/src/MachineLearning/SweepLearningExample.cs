@@ -679,8 +679,7 @@ namespace MyPA.MachineLearning
 
                             try 
                             {
-                                var value = (DateTime)accessor.GetProperty(PidTagReminderTime);
-                                return value;
+                                return (DateTime)accessor.GetProperty(PidTagReminderTime);
                             }
                             catch
                             {
