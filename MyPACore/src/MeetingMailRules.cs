@@ -97,9 +97,9 @@ namespace MyPA
             }
 
             // Only the ends are trimmed; the extension test ignores case, so "INVITE.ICS " counts.
-            string lower = fileName.Trim();
-            return lower.EndsWith(".ics", StringComparison.OrdinalIgnoreCase)
-                || lower.EndsWith(".vcs", StringComparison.OrdinalIgnoreCase);
+            string trimmed = fileName.Trim();
+            return trimmed.EndsWith(".ics", StringComparison.OrdinalIgnoreCase)
+                || trimmed.EndsWith(".vcs", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

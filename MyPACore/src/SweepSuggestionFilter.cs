@@ -302,20 +302,20 @@ namespace MyPA
             string userAgent = GetHeaderValue(headers, "User-Agent");
             string xMailer = GetHeaderValue(headers, "X-Mailer");
             string xMsTransport = GetHeaderValue(headers, "X-MS-Exchange-Transport-CrossTenantHeadersStamped");
-            string xMhsHasAttach = GetHeaderValue(headers, "X-MS-Has-Attach");
+            string xMsHasAttach = GetHeaderValue(headers, "X-MS-Has-Attach");
             string xGmailAuth = GetHeaderValue(headers, "X-Google-Sender-Auth");
             string xOrigUa = GetHeaderValue(headers, "X-Original-User-Agent");
             string msgId = GetHeaderValue(headers, "Message-ID");
-            string xMailerAntispam = GetHeaderValue(headers, "X-Microsoft-Antispam-Mailbox-Delivery");
-            string xMessageId = GetHeaderValue(headers, "X-Forwarded-Message-Id");
-            string newmanMs = GetHeaderValue(headers, "X-YMailISG");
+            string xMicrosoftAntispam = GetHeaderValue(headers, "X-Microsoft-Antispam-Mailbox-Delivery");
+            string xForwardedMessageId = GetHeaderValue(headers, "X-Forwarded-Message-Id");
+            string xYMailIsg = GetHeaderValue(headers, "X-YMailISG");
             string newmanHdr = GetHeaderValue(headers, "X-Yahoo-Newman-Property");
             string newmanId = GetHeaderValue(headers, "X-Yahoo-Newman-Id");
-            string xLmBrand = GetHeaderValue(headers, "X-ZohoMailClient");
-            string xOmBrand = GetHeaderValue(headers, "X-ZohoMailClientId");
-            string xProtonPiger = GetHeaderValue(headers, "X-Pm-Originating-Ip");
+            string xZohoMailClient = GetHeaderValue(headers, "X-ZohoMailClient");
+            string xZohoMailClientId = GetHeaderValue(headers, "X-ZohoMailClientId");
+            string xPmOriginatingIp = GetHeaderValue(headers, "X-Pm-Originating-Ip");
             string xProtonMid = GetHeaderValue(headers, "X-Pm-Message-Id");
-            string xExchange = GetHeaderValue(headers, "X-Mailru-Msgtype");
+            string xMailruMsgtype = GetHeaderValue(headers, "X-Mailru-Msgtype");
 
             // Direct User-Agent / X-Mailer values.
             if (!string.IsNullOrWhiteSpace(userAgent))
@@ -330,8 +330,8 @@ namespace MyPA
 
             // Microsoft Exchange / Transport
             if (xMsTransport != null
-                || xMhsHasAttach != null
-                || xMailerAntispam != null
+                || xMsHasAttach != null
+                || xMicrosoftAntispam != null
                 || (msgId?.IndexOf("outlook.com", StringComparison.OrdinalIgnoreCase) >= 0)
                 || (msgId?.IndexOf(".exchange.", StringComparison.OrdinalIgnoreCase) >= 0)
                 || (userAgent?.IndexOf("Microsoft Outlook", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -356,7 +356,7 @@ namespace MyPA
             }
 
             // Yahoo Mail
-            if (newmanMs != null
+            if (xYMailIsg != null
                 || newmanHdr != null
                 || newmanId != null
                 || (msgId?.IndexOf("yahoo.com", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -367,15 +367,15 @@ namespace MyPA
             }
 
             // Zoho Mail
-            if (xLmBrand != null
-                || xOmBrand != null
+            if (xZohoMailClient != null
+                || xZohoMailClientId != null
                 || (xMailer?.IndexOf("ZohoMail", StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 parts.Add("Zoho Mail");
             }
 
             // ProtonMail (also checked by X-Mailer below)
-            if (xProtonPiger != null
+            if (xPmOriginatingIp != null
                 || xProtonMid != null
                 || (xMailer?.IndexOf("ProtonMail", StringComparison.OrdinalIgnoreCase) >= 0))
             {
@@ -480,7 +480,7 @@ namespace MyPA
             }
 
             // Forwarded / redirected
-            if (xMessageId != null)
+            if (xForwardedMessageId != null)
             {
                 parts.Add("Forwarded");
             }
@@ -492,7 +492,7 @@ namespace MyPA
             }
 
             // Mail.ru (Russian mail provider)
-            if (xExchange != null
+            if (xMailruMsgtype != null
                 || (msgId?.IndexOf("mail.ru", StringComparison.OrdinalIgnoreCase) >= 0))
             {
                 parts.Add("Mail.ru");
