@@ -803,12 +803,12 @@ namespace MyPA
         {
             // Without a day the cap is 180 minutes. A day with 180 minutes free or less also caps
             // at 180.
-            int dayAvailable = day != null ? Math.Max(0, day.TotalMinutesAvailable) : 180;
-            if (dayAvailable <= 180) return 180;
+            int dayAvailable = day != null ? Math.Max(0, day.TotalMinutesAvailable) : MaxSingleSessionMinutes;
+            if (dayAvailable <= MaxSingleSessionMinutes) return MaxSingleSessionMinutes;
             double freedom = slack != null ? slack.SpreadFreedom : 1.0;
             // With 420 minutes free and freedom 0.25, the cap is 180 + round(240 × 0.75) = 360.
             // Freedom 1 keeps 180 and 0 allows the whole day.
-            return 180 + (int)Math.Round((dayAvailable - 180) * (1.0 - freedom));
+            return MaxSingleSessionMinutes + (int)Math.Round((dayAvailable - MaxSingleSessionMinutes) * (1.0 - freedom));
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace MyPA
                  .Append("personal/secondary ").Append((_settings.UsePersonalAccount || _settings.UseSecondaryAccount) ? Hours(_settings.SecondaryWorkHoursArray) : "off").Append("; ")
                  .Append($"peak {_settings.PeakStartHour}-{_settings.PeakEndHour}, dip {_settings.DipStartHour}-{_settings.DipEndHour}; ")
                  .Append($"checkpoints primary={_settings.PrimaryCheckpointsEnabled} personal={_settings.PersonalCheckpointsEnabled}; ")
-                 .Append($"busy sync={_settings.BusySyncEnabled}; timescale {15} min")
+                 .Append($"busy sync={_settings.BusySyncEnabled}; timescale {_timescale} min")
                  .AppendLine();
             }
             catch (System.Exception ex)

@@ -210,7 +210,7 @@ namespace MyPA
             // Day-target gate: time already allocated to this task on this
             // day plus the candidate should not exceed the daily target.
             int allocatedThisDay = GetAllocatedMinutesForTaskOnDay(day, task);
-            int dayTarget = GetDailyTargetForTask(task, c.Date, 15, ctx?.Capacity);
+            int dayTarget = GetDailyTargetForTask(task, c.Date, _timescale, ctx?.Capacity);
             // Only the minutes this candidate would really book count toward the overrun: never
             // more than the remainder, the block or the daily target.
             int candMins = Math.Min(task.MinutesNotScheduled,
@@ -220,7 +220,7 @@ namespace MyPA
 
             // Both day-target costs are scaled by spread freedom, so a task that is tight against
             // its deadline is barely held back from overfilling a day.
-            score -= spreadFreedom * OverrunPenalty(overrun, 15);
+            score -= spreadFreedom * OverrunPenalty(overrun, _timescale);
 
             acc = TraceTerm(trace, "overrun", score, acc);
 
@@ -531,7 +531,7 @@ namespace MyPA
             var heat = ctx?.HeatExtraPerLarge;
             var slack = ctx?.SlackFor(task);
 
-            int baseDailyTarget = GetDailyTargetForTask(task, date, 15, ctx?.Capacity);
+            int baseDailyTarget = GetDailyTargetForTask(task, date, _timescale, ctx?.Capacity);
 
             // A small remainder that fits in today's free time is taken whole.
             if (remaining <= 180 && baseDailyTarget < remaining)

@@ -81,7 +81,7 @@ namespace MyPA
                 {
                     task.CalculatePressure(today);
                     // Unscheduled minutes are worked out in 15-minute steps.
-                    task.MinutesNotScheduled = task.CalculateTotalTimeToFill(15);
+                    task.MinutesNotScheduled = task.CalculateTotalTimeToFill(_timescale);
                     // maxDate only ever grows across accounts, so after all of them it holds the
                     // latest due date among tasks with a duration.
                     if (task.DueDate > maxDate)
