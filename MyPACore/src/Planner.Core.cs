@@ -43,7 +43,7 @@ namespace MyPA
         private HashSet<string> _fullyScheduledTaskIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly object _reviewTasksLock = new object();
 
-        // Task 64: a tidier app through scheduling fewer items, so only tasks that were
+        // A tidier app through scheduling fewer items, so only tasks that were
         // going to get a planned slot are kept.  Computed in PublishSyncResult.
         private int _scheduledTaskCount;
         private int _scheduledMinutes;
@@ -52,22 +52,20 @@ namespace MyPA
         private DateTime? _earliestTaskStart;
 
         /// <summary>The arrangement the plug-in presents — a value swapped in
-        /// atomically, so a reader never sees half a plan (Stage B).</summary>
+        /// atomically, so a reader never sees half a plan.</summary>
         private volatile MyPA.Planning.Plan _plan = MyPA.Planning.Plan.Empty;
 
         /// <summary>The arrangement the plug-in is working towards right now — the
-        /// scheduling core writes tasks onto its slots and off them as it goes
-        /// (Stage B).</summary>
+        /// scheduling core writes tasks onto its slots and off them as it goes.</summary>
         private readonly PlanningStore _store = new PlanningStore();
-        /// <summary>Who the people scheduling with behave like (Stage C).</summary>
+        /// <summary>Who the people scheduling with behave like.</summary>
         public ContactBook Contacts { get; } = new ContactBook();
         private ContactFeed _contactFeed;
 
-        /// <summary>One gateway for all Outlook work (Stage D4).</summary>
+        /// <summary>One gateway for all Outlook work.</summary>
         internal MyPA.Planning.OutlookPlanningGateway Outlook { get; private set; }
 
-        /// <summary>Every folder that reads as mail, across all accounts, sorted
-        /// (Task 68).</summary>
+        /// <summary>Every folder that reads as mail, across all accounts, sorted.</summary>
         internal MyPA.Planning.MailFolderResolver MailFolders { get; private set; }
 
         private readonly object _storeGate = new object();
@@ -235,7 +233,7 @@ namespace MyPA
         public event EventHandler SyncCompleted;
         public event EventHandler<MiniReplanSuggestedEventArgs> MiniReplanSuggested;
 
-        /// <summary>The arrangement a plug-in presents — read lock-free (Stage B).</summary>
+        /// <summary>The arrangement a plug-in presents — read lock-free.</summary>
         public Plan CurrentPlan => _plan;
 
         public IReadOnlyList<OutlookTask> OutOfTimeTasks => _outOfTimeTasks;
@@ -274,23 +272,23 @@ namespace MyPA
         }
         public IReadOnlyList<TaskDay> UnplannedDays => _unplannedDays;
 
-        /// <summary>Tasks that were found fully scheduled (Task 69).</summary>
+        /// <summary>Tasks that were found fully scheduled.</summary>
         public IReadOnlyCollection<string> FullyScheduledTaskIds =>
             _fullyScheduledTaskIds;
 
         public IReadOnlyList<string> SyncWarnings => _syncWarnings;
         private readonly List<string> _syncWarnings = new List<string>();
 
-        /// <summary>Task 64: how many of the plannable tasks actually got scheduled.</summary>
+        /// <summary>How many of the plannable tasks actually got scheduled.</summary>
         public int ScheduledTaskCount => _scheduledTaskCount;
 
-        /// <summary>Minutes of scheduled work (Task 69).</summary>
+        /// <summary>Minutes of scheduled work.</summary>
         public int ScheduledMinutes => _scheduledMinutes;
 
         /// <summary>Whether any planned task has a duration at all.</summary>
         public bool HasTasksWithDuration => _hasTasksWithDuration;
 
-        /// <summary>Task 64: the number of tasks the planner considered.</summary>
+        /// <summary>The number of tasks the planner considered.</summary>
         public int PlannableTaskCount => _plannableTaskCount;
 
         /// <summary>True while at least one task is in scope.</summary>
@@ -302,7 +300,7 @@ namespace MyPA
         public bool IsSyncing => _isSyncing;
 
         // The lists reads go through: the pending ones while a sync builds, else the
-        // live ones (Stage D4).
+        // live ones.
         private List<OutlookTask> CurrentOutOfTimeList => _pendingOutOfTimeTasks ?? _outOfTimeTasks;
         private List<OutlookTask> CurrentReviewList => _pendingReviewTasks ?? _reviewTasks;
         private List<TaskDay> CurrentUnplannedDayList => _pendingUnplannedDays ?? _unplannedDays;
@@ -360,7 +358,7 @@ namespace MyPA
             SwapPlan(BuildPlan(_plan, appts, now), false);
         }
 
-        /// <summary>Stage C: swaps the plan in and either announces it at once or
+        /// <summary>Swaps the plan in and either announces it at once or
         /// marks it to be announced later.</summary>
         private void SwapPlan(Plan next, bool announceNow = true)
         {
@@ -388,19 +386,19 @@ namespace MyPA
             catch (Exception ex) { Logger.LogError("A plan-changed subscriber failed.", ex); }
         }
 
-        /// <summary>Raised when the Planner has swapped its arrangement (Stage C).</summary>
+        /// <summary>Raised when the Planner has swapped its arrangement.</summary>
         public event EventHandler PlanChanged;
 
         private long _planVersion;
 
-        /// <summary>Bumps by one on every arrangement swap (Stage B).</summary>
+        /// <summary>Bumps by one on every arrangement swap.</summary>
         public long PlanVersion => System.Threading.Interlocked.Read(ref _planVersion);
 
         /// <summary>
         /// PlanBlocks carrying every generated appointment the arrangement forming
         /// holds. A block from the previous plan that has already started today and
         /// that the forming arrangement neither names nor overlaps is carried
-        /// forward (Stage B, Stage C2).
+        /// forward.
         /// </summary>
         internal static Plan BuildPlan(Plan previous, IList<OutlookAppointment> appts, DateTime now)
         {
@@ -463,8 +461,7 @@ namespace MyPA
 
         /// <summary>
         /// The drain's hand-back: the blocks a commit created now have their
-        /// EntryIds, and the plan's blocks that share those BlockIds take them
-        /// (Stage B).
+        /// EntryIds, and the plan's blocks that share those BlockIds take them.
         /// </summary>
         private void AdoptCommittedBlockIds(string accountEntryId,
             BlockCommitOutcome outcome, IEnumerable<OutlookAppointment> committed)
@@ -488,7 +485,7 @@ namespace MyPA
         }
 
         /// <summary>Builds a block for the plug-in's arrangement from a generated
-        /// appointment (Stage B).</summary>
+        /// appointment.</summary>
         private static PlanBlock ToPlanBlock(OutlookAppointment appt)
         {
             return new PlanBlock
@@ -535,7 +532,7 @@ namespace MyPA
         private PlanSnapshot _lastPlan;
 
 
-        /// <summary>The furthest ahead a prep task may be, in days (Task 145).</summary>
+        /// <summary>The furthest ahead a prep task may be, in days.</summary>
         public const int MaxMeetingTaskLeadDays = 90;
 
         /// <summary>The figure used when a store never holds a different one.</summary>
@@ -614,7 +611,7 @@ namespace MyPA
         private readonly Dictionary<string, (AvailabilityMap Map, DateTime From)> _freeBusyCache =
             new Dictionary<string, (AvailabilityMap, DateTime)>(StringComparer.Ordinal);
 
-        // Follow-up watching (Stage B5).
+        // Follow-up watching.
         private readonly FollowUpRegistry _followUps = new FollowUpRegistry();
         private readonly List<SweepFolderWatcher> _sentFolderWatchers =
             new List<SweepFolderWatcher>();

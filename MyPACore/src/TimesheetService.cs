@@ -321,7 +321,7 @@ namespace MyPA
         }
 
         /// <summary>
-        /// Task segments recovered purely from the MyPA WorkLog (DD5).
+        /// Task segments recovered purely from the MyPA WorkLog.
         /// </summary>
         private List<TimesheetSegment> BuildWorkLogSegments(DateTime date, TimesheetFilterOptions filters)
         {

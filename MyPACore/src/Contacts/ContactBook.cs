@@ -288,7 +288,7 @@ namespace MyPA.Contacts {
 			}
 		}
 		
-		/// <summary>Everything the local account domains map to, as given - including generics such as gmail.com .</summary>
+		/// <summary>Everything the local account domains map to, as given - including generics such as gmail.com.</summary>
 		public IReadOnlyCollection<string> OwnDomains {
 			get {
 				lock ( _gate)
@@ -352,7 +352,7 @@ _snapshot = Build();
 		}
 		
 		private ContactBookSnapshot Build() {
-			// ACTIVE keys only - A-027.  A key with no current evidence minted no profile and has
+			// ACTIVE keys only.  A key with no current evidence minted no profile and has
 			// no tile, and a merge endpoint that does not resolve is already ignored below.
 			// Carrying a retired key as a member would be worse than missing it: no tile could
 			// ever claim it, so the operator's decision about a tile would be cast from beyond it.

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace MyPA.Tasks
 {
-    /// <summary>Turns the words people type for a date into a <see cref="DateTime"/> (#34).
+    /// <summary>Turns the words people type for a date into a <see cref="DateTime"/>.
     /// The counterpart of <see cref="TimeEntry"/>: a pure static class, no UI.
     /// Phrase coverage, in the order the input is tried:
     /// <para>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MyPA.Tasks
 {
-    /// <summary>One line of the day's plain text (#99): the values written down for one
+    /// <summary>One line of the day's plain text: the values written down for one
     /// entry, detached from the calendar's own types so they stay testable on their own.</summary>
     public sealed class DayTextEntry
     {
@@ -36,7 +36,7 @@ namespace MyPA.Tasks
         public bool IsAllDay { get; }
         /// <summary>Where it happens.</summary>
         public string Location { get; }
-        /// <summary>The entry's checklist, in order (#98).</summary>
+        /// <summary>The entry's checklist, in order.</summary>
         public IReadOnlyList<string> Tasks { get; }
     }
 }

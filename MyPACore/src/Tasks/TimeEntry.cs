@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace MyPA.Tasks
 {
-    /// <summary>Turns the words people type for a time into a <see cref="TimeSpan"/> (#35).
+    /// <summary>Turns the words people type for a time into a <see cref="TimeSpan"/>.
     /// The counterpart of <see cref="DateEntry"/>: a pure static class, no UI.
     /// <para>
     /// The forms - "3pm", "3:30pm", "3.30 PM", "15:00", "0900", "9", "9.30", "noon",
