@@ -1734,8 +1734,8 @@ namespace MyPA
             {
                 string second = tokens[index + 1].Lower;
                 string third = tokens[index + 2].Lower;
-                bool ptOrIt = word == "fin" || word == "fim";
-                bool twoWords = ptOrIt && second == "de" && (third == "semana" || third == "semaine");
+                bool endWord = word == "fin" || word == "fim";
+                bool twoWords = endWord && second == "de" && (third == "semana" || third == "semaine");
                 if (twoWords)
                 {
                     length = 3;

@@ -213,10 +213,10 @@ namespace MyPA.Reminders
             if (subject.Kind != ReminderKind.Travel) return null;
 
             var culture = CultureInfo.CurrentCulture;
-            string whereBy = subject.TravelMinutes + " min to get there.";
+            string travelTime = subject.TravelMinutes + " min to get there.";
 
             if (stage == ReminderStage.ComingUp || stage == ReminderStage.GetReady)
-                return whereBy + " Leave by " + subject.ActBy.ToString("t", culture) + " to arrive for " + subject.Start.ToString("t", culture) + ".";
+                return travelTime + " Leave by " + subject.ActBy.ToString("t", culture) + " to arrive for " + subject.Start.ToString("t", culture) + ".";
 
             // From TimeToGo on, the arrival time is recomputed from now. Lateness is rounded up,
             // so 0.1 min late reads "1 min late".
