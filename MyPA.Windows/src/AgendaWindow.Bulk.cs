@@ -42,20 +42,20 @@ namespace MyPA
 
         /// <summary>Moves every card to the column for the status, in one selection context.</summary>
         private void UpdateTaskStatuses(IReadOnlyList<TaskCardViewModel> cards, Outlook.OlTaskStatus status)
-            => new ef { bpw = this, cards = cards, status = status }.ApplyDrops();
+            => new StatusDrop { window = this, cards = cards, status = status }.ApplyDrops();
 
         /// <summary>Records the answered work for the tasks, then moves every card on.</summary>
         private void ApplyStatusChangeWithAnswer(IReadOnlyList<TaskCardViewModel> cards, IReadOnlyList<OutlookTask> tasks,
             Outlook.OlTaskStatus status, WorkLogPromptResult answer)
-            => new ef { bpw = this, cards = cards, tasks = tasks, status = status }.RecordAndApply(answer);
+            => new StatusDrop { window = this, cards = cards, tasks = tasks, status = status }.RecordAndApply(answer);
 
         /// <summary>
         /// Drops every selected card into the column for one task status,
         /// inside a single selection context.
         /// </summary>
-        private sealed partial class ef
+        private sealed partial class StatusDrop
         {
-            internal AgendaWindow bpw;
+            internal AgendaWindow window;
             internal IReadOnlyList<TaskCardViewModel> cards;
             internal Outlook.OlTaskStatus status;
             internal string measuredTaskId;
@@ -68,13 +68,13 @@ namespace MyPA
             /// </summary>
             internal void ApplyDrops()
             {
-                using (bpw.BeginSelectionContext(cards.ToList()))
+                using (window.BeginSelectionContext(cards.ToList()))
                 {
                     foreach (TaskCardViewModel c in cards)
                     {
                         // Every card goes to the same column, the one for status. Passing null as
                         // the last argument leaves that choice to HandleDropForCard.
-                        bpw.HandleDropForCard(c, ColumnForStatus(status), null);
+                        window.HandleDropForCard(c, ColumnForStatus(status), null);
                     }
                 }
             }

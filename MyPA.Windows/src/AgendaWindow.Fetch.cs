@@ -75,8 +75,8 @@ namespace MyPA
             /// </summary>
             internal (string, Brush) OptionFor(string key)
             {
-                string key2 = key.Trim();
-                return (key2, categoryBrushes.TryGetValue(key2, out Brush value) ? value : noneBrush);
+                string name = key.Trim();
+                return (name, categoryBrushes.TryGetValue(name, out Brush value) ? value : noneBrush);
             }
 
             /// <summary>

@@ -439,10 +439,10 @@ namespace MyPA
                 (TaskBoardLoadResult data, HashSet<string> outOfTimeIds, HashSet<string> reviewIds, IReadOnlyDictionary<string, Brush> categoryColors) = await Task.Run(() =>
                 {
                     TaskBoardLoadResult boardData = planner.LoadTaskBoard(accountEntryId, start, end);
-                    HashSet<string> ooTIds = planner.OutOfTimeTasks?.Where(t => !string.IsNullOrEmpty(t.Id)).Select(t => t.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    HashSet<string> outOfTimeTaskIds = planner.OutOfTimeTasks?.Where(t => !string.IsNullOrEmpty(t.Id)).Select(t => t.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     HashSet<string> reviewTaskIds = planner.ReviewTasks?.Where(t => !string.IsNullOrEmpty(t?.Id)).Select(t => t.Id).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     IReadOnlyDictionary<string, Brush> colors = BuildCategoryColorMap(planner, categoryAccountIds);
-                    return (boardData, ooTIds, reviewTaskIds, colors);
+                    return (boardData, outOfTimeTaskIds, reviewTaskIds, colors);
                 });
 
                 CategoryOption selectedCategory = _viewModel.SelectedCategory;

@@ -314,13 +314,13 @@ namespace MyPA
                 }
                 else if (IsToday && !HoursOnly)
                 {
-                    var (working0, workingEnd) = WorkingDay();
+                    var (workingStart, workingEnd) = WorkingDay();
                     suggestions.Add(("Now", TimeEntry.RoundUp(_now, 15)));
                     suggestions.Add(("In 30 min", TimeEntry.RoundUp(_now + TimeSpan.FromMinutes(30), 15)));
                     // Floor plus one gives the next whole hour. Example: at 14:05 this is 15:00;
                     // at 23:10 it is 24:00, which the 24-hour check below skips.
                     suggestions.Add(("Next hour", TimeSpan.FromHours(Math.Floor(_now.TotalHours) + 1)));
-                    if (working0 > _now) suggestions.Add(("Start of day", working0));
+                    if (workingStart > _now) suggestions.Add(("Start of day", workingStart));
                     if (workingEnd > _now)
                         suggestions.Add(("End of day", workingEnd - TimeSpan.FromMinutes(30)));
                 }

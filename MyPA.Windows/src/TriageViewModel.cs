@@ -1391,13 +1391,13 @@ namespace MyPA
 
                 var parts = new List<string>();
                 // Singular and plural forms are given separately. Some forms are the same word.
-                Aon(SweepAction.Task, "task", "tasks", counts, parts);
-                Aon(SweepAction.BackToMe, "back to you", "back to you", counts, parts);
-                Aon(SweepAction.CompleteTask, "task completed", "tasks completed", counts, parts);
-                Aon(SweepAction.Link, "link", "links", counts, parts);
-                Aon(SweepAction.Archive, "archive", "archive", counts, parts);
-                Aon(SweepAction.Complete, "complete", "complete", counts, parts);
-                Aon(SweepAction.Delete, "delete", "delete", counts, parts);
+                AddCountPart(SweepAction.Task, "task", "tasks", counts, parts);
+                AddCountPart(SweepAction.BackToMe, "back to you", "back to you", counts, parts);
+                AddCountPart(SweepAction.CompleteTask, "task completed", "tasks completed", counts, parts);
+                AddCountPart(SweepAction.Link, "link", "links", counts, parts);
+                AddCountPart(SweepAction.Archive, "archive", "archive", counts, parts);
+                AddCountPart(SweepAction.Complete, "complete", "complete", counts, parts);
+                AddCountPart(SweepAction.Delete, "delete", "delete", counts, parts);
 
                 // With no counted actions the summary reads "Nothing to sweep".
                 return parts.Count == 0 ? "Nothing to sweep" : string.Join(" · ", parts);
@@ -3588,7 +3588,7 @@ namespace MyPA
             }
         }
 
-        private static void Aon(SweepAction action, string one, string many, Dictionary<SweepAction, int> counts, List<string> parts)
+        private static void AddCountPart(SweepAction action, string one, string many, Dictionary<SweepAction, int> counts, List<string> parts)
         {
             // Actions with no rows are left out. The singular form is used only for a count of
             // one.

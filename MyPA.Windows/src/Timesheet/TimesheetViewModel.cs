@@ -517,7 +517,7 @@ namespace MyPA.Timesheet
             // Only a segment with a work-log entry has a task record to edit.
             var isWorkLog = segment.Flags.HasFlag(TimesheetSegmentFlags.ActualLog);
             var isAllDay = segment.Flags.HasFlag(TimesheetSegmentFlags.AllDay);
-            var row2 = new TimesheetEntryRowViewModel
+            var entryRow = new TimesheetEntryRowViewModel
             {
                 Key = "seg|" + (string.IsNullOrEmpty(segment.Id) ? row.Start.Ticks + "|" + segment.Title : segment.Id),
                 IsGap = false,
@@ -544,8 +544,8 @@ namespace MyPA.Timesheet
                 MeasuredVisibility = isMeasured ? Visibility.Visible : Visibility.Collapsed,
                 OverlapVisibility = segment.Flags.HasFlag(TimesheetSegmentFlags.Overlap) ? Visibility.Visible : Visibility.Collapsed
             };
-            row2.RefreshSignature();
-            return row2;
+            entryRow.RefreshSignature();
+            return entryRow;
         }
 
         private void ApplyStripBands(TimesheetDayShape shape)
