@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using MyPACore;
-using LegibleText = System.Windows.Media.TextOptions;
 using Visual = System.Windows.Media.Visual;
 using VisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 
@@ -147,7 +146,7 @@ namespace MyPA
                 Child = content,
                 UseLayoutRounding = true
             };
-            LegibleText.SetTextFormattingMode(_frame, TextFormattingMode.Display);
+            TextOptions.SetTextFormattingMode(_frame, TextFormattingMode.Display);
 
             _popup = new Popup
             {

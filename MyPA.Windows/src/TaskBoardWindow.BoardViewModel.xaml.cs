@@ -14,7 +14,6 @@ using Microsoft.Office.Interop.Outlook;
 using MyPA.BusinessLogic.Services;
 using MyPA.Logging;
 using MyPA.Shared;
-using WpfCategoryColor = System.Windows.Media.Color;
 using WpfWindow = System.Windows.Window;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
