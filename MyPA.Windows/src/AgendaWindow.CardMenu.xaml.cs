@@ -512,7 +512,7 @@ namespace MyPA
                     Inspector inspector = null;
                     try
                     {
-                        inspector = ((dynamic)outlookItem).GetInspector;
+                        inspector = outlookItem.GetInspector;
                         inspector.Display(false);
                         // Bringing the inspector forward is queued at Background priority so it
                         // runs after the inspector has been displayed.

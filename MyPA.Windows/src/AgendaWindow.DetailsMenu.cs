@@ -320,7 +320,7 @@ namespace MyPA
                     {
                         // The item is typed dynamically, so GetInspector is resolved at run time.
                         // Any failure is logged and not shown to the user.
-                        inspector = ((dynamic)outlookItem).GetInspector;
+                        inspector = outlookItem.GetInspector;
                         inspector.Display(false);
                         // Invoke blocks until BringToFront has run at Background priority, so the
                         // inspector is still held when the finally block releases it.

@@ -356,13 +356,13 @@ namespace MyPA
             /// The item is opened on a worker thread so the window stays responsive. GetInspector
             /// is reached through dynamic because the item may be a MailItem or a TaskItem.
             /// </summary>
-            public void Launch() => Task.Run(() => Planner.Singleton?.TryWithTaskItem(_task, item => (item as dynamic).GetInspector.Activate()));
+            public void Launch() => Task.Run(() => Planner.Singleton?.TryWithTaskItem(_task, item => item.GetInspector.Activate()));
 
             public void MarkCompleted()
             {
                 // Entries marked complete are removed from the grid by the caller, whether or not
                 // the status update succeeds.
-                Planner.Singleton?.TryWithTaskItem(_task, item => Planner.Singleton.UpdateTaskStatus((dynamic)item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete));
+                Planner.Singleton?.TryWithTaskItem(_task, item => Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete));
             }
 
             public void ExtendBy(int days)
@@ -524,7 +524,7 @@ namespace MyPA
 
             public event PropertyChangedEventHandler PropertyChanged;
 
-            public void Launch() => Task.Run(() => Planner.Singleton?.TryWithTaskItem(_task, item => (item as dynamic).GetInspector.Activate()));
+            public void Launch() => Task.Run(() => Planner.Singleton?.TryWithTaskItem(_task, item => item.GetInspector.Activate()));
 
             public void SetDuration(int mins) => UpdateDuration(mins);
 
@@ -538,7 +538,7 @@ namespace MyPA
 
             public void MarkCompleted()
             {
-                Planner.Singleton?.TryWithTaskItem(_task, item => Planner.Singleton.UpdateTaskStatus((dynamic)item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete));
+                Planner.Singleton?.TryWithTaskItem(_task, item => Planner.Singleton.UpdateTaskStatus(item, Microsoft.Office.Interop.Outlook.OlTaskStatus.olTaskComplete));
             }
 
             /// <summary>
