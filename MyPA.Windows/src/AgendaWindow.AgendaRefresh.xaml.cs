@@ -405,8 +405,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 		EventHandler onLayout = null;
 		onLayout = delegate
 		{
-			int num = attempts;
-			attempts = num + 1;
+			attempts++;
 			// The timeline may not be tall enough yet to reach the saved offset, so the scroll is
 			// retried on each layout pass. It stops once the scrollable height is within 0.5 px of
 			// the offset, or after 8 passes, so the handler never stays attached for good.

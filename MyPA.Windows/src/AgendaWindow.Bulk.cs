@@ -206,10 +206,9 @@ namespace MyPA
             /// </summary>
             internal BulkDeferContext ToContext(TaskCardViewModel card)
             {
-                TaskCardViewModel card2 = card;
                 TaskPlacement placement = window._board.LocateCard(card);
                 DateTime? start = card.StartDate ?? NormalizeOutlookDate(card.Source.StartDate);
-                return new BulkDeferContext(card2, placement, start, card.DueDate ?? NormalizeOutlookDate(card.Source.DueDate));
+                return new BulkDeferContext(card, placement, start, card.DueDate ?? NormalizeOutlookDate(card.Source.DueDate));
             }
 
             /// <summary>
@@ -260,10 +259,9 @@ namespace MyPA
             /// </summary>
             internal BulkDeferContext ToContext(TaskCardViewModel card)
             {
-                TaskCardViewModel card2 = card;
                 TaskPlacement placement = window._board.LocateCard(card);
                 DateTime? start = card.StartDate ?? NormalizeOutlookDate(card.Source.StartDate);
-                return new BulkDeferContext(card2, placement, start, card.DueDate ?? NormalizeOutlookDate(card.Source.DueDate));
+                return new BulkDeferContext(card, placement, start, card.DueDate ?? NormalizeOutlookDate(card.Source.DueDate));
             }
 
             /// <summary>

@@ -104,20 +104,17 @@ namespace MyPA
                             // year 4500. Anything else is treated as no due date.
                             if (match.task.DueDate > DateTime.MinValue && match.task.DueDate.Year < 4500)
                             {
-                                DateTime value = match.task.DueDate;
-                                value = value.Date;
-                                dueDate = value;
+                                dueDate = match.task.DueDate.Date;
                             }
                             else
                             {
                                 dueDate = null;
                             }
 
-                            DateTime? dueDate2 = dueDate;
                             // Example: with no appointment, a due date a week back and today the
                             // 10th, the 10th is shown. Past or missing due dates fall back to
                             // today.
-                            DateTime date = first?.AgendaStart.Date ?? ((!dueDate2.HasValue || dueDate2.Value < DateTime.Today) ? DateTime.Today : dueDate2.Value);
+                            DateTime date = first?.AgendaStart.Date ?? ((!dueDate.HasValue || dueDate.Value < DateTime.Today) ? DateTime.Today : dueDate.Value);
                             viewModel.Weighting = AgendaWeighting.Day;
                             await viewModel.ShowAppointment(date, first?.Id);
                             // The second argument is true only when no appointment carries the
