@@ -331,7 +331,7 @@ namespace MyPA
             // Board-membership checks honour the active "Show Done" timeframe : a task
             // done outside the selected range does not belong on the board.
             var range = _board.SelectedTimeframe?.GetRange()
-                        ?? (From: DateTime.MinValue, To: DateTime.MaxValue);
+                        ?? (Start: DateTime.MinValue, End: DateTime.MaxValue);
 
             var toUpsert = new List<(string Id, OutlookTask Task)>();
             var gone = new List<string>();

@@ -59,7 +59,7 @@ namespace MyPA
             public AgendaWindow window;
 
             /// <summary>
-            /// Only a replan starting with Visibility New marks work as in progress; for any other
+            /// Only a replan starting with Visibility Announced marks work as in progress; for any other
             /// visibility, or a null e, it stays as it was. The activity display is refreshed in
             /// every case.
             /// </summary>
