@@ -280,7 +280,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 			if (showProgress && !_isContentDimmed && ContentGrid != null)
 			{
 				originalOpacity = ContentGrid.Opacity;
-				ContentGrid.Opacity = 0.15;
+				ContentGrid.Opacity = DimmedContentOpacity;
 				dimmedForRefresh = true;
 			}
 			// This flag is consumed by the SelectedBlock change that the refresh raises.
@@ -409,7 +409,7 @@ public partial class AgendaWindow : ModernWindow, ITaskMenuHost
 			// The timeline may not be tall enough yet to reach the saved offset, so the scroll is
 			// retried on each layout pass. It stops once the scrollable height is within 0.5 px of
 			// the offset, or after 8 passes, so the handler never stays attached for good.
-			if (viewer!.ScrollableHeight + 0.5 >= offset || attempts >= 8)
+			if (viewer!.ScrollableHeight + 0.5 >= offset || attempts >= OffsetRestoreAttempts)
 			{
 				viewer!.LayoutUpdated -= onLayout;
 				viewer!.ScrollToVerticalOffset(offset);

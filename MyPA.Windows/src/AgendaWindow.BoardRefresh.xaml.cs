@@ -161,7 +161,7 @@ namespace MyPA
             }
 
             ContentGrid.IsEnabled = false;
-            ContentGrid.Opacity = 0.15;
+            ContentGrid.Opacity = LoadingOverlayDimOpacity;
             _isLoadingOverlayVisible = true;
         }
 

@@ -170,7 +170,7 @@ namespace MyPA
             {
                 // Dimming fades the content to 0.15. Without dimming, the content stays fully
                 // opaque while the overlay shows.
-                var targetOpacity = dimBackground ? 0.15 : 1.0;
+                var targetOpacity = dimBackground ? DimmedContentOpacity : 1.0;
 
                 if (dimBackground)
                 {

@@ -677,11 +677,11 @@ namespace MyPA
             // The band bleeds 8 pixels left and 7 pixels above; width and height grow by the same
             // amounts so the right and bottom edges still line up with the ruler and the range
             // end.
-            Canvas.SetLeft(band, -8);
-            Canvas.SetTop(band, top - 7);
+            Canvas.SetLeft(band, -BandOverhangLeft);
+            Canvas.SetTop(band, top - BandOverhangTop);
             // 72 is the width used when the ruler is missing.
-            band.Width = (RangeStrip?.ActualWidth ?? 72) + 8;
-            band.Height = height + 7;
+            band.Width = (RangeStrip?.ActualWidth ?? 72) + BandOverhangLeft;
+            band.Height = height + BandOverhangTop;
         }
 
         /// <summary>
