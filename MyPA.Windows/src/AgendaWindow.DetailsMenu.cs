@@ -170,7 +170,7 @@ namespace MyPA
             {
                 // Dimming fades the content to 0.15. Without dimming, the content stays fully
                 // opaque while the overlay shows.
-                var targetOpacity = dimBackground ? 0.15 : 1.0;
+                var targetOpacity = dimBackground ? DimmedContentOpacity : 1.0;
 
                 if (dimBackground)
                 {
@@ -320,7 +320,7 @@ namespace MyPA
                     {
                         // The item is typed dynamically, so GetInspector is resolved at run time.
                         // Any failure is logged and not shown to the user.
-                        inspector = ((dynamic)outlookItem).GetInspector;
+                        inspector = outlookItem.GetInspector;
                         inspector.Display(false);
                         // Invoke blocks until BringToFront has run at Background priority, so the
                         // inspector is still held when the finally block releases it.
