@@ -629,6 +629,13 @@ namespace MyPA.Updates
         }
         private static async Task<string> DownloadInstallerAsync(UpdateManifest manifest)
         {
+            // The installer is run silently once saved, so it is only fetched over https.
+            if (!Uri.TryCreate(manifest.InstallerUrl, UriKind.Absolute, out var installerUri) || installerUri.Scheme != Uri.UriSchemeHttps)
+            {
+                Logger.LogError($"Update installer URL {manifest.InstallerUrl} does not use https, so it was not downloaded.", null);
+                return null;
+            }
+
             try
             {
                 using (var client = new HttpClient())
