@@ -119,6 +119,9 @@ namespace MyPA.Mail
                 return null;
             }
 
+            // The client's timeout ends once the headers are in, so this holds the body read to
+            // the same ten seconds for the whole picture, and to a cancelled send.
+            Task limit = Task.Delay(DownloadTime, cancel);
             // Headers are read first so the type and declared length can turn the answer away
             // before the body is downloaded.
             using (HttpResponseMessage response = await Http.Value.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancel).ConfigureAwait(false))
@@ -138,7 +141,8 @@ namespace MyPA.Mail
                     return null;
                 }
 
-                return Picture(await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
+                Task<byte[]> body = response.Content.ReadAsByteArrayAsync();
+                return await Task.WhenAny(body, limit).ConfigureAwait(false) == body ? Picture(await body.ConfigureAwait(false)) : null;
             }
         }
 
