@@ -191,9 +191,9 @@ namespace MyPA
                 // The appointment it was linked to is read before the link is removed, so that the
                 // appointment's email count can come down with it.
                 string previousAppointmentKey = null;
-                // Read before the stamps are cleared below; afterwards the conversation would hold
-                // no key to lower the count for. Only the first key found is decremented.
-                try { previousAppointmentKey = OutlookPlanningGateway.LinkedAppointmentKeysInConversation(mail).FirstOrDefault(); }
+                // Read before the stamps are cleared below; afterwards the mail would hold no key
+                // to lower the count for. Only the mail's own stamp is decremented.
+                try { previousAppointmentKey = OutlookPlanningGateway.ReadStrings(mail, UserPropLinkedAppointment)[0]; }
                 catch { }
 
                 // Both the task and the appointment stamps are cleared, so an email ends up linked
