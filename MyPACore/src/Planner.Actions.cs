@@ -29,16 +29,18 @@ namespace MyPA
                 "Flag tasks for next week",
                 string.Format( "changeStartDate={0}, workWeek={1}", changeStartDate, workWeek ) );
             Cursor.Current = Cursors.WaitCursor;
-            ForEachSelectedItemThatMayMove( item => FlagTaskForNextWeek( changeStartDate, item ) );
+            ForEachSelectedItemThatMayMove( item => FlagTaskForNextWeek( changeStartDate, workWeek, item ) );
             Cursor.Current = Cursors.Default;
         }
 
-        private dynamic FlagTaskForNextWeek( bool changeStartDate, dynamic item )
+        private dynamic FlagTaskForNextWeek( bool changeStartDate, bool workWeek, dynamic item )
         {
             // The due date sits at the end of next week, and the start date is four days before
-            // it. For a Friday due date, the start is the Monday of the same week.
+            // the Friday of it, the Monday of the same week. Without workWeek the due date moves
+            // on to that week's Sunday.
             DateTime dueDate = SweepScheduleHelper.GetEndOfNextWeek( DateTime.Today );
             DateTime startDate = dueDate.AddDays( -4 );
+            dueDate = SweepScheduleHelper.GetEndOfWeek( dueDate, workWeek );
             return FlagTasksForDate( changeStartDate ? startDate : (DateTime?)null, dueDate, null, item );
         }
 
@@ -200,7 +202,7 @@ namespace MyPA
                 string.Format( "changeStartDate={0}, workWeek={1}", changeStartDate, workWeek ) );
             // The same release rule as FlagItemForDate applies. A moved mail is a new object and
             // is released here.
-            dynamic flagged = FlagTaskForNextWeek( changeStartDate, item );
+            dynamic flagged = FlagTaskForNextWeek( changeStartDate, workWeek, item );
             if( !ReferenceEquals( flagged, item ) )
             {
                 SafeRelease( flagged );

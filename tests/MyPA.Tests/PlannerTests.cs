@@ -294,6 +294,46 @@ namespace MyPA.Tests
             Assert.False(planner.UpdateTask(new OutlookTask { Id = "T" }, new TaskUpdateRequest()));
         }
 
+        // An Outlook task item that only keeps what is set on it.
+        private sealed class TaskItemStandIn : Microsoft.Office.Interop.Outlook.TaskItem
+        {
+            public Microsoft.Office.Interop.Outlook.Attachments Attachments => null;
+            public string Body { get; set; }
+            public string Categories { get; set; }
+            public bool Complete { get; set; }
+            public DateTime CreationTime => default;
+            public DateTime DateCompleted { get; set; }
+            public DateTime DueDate { get; set; }
+            public string EntryID => null;
+            public Microsoft.Office.Interop.Outlook.Inspector GetInspector => null;
+            public Microsoft.Office.Interop.Outlook.OlImportance Importance { get; set; }
+            public bool IsRecurring => false;
+            public DateTime LastModificationTime => default;
+            public object Parent => null;
+            public Microsoft.Office.Interop.Outlook.PropertyAccessor PropertyAccessor => null;
+            public bool ReminderSet { get; set; }
+            public DateTime ReminderTime { get; set; }
+            public Microsoft.Office.Interop.Outlook.OlSensitivity Sensitivity { get; set; }
+            public DateTime StartDate { get; set; }
+            public Microsoft.Office.Interop.Outlook.OlTaskStatus Status { get; set; }
+            public string Subject { get; set; }
+            public int TotalWork { get; set; }
+            public void Display(object Modal = null) { }
+            public void MarkComplete() { }
+            public void Save() { }
+        }
+
+        [Fact]
+        public void NextWeekAndWeekendRunsTheTaskFromMondayToSunday()
+        {
+            var task = new TaskItemStandIn();
+
+            NewPlanner().FlagItemForNextWeek(task, changeStartDate: true, workWeek: false);
+
+            Assert.Equal(DayOfWeek.Monday, task.StartDate.DayOfWeek);
+            Assert.Equal(task.StartDate.AddDays(6), task.DueDate);
+        }
+
         [Fact]
         public void CategoriesAreSplitOnEitherSeparatorAndKeptOnceIgnoringCase()
         {
