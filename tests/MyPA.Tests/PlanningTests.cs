@@ -314,6 +314,25 @@ namespace MyPA.Tests
             Assert.False(store.GetTaskEntry("T1").HasPendingLocalChange);
         }
 
+        [Fact]
+        public void FlushingANewTaskWritesTheEditsQueuedBehindItsCreate()
+        {
+            var store = new PlanningStore();
+            var written = new List<TaskWriteKind>();
+            var drain = new OutlookDrain(store, null, (t, w) =>
+            {
+                if (w.Kind == TaskWriteKind.Create) t.Id = "T1";
+                written.Add(w.Kind);
+                return true;
+            });
+
+            var task = drain.CreateTask(new OutlookTask { Title = "Report" });
+            drain.ApplyTaskEdit(task, new TaskWrite(task.Id, TaskWriteKind.Status) { IntValue = 2 });
+
+            Assert.True(drain.FlushTask(task.Id, TimeSpan.FromSeconds(1)));
+            Assert.Equal(new[] { TaskWriteKind.Create, TaskWriteKind.Status }, written.ToArray());
+        }
+
         // ---- Committing a plan's blocks to a calendar ----
 
         private sealed class Calendar : IBlockCalendar

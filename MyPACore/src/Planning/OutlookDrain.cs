@@ -242,8 +242,10 @@ namespace MyPA.Planning
                 {
                     var write = Writes.TakeFirstFor(current);
                     if (write == null) break;
-                    WriteOne(write);
+                    // The task is taken before the write, while the store still holds it under the
+                    // id the write was queued for; a create rekeys the store.
                     var moved = _store.GetTask(write.EntryId);
+                    WriteOne(write);
                     // The task's id after the write decides which key the flush follows next.
                     // After a create, that is the real id that replaced the provisional one.
                     if (moved != null && !string.IsNullOrEmpty(moved.Id)) current = moved.Id;
