@@ -184,6 +184,14 @@ namespace MyPA.Tests
             Assert.Equal((TimeSpan.FromHours(14), TimeSpan.FromHours(17)), (rule.StartTime, rule.EndTime));
         }
 
+        [Fact]
+        public void TwoDaysJoinedByAndShareTheTimeThatFollows()
+        {
+            var rules = AvailabilityPhraseParser.Parse("Monday and Tuesday afternoon", Wed).Rules;
+            Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Tuesday }, rules.Select(r => r.Day.Value).ToArray());
+            Assert.All(rules, r => Assert.Equal((TimeSpan.FromHours(12), TimeSpan.FromHours(18)), (r.StartTime, r.EndTime)));
+        }
+
         [Theory]
         [InlineData("Sales", false)]
         [InlineData("Product Forum", false)]
