@@ -626,9 +626,9 @@ namespace MyPA
                 return SweepScheduleTarget.ThisMonth;
             }
 
-            // Both outcomes are ThisMonth, so any due date past the end of next week is also
-            // treated as this month.
-            return SweepScheduleTarget.ThisMonth;
+            // A due date past this month fits no named target; Custom keeps its own dates, as
+            // ResolveDates would pull them back to this month's end.
+            return SweepScheduleTarget.Custom;
         }
 
         public static (DateTime Start, DateTime Due) ResolveDates(

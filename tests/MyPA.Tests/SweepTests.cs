@@ -219,6 +219,13 @@ namespace MyPA.Tests
             Assert.Equal(bucket, TriageGrouping.BucketFor(new SweepSuggestion { Confidence = confidence }));
         }
 
+        [Fact]
+        public void ADueDateMonthsAheadIsNotTakenForThisMonth()
+        {
+            var today = DateTime.Today;
+            Assert.Equal(SweepScheduleTarget.Custom, SweepScheduleHelper.DetermineScheduleTarget(today, today, today.AddMonths(4)));
+        }
+
         // --- data ------------------------------------------------------------------------
 
         /// <summary>
