@@ -184,6 +184,14 @@ namespace MyPA.Tests
             Assert.Equal((TimeSpan.FromHours(14), TimeSpan.FromHours(17)), (rule.StartTime, rule.EndTime));
         }
 
+        [Fact]
+        public void TwoDaysJoinedByAndShareTheTimeThatFollows()
+        {
+            var rules = AvailabilityPhraseParser.Parse("Monday and Tuesday afternoon", Wed).Rules;
+            Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Tuesday }, rules.Select(r => r.Day.Value).ToArray());
+            Assert.All(rules, r => Assert.Equal((TimeSpan.FromHours(12), TimeSpan.FromHours(18)), (r.StartTime, r.EndTime)));
+        }
+
         [Theory]
         [InlineData("Sales", false)]
         [InlineData("Product Forum", false)]
@@ -312,6 +320,25 @@ namespace MyPA.Tests
             Assert.Equal(1, drain.DrainWrites());
             Assert.Equal(new[] { 2 }, written);
             Assert.False(store.GetTaskEntry("T1").HasPendingLocalChange);
+        }
+
+        [Fact]
+        public void FlushingANewTaskWritesTheEditsQueuedBehindItsCreate()
+        {
+            var store = new PlanningStore();
+            var written = new List<TaskWriteKind>();
+            var drain = new OutlookDrain(store, null, (t, w) =>
+            {
+                if (w.Kind == TaskWriteKind.Create) t.Id = "T1";
+                written.Add(w.Kind);
+                return true;
+            });
+
+            var task = drain.CreateTask(new OutlookTask { Title = "Report" });
+            drain.ApplyTaskEdit(task, new TaskWrite(task.Id, TaskWriteKind.Status) { IntValue = 2 });
+
+            Assert.True(drain.FlushTask(task.Id, TimeSpan.FromSeconds(1)));
+            Assert.Equal(new[] { TaskWriteKind.Create, TaskWriteKind.Status }, written.ToArray());
         }
 
         // ---- Committing a plan's blocks to a calendar ----
