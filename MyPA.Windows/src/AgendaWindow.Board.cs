@@ -272,13 +272,13 @@ namespace MyPA
                 {
                     if (createdPlacement != null)
                     {
-                        // Only the last non-null placement is kept, and it is reported only
-                        // together with the last added card, so a batch triggers at most one
+                        // Only the last non-null placement is kept, and it is reported together
+                        // with the card that landed there, so a batch triggers at most one
                         // placement change.
                         oldToDo = createdPlacement;
+                        lastAdded = added;
                     }
 
-                    lastAdded = added;
                     any = true;
                 }
             }
