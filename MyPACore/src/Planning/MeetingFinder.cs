@@ -274,13 +274,16 @@ namespace MyPA.Planning
             @"^(?:not|no|nothing|none|never|except|unless|can'?t|cannot|unavailable|busy|out|away|off|n/a)\b",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+        /// <summary>A weekday name, full or short, singular or plural: Tue, Tues, Tuesdays.</summary>
+        private const string Weekday = @"(?:mon|tues?|wed(?:nes)?|thu(?:rs?)?|fri|sat(?:ur)?|sun)(?:day)?s?";
+
         /// <summary>
         /// The capture group makes Regex.Split return the separators too, at the odd indices. An
         /// "and" between two weekdays does not split, so "Monday and Tuesday afternoon" is one
         /// fragment and both days share the time after them.
         /// </summary>
         private static readonly Regex Splitter = new Regex(
-            @"\s*((?:[,;\n]|\band\b(?!(?<=\b(?:mon|tues?|wed(?:nes)?|thu(?:rs?)?|fri|sat(?:ur)?|sun)(?:day)?s?\s+and)\s+(?:mon|tues?|wed(?:nes)?|thu(?:rs?)?|fri|sat(?:ur)?|sun)(?:day)?s?\b)|\bbut\b|\bexcept\b|\bapart from\b|\bunless\b))\s*",
+            @"\s*((?:[,;\n]|\band\b(?!(?<=\b" + Weekday + @"\s+and)\s+" + Weekday + @"\b)|\bbut\b|\bexcept\b|\bapart from\b|\bunless\b))\s*",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public static AvailabilityRules Parse(string text, DateTime now)
